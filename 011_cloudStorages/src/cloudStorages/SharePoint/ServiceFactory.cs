@@ -1,0 +1,10 @@
+namespace CloudStorageService.SharePoint
+{
+    public static class ServiceFactory
+    {
+        public static ICloudService Create(IAuthHandler handler)
+        {
+            return new SharePointService (handler);
+        }
+    }
+}
