@@ -15,6 +15,7 @@ namespace CloudStorageService.DesktopExtension
         private static readonly CryptographicExternal cryptographic = new CryptographicExternal();
         private static readonly ThreadExternal threadExternal = new ThreadExternal();
         private static readonly SerializerExternal serializerExternal = new SerializerExternal();
+        private static readonly TransferExternal transferExternal = new TransferExternal();
 
         public static void Install()
         {
@@ -22,6 +23,7 @@ namespace CloudStorageService.DesktopExtension
             ExternalManager.ExternalThread = threadExternal;
             ExternalManager.ExternalThread2 = threadExternal as IThreadExternal2;
             ExternalManager.ExternalSerializer = serializerExternal;
+            ExternalManager.ExternalTransfer = transferExternal;
         }
     }
 

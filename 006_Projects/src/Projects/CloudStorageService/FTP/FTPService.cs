@@ -27,16 +27,7 @@ namespace CloudStorageService.FTP
                 string refreshToken = _authHandler.RefreshToken;
                 if (refreshToken != null)
                 {
-                    string[] tempToken = refreshToken.Split('|');
-                    string ftpSite = tempToken[0];
-                    string accessTokenString = tempToken[1];
-
-                    FTPAPI.Login(ftpSite, accessTokenString).ContinueWithTCS(tcs, () =>
-                    {
-                        _ftpSite = ftpSite;
-                        _accessToken = accessTokenString;
-                        tcs.TrySetResult();
-                    });
+                    LoginSilent().CompleteWithTCS(tcs);
                 }
                 else
                 {

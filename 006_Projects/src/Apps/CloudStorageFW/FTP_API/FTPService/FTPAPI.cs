@@ -319,7 +319,11 @@ namespace CloudStorageService.FTP
                         var reqStreamTask = FtpWebRequestExtension.GetRequestStreamAsync(uploadReq, new CancellationToken());
                         reqStreamTask.ContinueWithTCS(tcs, reqStream =>
                         {
-                            Download(fileId, 0, -1, Utils.DownloadAction(reqStream), service, new CancellationToken()).CompleteWithTCS(tcs);
+                            Download(fileId, 0, -1, Utils.DownloadAction(reqStream), service, new CancellationToken()).ContinueWithTCS(tcs, () =>
+                            {
+                                reqStream.Dispose();
+                                FtpWebRequestExtension.GetVoidResponse(uploadReq, new CancellationToken()).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                            });
                         });
                     });
                 });
@@ -350,11 +354,9 @@ namespace CloudStorageService.FTP
                 reqTask.ContinueWithTCS(tcs, req =>
                 {
                     req.Method = WebRequestMethods.Ftp.DownloadFile;
-                    if (rangeSize != -1)
-                    {
-                        req.ContentOffset = rangeOffset;
-                    }
-                    FtpWebRequestExtension.GetStreamResponse(req, streamAction, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                    req.ContentOffset = rangeOffset;
+                    Func<long, Stream, Task> rangeAction = (length, stream) => streamAction(rangeSize, new Substream(stream, rangeSize));
+                    FtpWebRequestExtension.GetStreamResponse(req, rangeSize != -1 ? rangeAction : streamAction, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                 });
             });
         }
