@@ -14,16 +14,17 @@ namespace CloudStorageService
     // The HTTP twin of FTP's FtpWebRequestExtension: requests, bodies and responses as tasks.
     public static class HttpWebRequestExtension
     {
-        // The one setting that points every cloud request at another server (e.g. http://127.0.0.1:8080):
-        // the request goes to that address and its Host header keeps the service's own host.
+        // The one setting that points every cloud request at another server (e.g. http://127.0.0.1:8080): the server is
+        // the request's proxy, so the request keeps the service's own URL (over plain HTTP) and Host header.
         public const string ServerSetting = "CLOUDSTORAGE_SERVER";
 
-        public static Uri MapToServer(Uri requestUri)
+        // The address of a service page for a browser, which takes no proxy: the server's address with the host as first segment.
+        public static Uri MapForBrowser(Uri uri)
         {
             string server = Environment.GetEnvironmentVariable(ServerSetting);
-            if (string.IsNullOrEmpty(server) || requestUri.IsLoopback)
-                return requestUri;
-            return new Uri(server.TrimEnd('/') + requestUri.PathAndQuery);
+            if (string.IsNullOrEmpty(server) || uri.IsLoopback)
+                return uri;
+            return new Uri(server.TrimEnd('/') + "/" + uri.Authority + uri.PathAndQuery);
         }
 
         public static HttpWebRequest CreateHttpWebRequestWithTimeout(this string requestUri)
@@ -33,10 +34,15 @@ namespace CloudStorageService
 
         public static HttpWebRequest CreateHttpWebRequestWithTimeout(this Uri requestUri)
         {
-            Uri target = MapToServer(requestUri);
-            var req = (HttpWebRequest)WebRequest.Create(target);
-            if (target != requestUri)
-                req.Host = requestUri.Host;
+            string server = Environment.GetEnvironmentVariable(ServerSetting);
+            HttpWebRequest req;
+            if (string.IsNullOrEmpty(server) || requestUri.IsLoopback)
+                req = (HttpWebRequest)WebRequest.Create(requestUri);
+            else
+            {
+                req = (HttpWebRequest)WebRequest.Create("http" + requestUri.AbsoluteUri.Substring(requestUri.Scheme.Length));
+                req.Proxy = new WebProxy(server);
+            }
             req.ReadWriteTimeout = 12000;
             return req;
         }
@@ -93,7 +99,7 @@ namespace CloudStorageService
             if (length >= 0)
             {
                 req.ContentLength = length;
-                req.AllowWriteStreamBuffering = false;
+                req.AllowWriteStreamBuffering = req.Credentials != null; // an authentication challenge sends the body again
             }
             else
                 req.SendChunked = true;

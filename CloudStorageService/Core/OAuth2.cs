@@ -162,6 +162,8 @@ namespace CloudStorageService.OAuth2
 
                 _authHandler.WebAuthenticate(new Uri(authorizeUrl), _config.Width, _config.Height, cancellation.Token).ContinueWith(task =>
                 {
+                    if (cancellation.IsCancellationRequested)
+                        return;
                     if (task.IsFaulted)
                         tcs.TrySetException(task.Exception.InnerExceptions);
                     else if (task.IsCanceled)
@@ -172,7 +174,6 @@ namespace CloudStorageService.OAuth2
 
                 listener.GetContextAsync().ContinueWithTCS(tcs, context =>
                 {
-                    cancellation.Cancel();
                     string code = context.Request.QueryString["code"];
                     bool approved = code != null && context.Request.QueryString["state"] == state;
                     byte[] page = Encoding.UTF8.GetBytes("<html><body>" + (approved ? "Signed in." : "Not signed in.") + " You can close this window.</body></html>");
@@ -180,6 +181,7 @@ namespace CloudStorageService.OAuth2
                     context.Response.OutputStream.Write(page, 0, page.Length);
                     context.Response.Close();
                     listener.Close();
+                    cancellation.Cancel();
 
                     if (!approved)
                         throw new CloudUnauthorizedAccessException(context.Request.QueryString["error"], null);
