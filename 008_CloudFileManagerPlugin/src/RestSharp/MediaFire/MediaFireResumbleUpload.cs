@@ -26,7 +26,7 @@ namespace CloudStorageService.MediaFire
                         }
                         else if (resumableMessageContent.resumableUploadDetails != null)
                         {
-                            string url = string.Format(MediaFireAPI.ActionInfo, UploadActions.resumable) + "&folder_key=" + folderId;
+                            string url = string.Format(MediaFireAPI.MediaFireUploadAPIURL, "resumable") + "&folder_key=" + folderId;
 
                             if (updateId != null)
                             {
@@ -136,7 +136,7 @@ namespace CloudStorageService.MediaFire
             {
                 Action<long> fileProgress = progressValue =>
                 {
-                    progressAction.Invoke(context.FinishedTotalLength + progressValue);
+                    progressAction?.Invoke(context.FinishedTotalLength + progressValue);
                 };
 
                 StartUploadResumbleByUnitTCS(tcs, context, stream, cancellationToken, fileProgress, service);

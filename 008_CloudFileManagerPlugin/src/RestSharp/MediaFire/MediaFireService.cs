@@ -343,7 +343,7 @@ namespace CloudStorageService.MediaFire
 
         public string GetDomain(ICloudEntry cloudEntry)
         {
-            Uri uri = new Uri(MediaFireAPI.ActionInfo);
+            Uri uri = new Uri(MediaFireAPI.MediaFireUploadAPIURL);
             return uri.Host;
         }
 

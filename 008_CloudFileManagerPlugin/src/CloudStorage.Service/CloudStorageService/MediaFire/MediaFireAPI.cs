@@ -485,18 +485,18 @@ namespace CloudStorageService.MediaFire
 
         internal static IExternalDownloader CreateExternalDownloader(string downloadUrlString)
         {
-            return CloudStorage.ExternalManager.ExternalTransfer.CreateExternalDownloader(downloadUrlString);
+            return ExternalManager.ExternalTransfer.CreateExternalDownloader(downloadUrlString);
         }
 
         internal static IExternalUploader CreateExternalUploader(string prefixUrlString, string validAccessToken)
         {
             string urlString = prefixUrlString + "&session_token=" + validAccessToken;
-            return CloudStorage.ExternalManager.ExternalTransfer.CreateExternalUploader(urlString);
+            return ExternalManager.ExternalTransfer.CreateExternalUploader(urlString);
         }
 
         internal static string CalculateFileHash(Stream stream)
         {
-            var resultHashInBytes = CloudStorage.ExternalManager.ExternalCryptographic.SHA256(stream);
+            var resultHashInBytes = ExternalManager.ExternalCryptographic.SHA256(stream);
             stream.SetPosition(0);
 
             return ConvertToHashInString(resultHashInBytes).ToString();
@@ -562,14 +562,13 @@ namespace CloudStorageService.MediaFire
             {
                 uploader.SetHeader("Content-Type", "application/octet-stream");
                 uploader.SetHeader("x-filename", uploadFileName);
+                uploader.SetHeader("x-filesize", Convert.ToString(stream.Length));
 
                 uploader.Method = "POST";
 
                 uploader.SetStreamBody(stream, cancellationToken, progress)
                     .ContinueWithTCS(tcs, () =>
                     {
-                        uploader.SetHeader("x-filesize", Convert.ToString(stream.Length));
-
                         uploader.GetJsonResponse<UploadedResponseMessage>(UploadedResponseMessageSerializer, cancellationToken)
                             .ContinueWithExceptionHandlerTCS(tcs, responseMessage =>
                             {
