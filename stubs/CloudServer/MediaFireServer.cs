@@ -3,6 +3,7 @@
 // instant and resumable uploads with poll_upload; errors as MediaFire's envelopes with its codes and messages.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
@@ -47,8 +48,8 @@ namespace CloudServer
         }
 
         // application id -> API key; the client's ServiceFactory names this application
-        public readonly Dictionary<string, string> Applications = new Dictionary<string, string> { { "YOUR_APPLICATION_ID", "YOUR_API_KEY" } };
-        public TimeSpan SessionLifetime = TimeSpan.FromMinutes(10);
+        readonly Dictionary<string, string> _applications = new Dictionary<string, string> { { "YOUR_APPLICATION_ID", "YOUR_API_KEY" } };
+        static readonly TimeSpan SessionLifetime = TimeSpan.FromMinutes(10);
 
         readonly Dictionary<string, MediaFireAccount> _accounts = new Dictionary<string, MediaFireAccount>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Tuple<MediaFireAccount, DateTime>> _sessions = new Dictionary<string, Tuple<MediaFireAccount, DateTime>>();
@@ -65,12 +66,11 @@ namespace CloudServer
 
         public MediaFireAccount AddAccount(string email, string password, bool premium = false)
         {
-            lock (_accounts)
-                return _accounts[email] = new MediaFireAccount
-                {
-                    Email = email, Password = password, DisplayName = email.Split('@')[0], Premium = premium,
-                    StorageLimit = premium ? 1L << 40 : 10L << 30,
-                };
+            return _accounts[email] = new MediaFireAccount
+            {
+                Email = email, Password = password, DisplayName = email.Split('@')[0], Premium = premium,
+                StorageLimit = premium ? 1L << 40 : 10L << 30,
+            };
         }
 
         public void ExpireSessionTokens()
@@ -106,15 +106,14 @@ namespace CloudServer
             }
         }
 
-        string SignIn(System.Collections.Specialized.NameValueCollection q)
+        string SignIn(NameValueCollection q)
         {
             string email = q["email"], password = q["password"], app = q["application_id"] ?? "", apiKey;
-            if (!Applications.TryGetValue(app, out apiKey) || !string.Equals(q["signature"], Hex(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(email + password + app + apiKey))), StringComparison.OrdinalIgnoreCase))
+            if (!_applications.TryGetValue(app, out apiKey) || !string.Equals(q["signature"], Hex(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(email + password + app + apiKey))), StringComparison.OrdinalIgnoreCase))
                 throw new Error(127);
             MediaFireAccount account;
-            lock (_accounts)
-                if (email == null || !_accounts.TryGetValue(email, out account) || account.Password != password)
-                    throw new Error(107);
+            if (email == null || !_accounts.TryGetValue(email, out account) || account.Password != password)
+                throw new Error(107);
             string token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             _sessions[token] = Tuple.Create(account, DateTime.UtcNow + SessionLifetime);
             return token;
@@ -445,7 +444,7 @@ namespace CloudServer
         }
 
         // a file whose content the account already holds (by hash and size): a new file, or the content of quickkey
-        void Instant(Response response, string action, MediaFireAccount a, System.Collections.Specialized.NameValueCollection q)
+        void Instant(Response response, string action, MediaFireAccount a, NameValueCollection q)
         {
             var folder = Folder(a, q["folder_key"]);
             var source = WithContent(a, q["hash"], long.Parse(q["size"])).FirstOrDefault();

@@ -137,6 +137,7 @@ public class MediaFireTests
         var service = await SignedIn();
         var root = await service.GetKnownFolder(KnownFolderKey.Root).Within();
         Assert.Equal("myfiles", (await service.GetKnownFolder(KnownFolderKey.MyDocuments).Within()).Id);
+        Assert.Equal("www.mediafire.com", ((IEDPService)service).GetDomain(root));
         Assert.Equal(4, ((ICloudFile)(await root.List().Within()).Single()).FileSize);
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => service.GetKnownFolder(KnownFolderKey.Photos));
     }
