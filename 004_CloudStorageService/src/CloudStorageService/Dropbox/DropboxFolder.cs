@@ -104,14 +104,14 @@ namespace CloudStorageService.Dropbox
             return Task<ICloudEntry[]>.Factory.StartNewTCS((TaskCompletionSource<ICloudEntry[]> tcs) =>
             {
                 List<DropboxEntry> allEntries = new List<DropboxEntry>();
-                SearchItemPage(tcs, searchName, allEntries, enumCloudEntryVirtualizationAction, cancellationToken);
+                SearchItemPage(tcs, searchName, null, allEntries, enumCloudEntryVirtualizationAction, cancellationToken);
 
             });
         }
-        private void SearchItemPage(TaskCompletionSource<ICloudEntry[]> tcs, string searchName, List<DropboxEntry> entries, Action<ICloudEntry[]> enumCloudEntryVirtualizationAction,
+        private void SearchItemPage(TaskCompletionSource<ICloudEntry[]> tcs, string searchName, string cursor, List<DropboxEntry> entries, Action<ICloudEntry[]> enumCloudEntryVirtualizationAction,
             CancellationToken cancellationToken = default(CancellationToken))
         {
-            DropboxAPI.SearchFolder(_path, searchName, _oauth, cancellationToken).ContinueWithTCS(tcs, folderList =>
+            DropboxAPI.SearchFolder(_path ?? _id, searchName, cursor, _oauth, cancellationToken).ContinueWithTCS(tcs, folderList =>
             {
                 List<DropboxEntry> currentSearchEntries = new List<DropboxEntry>();
                 foreach (Matche match in folderList.matches)
@@ -123,7 +123,7 @@ namespace CloudStorageService.Dropbox
                 enumCloudEntryVirtualizationAction?.Invoke(currentSearchEntries.ToArray());
                 if (folderList.has_more)
                 {
-                    SearchItemPage(tcs, searchName, entries, enumCloudEntryVirtualizationAction, cancellationToken);
+                    SearchItemPage(tcs, searchName, folderList.cursor, entries, enumCloudEntryVirtualizationAction, cancellationToken);
                 }
                 else
                 {

@@ -99,8 +99,12 @@ namespace CloudStorageService.Dropbox
         public static Task DownloadExternal(string fileId, Stream stream, CancellationToken cancellationToken,
             Action<long> progress, OAuth2Service oauth2)
         {
-            return oauth2.ExternalDownloaderExecute<VoidTaskResult>("https://content.dropboxapi.com/2/files/download" + Uri.EscapeDataString(fileId),
-                (tcs, downloader) => downloader.DownloadToStreamAsync(stream, cancellationToken, progress).CompleteWithTCS(tcs));
+            return oauth2.ExternalDownloaderExecute<VoidTaskResult>("https://content.dropboxapi.com/2/files/download",
+                (tcs, downloader) =>
+                {
+                    downloader.SetHeader("Dropbox-API-Arg", "{\"path\":\"" + StringToUnicode(fileId) + "\"}");
+                    downloader.DownloadToStreamAsync(stream, cancellationToken, progress).CompleteWithTCS(tcs);
+                });
         }
 
         public static Task<File> Upload(string fileId, long length, Func<long, Stream, Task> streamAction, OAuth2Service oauth2, CancellationToken cancellationToken)
@@ -180,10 +184,11 @@ namespace CloudStorageService.Dropbox
             });
         }
 
-        public static Task<SearchFolder> SearchFolder(string path, string queryName, OAuth2Service oauth2, CancellationToken cancellationToken = default(CancellationToken))
+        public static Task<SearchFolder> SearchFolder(string path, string queryName, string cursor, OAuth2Service oauth2, CancellationToken cancellationToken = default(CancellationToken))
         {
-            var reqString = "{\"query\":\"" + StringToUnicode(queryName) + "\",\"options\":{\"path\":\"" + StringToUnicode(path) + "\",\"filename_only\":false}}";
-            return oauth2.HttpExecute<SearchFolder>(new Uri("https://api.dropboxapi.com/2/files/search_v2"), (tcs, req) =>
+            var uri = string.IsNullOrEmpty(cursor) ? new Uri("https://api.dropboxapi.com/2/files/search_v2") : new Uri("https://api.dropboxapi.com/2/files/search/continue_v2");
+            var reqString = string.IsNullOrEmpty(cursor) ? "{\"query\":\"" + StringToUnicode(queryName) + "\",\"options\":{\"path\":\"" + StringToUnicode(path) + "\",\"filename_only\":false}}" : "{\"cursor\":\"" + StringToUnicode(cursor) + "\"}";
+            return oauth2.HttpExecute<SearchFolder>(uri, (tcs, req) =>
             {
                 req.Method = "POST";
                 req.ContentType = "application/json";
@@ -440,7 +445,7 @@ namespace CloudStorageService.Dropbox
                     resp.GetJsonResponse<FileError>(FileErrorSerializer)
                         .ContinueWith(task =>
                         {
-                            if (task.Status == TaskStatus.RanToCompletion)
+                            if (task.Status == TaskStatus.RanToCompletion && task.Result != null && task.Result.error != null)
                             {
                                 FileError fileRes = task.Result;
                                 tcs.TrySetException(HandleExceptionError(code, fileRes, webException));

@@ -162,6 +162,9 @@ namespace CloudStorageService.Dropbox
 
 		[DataMember (Name = "has_more")]
 		public bool has_more;
+
+		[DataMember (Name = "cursor")]
+		public string cursor;
 	}
 
 	[DataContract]
@@ -186,5 +189,19 @@ namespace CloudStorageService.Dropbox
 	{
 		[DataMember (Name = "metadata")]
 		public File file;
+	}
+
+	[DataContract]
+	class Link
+	{
+		[DataMember (Name = "url")]
+		public System.Uri url;
+	}
+
+	[DataContract]
+	class LinkList
+	{
+		[DataMember (Name = "links")]
+		public Link[] links;
 	}
 }
