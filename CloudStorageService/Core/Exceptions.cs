@@ -4,10 +4,11 @@ using System.Net;
 namespace CloudStorageService
 {
     // The errors of every provider, mapped from HTTP status codes, WebException states and error bodies.
-    public class CloudException : Exception
+    public class CloudException : Exception, ICloudResumableException
     {
         public CloudException() { }
         public CloudException(string message, Exception innerException = null) : base(message, innerException) { }
+        public object ResumableData { get; set; }   // what a failed upload needs to resume
     }
 
     public class CloudFileNotFoundException : CloudException

@@ -309,6 +309,7 @@ namespace CloudStorageService.OneDrive {
 
             Action<long> subProgress = pos => progress(rangeStart + pos);
 
+            stream.SetPosition(rangeStart);
             Stream subStream = new Substream(stream, rangeLength);
             return oauth.HttpExecute<WebResponse>(url, (tcs, req) => {
                 req.Method = "PUT";
@@ -355,7 +356,7 @@ namespace CloudStorageService.OneDrive {
                 if (response != null) {
                     HttpStatusCode code = response.StatusCode;
                     response.GetJsonResponse<WebError>(WebErrorSerializer).ContinueWith((task) => {
-                        if (task.Status == TaskStatus.RanToCompletion) {
+                        if (task.Status == TaskStatus.RanToCompletion && code != HttpStatusCode.Unauthorized) {
                             WebError error = task.Result;
                             tcs.TrySetException(HandleExceptionError(error, webException));
                         } else {

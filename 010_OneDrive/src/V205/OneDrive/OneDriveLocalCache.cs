@@ -101,7 +101,7 @@ namespace CloudStorageService.OneDrive
             if (user != null)
             {
                 pfnPath = Path.Combine(personalPath, user.id + ".ini");
-                if (!File.Exists(pfnPath))
+                if (!System.IO.File.Exists(pfnPath))
                 {
                     return false;
                 }
@@ -125,7 +125,7 @@ namespace CloudStorageService.OneDrive
             var localPath = Path.Combine(userFolder, GetFullPath(cloudEntry));
             if (cloudEntry is OneDriveFile)
             {
-                if (File.Exists(localPath))
+                if (System.IO.File.Exists(localPath))
                 {
                     var fileInfo = new FileInfo(localPath);
                     var diffWriteTime = Math.Abs((fileInfo.LastWriteTime - cloudEntry.ModifiedDate).TotalSeconds);

@@ -64,6 +64,9 @@ namespace CloudStorageService.OneDrive
                 case KnownFolderKey.CameraRoll:
                     task = OneDriveAPI.CameraRoll(this);
                     break;
+                case KnownFolderKey.MyMusic:
+                    task = OneDriveAPI.MyMusic(this);
+                    break;
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");
             }
