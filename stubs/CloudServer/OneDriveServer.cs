@@ -20,8 +20,7 @@ namespace CloudServer
         public readonly OAuth2StandIn OAuth = new OAuth2StandIn();
         public readonly FileTree Drive = new FileTree("root0", "root");
         public readonly FileTree Shared;     // the other user's drive: the children of its root are shared with me
-        public readonly object User = new { displayName = "OneDrive User", id = DriveId };
-        readonly object _owner = new { user = new { displayName = "Sharing Friend", id = OtherDriveId } };
+        readonly object _user = new { displayName = "OneDrive User", id = DriveId };
 
         class Session { public FileTree Tree; public Node Parent, Target; public string Name; public MemoryStream Data = new MemoryStream(); }
         readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
@@ -88,7 +87,7 @@ namespace CloudServer
         {
             string path = request.RawPath, method = request.Method.ToUpperInvariant();
             if (path == "/v1.0/me/drive")
-                response.Json(new { id = DriveId, driveType = "personal", owner = new { user = User }, quota = Quota() });
+                response.Json(new { id = DriveId, driveType = "personal", owner = new { user = _user }, quota = Quota() });
             else if (path.StartsWith("/v1.0/me/drive/special/"))
                 response.Json(Item(Drive, Special(path.Substring(23))));
             else if (path == "/v1.0/me/drive/sharedWithMe")
@@ -260,8 +259,7 @@ namespace CloudServer
         {
             var item = new Dictionary<string, object>
             {
-                { "id", node.Id }, { "name", node.Name }, { "size", node.Size }, { "eTag", node.ETag },
-                { "createdDateTime", Iso(node.Created) }, { "lastModifiedDateTime", Iso(node.Modified) },
+                { "id", node.Id }, { "name", node.Name }, { "size", node.Size },
                 { "fileSystemInfo", new { createdDateTime = Iso(node.Created), lastModifiedDateTime = Iso(node.Modified) } },
             };
             if (node.IsFolder)
@@ -281,9 +279,7 @@ namespace CloudServer
             else if (node.Parent == tree.Root && tree == Shared)
                 item["parentReference"] = new { driveId };
             else
-                item["parentReference"] = new { driveId, id = node.Parent.Id, path = "/drive/root:" + tree.PathOf(node.Parent) };
-            if (tree == Shared)
-                item["shared"] = new { owner = _owner };
+                item["parentReference"] = new { driveId, id = node.Parent.Id };
             return item;
         }
 
@@ -292,7 +288,7 @@ namespace CloudServer
         {
             var remote = Facets(Shared, node);
             remote["parentReference"] = new { driveId = OtherDriveId };
-            return new { id = node.Id, name = node.Name, size = node.Size, remoteItem = remote, shared = new { owner = _owner } };
+            return new { id = node.Id, name = node.Name, size = node.Size, remoteItem = remote };
         }
 
         // PUT a range of the content (Content-Range: bytes s-e/total), or GET the ranges still expected.
