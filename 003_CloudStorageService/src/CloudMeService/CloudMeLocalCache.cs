@@ -293,6 +293,7 @@ namespace CloudStorageService.CloudMe
                     {
                         if(Directory.Exists(ret))
                         {
+                            localPath = ret;
                             return true;
                         }
                     }

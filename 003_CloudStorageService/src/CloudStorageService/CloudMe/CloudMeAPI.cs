@@ -369,9 +369,14 @@ namespace CloudStorageService.CloudMe
 
 		public static Task<Uri> ShareFolder(string folderId, string name, CloudMeService service)
 		{
+			var userIdTask = Task.Factory.CompletedTask();
+
+			if (string.IsNullOrEmpty(service._userId))
+				userIdTask = service.GetKnownFolder(KnownFolderKey.Root);
+
 			return Task<Uri>.Factory.StartNewTCS(tcs =>
 			{
-				service.CreateHttp(string.Format(ShareURL, service._userId)).ContinueWithTCS(tcs, req =>
+				userIdTask.ContinueWithTCS(tcs, () => service.CreateHttp(string.Format(ShareURL, service._userId)).ContinueWithTCS(tcs, req =>
 				{
 					req.ContentType = "application/xml";
 					req.Method = "POST";
@@ -384,7 +389,7 @@ namespace CloudStorageService.CloudMe
 							tcs.TrySetResult(new Uri(ShareLinkURL + service._username + "/" + res.name));
 						}, HandleException);
 					}, HandleException);
-				});
+				}));
 			});
 		}
 

@@ -52,7 +52,7 @@ namespace CloudStorageService.CloudMe
         {
             return Task.Factory.StartNewTCS((tcs) =>
             {
-                    CloudMeAPI.LoadFile(ExtractId(_id), null, ParentId, _service).ContinueWithTCS(tcs, task =>
+                    CloudMeAPI.LoadFile(ExtractId(_id), null, ParentId, _service).ContinueWithTCSTask(tcs, task =>
                     {
                         switch (task.Status)
                         {
@@ -211,10 +211,12 @@ namespace CloudStorageService.CloudMe
             {
                 CloudMeAPI.CopyFile(ExtractId(_id), _name, ParentId, ExtractId(folder.Id), _service).ContinueWithTCS(tcs, copyFile =>
                 {
-                    _id = folder.Id + ":" + copyFile.body.copyDocumentResponse.file.id;
-                    _parentFolder = folder as CloudMeFolder;
-                    _modifiedDate = Convert.ToDateTime(copyFile.body.copyDocumentResponse.file.lastModifiedTime);
-                    tcs.TrySetResult(this);
+                    var copy = (CloudMeFile)MemberwiseClone();
+                    copy._id = folder.Id + ":" + copyFile.body.copyDocumentResponse.file.id;
+                    copy._parentFolder = folder as CloudMeFolder;
+                    copy._modifiedDate = Convert.ToDateTime(copyFile.body.copyDocumentResponse.file.lastModifiedTime);
+                    copy._downloadUrl = null;
+                    tcs.TrySetResult(copy);
                 });
             });
         }
