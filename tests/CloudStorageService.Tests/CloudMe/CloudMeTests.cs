@@ -15,7 +15,7 @@ using CloudMeFactory = CloudStorageService.CloudMe.ServiceFactory;
 public class CloudMeTests
 {
     const string Password = "secret";
-    readonly CloudMe.Account _account = CloudServerHost.Provider<CloudMe>().AddUser(TestUtil.Unique("user"), Password);
+    readonly CloudMeServer.Account _account = CloudServerHost.Provider<CloudMeServer>().AddUser(TestUtil.Unique("user"), Password);
 
     FileTree Tree => _account.Tree;
 

@@ -10,7 +10,7 @@ using System.Xml.Linq;
 
 namespace CloudServer
 {
-    public class CloudMe : Provider
+    public class CloudMeServer : Provider
     {
         public class Account
         {
