@@ -128,7 +128,7 @@ namespace ClassicQuaneMex
             _unlockVisibilityBak = Unlock.Visibility;
             if (EditMode == EditModeType.Ecrypt)
             {
-                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DisplayDirverName);
+                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL);
                 _files = pathNames.ToArray();
                 AddFiles();
                 Unlock.Visibility = Visibility.Collapsed;
@@ -214,7 +214,7 @@ namespace ClassicQuaneMex
                     if (!ret)
                         _encryptRemainFileItems.Add(item);
                     if (!_isProgressBarClosed)
-                        _progressBarDispatcher.Invoke(new Action(() => { _encryptProgressBar.Progress += 1.0; }));
+                        _progressBarDispatcher.BeginInvoke(new Action(() => { _encryptProgressBar.Progress += 1.0; }));
                 }
             }
             return true;
@@ -534,7 +534,7 @@ namespace ClassicQuaneMex
                 var Item = (DirectoryInfoItem)VolumeDataTree.SelectedItem;
                 Item.IsTreeViewInEditMode = EditMode;
             }
-            else
+            else if (VolumeDataTree.SelectedItem is FileInfoItem)
             {
                 (VolumeDataTree.SelectedItem as FileInfoItem).IsTreeViewInEditMode = EditMode;
             }
@@ -591,7 +591,7 @@ namespace ClassicQuaneMex
 
                 DriverComboBox.ItemsSource = _deviceListMgr.DeviceInfoItems;
                 DriverComboBox.SelectedValuePath = "DriveIndex";
-                DriverComboBox.DisplayMemberPath = "DisplayDriverName";
+                DriverComboBox.DisplayMemberPath = "DisplayDirverName";
                 DriverComboBox.SelectedIndex = 0;
                 CompilationTitle.Content = ((string)Application.Current.FindResource("Disk_Compilation"));
                 UpdateBurnButtonImage();
@@ -982,6 +982,8 @@ namespace ClassicQuaneMex
             if (parenNode.InvalidFileCountDifference != 0)
                 UpUpdateInvalidFileCount(parenNode);
             parenNode.FileSystemInfoItemList.Remove(fileInfoItem);
+            _userFileListDirectory.FileSystemInfoItemList.Remove(fileInfoItem);
+            UpdateCurrentFileList();
             UpdateUI();
         }
 
@@ -1029,7 +1031,7 @@ namespace ClassicQuaneMex
                 bool exist = false;
                 for (int i = 0; i < (TempPath.FileSystemInfoItemList.Count()); i++)
                 {
-                    if (TempPath.FileSystemInfoItemList[i].FileFullName == data.DisplayFileName)
+                    if (TempPath.FileSystemInfoItemList[i].FileFullName == data.FileFullName)
                     {
                         TempPath = (DirectoryInfoItem)TempPath.FileSystemInfoItemList[i];
                         TempPath.FileSystemInfoItemList.Clear();
@@ -1048,7 +1050,7 @@ namespace ClassicQuaneMex
             else
             {
                 FileInfoItem file = (FileInfoItem)removeItem;
-                FileInfoItem fii = new FileInfoItem(new System.IO.FileInfo(file.DisplayFileName), file.FileNameMaxLength);
+                FileInfoItem fii = new FileInfoItem(file.DisplayFileName, file.FileNameMaxLength);
                 fii.FileFullName = file.FileFullName;
                 TempPath.FileSystemInfoItemList.Add(fii);
                 fii.ParentDirectory = TempPath;
@@ -2260,7 +2262,7 @@ namespace ClassicQuaneMex
             {
                 try
                 {
-                    item = new FileInfoItem(new System.IO.FileInfo(fd.strFileName), parent.FileNameMaxLength);
+                    item = new FileInfoItem(fd.strFileName, parent.FileNameMaxLength);
                 }
                 catch (System.Exception )
                 {
@@ -2294,11 +2296,12 @@ namespace ClassicQuaneMex
         private void CheckDuplicate(DirectoryInfoItem parent)
         {
             List<FileSystemInfoItem> removeItems = new List<FileSystemInfoItem>();
+            DirectoryInfoItem folder = parent;
             foreach (var item1 in parent.FileSystemInfoItemList)
             {
                 if (!item1.IsEncryptedFile)
                 {
-                    foreach (var item2 in parent.FileSystemInfoItemList)
+                    foreach (var item2 in folder.FileSystemInfoItemList)
                     {
                         if (item2.IsEncryptedFile)
                         {
@@ -2344,11 +2347,11 @@ namespace ClassicQuaneMex
 
             foreach (FileSystemInfoItem removeItem in removeItems)
             {
-                foreach (var item in parent.FileSystemInfoItemList)
+                foreach (var item in folder.FileSystemInfoItemList)
                 {
                     if ((removeItem.FileFullName == item.FileFullName) && (item.IsEncryptedFile == removeItem.IsEncryptedFile))
                     {
-                        parent.FileSystemInfoItemList.Remove(item);
+                        folder.FileSystemInfoItemList.Remove(item);
                         break;
                     }
                 }
@@ -2729,7 +2732,7 @@ namespace ClassicQuaneMex
                 return;
             var flags2 = PickerDownloadAndUploadFlags.FromDownloadFlags | PickerDownloadAndUploadFlags.FileDevNode | PickerDownloadAndUploadFlags.DriveDevNode | PickerDownloadAndUploadFlags.Subfolders;
 
-            string initialpath = (string)Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\" + REG_BRILERO_PATH, "TempPath", null);
+            string initialpath = Util.GetOptionTempFilePath();
             if (initialpath != null && initialpath != string.Empty)
             {
                 initialpath += "\\";
@@ -2962,7 +2965,7 @@ namespace ClassicQuaneMex
         {
             if (EditMode == EditModeType.Ecrypt)
                 e.Effects = DragDropEffects.None;
-            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            else if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 e.Effects = DragDropEffects.Copy;
             else
                 e.Effects = DragDropEffects.None;

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using QuaneMex.Controls;
 using QuaneMex.DataSourceFactory;
-using QuaneMex.Features.BasicBurn;
 using QuaneMex.Windows.Interop;
 using System;
 using System.Collections.Generic;
@@ -323,7 +322,7 @@ namespace ClassicQuaneMex
                     return;
                 }
 
-                _progressBarDispatcher.Invoke((Action)delegate()
+                _progressBarDispatcher.BeginInvoke((Action)delegate()
                 {
                     this._encryptProgressBar.Progress += 1;
                 });
@@ -332,7 +331,7 @@ namespace ClassicQuaneMex
                 {
                     string msg = string.Format(Application.Current.FindResource("MB_EXIST_FILE").ToString(), Application.Current.FindResource("MB_FILE").ToString(), file.DisplayFileName);
                     MessageBoxResult result = MessageBox.Show(msg, "QuavoTor SafeMedia", MessageBoxButton.YesNo, MessageBoxImage.Question);
-                    if (result == MessageBoxResult.Yes)
+                    if (result == MessageBoxResult.No)
                     {
                         return;
                     }

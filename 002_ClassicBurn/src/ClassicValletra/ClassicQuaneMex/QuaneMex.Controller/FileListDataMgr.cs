@@ -1,8 +1,6 @@
 using System;
-using QuavoTorSafeMediaType.RefImpl.Common.UI;
 using System.Collections.Generic;
 using System.IO;
-using QuavoTorSafeMedia.Common.UI;
 using System.Xml;
 using System.Collections.ObjectModel;
 using QuaneMex.Windows.Interop;
@@ -461,7 +459,7 @@ namespace QuaneMex.DataSourceFactory
                     XmlNode displayNameNode = firstChildItem.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
 
                     string sourceName = this.ReplaceDrive(sourceNameNode.InnerText, drivePath);
-                    string displayName = sourceName;
+                    string displayName = displayNameNode.InnerText;
                     if (firstChildItem.Name == FILELIST_FOLDERNODE)
                     {
                         DirectoryInfoItem item = null;
@@ -516,9 +514,8 @@ namespace QuaneMex.DataSourceFactory
                             {
                                 item.setInvalidFileType(false);
                             }
+                            fileSystemInfoItemList.Add(item);
                         }
-
-                        fileSystemInfoItemList.Add(item);
                     }
                 }
             }
