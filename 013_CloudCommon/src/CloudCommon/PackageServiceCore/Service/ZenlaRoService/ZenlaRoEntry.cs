@@ -59,7 +59,7 @@ namespace CloudStorageService.ZenlaRo
 
         public ICloudFolder Parent
         {
-            get { return InternalEntryId == "ZenlaRo" ? (ICloudFolder)null : (ICloudFolder)new ZenlaRoFolder("ZenlaRo", _service); }
+            get { return InternalEntryId == "ZenlaRo" ? (ICloudFolder)null : (ICloudFolder)new ZenlaRoFolder(InternalEntryExtraInfo == "SharedFiles" ? "SharedFiles" : "ZenlaRo", _service); }
         }
 
         public DateTime CreateDate => _createdTime;
@@ -68,7 +68,7 @@ namespace CloudStorageService.ZenlaRo
 
         public virtual EntryCapability Capability
         {
-            get { return EntryCapability.Delete | EntryCapability.Move | EntryCapability.Copy | EntryCapability.Rename | EntryCapability.ReadStream; }
+            get { return EntryCapability.Delete | EntryCapability.Rename | EntryCapability.ReadStream; }
         }
 
         public virtual SearchCapability SearchCapability
@@ -143,6 +143,15 @@ namespace CloudStorageService.ZenlaRo
             }
         }
 
+        // the file's own id; a tracked link's id is InternalEntryId
+        protected string InternalFileId
+        {
+            get
+            {
+                return string.IsNullOrEmpty(InternalEntryExtraTrackingRealId) ? InternalEntryId : InternalEntryExtraTrackingRealId;
+            }
+        }
+
         public Task Load()
         {
             if (InternalEntryId == "ZenlaRo")
@@ -198,7 +207,7 @@ namespace CloudStorageService.ZenlaRo
 
         public Task Delete(CancellationToken cancellationToken = default(CancellationToken))
         {
-            return ZenlaRoAPI.DeleteFile(this._service, InternalEntryId, cancellationToken);
+            return ZenlaRoAPI.DeleteFile(this._service, InternalFileId, cancellationToken);
         }
 
         public Task MoveToRecycleBin(IntPtr owner, CancellationToken cancellationToken = default(CancellationToken))

@@ -57,7 +57,7 @@ namespace CloudStorageService.ZenlaRo
             }
             return Task<ICloudEntry>.Factory.StartNewTCS((TaskCompletionSource<ICloudEntry> tcs) =>
             {
-                ZenlaRoAPI.RenameFile(_service, InternalEntryId, name).ContinueWithTCS(tcs, (fileInfo) =>
+                ZenlaRoAPI.RenameFile(_service, InternalFileId, name).ContinueWithTCS(tcs, (fileInfo) =>
                 {
                     tcs.TrySetResult(new ZenlaRoFile(fileInfo, _service, InternalEntryExtraInfo));
                 });
@@ -67,7 +67,7 @@ namespace CloudStorageService.ZenlaRo
         public Task ReadStream(Func<long, System.IO.Stream, Task> readAction, long rangeOffset, long rangeSize,
             CancellationToken cancellationToken)
         {
-            return ZenlaRoAPI.DownLoadFile(this._service, InternalEntryId, rangeOffset, rangeSize, readAction, cancellationToken);
+            return ZenlaRoAPI.DownLoadFile(this._service, InternalFileId, rangeOffset, rangeSize, readAction, cancellationToken);
         }
 
         public Task<ICloudFile> WriteStream(long length, Func<long, System.IO.Stream, Task> writeAction, CancellationToken cancellationToken)
@@ -81,7 +81,7 @@ namespace CloudStorageService.ZenlaRo
                     isDirectZenlaRoFolder = true;
                     isIncludeZenlaRoMetadata = false;
                 }
-                ZenlaRoAPI.UploadFile(_name, InternalEntryId, length, InternalEntryCloud, isDirectZenlaRoFolder,
+                ZenlaRoAPI.UploadFile(_name, InternalFileId, length, InternalEntryCloud, isDirectZenlaRoFolder,
                     isIncludeZenlaRoMetadata, writeAction, this._service, cancellationToken).ContinueWithTCS(tcs, fileInfo =>
                 {
                     tcs.TrySetResult(new ZenlaRoFile(fileInfo, _service, InternalEntryExtraInfo));

@@ -42,6 +42,8 @@ namespace CloudStorageService.ZenlaRo
             });
         }
 
+        public override EntryCapability Capability => EntryCapability.None;
+
         public override Task<Uri> GetSharedLink()
         {
             throw new NotSupportedException();
