@@ -5,6 +5,7 @@ namespace CloudServer
     // and runs one request at a time, so a provider needs no locking.
     public abstract class Provider
     {
+        // Host names; "host/path" takes that one path of a host another provider answers.
         public abstract string[] Hosts { get; }
         public abstract void Handle(Request request, Response response);
     }

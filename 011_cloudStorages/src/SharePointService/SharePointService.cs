@@ -152,7 +152,7 @@ namespace CloudStorageService.SharePoint
         static Boolean CheckSharePointOnlineUrl(String siteUrl)
         {
             var uri = new Uri(siteUrl);
-            if(uri.Scheme == "https" || uri.Host.EndsWith(".sharepoint.com"))
+            if(uri.Host.EndsWith(".sharepoint.com"))
             {
                 return true;
             }
@@ -195,7 +195,7 @@ namespace CloudStorageService.SharePoint
                 return uri.Scheme + "://" + uri.Host + "/";
             }
 
-            return siteUrl;
+            return siteUrl.EndsWith("/") ? siteUrl : siteUrl + "/";
         }
 
         static String FormatSiteUrl(String siteUrl, CookieContainer cookie)
@@ -333,7 +333,7 @@ namespace CloudStorageService.SharePoint
             {
                 case KnownFolderKey.Root:
                 case KnownFolderKey.Default:
-                    folder = new SharePointFolder("SharePoint", null, null, this);
+                    folder = new SharePointFolder("SharePoint", (string)null, null, this);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");

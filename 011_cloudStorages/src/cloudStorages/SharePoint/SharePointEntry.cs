@@ -194,7 +194,7 @@ namespace CloudStorageService.SharePoint
             {
                 var parentPath = ParentId;
                 if (parentPath != null)
-                    _parentFolder = new SharePointFolder(parentPath, null, null, _service);
+                    _parentFolder = new SharePointFolder(parentPath, (string)null, null, _service);
             }
 
             _loaded = true;
@@ -220,8 +220,8 @@ namespace CloudStorageService.SharePoint
                         {
                             SharePointEntry entry;
                             if (this is SharePointFile)
-                                entry = new SharePointFile (_createdDate, _loaded, _modifiedDate, _name, _owsId, folder as SharePointFolder, "SharePoint/" + dstFilePath, _service, (this as SharePointFile).FileSize);
-                            else entry = new SharePointFolder(_createdDate, _loaded, _modifiedDate, _name, _owsId, folder as SharePointFolder, "SharePoint/" + dstFilePath, _service);
+                                entry = new SharePointFile (_createdDate, _loaded, _modifiedDate, _name, _owsId, folder as SharePointFolder, "SharePoint/" + dstFilePath + "|" + ListId, _service, (this as SharePointFile).FileSize);
+                            else entry = new SharePointFolder(_createdDate, _loaded, _modifiedDate, _name, _owsId, folder as SharePointFolder, "SharePoint/" + dstFilePath + "|" + ListId, _service);
 
                             tcs.TrySetResult(entry);
                         });
@@ -277,7 +277,7 @@ namespace CloudStorageService.SharePoint
                     _name = listMetadata.title;
                     _createdDate = Convert.ToDateTime (listMetadata.createdData.Insert (4, "-").Insert (7, "-"));
                     _modifiedDate = Convert.ToDateTime (listMetadata.modifiedData.Insert (4, "-").Insert (7, "-"));
-                    _parentFolder = new SharePointFolder(DefaultRootName, null, null, _service);
+                    _parentFolder = new SharePointFolder(DefaultRootName, (string)null, null, _service);
                     _loaded = true;
                     tcs.TrySetResult ();
                 });

@@ -271,7 +271,7 @@ namespace CloudStorageService.SharePoint
                                                     </Where>";
                         queryTemplate = string.Format(queryTemplate, EscapeDataName(searchName));
                     }
-                    string listTemplate = string.Format(GetDocumentListSOAPTemplate, listId, queryTemplate, folderPath, nextPagePosition.Replace("&", "&amp;"));
+                    string listTemplate = string.Format(GetDocumentListSOAPTemplate, listId, queryTemplate, EscapeDataName(folderPath), nextPagePosition.Replace("&", "&amp;"));
                     req.SetStringBody(listTemplate, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
                         req.GetXMLResponse<Items>(ItemsSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
@@ -304,9 +304,9 @@ namespace CloudStorageService.SharePoint
                 {
                     int lastSlash = filePath.LastIndexOf('/');
                     string filename = lastSlash == -1 ? filePath : filePath.Substring(lastSlash + 1);
-                    string query = string.Format(RetrieveDocumentDataQueryTemplate, filename);
+                    string query = string.Format(RetrieveDocumentDataQueryTemplate, EscapeDataName(filename));
                     string folderPath = lastSlash == -1 ? filePath : filePath.Substring(0, lastSlash);
-                    string listTemplate = string.Format(GetDocumentListSOAPTemplate, listId, query, folderPath, string.Empty);
+                    string listTemplate = string.Format(GetDocumentListSOAPTemplate, listId, query, EscapeDataName(folderPath), string.Empty);
 
                     req.Headers["SOAPAction"] = GetListItemsSOAPAction;
                     req.SetStringBody(listTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
@@ -339,7 +339,7 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/Lists.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    string methodTemplate = string.Format(CreateFolderMethodTemplate, "1", "New", "New", "1", GetFolderPath(folderPath) + "/" + EscapeDataName(folderName));
+                    string methodTemplate = string.Format(CreateFolderMethodTemplate, "1", "New", "New", "1", EscapeDataName(GetFolderPath(folderPath) + "/" + folderName));
                     string updateListItemsTemplate = string.Format(UpdateListItemsSOAPTemplate, listId, methodTemplate);
                     req.Headers["SOAPAction"] = UpdateListItemsSOAPAction;
                     req.SetStringBody(updateListItemsTemplate, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
@@ -359,7 +359,7 @@ namespace CloudStorageService.SharePoint
         {
             return Task.Factory.StartNewTCS(tcs =>
             {
-                service.CreateHttp(Uri.EscapeDataString(filePath)).ContinueWithTCS(tcs, req =>
+                service.CreateHttp(Uri.EscapeDataString(filePath).Replace("%2F", "/")).ContinueWithTCS(tcs, req =>
                 {
                     req.SetUnsafeAuthenticatedConnectionSharing();
                     req.Method = "HEAD";
@@ -370,7 +370,7 @@ namespace CloudStorageService.SharePoint
                             case TaskStatus.RanToCompletion:
                             case TaskStatus.Faulted:
                                 GC.KeepAlive(task.Exception);
-                                service.CreateHttp(Uri.EscapeDataString(filePath)).ContinueWithTCS(tcs, req1 =>
+                                service.CreateHttp(Uri.EscapeDataString(filePath).Replace("%2F", "/")).ContinueWithTCS(tcs, req1 =>
                                 {
                                     req1.SetUnsafeAuthenticatedConnectionSharing();
                                     req1.Method = "PUT";
@@ -393,7 +393,7 @@ namespace CloudStorageService.SharePoint
         {
             return Task.Factory.StartNewTCS(tcs =>
             {
-                service.CreateHttp(Uri.EscapeDataString(filePath)).ContinueWithTCS(tcs, req =>
+                service.CreateHttp(Uri.EscapeDataString(filePath).Replace("%2F", "/")).ContinueWithTCS(tcs, req =>
                 {
                     req.Method = "GET";
                     req.GetStreamResponse(rangeOffset, rangeSize, streamAction, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
@@ -407,8 +407,8 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/Lists.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    newName = GetFileNameWithoutExtension(newName);
-                    string methodTemplate = string.Format(RenameItemsMethodTemplate, "1", "Update", owsId, service._siteUrl + filePath, itemType, newName, newName);
+                    newName = itemType == "1" ? EscapeDataName(newName) : GetFileNameWithoutExtension(newName);
+                    string methodTemplate = string.Format(RenameItemsMethodTemplate, "1", "Update", owsId, EscapeDataName(service._siteUrl + filePath), itemType, newName, newName);
                     string updateListItemsTemplate = string.Format(UpdateListItemsSOAPTemplate, listId, methodTemplate);
                     req.Headers["SOAPAction"] = UpdateListItemsSOAPAction;
                     req.SetStringBody(updateListItemsTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
@@ -446,7 +446,7 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/Lists.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    string methodTemplate = string.Format(DeleteItemMethodTemplate, "1", "Delete", owsId, service._siteUrl + filePath);
+                    string methodTemplate = string.Format(DeleteItemMethodTemplate, "1", "Delete", owsId, EscapeDataName(service._siteUrl + filePath));
                     string updateListItemsTemplate = string.Format(UpdateListItemsSOAPTemplate, listId, methodTemplate);
                     req.Headers["SOAPAction"] = UpdateListItemsSOAPAction;
                     req.SetStringBody(updateListItemsTemplate, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
@@ -483,7 +483,7 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/Lists.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    string methodTemplate = string.Format(MoveItemsMethodTemplate, "1", "Move", owsId, filePath, dstFilePath);
+                    string methodTemplate = string.Format(MoveItemsMethodTemplate, "1", "Move", owsId, EscapeDataName(filePath), EscapeDataName(dstFilePath));
                     string updateListItemsTemplate = string.Format(UpdateListItemsSOAPTemplate, listId, methodTemplate);
                     req.Headers["SOAPAction"] = UpdateListItemsSOAPAction;
                     req.SetStringBody(updateListItemsTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
