@@ -51,6 +51,7 @@ namespace CloudServer
         readonly Dictionary<string, Tuple<Site, User>> _sessions = new Dictionary<string, Tuple<Site, User>>();
 
         public int SignIns { get; private set; }
+        public TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
         public SharePointProvider()
         {
@@ -132,7 +133,7 @@ namespace CloudServer
                 _tokens[token] = Tuple.Create(_sites[appliesTo.Host], user);
                 body = new XElement(Wst + "RequestSecurityTokenResponse",
                     new XElement(Wst + "Lifetime", new XElement(Wsu + "Created", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
-                        new XElement(Wsu + "Expires", XmlConvert.ToString(DateTime.UtcNow.AddHours(1), XmlDateTimeSerializationMode.Utc))),
+                        new XElement(Wsu + "Expires", XmlConvert.ToString(DateTime.UtcNow + TokenLifetime, XmlDateTimeSerializationMode.Utc))),
                     new XElement(Wst + "RequestedSecurityToken", new XElement(Wsse + "BinarySecurityToken", new XAttribute("Id", "Compact0"), token)));
             }
             response.Xml(new XElement(Soap12 + "Envelope", new XAttribute(XNamespace.Xmlns + "S", Soap12), new XAttribute(XNamespace.Xmlns + "wst", Wst),
@@ -162,11 +163,6 @@ namespace CloudServer
             Tuple<Site, User> owner;
             var fedAuth = (request.Header("Cookie") ?? "").Split(';').Select(c => c.Trim()).FirstOrDefault(c => c.StartsWith("FedAuth="));
             return fedAuth != null && _sessions.TryGetValue(fedAuth.Substring(8), out owner) && owner.Item1 == site ? owner.Item2 : null;
-        }
-
-        public void SignOutEveryone()
-        {
-            _sessions.Clear();
         }
 
         static void Reply(Response response, XNamespace ns, string operation, params object[] result)

@@ -284,7 +284,7 @@ namespace CloudStorageService.SharePoint
                 // Refresh session by authenticating again if the token has expired
                 if((_isSharePointOnline == true
                     && (_cookieContainer == null
-                    || DateTime.Now > _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"].Expires))
+                    || _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"] == null)) // dropped once expired
                     || _accessToken == null
                     || _siteUrl == null
                     || _webFullUrl == null)

@@ -31,8 +31,9 @@ public class SharePointTests
         return (ICloudFolder)await root.Child("Documents");
     }
 
-    static async Task<ICloudFolder> NewFolder(string name = "dir") =>
-        await (await Documents(await SignedIn())).CreateFolder(TestUtil.Unique(name), CancellationToken.None).Within();
+    // in the Documents library, named with a character that XML escapes
+    static async Task<ICloudFolder> NewFolder() =>
+        await (await Documents(await SignedIn())).CreateFolder(TestUtil.Unique("R&D"), CancellationToken.None).Within();
 
     static async Task<ICloudEntry> Find(ICloudFolder folder, string name) => (await ((ICloudFolderFind)folder).Find(name).Within()).SingleOrDefault();
 
@@ -63,6 +64,24 @@ public class SharePointTests
         await (await Documents(await SignedIn(again))).List().Within();
         Assert.Equal(0, again.DialogCount);
         Assert.Equal(signIns + 2, _server.SignIns);
+    }
+
+    [Fact]
+    public async Task AnOnlineSessionSignsInAgainWhenItsCookiesExpire()
+    {
+        _server.TokenLifetime = TimeSpan.FromSeconds(2);
+        try
+        {
+            var documents = await Documents(await SignedIn(Carol));
+            int signIns = _server.SignIns;
+            await Task.Delay(2500);
+            await documents.List().Within();
+            Assert.Equal(signIns + 1, _server.SignIns);
+        }
+        finally
+        {
+            _server.TokenLifetime = TimeSpan.FromHours(1);
+        }
     }
 
     [Fact]
@@ -112,7 +131,7 @@ public class SharePointTests
     [Fact]
     public async Task ListsALibraryAndAFolderOfMoreThanOnePage()
     {
-        var folder = await NewFolder("R&D");
+        var folder = await NewFolder();
         await folder.CreateFolder("sub", CancellationToken.None).Within();
         var tree = _server.SiteOf(SharePointProvider.OnPremisesHost).Tree;
         var node = tree.ByPath("/Shared Documents/" + folder.Name);
@@ -195,7 +214,7 @@ public class SharePointTests
         var service = await SignedIn();
         var root = await service.GetKnownFolder(KnownFolderKey.Root).Within();
         var library = await root.CreateFolder(TestUtil.Unique("Library"), CancellationToken.None).Within();
-        var folder = await library.CreateFolder("dir", CancellationToken.None).Within();
+        var folder = await library.CreateFolder("R&D", CancellationToken.None).Within();
         await folder.Write("a.txt", "x").Within();
         await (await Find(folder, "a.txt")).Delete().Within();
         Assert.Empty(await folder.List().Within());
