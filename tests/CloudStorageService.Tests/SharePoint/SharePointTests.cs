@@ -10,11 +10,11 @@ using SharePointFactory = CloudStorageService.SharePoint.ServiceFactory;
 
 public class SharePointTests
 {
-    const string Site = "http://" + SharePointProvider.OnPremisesHost + "/sites/team/";
+    const string Site = "http://" + SharePointServer.OnPremisesHost + "/sites/team/";
     static readonly string[] Alice = { Site, @"CONTOSO\alice", "alice-pass" };
-    static readonly string[] Carol = { "https://" + SharePointProvider.OnlineHost + "/Shared Documents/Forms/AllItems.aspx", "carol@contoso.onmicrosoft.com", "carol:pass" };
+    static readonly string[] Carol = { "https://" + SharePointServer.OnlineHost + "/Shared Documents/Forms/AllItems.aspx", "carol@contoso.onmicrosoft.com", "carol:pass" };
 
-    readonly SharePointProvider _server = CloudServerHost.Provider<SharePointProvider>();
+    readonly SharePointServer _server = CloudServerHost.Provider<SharePointServer>();
 
     static async Task<ICloudService> SignedIn(TestAuthHandler handler)
     {
@@ -133,7 +133,7 @@ public class SharePointTests
     {
         var folder = await NewFolder();
         await folder.CreateFolder("sub", CancellationToken.None).Within();
-        var tree = _server.SiteOf(SharePointProvider.OnPremisesHost).Tree;
+        var tree = _server.SiteOf(SharePointServer.OnPremisesHost).Tree;
         var node = tree.ByPath("/Shared Documents/" + folder.Name);
         for (int i = 0; i < 1001; i++)
             tree.Add(node, "f" + i + ".txt", false, new byte[] { 1, 2 });

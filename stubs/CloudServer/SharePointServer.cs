@@ -10,7 +10,7 @@ using System.Xml.Linq;
 
 namespace CloudServer
 {
-    public class SharePointProvider : Provider
+    public class SharePointServer : Provider
     {
         public const string OnPremisesHost = "intranet.contoso.com", OnlineHost = "contoso.sharepoint.com";
         const string StsHost = "login.microsoftonline.com", NotFound = "0x81020020", NameTaken = "0x81020073";
@@ -53,7 +53,7 @@ namespace CloudServer
         public int SignIns { get; private set; }
         public TimeSpan TokenLifetime = TimeSpan.FromHours(1);
 
-        public SharePointProvider()
+        public SharePointServer()
         {
             var onPremises = NewSite(OnPremisesHost, "/sites/team", false);
             onPremises.Users.Add(new User { Id = 1, Name = @"CONTOSO\alice", Password = "alice-pass", Email = "alice@contoso.com", Admin = true });
