@@ -21,8 +21,8 @@ namespace CloudStorageService.GoogleDrive
 
             _exportDocumentType = new Dictionary<string, string>()
             {
-                { "MicrosoftWord", "doc" },
-                { "MicrosoftExcel", "xls" },
+                { "MicrosoftWord", "docx" },
+                { "MicrosoftExcel", "xlsx" },
                 { "PowerPoint", "pptx" },
                 { "OpenDocument", "odt" },
                 { "OpenOfficeSpreadsheet", "ods" },

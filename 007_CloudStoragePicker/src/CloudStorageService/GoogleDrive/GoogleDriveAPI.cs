@@ -53,7 +53,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return oauth.HttpExecute<File>(URL + '/' + fileId + '?' + AllFileProperty, (tcs, req) =>
             {
-                req.GetJsonResponse(FileSerializer, cancellationToken)
+                req.GetJsonResponse<File>(FileSerializer, cancellationToken)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
@@ -70,7 +70,7 @@ namespace CloudStorageService.GoogleDrive
 
                 req.SetStringBody(json, cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer, cancellationToken)
+                        req.GetJsonResponse<File>(FileSerializer, cancellationToken)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -85,7 +85,7 @@ namespace CloudStorageService.GoogleDrive
             string query = FormatListQuery(nextPageToken, currentFolderId, fileName, key);
             return oauth.HttpExecute<FileList>(URL + query, (tcs, req) =>
             {
-                req.GetJsonResponse(FileListSerializer, cancellationToken)
+                req.GetJsonResponse<FileList>(FileListSerializer, cancellationToken)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
@@ -97,7 +97,7 @@ namespace CloudStorageService.GoogleDrive
 
             return oauth.HttpExecute<FileList>(URL + query, (tcs, req) =>
             {
-                req.GetJsonResponse(FileListSerializer, cancellationToken)
+                req.GetJsonResponse<FileList>(FileListSerializer, cancellationToken)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
@@ -172,7 +172,7 @@ namespace CloudStorageService.GoogleDrive
                 uploader.Method = "PATCH";
                 uploader.SetStreamBody(stream, cancellationToken, progress)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        uploader.GetJsonResponse(FileSerializer, cancellationToken)
+                        uploader.GetJsonResponse<File>(FileSerializer, cancellationToken)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -199,7 +199,7 @@ namespace CloudStorageService.GoogleDrive
                 req.ContentType = "application/json";
                 req.SetStringBody("{'trashed':true}", cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer, cancellationToken)
+                        req.GetJsonResponse<File>(FileSerializer, cancellationToken)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -212,7 +212,7 @@ namespace CloudStorageService.GoogleDrive
                 req.ContentType = "application/json";
                 req.SetStringBody("{'trashed':false}")
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer)
+                        req.GetJsonResponse<File>(FileSerializer)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -234,7 +234,7 @@ namespace CloudStorageService.GoogleDrive
                 req.ContentType = "application/json";
                 req.SetStringBody(json.ToString())
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer)
+                        req.GetJsonResponse<File>(FileSerializer)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -246,21 +246,21 @@ namespace CloudStorageService.GoogleDrive
                                     {
                 req.Method = "PATCH";
                 req.ContentType = "application/json";
-                req.GetJsonResponse(FileSerializer)
+                req.GetJsonResponse<File>(FileSerializer)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
 
         public static Task<File> Copy(string fileId, string destinationFolderId, OAuth2Service oauth)
         {
-            return oauth.HttpExecute<File>(URL + '/' + fileId + "/copy", (tcs, req) =>
+            return oauth.HttpExecute<File>(URL + '/' + fileId + "/copy?" + AllFileProperty, (tcs, req) =>
             {
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 string json = "{\"parents\":[\"" + destinationFolderId + "\"]}";
                 req.SetStringBody(json)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer)
+                        req.GetJsonResponse<File>(FileSerializer)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -300,7 +300,7 @@ namespace CloudStorageService.GoogleDrive
 
                 req.SetStringBody(json)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer)
+                        req.GetJsonResponse<File>(FileSerializer)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }
@@ -313,7 +313,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return oauth.HttpExecute<About>(AboutURL + "?fields=appInstalled,exportFormats,folderColorPalette,importFormats,kind,maxImportSizes,maxUploadSize,storageQuota,user", (tcs, req) =>
             {
-                req.GetJsonResponse(AboutSerializer)
+                req.GetJsonResponse<About>(AboutSerializer)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
@@ -322,7 +322,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return oauth.HttpExecute<User>(UserInfoURL, (tcs, req) =>
             {
-                req.GetJsonResponse(UserSerializer)
+                req.GetJsonResponse<User>(UserSerializer)
                     .CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
@@ -353,11 +353,11 @@ namespace CloudStorageService.GoogleDrive
             sb.Append("?pageSize=1000");
             sb.Append(nextPageToken != null ? "&pageToken=" + nextPageToken : null);
 
-            if (key == KnownFolderKey.HomeFolder || key == KnownFolderKey.MyDevices)
+            if (key != KnownFolderKey.SharedWithMe && key != KnownFolderKey.RecycleBin)
             {
                 sb.AppendFormat("&q=trashed=false");
             }
-            else if (key == KnownFolderKey.RecentChange)
+            else if (key == KnownFolderKey.SharedWithMe)
             {
                 sb.AppendFormat("&q=sharedWithMe");
             }
@@ -366,7 +366,7 @@ namespace CloudStorageService.GoogleDrive
                 sb.AppendFormat("&q=trashed");
             }
 
-            if (currentFolderId != null && key != KnownFolderKey.RecentChange)
+            if (currentFolderId != null && key != KnownFolderKey.SharedWithMe)
             {
                 sb.AppendFormat(" and '{0}' in parents", currentFolderId);
             }
@@ -390,11 +390,11 @@ namespace CloudStorageService.GoogleDrive
             sb.Append("?pageSize=1000");
             sb.Append(nextPageToken != null ? "&pageToken=" + nextPageToken : null);
 
-            if (key == KnownFolderKey.HomeFolder || key == KnownFolderKey.MyDevices)
+            if (key != KnownFolderKey.SharedWithMe && key != KnownFolderKey.RecycleBin)
             {
                 sb.AppendFormat("&q=trashed=false");
             }
-            else if (key == KnownFolderKey.RecentChange)
+            else if (key == KnownFolderKey.SharedWithMe)
             {
                 sb.AppendFormat("&q=sharedWithMe");
             }
@@ -403,7 +403,7 @@ namespace CloudStorageService.GoogleDrive
                 sb.AppendFormat("&q=trashed");
             }
 
-            if (currentFolderId != null && key != KnownFolderKey.RecentChange)
+            if (currentFolderId != null && key != KnownFolderKey.SharedWithMe)
             {
                 sb.AppendFormat(" and '{0}' in parents", currentFolderId);
             }
@@ -436,7 +436,7 @@ namespace CloudStorageService.GoogleDrive
                     HttpStatusCode code = resp.StatusCode;
                     if (code == HttpStatusCode.Forbidden)
                     {
-                        resp.GetJsonResponse(ErrorSerializer)
+                        resp.GetJsonResponse<Error>(ErrorSerializer)
                             .IgnoreExceptions()
                             .ContinueWith(task =>
                             {
@@ -542,7 +542,7 @@ namespace CloudStorageService.GoogleDrive
                 req.Method = "PUT";
                 req.SetStreamBody(length, streamAction, cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
-                        req.GetJsonResponse(FileSerializer, cancellationToken)
+                        req.GetJsonResponse<File>(FileSerializer, cancellationToken)
                             .CompleteWithExceptionHandlerTCS(tcs, HandleException), HandleException);
             });
         }

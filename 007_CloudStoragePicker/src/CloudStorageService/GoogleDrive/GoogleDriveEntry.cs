@@ -2,7 +2,7 @@ using CloudStorageService.CustomStream;
 using CloudStorageService.HttpHelper.HTTPForm;
 using CloudStorageService.HttpHelper.Ranges;
 using CloudStorageService.OAuth2;
-using CloudStorageService.Utils;
+using static CloudStorageService.Utils;
 using System;
 using System.IO;
 using System.Threading;
@@ -248,6 +248,7 @@ namespace CloudStorageService.GoogleDrive
         {
             return Task<ICloudEntry>.Factory.StartNewTCS<ICloudEntry>(tcs =>
             {
+                (_file != null ? Task.Factory.CompletedTask() : Load()).ContinueWithTCS(tcs, () =>
                 GoogleDriveAPI.Move(_file, folder.Id, _oauth)
                 .ContinueWithTCS(
                     tcs,
@@ -256,7 +257,7 @@ namespace CloudStorageService.GoogleDrive
                         _parentFolder = (GoogleDriveFolder)folder;
                         tcs.SetResult(CreateGoogleDriveEntry(file, _parentFolder, _oauth));
                     }
-                );
+                ));
             });
         }
 
@@ -269,8 +270,7 @@ namespace CloudStorageService.GoogleDrive
                     tcs,
                     file =>
                     {
-                        _parentFolder = (GoogleDriveFolder)folder;
-                        tcs.SetResult(this);
+                        tcs.SetResult(CreateGoogleDriveEntry(file, (GoogleDriveFolder)folder, _oauth));
                     }
                 );
             });
@@ -322,7 +322,8 @@ namespace CloudStorageService.GoogleDrive
 
         public Task<Uri> GetSharedLink()
         {
-            return GoogleDriveAPI.ShareReadLink(_id, _oauth, !_file.ownedByMe);
+            return Task<Uri>.Factory.StartNewTCS(tcs => (_file != null ? Task.Factory.CompletedTask() : Load()).ContinueWithTCS(tcs, () =>
+                GoogleDriveAPI.ShareReadLink(_id, _oauth, !_file.ownedByMe).CompleteWithTCS(tcs)));
         }
         public Task<string> GetLocalCachePath(CancellationToken cancellationToken)
         {

@@ -1,5 +1,5 @@
 using CloudStorageService.OAuth2;
-using CloudStorageService.Utils;
+using static CloudStorageService.Utils;
 
 namespace CloudStorageService.GoogleDrive
 {
