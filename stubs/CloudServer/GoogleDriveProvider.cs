@@ -121,7 +121,7 @@ namespace CloudServer
         {
             if (request.Path == "/oauth2/v3/userinfo")
             {
-                response.Json(new Dictionary<string, object> { { "sub", UserId }, { "name", UserName }, { "email", Email }, { "email_verified", true }, { "locale", Locale } });
+                response.Json(new Dictionary<string, object> { { "sub", UserId }, { "name", UserName }, { "email", Email }, { "locale", Locale } });
                 return;
             }
             if (request.Path == "/drive/v3/about")
@@ -279,7 +279,6 @@ namespace CloudServer
                 return json;
             bool owned = Owned(node);
             json["trashed"] = Trashed(node);
-            json["explicitlyTrashed"] = node.Trashed;
             if (node.Parent != null && Visible(node.Parent))
                 json["parents"] = new[] { node.Parent.Id };
             json["createdTime"] = Time(node.Created);
@@ -287,7 +286,6 @@ namespace CloudServer
             json["ownedByMe"] = owned;
             json["shared"] = !owned || node.SharedLink != null;
             json["viewersCanCopyContent"] = true;
-            json["version"] = node.Version.ToString();
             json["capabilities"] = new Dictionary<string, object> { { "canEdit", owned }, { "canComment", true }, { "canShare", owned }, { "canCopy", !node.IsFolder }, { "canReadRevisions", owned } };
             if (!node.IsFolder && !MimeOf(node).StartsWith("application/vnd.google-apps."))
                 json["size"] = node.Size.ToString();
@@ -310,7 +308,6 @@ namespace CloudServer
             response.Json(new Dictionary<string, object>
             {
                 { "kind", "drive#about" },
-                { "user", new Dictionary<string, object> { { "kind", "drive#user" }, { "displayName", UserName }, { "emailAddress", Email }, { "me", true } } },
                 { "storageQuota", quota },
                 { "maxUploadSize", MaxUploadSize.ToString() },
                 { "maxImportSizes", new Dictionary<string, object> { { "text/plain", "10485760" } } },
@@ -326,7 +323,7 @@ namespace CloudServer
                 throw new ApiError(400, "invalid", "Invalid Value: pageToken");
             var matches = Query(request.Query["q"]).OrderBy(n => !n.IsFolder).ThenBy(n => n.Name, StringComparer.OrdinalIgnoreCase).ThenBy(n => n.Id).ToList();
             var page = matches.Skip(offset).Take(Math.Min(pageSize, MaxPageSize)).ToList();
-            var result = new Dictionary<string, object> { { "kind", "drive#fileList" }, { "incompleteSearch", false }, { "files", page.Select(n => FileJson(n, true)).ToArray() } };
+            var result = new Dictionary<string, object> { { "kind", "drive#fileList" }, { "files", page.Select(n => FileJson(n, true)).ToArray() } };
             if (offset + page.Count < matches.Count)
                 result["nextPageToken"] = (offset + page.Count).ToString();
             response.Json(result);
@@ -424,7 +421,6 @@ namespace CloudServer
         void Share(Node node, Dictionary<string, object> permission, Response response)
         {
             string type = Value(permission, "type"), role = Value(permission, "role");
-            node.Extra["permission:" + type] = role;
             if (type == "anyone")
                 node.SharedLink = "https://drive.google.com/open?id=" + node.Id;
             response.Json(new Dictionary<string, object> { { "kind", "drive#permission" }, { "id", type == "anyone" ? "anyoneWithLink" : Guid.NewGuid().ToString("N") }, { "type", type }, { "role", role } });
@@ -548,9 +544,9 @@ namespace CloudServer
                     return metadata;
                 }
             }
-            catch (ArgumentException)
+            catch (Exception)
             {
-                return null;
+                return null;   // not an image that can be read
             }
         }
 
