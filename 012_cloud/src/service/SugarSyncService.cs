@@ -408,7 +408,7 @@ namespace CloudStorageService.SugarSync
 
                 case KnownFolderKey.TrashFolder:
                     return AccessTokenTask<ICloudFolder>((tcs, accessToken) =>
-                        tcs.TrySetResult(new SugarSyncFolder(SugarSyncAPI.ExtractId(_topCollectionsURL.magicBriefcaseUrl), null, null, this)));
+                        tcs.TrySetResult(new SugarSyncFolder(SugarSyncAPI.ExtractId(_topCollectionsURL.deletedItemsUrl), null, null, this)));
 
                 case KnownFolderKey.PhotoAlbumFolder:
                     return AccessTokenTask<ICloudFolder>((tcs, accessToken) =>
@@ -420,7 +420,7 @@ namespace CloudStorageService.SugarSync
 
                 case KnownFolderKey.AppRootFolder:
                     return AccessTokenTask<ICloudFolder>((tcs, accessToken) =>
-                        tcs.TrySetResult(new SugarSyncFolder(SugarSyncAPI.ExtractId(_topCollectionsURL.deletedItemsUrl), null, null, this)));
+                        tcs.TrySetResult(new SugarSyncFolder(SugarSyncAPI.ExtractId(_topCollectionsURL.magicBriefcaseUrl), null, null, this)));
 
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");

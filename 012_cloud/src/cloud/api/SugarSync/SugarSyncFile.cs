@@ -124,10 +124,9 @@ namespace CloudStorageService.SugarSync
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
             {
-                SugarSyncAPI.CopyFile(_id, Name, folder.Id, _service).ContinueWithTCS(tcs, () => 
+                SugarSyncAPI.CopyFile(_id, Name, folder.Id, _service).ContinueWithTCS(tcs, copy => 
                 {
-                    _parentFolder = folder as SugarSyncFolder;
-                    tcs.TrySetResult(this);
+                    tcs.TrySetResult(new SugarSyncFile(copy, folder as SugarSyncFolder, _service));
                 });
             });
         }

@@ -19,7 +19,7 @@ namespace CloudStorageService.SugarSync
 
         public SugarSyncFolder(FolderRough folder, SugarSyncFolder parentFolder, SugarSyncService service) : base(folder, parentFolder, service)
         {
-            if (parentFolder == null) { _folderType = GetRootFolderType(_id); }
+            if (parentFolder == null || parentFolder._folderType == SugarSyncFolderType.Root) { _folderType = GetRootFolderType(_id); }
         }
 
         public SugarSyncFolder(FolderDetails folder, SugarSyncFolder parentFolder, SugarSyncService service) : base(folder.dsid.Replace("/", ":"), parentFolder, service)
