@@ -321,6 +321,7 @@ public class SugarSyncTests
         string local = Path.Combine(Path.GetTempPath(), TestUtil.Unique("SugarSync")), localFile = Path.Combine(local, "cached.txt");
         string dbFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SugarSync\fslink.db");
         string db = Path.Combine(dbFolder, "default_db.sqlite");
+        bool made = !Directory.Exists(dbFolder);
         Directory.CreateDirectory(local);
         Directory.CreateDirectory(dbFolder);
         System.IO.File.WriteAllText(localFile, "cached");
@@ -350,6 +351,8 @@ public class SugarSyncTests
         finally
         {
             System.IO.File.Delete(db);
+            if (made)
+                Directory.Delete(dbFolder);
             Directory.Delete(local, true);
         }
     }
