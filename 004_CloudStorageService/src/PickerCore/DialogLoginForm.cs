@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using CloudStorageService;
 
 namespace CloudStoragePicker
 {
@@ -78,7 +79,7 @@ namespace CloudStoragePicker
             {
                 if (_cancellation.IsCancellationRequested)
                     return;
-                _message.Text = ex.Message;
+                _message.Text = ErrorText.Of(ex);
                 _ok.Enabled = true;
             }
         }
@@ -87,6 +88,23 @@ namespace CloudStoragePicker
         {
             _cancellation.Cancel();
             base.OnFormClosed(e);
+        }
+    }
+
+    // What the pickers tell the user of a failure.
+    static class ErrorText
+    {
+        public static string Of(Exception e)
+        {
+            if (e is CloudUnauthorizedAccessException)
+                return "The sign-in was refused.";
+            if (e is CloudFileNotFoundException)
+                return "Not found: it may have been moved or deleted.";
+            if (e is CloudWebException)
+                return "The service could not be reached.";
+            if (e is OperationCanceledException)
+                return "Canceled.";
+            return e.Message;
         }
     }
 

@@ -132,7 +132,7 @@ namespace CloudStoragePicker
             catch (Exception ex)
             {
                 if (!token.IsCancellationRequested)
-                    _status.Text = ex is OperationCanceledException ? "Not signed in." : ex.Message;
+                    _status.Text = ErrorText.Of(ex);
             }
         }
 
@@ -163,7 +163,7 @@ namespace CloudStoragePicker
             catch (Exception ex)
             {
                 if (!token.IsCancellationRequested)
-                    _status.Text = ex.Message;
+                    _status.Text = ErrorText.Of(ex);
             }
         }
 
