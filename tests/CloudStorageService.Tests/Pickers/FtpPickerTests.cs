@@ -34,7 +34,12 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
 
     public void Dispose()
     {
-        PickerUi.Run(() => _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator)).Wait();
+        PickerUi.Run(() =>
+        {
+            foreach (var form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
+                form.Close();
+            _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator);
+        }).Wait();
         Registry.CurrentUser.DeleteSubKeyTree(_keyPath, false);
     }
 
@@ -72,7 +77,9 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
         var login = await PickerUi.Form<FTPLoginForm>().Within();
         await login.Fill(Login()).Within();
         await login.Press("ok").Within();
-        return await PickerUi.Form<PickerForm>().Within();
+        var picker = await PickerUi.Form<PickerForm>().Within();
+        await picker.Listed().Within();
+        return picker;
     }
 
     [Fact]
@@ -111,5 +118,66 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
         Assert.Contains("a.txt", await picker.Listed().Within());
         await picker.Press("cancel");
         Assert.Null(await open.Within());
+    }
+
+    [Fact]
+    public async Task ANewPickerFindsTheStoredSignInAgain()
+    {
+        await Register();
+        var open = Open();
+        await (await SignIn()).Press("cancel");
+        await open.Within();
+        await PickerUi.Run(() => _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator));
+
+        await Register();
+        open = Open();
+        var picker = await PickerUi.Form<PickerForm>().Within();
+        Assert.Contains("a.txt", await picker.Listed().Within());
+        Assert.False(await PickerUi.Run(() => System.Windows.Forms.Application.OpenForms.OfType<DialogLoginForm>().Any()));
+        await picker.Press("cancel");
+        await open.Within();
+    }
+
+    [Fact]
+    public async Task AV205PickerFactoryGivesAnInitialisedPickerThatSignsInWithItsDialog()
+    {
+        var picker = await PickerUi.Run(() => CloudStoragePicker.V205.FTP.PickerFactory.Create(_key.CreateSubKey("V205"), _key, _callback, 11, "FTP", int.MaxValue, false, 0));
+        Assert.False(picker.HasStoredSignIn);
+        var signIn = PickerUi.Run(() => picker.SignIn()).Unwrap();
+        var login = await PickerUi.Form<FTPLoginForm>().Within();
+        await login.Fill(Login()).Within();
+        await login.Press("ok");
+        await signIn.Within();
+        Assert.True(picker.HasStoredSignIn);
+        var folder = await picker.Service.GetKnownFolder(CloudStorageService.KnownFolderKey.Documents).Within();
+        Assert.Equal(_folder, folder.Id);
+    }
+
+    async Task<DownloadList> Pick(params string[] names)
+    {
+        await Register();
+        var open = Open();
+        var picker = await SignIn();
+        await picker.Select(names);
+        await picker.Press("ok");
+        return await open.Within();
+    }
+
+    [Fact]
+    public async Task AFileGoneBeforeTheDownloadFailsItAndTellsTheHost()
+    {
+        var files = await Pick("a.txt");
+        File.Delete(Path.Combine(_ftp.Root, _folder, "a.txt"));
+        await Assert.ThrowsAsync<CloudStorageService.CloudFileNotFoundException>(() => Download(files).Within());
+        Assert.Equal(1, _callback.FileNotFound);
+    }
+
+    [Fact]
+    public async Task TheHostsAbortStopsTheDownload()
+    {
+        var files = await Pick("a.txt", "b.txt");
+        _callback.Abort = true;
+        Assert.False(await Download(files).Within());
+        Assert.False(File.Exists(Path.Combine(_initialPath, "b.txt")));
     }
 }
