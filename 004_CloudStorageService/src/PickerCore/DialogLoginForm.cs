@@ -91,6 +91,24 @@ namespace CloudStoragePicker
         }
     }
 
+    // The sign-in of a provider that takes a user name (or e-mail) and a password, in that order.
+    class UserPasswordLoginForm : DialogLoginForm
+    {
+        readonly TextBox _user, _password;
+
+        protected UserPasswordLoginForm(Func<string[], CancellationToken, Task<string>> loginAction, string title, string userLabel)
+            : base(loginAction, title)
+        {
+            _user = AddField("user", userLabel);
+            _password = AddField("password", "Password", true);
+        }
+
+        protected override string[] GetFields()
+        {
+            return new[] { _user.Text, _password.Text };
+        }
+    }
+
     // What the pickers tell the user of a failure.
     static class ErrorText
     {

@@ -1,0 +1,17 @@
+using System.Drawing;
+
+namespace CloudStoragePicker.SharePoint
+{
+    internal class Resources
+    {
+        internal static string SHAREPOINT_SHORT_DESC { get { return "SharePoint"; } }
+
+        internal static string SHAREPOINT_LONG_DESC { get { return "Open files in the document libraries of a SharePoint site."; } }
+
+        internal static Icon SHAREPOINT_ICO { get { return PlaceholderIcon.Blank; } }
+
+        internal static string SHAREPOINT_ADMIN_ACCOUNT { get { return "Site administrator"; } }
+
+        internal static string SHAREPOINT_USER_ACCOUNT { get { return "Site user"; } }
+    }
+}
