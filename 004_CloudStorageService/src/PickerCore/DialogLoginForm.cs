@@ -158,7 +158,13 @@ namespace CloudStoragePicker
             _registration = _done.Register(() => BeginInvoke((Action)Close));
             try
             {
-                Process.Start(_uri.AbsoluteUri);
+                // Mono's shell execute does not open addresses; xdg-open is how a Linux desktop does.
+                var browser = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + _uri.AbsoluteUri + "\"") { UseShellExecute = false }
+                    : new ProcessStartInfo(_uri.AbsoluteUri);
+                using (Process.Start(browser))
+                {
+                }
             }
             catch (Exception)
             {

@@ -5,25 +5,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using CloudStoragePicker;
 using CloudStoragePicker.FTP;
-using Microsoft.Win32;
 using Xunit;
 
 // The pickers as ClassicBurn's Cloud button drives them (Cloud_Click, OpenPicker), here with FTP against a real vsftpd.
 [Collection("Pickers")]
-public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
+public class FtpPickerTests : PickerSession, IClassFixture<FtpServerFixture>
 {
     readonly FtpServerFixture _ftp;
-    readonly string _keyPath = @"Software\CloudStoragePickerTests\" + TestUtil.Unique("host");
-    readonly RegistryKey _key;
-    readonly PickerHostCallback _callback = new PickerHostCallback();
-    readonly List<PickerCreator> _creators = new List<PickerCreator>();
-    readonly string _initialPath = Path.Combine(Path.GetTempPath(), "CloudDownload", TestUtil.Unique("tick"));
     readonly string _folder = TestUtil.Unique("pick");
 
     public FtpPickerTests(FtpServerFixture ftp)
     {
         _ftp = ftp;
-        _key = Registry.CurrentUser.CreateSubKey(_keyPath);
         var root = Path.Combine(_ftp.Root, _folder);
         Directory.CreateDirectory(Path.Combine(root, "docs", "sub"));
         File.WriteAllText(Path.Combine(root, "a.txt"), "alpha");
@@ -32,45 +25,12 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
         File.WriteAllText(Path.Combine(root, "docs", "sub", "d.txt"), "delta");
     }
 
-    public void Dispose()
-    {
-        PickerUi.Run(() =>
-        {
-            foreach (var form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList())
-                form.Close();
-            _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator);
-        }).Wait();
-        Registry.CurrentUser.DeleteSubKeyTree(_keyPath, false);
-    }
+    Task Register() => Register(key => new FTPPickerCreator(key, 11, int.MaxValue, 0), "FTP");
 
     Dictionary<string, string> Login(string password = FtpServerFixture.Password) => new Dictionary<string, string>
     {
         ["site"] = _ftp.Site, ["user"] = FtpServerFixture.User, ["password"] = password, ["folder"] = _folder,
     };
-
-    // Cloud_Click: the global key, a key and a creator per provider, registered and initialised on the UI thread.
-    Task Register() => PickerUi.Run(() =>
-    {
-        HostApp.SetGlobalKey(_key);
-        var creator = new FTPPickerCreator(_key.CreateSubKey("FTP"), 11, int.MaxValue, 0);
-        _creators.Add(creator);
-        PickerManager.Instance.RegisterPickerCreatorAndInit(creator);
-        PickerManager.Instance.TryInit(_callback);
-    });
-
-    // OpenPicker's call.
-    Task<DownloadList> Open() => PickerUi.Run(() =>
-    {
-        string output = null, initialFile = "QuavoTor SafeMedia";
-        int index = 0;
-        return PickerManager.Instance.Open(IntPtr.Zero, "Cloud", "OK", "Download 2", PickerOpenFlags.Download | PickerOpenFlags.RadioEnable,
-            "All files(*.*)|*.*", ref index, out int providerId, ref output, ref initialFile, "",
-            PickerDisplayLocations.LocalButton | PickerDisplayLocations.CloudButton | PickerDisplayLocations.CloudSyncButton, 0, new DownloadList());
-    });
-
-    Task<bool> Download(DownloadList files) => PickerUi.Run(() => PickerManager.Instance.Download(IntPtr.Zero, "Downloading...", null, "Cancel",
-        PickerDownloadAndUploadFlags.FromDownloadFlags | PickerDownloadAndUploadFlags.FileDevNode | PickerDownloadAndUploadFlags.DriveDevNode | PickerDownloadAndUploadFlags.Subfolders,
-        _initialPath, files, null, null, null));
 
     async Task<System.Windows.Forms.Form> SignIn()
     {
@@ -97,8 +57,8 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
         Assert.Equal(11, files.ProviderId);
 
         Assert.True(await Download(files).Within());
-        Assert.Equal("gamma", File.ReadAllText(Path.Combine(_initialPath, "c.txt")));
-        Assert.Equal("delta", File.ReadAllText(Path.Combine(_initialPath, "sub", "d.txt")));
+        Assert.Equal("gamma", Downloaded("c.txt"));
+        Assert.Equal("delta", Downloaded("sub", "d.txt"));
         Assert.Equal(2, Directory.GetFileSystemEntries(_initialPath).Length);
     }
 
@@ -127,7 +87,7 @@ public class FtpPickerTests : IClassFixture<FtpServerFixture>, IDisposable
         var open = Open();
         await (await SignIn()).Press("cancel");
         await open.Within();
-        await PickerUi.Run(() => _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator));
+        await Unregister();
 
         await Register();
         open = Open();

@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CloudStoragePicker;
+using CloudStorageService.DesktopExtension;
+using Microsoft.Win32;
 
 // The UI thread the picker tests run the pickers on (as ClassicBurn's window thread), and a user's moves on their forms.
 static class PickerUi
@@ -109,4 +112,59 @@ class PickerHostCallback : IPickerCallback
     public void OnProgressText(string text) { }
     public bool IsRestrictedProvider(int provider_id) => Restricted.Contains(provider_id);
     public void RunLogText(int opcode, int error, string name) { }
+}
+
+// ClassicBurn's part (Cloud_Click, OpenPicker) under a registry key of the test's own; closes what a test leaves open.
+// The picker tests share the UI thread and PickerManager: they are one collection, run one at a time.
+public abstract class PickerSession : IDisposable
+{
+    readonly string _keyPath = @"Software\CloudStoragePickerTests\" + TestUtil.Unique("host");
+    readonly List<PickerCreator> _creators = new List<PickerCreator>();
+    protected readonly RegistryKey _key;
+    internal readonly PickerHostCallback _callback = new PickerHostCallback();
+    protected readonly string _initialPath = Path.Combine(Path.GetTempPath(), "CloudDownload", TestUtil.Unique("tick"));
+
+    protected PickerSession()
+    {
+        _key = Registry.CurrentUser.CreateSubKey(_keyPath);
+    }
+
+    public void Dispose()
+    {
+        PickerUi.Run(() =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                form.Close();
+            _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator);
+        }).Wait();
+        Registry.CurrentUser.DeleteSubKeyTree(_keyPath, false);
+    }
+
+    // Registers and initialises the creator (built on the UI thread over its provider's key), then hands over the callback.
+    protected Task Register(Func<RegistryKey, PickerCreator> creator, string provider) => PickerUi.Run(() =>
+    {
+        DesktopExtension.Install();
+        HostApp.SetGlobalKey(_key);
+        var item = creator(_key.CreateSubKey(provider));
+        _creators.Add(item);
+        PickerManager.Instance.RegisterPickerCreatorAndInit(item);
+        PickerManager.Instance.TryInit(_callback);
+    });
+
+    protected Task Unregister() => PickerUi.Run(() => _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator));
+
+    protected Task<DownloadList> Open() => PickerUi.Run(() =>
+    {
+        string output = null, initialFile = "QuavoTor SafeMedia";
+        int index = 0;
+        return PickerManager.Instance.Open(IntPtr.Zero, "Cloud", "OK", "Download 2", PickerOpenFlags.Download | PickerOpenFlags.RadioEnable,
+            "All files(*.*)|*.*", ref index, out int providerId, ref output, ref initialFile, "",
+            PickerDisplayLocations.LocalButton | PickerDisplayLocations.CloudButton | PickerDisplayLocations.CloudSyncButton, 0, new DownloadList());
+    });
+
+    protected Task<bool> Download(DownloadList files) => PickerUi.Run(() => PickerManager.Instance.Download(IntPtr.Zero, "Downloading...", null, "Cancel",
+        PickerDownloadAndUploadFlags.FromDownloadFlags | PickerDownloadAndUploadFlags.FileDevNode | PickerDownloadAndUploadFlags.DriveDevNode | PickerDownloadAndUploadFlags.Subfolders,
+        _initialPath, files, null, null, null));
+
+    protected string Downloaded(params string[] path) => File.ReadAllText(Path.Combine(_initialPath, Path.Combine(path)));
 }
