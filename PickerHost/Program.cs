@@ -46,9 +46,23 @@ class HostWindow : Form, IPickerCallback
         {
             DesktopExtension.Install();
             HostApp.SetGlobalKey(Application.UserAppDataRegistry);
+            var dropboxSubReg = Application.UserAppDataRegistry.CreateSubKey("Dropbox");
+            var googleDriveSubReg = Application.UserAppDataRegistry.CreateSubKey("GoogleDrive");
+            var sugarSyncSubReg = Application.UserAppDataRegistry.CreateSubKey("SugarSync");
+            var cloudMeSubReg = Application.UserAppDataRegistry.CreateSubKey("CloudMe");
             var ftpSubReg = Application.UserAppDataRegistry.CreateSubKey("FTP");
+            var mediaFireSubReg = Application.UserAppDataRegistry.CreateSubKey("MediaFire");
+            var zenlaRoSubReg = Application.UserAppDataRegistry.CreateSubKey("ZenlaRo");
+            var oneDriverSubReg = Application.UserAppDataRegistry.CreateSubKey("OneDrive");
 
+            _pickerCreatorList.Add(new CloudStoragePicker.Dropbox.DropboxPickerCreator(dropboxSubReg, 6, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.GoogleDrive.GoogleDrivePickerCreator(googleDriveSubReg, 7, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.SugarSync.SugarSyncPickerCreator(sugarSyncSubReg, 9, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.CloudMe.CloudMePickerCreator(cloudMeSubReg, 10, int.MaxValue, 0));
             _pickerCreatorList.Add(new CloudStoragePicker.FTP.FTPPickerCreator(ftpSubReg, 11, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.MediaFire.MediaFirePickerCreator(mediaFireSubReg, 12, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.ZenlaRo.ZenlaRoPickerCreator(zenlaRoSubReg, 13, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.OneDrive.OneDrivePickerCreator(oneDriverSubReg, 14, int.MaxValue, 0));
 
             foreach (var item in _pickerCreatorList)
                 PickerManager.Instance.RegisterPickerCreatorAndInit(item);

@@ -78,12 +78,13 @@ static class PickerUi
             item.Selected = names.Contains(item.Text);
     });
 
-    // Opens a folder as a double click does.
+    // Waits until the picker lists the folder, then opens it as a double click does.
     public static async Task OpenFolder(this Form picker, string name)
     {
+        var entries = picker.Get<ListView>("entries");
+        await Until(() => entries.Items.Cast<ListViewItem>().Any(i => i.Text == name) ? entries : null).Within();
         await picker.Select(name);
-        await Run(() => typeof(ListView).GetMethod("OnItemActivate", BindingFlags.NonPublic | BindingFlags.Instance)
-            .Invoke(picker.Get<ListView>("entries"), new object[] { EventArgs.Empty }));
+        await Run(() => typeof(ListView).GetMethod("OnItemActivate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(entries, new object[] { EventArgs.Empty }));
     }
 
     public static Task Fill(this Form form, IDictionary<string, string> fields) => Run(() =>
