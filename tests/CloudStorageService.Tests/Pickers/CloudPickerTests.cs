@@ -117,4 +117,32 @@ public class CloudPickerTests : PickerSession
         Assert.True(await Download(await open.Within()).Within());
         Assert.Equal("alpha", Downloaded("a.txt"));
     }
+
+    // SharePoint has a V205 picker only: an outside host creates it through its factory.
+    [Fact]
+    public async Task SharePointsV205PickerSignsInWithItsDialog()
+    {
+        CloudServerHost.Provider<SharePointServer>();
+        var picker = await PickerUi.Run(() => CloudStoragePicker.V205.SharePoint.PickerFactory.Create(_key.CreateSubKey("SharePoint"), _key, _callback,
+            15, "SharePoint", int.MaxValue, false, 0));
+        var signIn = PickerUi.Run(() => picker.SignIn()).Unwrap();
+        var login = await PickerUi.Form<DialogLoginForm>().Within();
+        await login.Fill(new Dictionary<string, string> { ["site"] = "http://intranet.contoso.com/sites/team/", ["user"] = @"CONTOSO\alice", ["password"] = "alice-pass" });
+        await login.Press("ok");
+        await signIn.Within();
+        Assert.True(picker.HasStoredSignIn);
+        var lists = await (await picker.Service.GetKnownFolder(CloudStorageService.KnownFolderKey.Root).Within()).List().Within();
+        Assert.Contains("Documents", lists.Select(list => list.Name));
+    }
+
+    [Fact]
+    public async Task TheProvidersTheHostRestrictsAreNotOffered()
+    {
+        _callback.Restricted = new[] { 10 };
+        await Register(key => new CloudStoragePicker.Dropbox.DropboxPickerCreator(key, 6, int.MaxValue, 0), "Dropbox");
+        await Register(key => new CloudStoragePicker.CloudMe.CloudMePickerCreator(key, 10, int.MaxValue, 0), "CloudMe");
+        var open = Open();
+        var picker = await PickerUi.Form<PickerForm>().Within();
+        Assert.Equal(new[] { "DROPBOX" }, await PickerUi.Run(() => picker.Get<ListBox>("providers").Items.Cast<Picker>().Select(p => p.Name).ToArray()));
+    }
 }
