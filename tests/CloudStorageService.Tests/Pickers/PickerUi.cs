@@ -56,7 +56,21 @@ static class PickerUi
                 return result;
             await Task.Delay(50);
         }
-        throw new TimeoutException();
+        throw new TimeoutException(await Run(() => string.Join("; ", Application.OpenForms.Cast<Form>().Select(form =>
+            form.GetType().Name + ": " + string.Join(", ", form.Controls.OfType<Label>().Select(label => label.Text))))));
+    }
+
+    // Closes the open forms, the topmost (the innermost modal loop) first.
+    public static async Task CloseAll()
+    {
+        for (int i = 0; i < 100; i++)
+        {
+            var form = await Run(() => Application.OpenForms.Cast<Form>().LastOrDefault());
+            if (form == null)
+                return;
+            await Run(() => form.Close());
+            await Task.Delay(20);
+        }
     }
 
     public static Task<T> Form<T>() where T : Form => Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible));
@@ -132,12 +146,8 @@ public abstract class PickerSession : IDisposable
 
     public void Dispose()
     {
-        PickerUi.Run(() =>
-        {
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
-                form.Close();
-            _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator);
-        }).Wait();
+        PickerUi.CloseAll().Wait();
+        Unregister().Wait();
         Registry.CurrentUser.DeleteSubKeyTree(_keyPath, false);
     }
 
