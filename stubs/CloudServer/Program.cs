@@ -10,6 +10,7 @@ namespace CloudServer
         {
             using (var server = new Server(args.Length > 0 ? int.Parse(args[0]) : 0).Start())
             {
+                DemoContent.Seed(server);
                 Console.WriteLine(server.Url);
                 Console.WriteLine("Point the services at it with CLOUDSTORAGE_SERVER=" + server.Url);
                 Thread.Sleep(Timeout.Infinite);
