@@ -140,4 +140,13 @@ public class FtpPickerTests : PickerSession, IClassFixture<FtpServerFixture>
         Assert.False(await Download(files).Within());
         Assert.False(File.Exists(Path.Combine(_initialPath, "b.txt")));
     }
+
+    [Fact]
+    public async Task TheFilterShowsTheFilesItMatchesAndEveryFolder()
+    {
+        File.WriteAllText(Path.Combine(_ftp.Root, _folder, "e.LOG"), "epsilon");
+        await Register();
+        var open = Open("Logs|*.log;*.old|All files|*.*");
+        Assert.Equal(new[] { "docs/", "e.LOG" }, await (await SignIn()).Listed().Within());
+    }
 }

@@ -164,12 +164,12 @@ public abstract class PickerSession : IDisposable
 
     protected Task Unregister() => PickerUi.Run(() => _creators.ForEach(PickerManager.Instance.UnRegisterPickerCreator));
 
-    protected Task<DownloadList> Open() => PickerUi.Run(() =>
+    protected Task<DownloadList> Open(string filter = "All files(*.*)|*.*") => PickerUi.Run(() =>
     {
         string output = null, initialFile = "QuavoTor SafeMedia";
         int index = 0;
         return PickerManager.Instance.Open(IntPtr.Zero, "Cloud", "OK", "Download 2", PickerOpenFlags.Download | PickerOpenFlags.RadioEnable,
-            "All files(*.*)|*.*", ref index, out int providerId, ref output, ref initialFile, "",
+            filter, ref index, out int providerId, ref output, ref initialFile, "",
             PickerDisplayLocations.LocalButton | PickerDisplayLocations.CloudButton | PickerDisplayLocations.CloudSyncButton, 0, new DownloadList());
     });
 
