@@ -197,7 +197,7 @@ namespace CloudStorageService.Box
     internal class Part
     {
         [DataMember(Name = "part")]
-        public Part part;
+        public UploadPart part;
     }
 
     [DataContractAttribute]
@@ -207,10 +207,10 @@ namespace CloudStorageService.Box
         public string partId;
 
         [DataMember(Name = "offset")]
-        public int offset;
+        public long offset;
 
         [DataMember(Name = "size")]
-        public int size;
+        public long size;
 
         [DataMember(Name = "sha1")]
         public string sha1;

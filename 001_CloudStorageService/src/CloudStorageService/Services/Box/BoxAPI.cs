@@ -1,5 +1,5 @@
 using CloudStorageService.OAuth2;
-using ExternalManager;
+using static CloudStorageService.ExternalManager;
 using System;
 using System.Drawing;
 using System.IO;

@@ -224,10 +224,10 @@ namespace CloudStorageService.Box
                             tcs.TrySetResult(this);
                         }, (tcs1, ex) =>
                         {
-                            if (ex.InnerException.Message.StartsWith("Precondition failed (412)"))
+                            if (ex.InnerException is CloudPreconditionFailedException)
                             {
                                 // Any precondition failure is due version conflict. Reload the remote modified time
-                                Load().ContinueWithTCS(tcs1, () => { UploadExternal(stream, cancellationToken, progress).CompleteWithTCS(tcs1); });
+                                Load().ContinueWithTCS(tcs1, () => { stream.Position = 0; UploadExternal(stream, cancellationToken, progress).CompleteWithTCS(tcs1); });
                                 return;
                             }
                             tcs1.TrySetException(ex.InnerExceptions);
