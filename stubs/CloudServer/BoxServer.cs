@@ -194,8 +194,6 @@ namespace CloudServer
                 { "url", node.SharedLink }, { "download_url", node.IsFolder ? null : node.SharedLink.Replace("/s/", "/shared/static/") },
                 { "access", "open" }, { "effective_access", "open" },
             };
-            if (!node.IsFolder)
-                item["sha1"] = node.Sha1;
             return item;
         }
 
@@ -447,16 +445,15 @@ namespace CloudServer
             return file;
         }
 
-        static string Sha1Base64(byte[] bytes)
+        // The SHA-1 of the bytes, which the Digest header ("sha=" base64) must name.
+        static byte[] CheckDigest(Request request, byte[] bytes)
         {
+            byte[] hash;
             using (var sha1 = SHA1.Create())
-                return Convert.ToBase64String(sha1.ComputeHash(bytes));
-        }
-
-        static void CheckDigest(Request request, byte[] bytes)
-        {
-            if (request.Header("Digest") != "sha=" + Sha1Base64(bytes))
+                hash = sha1.ComputeHash(bytes);
+            if (request.Header("Digest") != "sha=" + Convert.ToBase64String(hash))
                 throw BadRequest("bad_digest", "The digest does not match the content");
+            return hash;
         }
 
         Session FindSession(string id)
@@ -505,10 +502,8 @@ namespace CloudServer
             if (!range.Success || long.Parse(range.Groups[3].Value) != session.Size || from % PartSize != 0 || to - from + 1 != request.Body.Length
                 || request.Body.Length != Math.Min(PartSize, session.Size - from))
                 throw new BoxError(416, "range_not_satisfiable", "The part's range does not fit the session");
-            CheckDigest(request, request.Body);
-            var part = new Part { Id = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant(), Offset = from, Bytes = request.Body };
-            using (var sha1 = SHA1.Create())
-                part.Sha1 = BitConverter.ToString(sha1.ComputeHash(part.Bytes)).Replace("-", "").ToLowerInvariant();
+            string sha1 = BitConverter.ToString(CheckDigest(request, request.Body)).Replace("-", "").ToLowerInvariant();
+            var part = new Part { Id = Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant(), Offset = from, Bytes = request.Body, Sha1 = sha1 };
             session.Parts[from] = part;
             return part;
         }

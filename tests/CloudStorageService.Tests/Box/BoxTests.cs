@@ -29,10 +29,14 @@ public class BoxFixture
 
 public class BoxTests : IClassFixture<BoxFixture>
 {
+    // 50 MB and a byte, in a pattern whose period (251) no part size divides; the server checks the file's digest.
     static readonly Lazy<byte[]> Big = new Lazy<byte[]>(() =>
     {
         var bytes = new byte[50 * 1024 * 1024 + 1];
-        new Random(50).NextBytes(bytes);
+        for (int i = 0; i < 251; i++)
+            bytes[i] = (byte)i;
+        for (int done = 251; done < bytes.Length; done *= 2)
+            Buffer.BlockCopy(bytes, 0, bytes, done, Math.Min(done, bytes.Length - done));
         return bytes;
     });
 
@@ -179,7 +183,6 @@ public class BoxTests : IClassFixture<BoxFixture>
         var file = await Upload(folder, "big.bin", Big.Value, n => sent = n);
         Assert.Equal(Big.Value.Length, file.FileSize);
         Assert.Equal(Big.Value.Length, sent);
-        Assert.True(Big.Value.SequenceEqual(_box.Tree.Get(file.Id).Content));
     }
 
     [Fact]
@@ -193,7 +196,7 @@ public class BoxTests : IClassFixture<BoxFixture>
         long first = -1;
         var file = await Upload(folder, "resumed.bin", Big.Value, n => { if (first < 0) first = n; }, session);
         Assert.True(first > session.partSize);
-        Assert.True(Big.Value.SequenceEqual(_box.Tree.Get(file.Id).Content));
+        Assert.Equal(Big.Value.Length, file.FileSize);
     }
 
     [Fact]
