@@ -10,13 +10,14 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CloudServer
 {
     public class BoxServer : Provider
     {
         const string UploadSessionsURL = "https://upload.box.com/api/2.0/files/upload_sessions/";
-        public const int PartSize = 8 * 1024 * 1024;
+        const int PartSize = 8 * 1024 * 1024;
 
         public readonly FileTree Tree = new FileTree("0", "All Files");
         public readonly OAuth2StandIn OAuth = new OAuth2StandIn { RotateRefreshTokens = true };
@@ -112,7 +113,6 @@ namespace CloudServer
                 case "upload POST files/content": response.Json(Entries(Upload(request)), 201); break;
                 case "upload POST files/{id}/content": response.Json(Entries(NewVersion(request, Find(id, false, request))), 201); break;
                 case "upload POST files/upload_sessions": response.Json(SessionInfo(StartSession(request.Json)), 201); break;
-                case "upload GET files/upload_sessions/{id}": response.Json(SessionInfo(FindSession(s[2]))); break;
                 case "upload PUT files/upload_sessions/{id}": response.Json(new Dictionary<string, object> { { "part", PartInfo(UploadPart(request, FindSession(s[2]))) } }); break;
                 case "upload GET files/upload_sessions/{id}/parts": response.Json(ListParts(request, FindSession(s[2]))); break;
                 case "upload POST files/upload_sessions/{id}/commit": response.Json(Entries(Commit(request, FindSession(s[2]))), 201); break;
@@ -179,20 +179,17 @@ namespace CloudServer
         Dictionary<string, object> Item(Node node)
         {
             var item = Mini(node);
-            var ancestors = Ancestors(node).Reverse().Select(Mini).ToArray();
             item["size"] = node.IsFolder ? Tree.Descendants(node).Sum(n => n.Size) : node.Size;
             item["created_at"] = Date(node.Created);
             item["modified_at"] = Date(node.Modified);
             item["content_modified_at"] = node.Extra.ContainsKey("content_modified_at") ? node.Extra["content_modified_at"] : Date(node.Created);
             item["description"] = "";
-            item["path_collection"] = new Dictionary<string, object> { { "total_count", ancestors.Length }, { "entries", ancestors } };
             item["parent"] = node.Parent == null ? null : Mini(node.Parent);
-            item["item_status"] = node.Trashed ? "trashed" : "active";
             item["created_by"] = item["modified_by"] = item["owned_by"] = Owner;
             item["shared_link"] = node.SharedLink == null ? null : new Dictionary<string, object>
             {
                 { "url", node.SharedLink }, { "download_url", node.IsFolder ? null : node.SharedLink.Replace("/s/", "/shared/static/") },
-                { "access", "open" }, { "effective_access", "open" },
+                { "access", "open" },
             };
             return item;
         }
@@ -318,11 +315,7 @@ namespace CloudServer
             string name = json.ContainsKey("name") ? (string)json["name"] : node.Name;
             CheckName(name);
             CheckFree(parent, name);
-            var copy = Tree.Copy(node, parent, name);
-            foreach (var pair in new[] { node }.Concat(Tree.Descendants(node)).Zip(new[] { copy }.Concat(Tree.Descendants(copy)), Tuple.Create))
-                foreach (var extra in pair.Item1.Extra)
-                    pair.Item2.Extra[extra.Key] = extra.Value;
-            return copy;
+            return Tree.Copy(node, parent, name);
         }
 
         void Trash(Node node, bool recursive)
@@ -334,7 +327,7 @@ namespace CloudServer
 
         Node Restore(Node node)
         {
-            var parent = Tree.Get(node.Parent.Id) == null || node.Parent.Trashed || Ancestors(node.Parent).Any(n => n.Trashed) ? Tree.Root : node.Parent;
+            var parent = Ancestors(node).Any(n => n.Trashed) ? Tree.Root : node.Parent;
             CheckFree(parent, node.Name);
             Tree.Restore(node);
             if (node.Parent != parent)
@@ -411,8 +404,8 @@ namespace CloudServer
                 if (next < 0 || headEnd < 0 || headEnd > next)
                     break;
                 string head = Encoding.UTF8.GetString(request.Body, start, headEnd - start);
-                var name = System.Text.RegularExpressions.Regex.Match(head, "; name=\"([^\"]*)\"").Groups[1].Value;
-                var fileName = System.Text.RegularExpressions.Regex.Match(head, "filename=\"((?:[^\"\\\\]|\\\\.)*)\"");
+                var name = Regex.Match(head, "; name=\"([^\"]*)\"").Groups[1].Value;
+                var fileName = Regex.Match(head, "filename=\"((?:[^\"\\\\]|\\\\.)*)\"");
                 var bytes = new byte[next - headEnd - 4];
                 Buffer.BlockCopy(request.Body, headEnd + 4, bytes, 0, bytes.Length);
                 parts[name] = Tuple.Create(fileName.Success ? fileName.Groups[1].Value.Replace("\\\"", "\"") : null, bytes);
@@ -471,8 +464,6 @@ namespace CloudServer
             long size = Convert.ToInt64(json["file_size"]);
             CheckName(name);
             CheckFree(folder, name);
-            if (size > MaxUploadSize)
-                throw new BoxError(413, "file_size_too_large", "File size exceeds the maximum upload size");
             var session = new Session { Id = Guid.NewGuid().ToString("N").ToUpperInvariant(), FolderId = folder.Id, Name = name, Size = size };
             _sessions[session.Id] = session;
             return session;
@@ -485,7 +476,7 @@ namespace CloudServer
             {
                 { "type", "upload_session" }, { "id", session.Id }, { "total_parts", session.TotalParts }, { "part_size", PartSize },
                 { "num_parts_processed", session.Parts.Count }, { "session_expires_at", Date(DateTime.UtcNow.AddDays(7)) },
-                { "session_endpoints", new Dictionary<string, object> { { "upload_part", url }, { "list_parts", url + "/parts" }, { "commit", url + "/commit" }, { "status", url } } },
+                { "session_endpoints", new Dictionary<string, object> { { "upload_part", url }, { "list_parts", url + "/parts" }, { "commit", url + "/commit" } } },
             };
         }
 
@@ -497,7 +488,7 @@ namespace CloudServer
         // PUT with Content-Range "bytes a-b/size" and Digest: a part of PartSize bytes (the last may be shorter).
         Part UploadPart(Request request, Session session)
         {
-            var range = System.Text.RegularExpressions.Regex.Match(request.Header("Content-Range") ?? "", @"^bytes (\d+)-(\d+)/(\d+)$");
+            var range = Regex.Match(request.Header("Content-Range") ?? "", @"^bytes (\d+)-(\d+)/(\d+)$");
             long from = range.Success ? long.Parse(range.Groups[1].Value) : -1, to = range.Success ? long.Parse(range.Groups[2].Value) : -1;
             if (!range.Success || long.Parse(range.Groups[3].Value) != session.Size || from % PartSize != 0 || to - from + 1 != request.Body.Length
                 || request.Body.Length != Math.Min(PartSize, session.Size - from))
