@@ -94,6 +94,8 @@ namespace CloudStorageService.OAuth2
         readonly OAuth2Config _config;
         string _accessToken;
         DateTime _accessTokenEnd;
+        readonly object _refreshGate = new object();
+        Task _refresh;      // the refresh under way, which concurrent calls share: a refresh token may be good for one refresh only
 
         protected OAuth2Service(IAuthHandler authHandler, OAuth2Config config)
         {
@@ -205,7 +207,12 @@ namespace CloudStorageService.OAuth2
             string refreshToken = _authHandler.RefreshToken;
             if (refreshToken == null)
                 return Task.Factory.FaultedTask(new CloudUnauthorizedAccessException());
-            return RequestToken("grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken));
+            lock (_refreshGate)
+            {
+                if (_refresh == null || _refresh.IsCompleted)
+                    _refresh = RequestToken("grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken));
+                return _refresh;
+            }
         }
 
         // Asks the token endpoint for an access token; keeps the refresh token it hands out.
@@ -251,9 +258,10 @@ namespace CloudStorageService.OAuth2
                 {
                     Task<T>.Factory.StartNewTCS(tcs1 => action(tcs1, accessToken)).ContinueWithTCSTask(tcs, task =>
                     {
-                        if (task.IsFaulted && task.Exception.InnerException is CloudUnauthorizedAccessException && accessToken == _accessToken)
+                        if (task.IsFaulted && task.Exception.InnerException is CloudUnauthorizedAccessException)
                         {
-                            _accessToken = null;
+                            if (accessToken == _accessToken)
+                                _accessToken = null;
                             ValidAccessToken().ContinueWithTCS(tcs, newToken => action(tcs, newToken));
                         }
                         else

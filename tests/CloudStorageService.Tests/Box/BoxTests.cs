@@ -97,7 +97,7 @@ public class BoxTests : IClassFixture<BoxFixture>
     }
 
     [Fact]
-    public async Task AnExpiredAccessTokenIsRefreshedBeforeTheCallOrAfterA401()
+    public async Task AnExpiredAccessTokenIsRefreshedBeforeTheCallOrOnceForCallsRefusedWith401()
     {
         var handler = new TestAuthHandler();
         var service = BoxFactory.Create(handler);
@@ -117,7 +117,7 @@ public class BoxTests : IClassFixture<BoxFixture>
         await service.GetQuota().Within();
         string beforeExpiry = handler.RefreshToken;
         _box.OAuth.ExpireAccessTokens();
-        await service.GetQuota().Within();
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(i => service.GetFolderById("0").Load())).Within();
         Assert.NotEqual(beforeExpiry, handler.RefreshToken);
     }
 
