@@ -152,7 +152,7 @@ namespace CloudStorageService.SharePoint
         static Boolean CheckSharePointOnlineUrl(String siteUrl)
         {
             var uri = new Uri(siteUrl);
-            if(uri.Scheme == "https" || uri.Host.EndsWith(".sharepoint.com"))
+            if(uri.Host.EndsWith(".sharepoint.com"))
             {
                 return true;
             }
@@ -195,7 +195,7 @@ namespace CloudStorageService.SharePoint
                 return uri.Scheme + "://" + uri.Host + "/";
             }
 
-            return siteUrl;
+            return siteUrl.EndsWith("/") ? siteUrl : siteUrl + "/";
         }
 
         static String FormatSiteUrl(String siteUrl, CookieContainer cookie)
@@ -284,7 +284,7 @@ namespace CloudStorageService.SharePoint
                 // Refresh session by authenticating again if the token has expired
                 if((_isSharePointOnline == true
                     && (_cookieContainer == null
-                    || DateTime.Now > _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"].Expires))
+                    || _cookieContainer.GetCookies(SharePointAPI.FixUriForCookies(_siteUrl))["FedAuth"] == null)) // dropped once expired
                     || _accessToken == null
                     || _siteUrl == null
                     || _webFullUrl == null)
@@ -333,7 +333,7 @@ namespace CloudStorageService.SharePoint
             {
                 case KnownFolderKey.Root:
                 case KnownFolderKey.Default:
-                    folder = new SharePointFolder("SharePoint", null, null, this);
+                    folder = new SharePointFolder("SharePoint", (string)null, null, this);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("key", key, "Not supported KnownFolderKey");
