@@ -176,26 +176,37 @@ public class BoxTests : IClassFixture<BoxFixture>
     }
 
     [Fact]
-    public async Task UploadsOf50MBGoInPartsThroughAnUploadSession()
+    public async Task UploadsOf50MBGoInPartsThroughTokenRefreshesAndResumeAfterAFailure()
     {
-        var folder = await NewFolder();
-        long sent = 0;
-        var file = await Upload(folder, "big.bin", Big.Value, n => sent = n);
-        Assert.Equal(Big.Value.Length, file.FileSize);
+        var handler = new TestAuthHandler();
+        var service = BoxFactory.Create(handler);
+        await service.Login().Within();
+        var root = await service.GetKnownFolder(KnownFolderKey.Root).Within();
+        var folder = (ICloudFolderCreateFileUpload)await root.CreateFolder(TestUtil.Unique("box"), CancellationToken.None).Within();
+        const long part = 8 << 20;
+        string refreshToken = null;
+        bool expired = false;
+        Action<long> interrupt = n =>
+        {
+            if (n > part && !expired)
+            {
+                expired = true;         // the second part is refused and sent again after a refresh
+                _box.OAuth.ExpireAccessTokens();
+            }
+            if (n > 3 * part && refreshToken == null)
+            {
+                refreshToken = handler.RefreshToken;    // the fourth part is refused, and so is the refresh
+                handler.RefreshToken = "revoked";
+                _box.OAuth.ExpireAccessTokens();
+            }
+        };
+        var failed = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => folder.CreateFileUpload("big.bin", new MemoryStream(Big.Value), CancellationToken.None, interrupt).Within(120));
+
+        handler.RefreshToken = refreshToken;
+        long first = -1, sent = 0;
+        var file = await folder.CreateFileUpload("big.bin", new MemoryStream(Big.Value), CancellationToken.None, n => { if (first < 0) first = n; sent = n; }, failed.ResumableData).Within(120);
+        Assert.InRange(first, 3 * part + 1, 4 * part);
         Assert.Equal(Big.Value.Length, sent);
-    }
-
-    [Fact]
-    public async Task AChunkedUploadResumesItsSessionWithoutTheStoredParts()
-    {
-        var folder = await NewFolder();
-        var service = (BoxService)_service;
-        var session = await BoxAPI.UploadSessionStart("resumed.bin", folder.Id, Big.Value.Length, service, CancellationToken.None).Within();
-        await BoxAPI.UploadPart(session.sessionEndpoints.uploadPart, "resumed.bin", new MemoryStream(Big.Value, 0, session.partSize), 0, Big.Value.Length, session.id, null, service, CancellationToken.None).Within();
-
-        long first = -1;
-        var file = await Upload(folder, "resumed.bin", Big.Value, n => { if (first < 0) first = n; }, session);
-        Assert.True(first > session.partSize);
         Assert.Equal(Big.Value.Length, file.FileSize);
     }
 

@@ -8,7 +8,8 @@ using System.Threading.Tasks;
 namespace CloudStorageService.Box
 {
     // Uploads of 50 MB and more through an upload session: the parts the session lacks, one at a time, then the commit.
-    // A session handed back (extraResumableData) resumes: the parts it already holds are not sent again.
+    // An upload that fails hands back its session (ICloudResumableException.ResumableData); given back as
+    // extraResumableData, it resumes: the parts the session holds are not sent again.
     static class BoxChunkedUpload
     {
         public static Task<File> ChunkedUpload(string fileName, string folderId, Stream stream, Action<long> progress, BoxService service, CancellationToken cancellationToken, ChunkedUploadSessionInfo session)
@@ -31,14 +32,14 @@ namespace CloudStorageService.Box
 
         static void ListParts(TaskCompletionSource<File> tcs, string fileName, ChunkedUploadSessionInfo session, List<UploadPart> parts, Stream stream, Action<long> progress, BoxService service, CancellationToken cancellationToken)
         {
-            BoxAPI.ListParts(session.sessionEndpoints.listParts + "?offset=" + parts.Count, session.id, service, cancellationToken).ContinueWithTCS(tcs, list =>
+            BoxAPI.ListParts(session.sessionEndpoints.listParts + "?offset=" + parts.Count, session.id, service, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, list =>
             {
                 parts.AddRange(list.entries);
                 if (list.entries.Length > 0 && parts.Count < list.totalCount)
                     ListParts(tcs, fileName, session, parts, stream, progress, service, cancellationToken);
                 else
                     UploadParts(tcs, fileName, session, parts, stream, progress, service, cancellationToken);
-            });
+            }, ResumableExceptionHandler, session);
         }
 
         static void UploadParts(TaskCompletionSource<File> tcs, string fileName, ChunkedUploadSessionInfo session, List<UploadPart> parts, Stream stream, Action<long> progress, BoxService service, CancellationToken cancellationToken)
@@ -48,25 +49,28 @@ namespace CloudStorageService.Box
                 offset += session.partSize;
             if (offset >= stream.Length)
             {
-                BoxAPI.CommitUpload(session.sessionEndpoints.commit, session.id, parts.OrderBy(p => p.offset).ToArray(), stream, service, cancellationToken).CompleteWithTCS(tcs);
+                BoxAPI.CommitUpload(session.sessionEndpoints.commit, session.id, parts.OrderBy(p => p.offset).ToArray(), stream, service, cancellationToken)
+                    .ContinueWithExceptionHandlerTCS(tcs, file => tcs.TrySetResult(file), ResumableExceptionHandler, session);
                 return;
             }
 
-            var buffer = new byte[Math.Min(session.partSize, stream.Length - offset)];
             stream.Position = offset;
-            for (int read = 0, count; read < buffer.Length; read += count)
-            {
-                count = stream.Read(buffer, read, buffer.Length - read);
-                if (count <= 0)
-                    throw new EndOfStreamException();
-            }
+            var part = new Substream(stream, Math.Min(session.partSize, stream.Length - offset));
             long done = parts.Sum(p => p.size);
-            Action<long> partProgress = sent => { if (progress != null) progress(done + sent); };
-            BoxAPI.UploadPart(session.sessionEndpoints.uploadPart, fileName, new MemoryStream(buffer), offset, stream.Length, session.id, partProgress, service, cancellationToken).ContinueWithTCS(tcs, uploaded =>
-            {
-                parts.Add(uploaded.part);
-                UploadParts(tcs, fileName, session, parts, stream, progress, service, cancellationToken);
-            });
+            BoxAPI.UploadPart(session.sessionEndpoints.uploadPart, fileName, part, offset, stream.Length, session.id, sent => { if (progress != null) progress(done + sent); }, service, cancellationToken)
+                .ContinueWithExceptionHandlerTCS(tcs, uploaded =>
+                {
+                    parts.Add(uploaded.part);
+                    UploadParts(tcs, fileName, session, parts, stream, progress, service, cancellationToken);
+                }, ResumableExceptionHandler, session);
+        }
+
+        static void ResumableExceptionHandler(TaskCompletionSource<File> tcs, AggregateException exception, ChunkedUploadSessionInfo session)
+        {
+            var resumableException = exception.InnerException as ICloudResumableException;
+            if (resumableException != null)
+                resumableException.ResumableData = session;
+            tcs.TrySetException(exception.InnerExceptions);
         }
     }
 }

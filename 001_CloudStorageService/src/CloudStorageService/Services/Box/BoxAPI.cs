@@ -174,6 +174,7 @@ namespace CloudStorageService.Box
             return oauth.HttpExecute<Part>(url, (tcs, req) =>
             {
                 req.Method = "PUT";
+                stream.Position = 0;
                 byte[] buf = new byte[stream.Length];
                 stream.Read(buf, 0, buf.Length);
                 var sha1 = Convert.ToBase64String(ExternalCryptographic.SHA1(buf));
