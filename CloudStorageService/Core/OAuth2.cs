@@ -204,11 +204,11 @@ namespace CloudStorageService.OAuth2
 
         Task RefreshAccessToken()
         {
-            string refreshToken = _authHandler.RefreshToken;
-            if (refreshToken == null)
-                return Task.Factory.FaultedTask(new CloudUnauthorizedAccessException());
             lock (_refreshGate)
             {
+                string refreshToken = _authHandler.RefreshToken;
+                if (refreshToken == null)
+                    return Task.Factory.FaultedTask(new CloudUnauthorizedAccessException());
                 if (_refresh == null || _refresh.IsCompleted)
                     _refresh = RequestToken("grant_type=refresh_token&refresh_token=" + Uri.EscapeDataString(refreshToken));
                 return _refresh;

@@ -29,17 +29,6 @@ public class BoxFixture
 
 public class BoxTests : IClassFixture<BoxFixture>
 {
-    // 50 MB and a byte, in a pattern whose period (251) no part size divides; the server checks the file's digest.
-    static readonly Lazy<byte[]> Big = new Lazy<byte[]>(() =>
-    {
-        var bytes = new byte[50 * 1024 * 1024 + 1];
-        for (int i = 0; i < 251; i++)
-            bytes[i] = (byte)i;
-        for (int done = 251; done < bytes.Length; done *= 2)
-            Buffer.BlockCopy(bytes, 0, bytes, done, Math.Min(done, bytes.Length - done));
-        return bytes;
-    });
-
     readonly BoxServer _box;
     readonly ICloudService _service;
 
@@ -55,9 +44,9 @@ public class BoxTests : IClassFixture<BoxFixture>
         return await root.CreateFolder(TestUtil.Unique("box"), CancellationToken.None).Within();
     }
 
-    static Task<ICloudFile> Upload(ICloudFolder folder, string name, byte[] bytes, Action<long> progress = null, object resume = null)
+    static Task<ICloudFile> Upload(ICloudFolder folder, string name, byte[] bytes, Action<long> progress = null)
     {
-        return ((ICloudFolderCreateFileUpload)folder).CreateFileUpload(name, new MemoryStream(bytes), CancellationToken.None, progress, resume).Within(120);
+        return ((ICloudFolderCreateFileUpload)folder).CreateFileUpload(name, new MemoryStream(bytes), CancellationToken.None, progress).Within();
     }
 
     static Task<ICloudFile> Overwrite(ICloudFile file, string content)
@@ -183,6 +172,12 @@ public class BoxTests : IClassFixture<BoxFixture>
         await service.Login().Within();
         var root = await service.GetKnownFolder(KnownFolderKey.Root).Within();
         var folder = (ICloudFolderCreateFileUpload)await root.CreateFolder(TestUtil.Unique("box"), CancellationToken.None).Within();
+        // 50 MB and a byte, in a pattern whose period (251) no part size divides; the server checks the file's digest.
+        var big = new byte[50 * 1024 * 1024 + 1];
+        for (int i = 0; i < 251; i++)
+            big[i] = (byte)i;
+        for (int done = 251; done < big.Length; done *= 2)
+            Buffer.BlockCopy(big, 0, big, done, Math.Min(done, big.Length - done));
         const long part = 8 << 20;
         string refreshToken = null;
         bool expired = false;
@@ -200,14 +195,14 @@ public class BoxTests : IClassFixture<BoxFixture>
                 _box.OAuth.ExpireAccessTokens();
             }
         };
-        var failed = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => folder.CreateFileUpload("big.bin", new MemoryStream(Big.Value), CancellationToken.None, interrupt).Within(120));
+        var failed = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => folder.CreateFileUpload("big.bin", new MemoryStream(big), CancellationToken.None, interrupt).Within(120));
 
         handler.RefreshToken = refreshToken;
         long first = -1, sent = 0;
-        var file = await folder.CreateFileUpload("big.bin", new MemoryStream(Big.Value), CancellationToken.None, n => { if (first < 0) first = n; sent = n; }, failed.ResumableData).Within(120);
+        var file = await folder.CreateFileUpload("big.bin", new MemoryStream(big), CancellationToken.None, n => { if (first < 0) first = n; sent = n; }, failed.ResumableData).Within(120);
         Assert.InRange(first, 3 * part + 1, 4 * part);
-        Assert.Equal(Big.Value.Length, sent);
-        Assert.Equal(Big.Value.Length, file.FileSize);
+        Assert.Equal(big.Length, sent);
+        Assert.Equal(big.Length, file.FileSize);
     }
 
     [Fact]
