@@ -48,6 +48,7 @@ class HostWindow : Form, IPickerCallback
             HostApp.SetGlobalKey(Application.UserAppDataRegistry);
             var dropboxSubReg = Application.UserAppDataRegistry.CreateSubKey("Dropbox");
             var googleDriveSubReg = Application.UserAppDataRegistry.CreateSubKey("GoogleDrive");
+            var boxSubReg = Application.UserAppDataRegistry.CreateSubKey("Box");
             var sugarSyncSubReg = Application.UserAppDataRegistry.CreateSubKey("SugarSync");
             var cloudMeSubReg = Application.UserAppDataRegistry.CreateSubKey("CloudMe");
             var ftpSubReg = Application.UserAppDataRegistry.CreateSubKey("FTP");
@@ -57,6 +58,7 @@ class HostWindow : Form, IPickerCallback
 
             _pickerCreatorList.Add(new CloudStoragePicker.Dropbox.DropboxPickerCreator(dropboxSubReg, 6, int.MaxValue, 0));
             _pickerCreatorList.Add(new CloudStoragePicker.GoogleDrive.GoogleDrivePickerCreator(googleDriveSubReg, 7, int.MaxValue, 0));
+            _pickerCreatorList.Add(new CloudStoragePicker.Box.BoxPickerCreator(boxSubReg, 8, int.MaxValue, 0));
             _pickerCreatorList.Add(new CloudStoragePicker.SugarSync.SugarSyncPickerCreator(sugarSyncSubReg, 9, int.MaxValue, 0));
             _pickerCreatorList.Add(new CloudStoragePicker.CloudMe.CloudMePickerCreator(cloudMeSubReg, 10, int.MaxValue, 0));
             _pickerCreatorList.Add(new CloudStoragePicker.FTP.FTPPickerCreator(ftpSubReg, 11, int.MaxValue, 0));

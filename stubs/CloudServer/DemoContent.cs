@@ -12,6 +12,7 @@ namespace CloudServer
         public static void Seed(Server server)
         {
             Fill(server.Get<DropboxServer>().Tree);
+            Fill(server.Get<BoxServer>().Tree);
             var drive = server.Get<GoogleDriveProvider>();
             Fill((parent, name, content) => drive.Add(parent, name, content == null ? GoogleDriveProvider.FolderType : "application/octet-stream", content), drive.Tree.Root);
             Fill(server.Get<OneDriveServer>().Drive);

@@ -66,6 +66,10 @@ public class CloudPickerTests : PickerSession
         CloudServerHost.Provider<DropboxServer>().Tree, BrowserSignIn);
 
     [Fact]
+    public Task Box() => PicksAndDownloads(key => new CloudStoragePicker.Box.BoxPickerCreator(key, 8, int.MaxValue, 0), "Box",
+        CloudServerHost.Provider<BoxServer>().Tree, BrowserSignIn);
+
+    [Fact]
     public Task GoogleDrive()
     {
         var drive = CloudServerHost.Provider<GoogleDriveProvider>();
