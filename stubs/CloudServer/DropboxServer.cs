@@ -19,6 +19,7 @@ namespace CloudServer
         public readonly FileTree Tree;
         public string AccountId = "dbid:AAH4f99T0taONIb-OurWxbNQ6ywGRopQngc", DisplayName = "Dropbox User", Email = "user@dropbox.example", Country = "US";
         public long Allocated = 2L << 30;
+        public int RateLimited;   // the next API calls are refused with 429 and Retry-After, as when an app sends too many
 
         readonly Dictionary<string, Tuple<Node, byte[]>> _revisions = new Dictionary<string, Tuple<Node, byte[]>>();
         readonly Dictionary<string, List<object>> _cursors = new Dictionary<string, List<object>>();
@@ -46,6 +47,12 @@ namespace CloudServer
                 OAuth.Token(request, response);
             else if (request.Host.EndsWith("dropboxapi.com") && !OAuth.Authorized(request))
                 Error(response, new DropboxError("invalid_access_token/..", 401));
+            else if (request.Host.EndsWith("dropboxapi.com") && RateLimited > 0)
+            {
+                RateLimited--;
+                response.Headers["Retry-After"] = "1";
+                Error(response, new DropboxError("too_many_requests/..", 429));
+            }
             else
             {
                 try

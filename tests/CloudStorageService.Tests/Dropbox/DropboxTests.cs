@@ -139,6 +139,16 @@ public class DropboxTests
     }
 
     [Fact]
+    public async Task ARateLimitedCallIsSentAgainAfterItsRetryAfter()
+    {
+        var folder = await NewFolder();
+        Server.RateLimited = 1;
+        var sub = await folder.CreateFolder("later", CancellationToken.None).Within();
+        Assert.Equal(0, Server.RateLimited);
+        Assert.Equal("later", Node(sub).Name);
+    }
+
+    [Fact]
     public async Task CreatesAnEmptyFile()
     {
         var file = await (await NewFolder()).CreateFile("empty.txt", CancellationToken.None).Within();
