@@ -108,7 +108,7 @@ namespace CloudServer
                 case "DELETE files/{id}": Trash(Find(id, false, request), true); response.Status = 204; break;
                 case "POST folders/{id}":
                 case "POST files/{id}": response.Json(Item(Restore(Find(id, s[0] == "folders", trashed: true))), 201); break;
-                case "GET files/{id}/content": Download(request, response, Find(id, false)); break;
+                case "GET files/{id}/content": response.Content(request, Find(id, false).Content); break;
                 case "GET files/{id}/thumbnail.png": Thumbnail(request, response, Find(id, false)); break;
                 case "upload POST files/content": response.Json(Entries(Upload(request)), 201); break;
                 case "upload POST files/{id}/content": response.Json(Entries(NewVersion(request, Find(id, false, request))), 201); break;
@@ -335,27 +335,6 @@ namespace CloudServer
             return node;
         }
 
-        static void Download(Request request, Response response, Node file)
-        {
-            string range = request.Header("Range");
-            if (range == null)
-            {
-                response.Bytes(file.Content);
-                return;
-            }
-            var bounds = range.Replace("bytes=", "").Split('-');
-            long size = file.Size, from = long.Parse(bounds[0]), to = bounds[1] == "" ? size - 1 : Math.Min(long.Parse(bounds[1]), size - 1);
-            if (from >= size || to < from)
-            {
-                response.Headers["Content-Range"] = "bytes */" + size;
-                response.Status = 416;
-                return;
-            }
-            var bytes = new byte[to - from + 1];
-            Buffer.BlockCopy(file.Content, (int)from, bytes, 0, bytes.Length);
-            response.Bytes(bytes, status: 206);
-            response.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + size;
-        }
 
         // At first the thumbnail is being made (202, Retry-After); then a PNG within max_width x max_height.
         void Thumbnail(Request request, Response response, Node file)

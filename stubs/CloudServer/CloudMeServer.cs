@@ -82,7 +82,7 @@ namespace CloudServer
             else if (s.Length == 5 && s[1] == "documents" && s[4] == "restore" && post)
                 Restore(account, s[2], s[3], false, request, response);
             else if (s.Length >= 4 && s[1] == "documents" && request.Method == "GET")
-                Download(Document(account, null, s[3]), request, response);
+                response.Content(request, Document(account, null, s[3]).Content);
             else if (s.Length == 4 && s[1] == "users" && s[3] == "webshares" && post)
                 Share(account, s[2], XElement.Parse(request.Text), response);
             else
@@ -218,21 +218,6 @@ namespace CloudServer
                 response.Text("");
             else
                 response.Text(Entry(node).ToString(), "application/atom+xml; charset=utf-8");
-        }
-
-        static void Download(Node document, Request request, Response response)
-        {
-            var content = document.Content;
-            var range = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (!range.Success)
-            {
-                response.Bytes(content);
-                return;
-            }
-            long from = long.Parse(range.Groups[1].Value);
-            long to = range.Groups[2].Value.Length == 0 ? content.Length - 1 : Math.Min(long.Parse(range.Groups[2].Value), content.Length - 1);
-            response.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + content.Length;
-            response.Bytes(content.Skip((int)from).Take((int)Math.Max(0, to - from + 1)).ToArray(), status: 206);
         }
 
         void Share(Account account, string userId, XElement webshare, Response response)

@@ -147,7 +147,7 @@ namespace CloudServer
             switch (request.Path)
             {
                 case "/2/files/download":
-                    Download(request, response, ExistingFile(Str(arg, "path")));
+                    response.Content(request, ExistingFile(Str(arg, "path")).Content);
                     break;
                 case "/2/files/upload":
                     response.Json(Meta(Upload(Str(arg, "path"), request.Body)));
@@ -303,21 +303,6 @@ namespace CloudServer
                 throw new DropboxError("lookup_failed/incorrect_offset/..");
             session.Write(body, 0, body.Length);
             return session;
-        }
-
-        void Download(Request request, Response response, Node file)
-        {
-            string range = request.Header("Range");
-            if (range == null || !range.StartsWith("bytes="))
-            {
-                response.Bytes(file.Content);
-                return;
-            }
-            var bounds = range.Substring(6).Split('-');
-            long start = long.Parse(bounds[0]);
-            long end = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), file.Size - 1) : file.Size - 1;
-            response.Bytes(file.Content.Skip((int)start).Take((int)(end - start + 1)).ToArray(), status: 206);
-            response.Headers["Content-Range"] = "bytes " + start + "-" + end + "/" + file.Size;
         }
 
         // The image scaled to fit the size asked for (w64h64 by default), as JPEG or PNG.

@@ -151,7 +151,7 @@ namespace CloudServer
                     else if (node.IsFolder || MimeOf(node).StartsWith("application/vnd.google-apps."))
                         throw new ApiError(403, "fileNotDownloadable", "Only files with binary content can be downloaded. Use Export with Docs Editors files.");
                     else
-                        Send(request, response, node.Content, MimeOf(node));
+                        response.Content(request, node.Content, MimeOf(node));
                     break;
                 case "PATCH file":
                     response.Json(FileJson(Update(Editable(id), request), full));
@@ -426,28 +426,6 @@ namespace CloudServer
             response.Json(new Dictionary<string, object> { { "kind", "drive#permission" }, { "id", type == "anyone" ? "anyoneWithLink" : Guid.NewGuid().ToString("N") }, { "type", type }, { "role", role } });
         }
 
-        // Sends content, or the part of it that a "Range: bytes=a-[b]" header asks for.
-        static void Send(Request request, Response response, byte[] content, string mimeType)
-        {
-            var m = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (!m.Success)
-            {
-                response.Bytes(content, mimeType);
-                return;
-            }
-            long from = long.Parse(m.Groups[1].Value), to = m.Groups[2].Value == "" ? content.Length - 1 : Math.Min(long.Parse(m.Groups[2].Value), content.Length - 1);
-            if (from > to)
-            {
-                response.Headers["Content-Range"] = "bytes */" + content.Length;
-                response.Text("Requested range not satisfiable", status: 416);
-                return;
-            }
-            var part = new byte[to - from + 1];
-            Array.Copy(content, from, part, 0, part.Length);
-            response.Bytes(part, mimeType, 206);
-            response.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + content.Length;
-        }
-
         // A Google document holds its text; it exports as plain text or as a Word document.
         void Export(Request request, Response response, Node node)
         {
@@ -456,9 +434,9 @@ namespace CloudServer
                 throw new ApiError(403, "fileNotExportable", "Export only supports Docs Editors files.");
             string text = Encoding.UTF8.GetString(node.Content);
             if (to == "text/plain")
-                Send(request, response, node.Content, to);
+                response.Content(request, node.Content, to);
             else if (to == DocxType)
-                Send(request, response, Docx(text), to);
+                response.Content(request, Docx(text), to);
             else
                 throw new ApiError(400, "badRequest", "The requested conversion is not supported.");
         }

@@ -331,16 +331,7 @@ namespace CloudServer
                 response.Text("Not found", status: 404);
                 return;
             }
-            var range = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (!range.Success)
-            {
-                response.Bytes(node.Content);
-                return;
-            }
-            long from = long.Parse(range.Groups[1].Value), length = node.Content.LongLength;
-            long to = range.Groups[2].Value == "" ? length - 1 : Math.Min(long.Parse(range.Groups[2].Value), length - 1);
-            response.Bytes(node.Content.Skip((int)from).Take((int)(to - from + 1)).ToArray(), status: 206);
-            response.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + length;
+            response.Content(request, node.Content);
         }
 
         void Uploaded(Response response, string action, Node node, string key = null)

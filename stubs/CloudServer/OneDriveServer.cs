@@ -325,22 +325,7 @@ namespace CloudServer
         void Download(Request request, Response response)
         {
             var node = Get(_downloads, request.Path.Substring(4, 32));
-            var range = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (!range.Success)
-            {
-                response.Bytes(node.Content);
-                return;
-            }
-            long start = long.Parse(range.Groups[1].Value);
-            long end = Math.Min(range.Groups[2].Value == "" ? long.MaxValue : long.Parse(range.Groups[2].Value), node.Content.LongLength - 1);
-            if (start > end)
-            {
-                response.Status = 416;
-                response.Headers["Content-Range"] = "bytes */" + node.Content.LongLength;
-                return;
-            }
-            response.Bytes(node.Content.Skip((int)start).Take((int)(end - start + 1)).ToArray(), status: 206);
-            response.Headers["Content-Range"] = "bytes " + start + "-" + end + "/" + node.Content.LongLength;
+            response.Content(request, node.Content);
         }
 
         // The medium thumbnail (within 176 x 176) of an image.

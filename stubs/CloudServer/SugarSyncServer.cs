@@ -298,17 +298,7 @@ namespace CloudServer
                 response.Bytes(Thumbnail(file, int.Parse(accept["pxmax"]), int.Parse(accept["pymax"])), "image/jpeg");
                 return;
             }
-            string range = request.Header("Range");
-            if (range == null || !range.StartsWith("bytes="))
-            {
-                response.Bytes(file.Content);
-                return;
-            }
-            var bounds = range.Substring(6).Split('-');
-            long start = long.Parse(bounds[0]);
-            long end = bounds[1].Length > 0 ? Math.Min(long.Parse(bounds[1]), file.Size - 1) : file.Size - 1;
-            response.Bytes(file.Content.Skip((int)start).Take((int)(end - start + 1)).ToArray(), status: 206);
-            response.Headers["Content-Range"] = "bytes " + start + "-" + end + "/" + file.Size;
+            response.Content(request, file.Content);
         }
 
         static byte[] Thumbnail(Node file, int width, int height)

@@ -260,17 +260,10 @@ namespace CloudServer
 
         static void Content(Node file, Request request, Response response)
         {
-            var range = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-(\d*)$");
-            if (!range.Success)
-            {
-                response.Bytes(file.Content);
-                return;
-            }
-            long from = long.Parse(range.Groups[1].Value), to = range.Groups[2].Value.Length > 0 ? Math.Min(long.Parse(range.Groups[2].Value), file.Size - 1) : file.Size - 1;
-            if (from >= file.Size)
+            var range = Regex.Match(request.Header("Range") ?? "", @"^bytes=(\d+)-");
+            if (range.Success && long.Parse(range.Groups[1].Value) >= file.Size)
                 throw new Error(416, "INVALID_RANGE", "The range starts past the end of the file");
-            response.Bytes(file.Content.Skip((int)from).Take((int)(to - from + 1)).ToArray(), status: 206);
-            response.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + file.Size;
+            response.Content(request, file.Content);
         }
     }
 }
