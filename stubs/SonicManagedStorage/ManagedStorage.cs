@@ -1,7 +1,8 @@
 // Stand-in for the disc engine Sonic.ManagedStorage (a Windows recorder engine that can't be had here). Its recorders
-// are the machine's optical drives; a drive's medium is read from the file system (capacity, bytes used and free; blank
-// when nothing is used, appendable while space is free; the media type follows the capacity), and its tray is opened
-// through the Windows multimedia API. Only what ClassicBurn calls.
+// are the machine's optical drives; a drive's medium is read through DriveInfo: one the file system can't read (no disc,
+// or a blank disc) shows as no medium; a readable one gives capacity, bytes used and free (blank when nothing is used,
+// appendable while space is free; the media type follows the capacity). Its tray is opened through the Windows
+// multimedia API. Only what ClassicBurn calls.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;

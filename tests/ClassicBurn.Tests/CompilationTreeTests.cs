@@ -57,5 +57,21 @@ namespace ClassicBurn.Tests
 
             Assert.Equal(b.FullName, volume.FileSystemInfoItemList.Single().FileFullName);
         }
+
+        [Fact]
+        public void ADriveWithoutAReadableDiscAddsNothingAndAFileOffDiskHasNoSize()
+        {
+            // MainWindow sizes a selected drive's content; a drive that isn't ready throws an IOException, as a
+            // folder that doesn't exist does here
+            DirectoryInfoItem drive = new DirectoryInfoItem(new DirectoryInfo(source.PathOf("no-disc")), SourceFolder.MaxName);
+            Assert.Empty(drive.FileSystemInfoItemList);
+            Assert.Equal(0, drive.GetTotalSize());
+
+            // an item removed from the medium, or an archive entry, known by its name only
+            FileInfoItem removed = new FileInfoItem(new FileInfo(source.PathOf("removed.iso")), SourceFolder.MaxName);
+            Assert.Equal("removed.iso", removed.DisplayFileName);
+            Assert.Equal(0, removed.FileSize);
+            Assert.Equal(".iso", removed.FileExtension);
+        }
     }
 }

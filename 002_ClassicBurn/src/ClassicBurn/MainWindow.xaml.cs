@@ -1050,7 +1050,7 @@ namespace ClassicQuaneMex
             else
             {
                 FileInfoItem file = (FileInfoItem)removeItem;
-                FileInfoItem fii = new FileInfoItem(file.DisplayFileName, file.FileNameMaxLength);
+                FileInfoItem fii = new FileInfoItem(new System.IO.FileInfo(file.DisplayFileName), file.FileNameMaxLength);
                 fii.FileFullName = file.FileFullName;
                 TempPath.FileSystemInfoItemList.Add(fii);
                 fii.ParentDirectory = TempPath;
@@ -2262,7 +2262,7 @@ namespace ClassicQuaneMex
             {
                 try
                 {
-                    item = new FileInfoItem(fd.strFileName, parent.FileNameMaxLength);
+                    item = new FileInfoItem(new System.IO.FileInfo(fd.strFileName), parent.FileNameMaxLength);
                 }
                 catch (System.Exception )
                 {

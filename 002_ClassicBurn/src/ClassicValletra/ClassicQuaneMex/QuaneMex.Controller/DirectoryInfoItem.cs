@@ -50,6 +50,10 @@ namespace QuaneMex.DataSourceFactory
             {
                 // a folder the user may not read is left empty
             }
+            catch (IOException)
+            {
+                // so is a drive without a readable disc, or a folder gone since it was chosen
+            }
             setInvalidFileType(InvalidNameFileCount > 0);
             UpdateContainerSize();
         }

@@ -5,12 +5,15 @@ namespace QuaneMex.DataSourceFactory
     /// <summary>A file of a compilation.</summary>
     public class FileInfoItem : FileSystemInfoItem
     {
-        /// <summary>A file on disk; throws as FileInfo does when it can't be read.</summary>
+        /// <summary>
+        /// A file on disk, or one known by its name only (an item removed from the medium, an archive entry): such a
+        /// file has no size here. Throws as FileInfo does for a name it can't take.
+        /// </summary>
         public FileInfoItem(FileInfo info, int fileNameMaxLength)
             : base(info, fileNameMaxLength)
         {
             SourceFilePath = info.DirectoryName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            FileSize = info.Length;
+            FileSize = info.Exists ? info.Length : 0;
             FileExtension = info.Extension;
         }
 
