@@ -47,6 +47,15 @@ namespace ClassicBurn.Tests
             Assert.Equal(new[] { "Docs", "b.txt" }, folder.FileSystemInfoItemList.Select(i => i.DisplayFileName));
             Assert.Equal(new[] { SourceFolder.LongName }, folder.FileSystemInfoItemList[0].FileSystemInfoItemList.Select(i => i.DisplayFileName));
             Assert.Equal(1, folder.InvalidNameFileCount);
+
+            // a removal list keeps what isn't on disk, such as an item of the medium
+            DirectoryInfoItem removals = new DirectoryInfoItem("Volume", SourceFolder.MaxName);
+            removals.FileSystemInfoItemList.Add(new FileInfoItem("track.cda", SourceFolder.MaxName) { FileFullName = @"\track.cda" });
+            Assert.True(mgr.SaveFileListAsXmlDocForDevices(drive, removals, true, FileListDataMgr.OPERATION_REMOVE));
+            string removeList = Path.Combine(source.Top, "remove.xml");
+            File.Copy(mgr.GetFileRemoveListXmlNameAsDirverPath(drive), removeList);
+            DirectoryInfoItem removed = mgr.LoadFileListFromXML(removeList, SourceFolder.MaxName, FileListDataMgr.OPERATION_REMOVE);
+            Assert.Equal(new[] { "track.cda" }, removed.FileSystemInfoItemList.Select(i => i.DisplayFileName));
         }
     }
 }

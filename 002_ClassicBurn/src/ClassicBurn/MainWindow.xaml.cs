@@ -259,6 +259,7 @@ namespace ClassicQuaneMex
             GetAllFiles(driver.VolumeDirectory.FileSystemInfoItemList, ref fileList);
             _encryptProgressBar = new ProgressWindow(0, fileList.Count);
             _progressBarDispatcher = _encryptProgressBar.Dispatcher;
+            _isProgressBarClosed = false;
             bool encryptResult = false;
             Thread EncryptThread = new Thread(() =>
             {
@@ -440,7 +441,7 @@ namespace ClassicQuaneMex
 
             if (msg == BRILERO_MSG_ENABLE_BURN_BUTTON)
             {
-                string curSelectDriver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath;
+                string curSelectDriver = CurrentSelectedDevice()?.DeviceDriverPath;
                 char curDrvPath = Convert.ToChar(wParam.ToInt32() + 65);
 
                 if (curDrvPath.ToString() == curSelectDriver)
@@ -451,14 +452,14 @@ namespace ClassicQuaneMex
             }
             else if (msg == BRILERO_MSG_DISABLE_BURN_BUTTON)
             {
-                if (_deviceListMgr.DeviceInfoItems.Count == 0)
+                if (_deviceListMgr == null || _deviceListMgr.DeviceInfoItems.Count == 0)
                 {
                     burnBtnMustBeDisabled = true;
                     UpdateBurnBtnStatue();
                 }
                 else
                 {
-                    string curSelectDriver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath;
+                    string curSelectDriver = CurrentSelectedDevice()?.DeviceDriverPath;
                     char curDrvPath = Convert.ToChar(wParam.ToInt32() + 65);
 
                     if (curDrvPath.ToString() == curSelectDriver)
@@ -2267,6 +2268,7 @@ namespace ClassicQuaneMex
                 catch (System.Exception )
                 {
                     //因為檔名異常，有可能拋錯誤exception，所以特別捉起來，讓restore不受影響
+                    item = new FileInfoItem(fd.strFileName, parent.FileNameMaxLength);
                     item.SourceFileName = fd.strFileName;
                     item.DisplayFileName = fd.strFileName;
                 }
@@ -2825,6 +2827,11 @@ namespace ClassicQuaneMex
             bool result = false;
 
             this.Dispatcher.Invoke(new Action(() => { result = AddedFolderAndFilesSizeIsSuitable(totalSize); }), System.Windows.Threading.DispatcherPriority.Normal);
+            if (!result)
+            {
+                _bAddFileEnd = true;
+                return;
+            }
 
             QuaneMex.DataSourceFactory.DirectoryInfoItem.TotalFileCount = QuaneMex.DataSourceFactory.DirectoryInfoItem.CurrentFileCount;
             QuaneMex.DataSourceFactory.DirectoryInfoItem.CurrentFileCount = 0;

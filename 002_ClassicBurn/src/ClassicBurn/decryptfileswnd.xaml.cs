@@ -54,6 +54,8 @@ namespace ClassicQuaneMex
             }
 
             this.Loaded += new RoutedEventHandler(OnLoaded);
+            // the decrypted copies go however the window is closed
+            this.Closed += (s, e) => DeleteTempDirectory();
             if (_tempVolumeItem == null)
             {
                 this._rootFileListDirectory = new DirectoryInfoItem(String.Empty, FILE_NAME_LENGTH_USB_DEFAULT);
@@ -116,7 +118,14 @@ namespace ClassicQuaneMex
 
         private void DeleteTempDirectory()
         {
-            System.IO.Directory.Delete(System.IO.Path.GetTempPath() + "QuavoTor SafeMedia\\", true);
+            try
+            {
+                System.IO.Directory.Delete(System.IO.Path.GetTempPath() + "QuavoTor SafeMedia\\", true);
+            }
+            catch (IOException)
+            {
+                // gone already, or a copy still open in its viewer: what is left goes at the next close
+            }
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
@@ -338,7 +347,11 @@ namespace ClassicQuaneMex
                 }
                 StringBuilder srcPath = new StringBuilder(file.FileFullName);
                 StringBuilder desPath = new StringBuilder(dstPath);
-                FileEncryption.DecryptDriveFile(srcPath, desPath, new StringBuilder(_encryptPwd));
+                if (!FileEncryption.DecryptDriveFile(srcPath, desPath, new StringBuilder(_encryptPwd)))
+                {
+                    string msg = string.Format(Application.Current.FindResource("MB_DECRYPT_FAILED").ToString(), file.DisplayFileName);
+                    MessageBox.Show(msg, "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
         }
 

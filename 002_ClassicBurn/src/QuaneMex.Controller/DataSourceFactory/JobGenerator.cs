@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Security;
 
 namespace ClassicQuaneMex.DataSourceFactory
 {
@@ -41,13 +42,13 @@ namespace ClassicQuaneMex.DataSourceFactory
             {
                 sw.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                 sw.WriteLine("<MultipleBurnerJob>");
-                sw.WriteLine("\t<type>" + job.TYPE + "</type>");
+                sw.WriteLine("\t<type>" + SecurityElement.Escape(job.TYPE) + "</type>");
                 sw.WriteLine("\t<disctogi>" + job.DISCTOGI + "</disctogi>");
-                sw.WriteLine("\t<source>" + job.SOURCE + "</source>");
+                sw.WriteLine("\t<source>" + SecurityElement.Escape(job.SOURCE) + "</source>");
                 sw.WriteLine("    <disctype>" + job.DISCTYPE + "</disctype>");
                 sw.WriteLine("    <burnnumber>" + job.BurnNumber + "</burnnumber>");
-                sw.WriteLine("    <password>" + job.PASSWORD + "</password>");
-                sw.WriteLine("    <volumnlabel>" + job.VOLUMNLABLE + "</volumnlabel>");
+                sw.WriteLine("    <password>" + SecurityElement.Escape(job.PASSWORD) + "</password>");
+                sw.WriteLine("    <volumnlabel>" + SecurityElement.Escape(job.VOLUMNLABLE) + "</volumnlabel>");
                 sw.WriteLine("</MultipleBurnerJob>");
             }
             return filename;

@@ -411,7 +411,7 @@ namespace QuaneMex.DataSourceFactory
                         for (int i = 0; i < rootItemDir.FileSystemInfoItemList.Count; )
                         {
                             var fileSystemInfoItem = rootItemDir.FileSystemInfoItemList[i];
-                            if (fileSystemInfoItem == null || (!System.IO.File.Exists(fileSystemInfoItem.FileFullName) && !System.IO.Directory.Exists(fileSystemInfoItem.FileFullName)))
+                            if (fileSystemInfoItem == null || (operation == FileListDataMgr.OPERATION_ADD && !System.IO.File.Exists(fileSystemInfoItem.FileFullName) && !System.IO.Directory.Exists(fileSystemInfoItem.FileFullName)))
                             {
                                 rootItemDir.FileSystemInfoItemList.Remove(fileSystemInfoItem);
                                 continue;
