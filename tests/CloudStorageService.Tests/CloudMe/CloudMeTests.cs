@@ -240,7 +240,10 @@ public class CloudMeTests
         Assert.Equal(Stored(target), Stored(copy).Parent);
         await file.Rename("source.txt").Within();
         Assert.Equal("c.txt", Stored(copy).Name);
-        Assert.Equal("copied", await copy.Read());
+        // the copy knows no download address until it is read
+        var moved = (ICloudFile)await copy.Move(folder).Within();
+        Assert.Equal(Stored(folder), Stored(moved).Parent);
+        Assert.Equal("copied", await moved.Read());
     }
 
     [Fact]

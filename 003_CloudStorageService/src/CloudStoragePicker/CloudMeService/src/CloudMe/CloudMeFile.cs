@@ -35,7 +35,7 @@ namespace CloudStorageService.CloudMe
             _size = file.fileLink.size;
             _modifiedDate = Convert.ToDateTime(file.lastModifiedTime);
             _createDate = Convert.ToDateTime(file.createTime);
-            _downloadUrl = file.fileLink.downloadUrl.Replace("http://", "https://");
+            _downloadUrl = file.fileLink.downloadUrl?.Replace("http://", "https://");
             if (_parentFolder == null || ParentId != file.parentId)
             {
                 string parentId = ParentId;
