@@ -84,6 +84,7 @@ public class DropboxTests
     {
         var folder = await NewFolder();
         var service = await SignedIn();
+        Assert.Equal(KnownFolderKey.Root | KnownFolderKey.Personal, service.SupportedFolders);
         foreach (var key in new[] { KnownFolderKey.Root, KnownFolderKey.Personal })
         {
             var root = await service.GetKnownFolder(key).Within();
@@ -169,6 +170,11 @@ public class DropboxTests
         file = await folder.CreateFileUpload("large.bin", new MemoryStream(large), CancellationToken.None, n => sent = n).Within();
         Assert.True(large.SequenceEqual(Node(file).Content));
         Assert.Equal(large.Length, sent);
+
+        // a stream under one chunk through the chunked upload too: its session is finished at its end
+        var uploaded = await DropboxChunkedUpload.ChunkedUpload(((ICloudEntry)folder).Id + "/chunked-small.bin", new MemoryStream(small), CancellationToken.None, null,
+            (CloudStorageService.OAuth2.OAuth2Service)await SignedIn(), null).Within();
+        Assert.Equal(small, Server.Tree.Get(uploaded.id).Content);
     }
 
     [Fact]

@@ -21,10 +21,12 @@ namespace CloudStorageService.Dropbox
                     UploadChunks(tcs, uploadInfo, fileId, stream, cancellationToken, progress, oauth);
                     return;
                 }
-                DropboxAPI.UploadSessionStart(new Substream(stream, ChunkSize), Progress(progress, 0), oauth, cancellationToken).ContinueWithTCS(tcs, (info) =>
+                // the first chunk, or the whole of a shorter stream
+                long size = Math.Min(ChunkSize, stream.Length);
+                DropboxAPI.UploadSessionStart(new Substream(stream, size), Progress(progress, 0), oauth, cancellationToken).ContinueWithTCS(tcs, (info) =>
                 {
                     // the session's answer holds no offset
-                    info.offset = ChunkSize;
+                    info.offset = size;
                     UploadChunks(tcs, info, fileId, stream, cancellationToken, progress, oauth);
                 });
             });

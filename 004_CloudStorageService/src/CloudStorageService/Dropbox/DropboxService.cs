@@ -19,7 +19,7 @@ namespace CloudStorageService.Dropbox
         {
             get
             {
-                return KnownFolderKey.Friends | KnownFolderKey.Music | KnownFolderKey.Photos;
+                return KnownFolderKey.Root | KnownFolderKey.Personal;
             }
         }
 
