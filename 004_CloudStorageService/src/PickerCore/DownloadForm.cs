@@ -142,9 +142,12 @@ namespace CloudStoragePicker
                 Cancel();
         }
 
-        // The name in the folder, numbered when an entry of that name is there already.
+        // The name in the folder, numbered when an entry of that name is there already. A name that is a path, or that
+        // leads out of the folder, is refused.
         static string FreePath(string folder, string name)
         {
+            if (name == "." || name == ".." || Path.GetFileName(name) != name)
+                throw new IOException("\"" + name + "\" is not a name in " + folder + ".");
             string path = Path.Combine(folder, name);
             for (int i = 2; File.Exists(path) || Directory.Exists(path); i++)
                 path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name));

@@ -77,6 +77,26 @@ public class CloudPickerTests : PickerSession
             (folder, name, content) => drive.Add(folder, name, content == null ? GoogleDriveProvider.FolderType : "text/plain", content), drive.Tree.Root, BrowserSignIn);
     }
 
+    // A Drive name may hold slashes; the download keeps to its target folder.
+    [Fact]
+    public async Task ANameThatLeadsOutOfTheTargetFolderFailsTheDownload()
+    {
+        var drive = CloudServerHost.Provider<GoogleDriveProvider>();
+        string name = TestUtil.Unique("pick"), outside = "../" + TestUtil.Unique("out") + ".txt";
+        drive.Add(drive.Add(drive.Tree.Root, name, GoogleDriveProvider.FolderType), outside, "text/plain", Encoding.UTF8.GetBytes("out"));
+        await Register(key => new CloudStoragePicker.GoogleDrive.GoogleDrivePickerCreator(key, 7, int.MaxValue, 0), "GoogleDrive");
+        var open = Open();
+        await BrowserSignIn();
+        var picker = await PickerUi.Form<PickerForm>().Within();
+        await picker.OpenFolder(name + "/");
+        Assert.Equal(new[] { outside }, await picker.Listed().Within());
+        await picker.Select(outside);
+        await picker.Press("ok");
+        var files = await open.Within();
+        await Assert.ThrowsAsync<System.IO.IOException>(() => Download(files).Within());
+        Assert.False(System.IO.File.Exists(System.IO.Path.Combine(_initialPath, outside)));
+    }
+
     [Fact]
     public Task OneDrive() => PicksAndDownloads(key => new CloudStoragePicker.OneDrive.OneDrivePickerCreator(key, 14, int.MaxValue, 0), "OneDrive",
         CloudServerHost.Provider<OneDriveServer>().Drive, BrowserSignIn);
