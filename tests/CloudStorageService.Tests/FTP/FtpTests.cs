@@ -22,6 +22,12 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         return service;
     }
 
+    static void Shell(string file, params string[] args)
+    {
+        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, string.Join(" ", args)) { UseShellExecute = false }))
+            p.WaitForExit();
+    }
+
     async Task<ICloudFolder> NewFolder()
     {
         var service = await SignedIn();
@@ -101,6 +107,8 @@ public class FtpTests : IClassFixture<FtpServerFixture>
     {
         var folder = await NewFolder();
         await folder.Write("a.txt", "alpha").Within();
+        // a symbolic link, which the listing leaves out
+        Shell("ln", "-s", "a.txt", Path.Combine(_ftp.Root, folder.Id, "link"));
         var root = (await SignedIn()).GetFolderById("");
         var listed = (ICloudFolder)await root.Child(folder.Name);
         var file = (ICloudFile)(await listed.List().Within()).Single();
@@ -167,6 +175,12 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         Assert.Equal(target.Id + "/sub2", moved.Id);
         var copy = (ICloudFolder)await moved.Copy(folder).Within();
         Assert.Equal("in", await ((ICloudFile)(await copy.List().Within()).Single()).Read());
+        // a child the server can't read fails the copy
+        string locked = Path.Combine(_ftp.Root, moved.Id, "locked.txt");
+        File.WriteAllText(locked, "root's");
+        Shell("chmod", "000", locked);
+        var other = await folder.CreateFolder("other", CancellationToken.None).Within();
+        await Assert.ThrowsAnyAsync<CloudException>(() => moved.Copy(other).Within());
         await moved.Delete().Within();
         Assert.False(Directory.Exists(Path.Combine(_ftp.Root, moved.Id)));
     }

@@ -141,6 +141,14 @@ namespace CloudStorageService.FTP
                             {
                                 Task.Factory.ContinueWhenAll(copyTasks.ToArray(), (tasks) =>
                                 {
+                                    foreach (Task task in tasks)
+                                    {
+                                        if (task.IsFaulted)
+                                        {
+                                            tcs.TrySetException(task.Exception.InnerExceptions);
+                                            return;
+                                        }
+                                    }
                                     tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
                                 }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
                             }

@@ -14,7 +14,7 @@ namespace CloudStorageService.FTP
         static string[] Months = { "Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec" };
         static string TimeFormat1 = @"(?<month>\w{3})+\s+(?<day>\d{1,2})+\s+(?<year>\d{4})";
         static string TimeFormat2 = @"(?<month>\w{3})+\s+(?<day>\d{1,2})+\s+(?<hour>\d{1,2}):(?<minute>\d{1,2})";
-        static string TimeFormat3 = @"(?<month>\d{1,2})\-(?<day>\d{1,2})\-(?<year>\d{2})\s+(?<hour>\d{1,2}):(?<minute>\d{1,2})[Aa|Pp][mM]";
+        static string TimeFormat3 = @"(?<month>\d{1,2})\-(?<day>\d{1,2})\-(?<year>\d{2})\s+(?<hour>\d{1,2}):(?<minute>\d{1,2})(?<ampm>[AaPp])[mM]";
 
         static string[] ParseFormats = 
         {
@@ -60,6 +60,12 @@ namespace CloudStorageService.FTP
             int.TryParse(match.Groups["hour"].Value, out hour);
             int min;
             int.TryParse(match.Groups["minute"].Value, out min);
+            string ampm = match.Groups["ampm"].Value.ToUpperInvariant();
+            if (ampm != "")
+            {
+                // 12 AM is midnight, 12 PM noon
+                hour = hour % 12 + (ampm == "P" ? 12 : 0);
+            }
 
             int mon;
             if (!int.TryParse(month, out mon))
@@ -174,7 +180,7 @@ namespace CloudStorageService.FTP
                             {
                                 detailsList.Add(GetEntryDetail(match, folderId));
                             }
-                            else
+                            else if (match == null)
                             {
                                 tcs.TrySetException(new FormatException(records[i]));
                             }
