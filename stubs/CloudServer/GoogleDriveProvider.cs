@@ -169,6 +169,12 @@ namespace CloudServer
                 case "POST permissions":
                     Share(Editable(id), Json(request), response);
                     break;
+                case "PATCH upload file" when request.Query["uploadType"] == "media":
+                    // a simple upload: the body is the file's new content
+                    Node uploaded = Editable(id);
+                    Tree.Write(uploaded, request.Body);
+                    response.Json(FileJson(uploaded, full));
+                    break;
                 case "POST upload files":
                 case "PATCH upload file":
                     StartUpload(request, response, id == "" ? null : Editable(id));

@@ -160,6 +160,11 @@ public class GoogleDriveTests
         Assert.Equal(bytes.Length, written.FileSize);
         Assert.Equal("hello again", Text(NodeOf(file)));
         Assert.Equal(folder.Id, NodeOf(file).Parent.Id);
+
+        bytes = Encoding.UTF8.GetBytes("by media upload");
+        await GoogleDriveAPI.Upload(file.Id, "text/plain", bytes.Length, (length, stream) => stream.WriteAsync(bytes, 0, bytes.Length),
+            (CloudStorageService.OAuth2.OAuth2Service)service, CancellationToken.None).Within();
+        Assert.Equal("by media upload", Text(NodeOf(file)));
     }
 
     [Fact]
@@ -370,6 +375,9 @@ public class GoogleDriveTests
         {
             await byId.Load().Within();
             Assert.Equal("retried", await byId.Read());
+            // a shared file without parents looks up the root as it loads: that lookup refused, the load fails
+            var shared = service.GetFileById(Server.AddShared(TestUtil.Unique("shared.txt"), "text/plain", new byte[1]).Id);
+            await Assert.ThrowsAsync<CloudRateLimitException>(() => shared.Load().Within());
         }
         finally { Server.RequestsPerSecond = int.MaxValue; }
 

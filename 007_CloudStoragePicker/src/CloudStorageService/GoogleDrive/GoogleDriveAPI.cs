@@ -132,14 +132,14 @@ namespace CloudStorageService.GoogleDrive
         public static Task<File> Upload(string fileId, string contentType, long length,
             Func<long, Stream, Task> streamAction, OAuth2Service oauth, CancellationToken cancellationToken)
         {
-            return ExecuteUpload(new Uri(UploadURL + '/' + fileId + "?uploadType=media&" + AllFileProperty),
+            return ExecuteUpload(new Uri(UploadURL + '/' + fileId + "?uploadType=media&" + AllFileProperty), "PATCH",
                 contentType, length, streamAction, oauth, cancellationToken);
         }
 
         public static Task<File> ResumableUpload(Uri uri, string contentType, long length,
             Func<long, Stream, Task> streamAction, OAuth2Service oauth, CancellationToken cancellationToken)
         {
-            return ExecuteUpload(uri, contentType, length, streamAction, oauth, cancellationToken);
+            return ExecuteUpload(uri, "PUT", contentType, length, streamAction, oauth, cancellationToken);
         }
 
         public static Task<Uri> PrepareResumableUpload(string name, string parentFolderId, string contentType,
@@ -533,13 +533,14 @@ namespace CloudStorageService.GoogleDrive
             return sb.ToString();
         }
 
-        private static Task<File> ExecuteUpload(Uri uri, string contentType, long length, 
+        // method: PATCH to replace a file's content, PUT to send a resumable session's content
+        private static Task<File> ExecuteUpload(Uri uri, string method, string contentType, long length, 
             Func<long, Stream, Task> streamAction, OAuth2Service oauth, CancellationToken cancellationToken)
         {
             return oauth.HttpExecute<File>(uri.ToString(),  (tcs, req) =>
             {
                 req.ContentType = contentType;
-                req.Method = "PUT";
+                req.Method = method;
                 req.SetStreamBody(length, streamAction, cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, () =>
                         req.GetJsonResponse<File>(FileSerializer, cancellationToken)

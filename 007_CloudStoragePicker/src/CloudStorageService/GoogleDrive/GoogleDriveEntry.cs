@@ -160,7 +160,7 @@ namespace CloudStorageService.GoogleDrive
                                 tcs.TrySetException(new CloudFileNotFoundException(_name));
                                 return;
                             }
-                            OnLoad(file);
+                            tcs.Execute(() => OnLoad(file));
                             tcs.TrySetResult();
                             break;
                         case TaskStatus.Faulted:
