@@ -110,7 +110,7 @@ namespace CloudServer
 
         void ItemAction(Request request, Response response, string method, FileTree tree, Node node, string name, string action)
         {
-            if (name != null && (method != "POST" || action != "/createUploadSession"))
+            if (name != null && (method != "POST" || action != "/createUploadSession") && (method != "PUT" || action != "/content"))
                 throw new GraphError(400, "invalidRequest", "Invalid request");
             if (method == "GET" && action == "")
                 response.Json(Item(tree, node));
@@ -143,6 +143,20 @@ namespace CloudServer
                 string key = Guid.NewGuid().ToString("N");
                 _downloads[key] = node;
                 response.Redirect("https://public.dm.files.1drv.com/y4m" + key + "/" + Uri.EscapeDataString(node.Name));
+            }
+            else if (method == "PUT" && action == "/content")
+            {
+                // a simple upload: the whole content of an item, or of a folder's child by its name
+                Node file = name == null ? node : tree.Child(Folder(node), name);
+                if (name != null)
+                    CheckName(tree, node, name, file);
+                else if (node.IsFolder)
+                    throw new GraphError(400, "invalidRequest", "A folder has no content.");
+                if (file != null)
+                    tree.Write(file, request.Body);
+                else
+                    file = tree.Add(node, name, false, request.Body);
+                response.Json(Item(tree, file), file.Version == 1 ? 201 : 200);
             }
             else if (method == "GET" && action == "/thumbnails/0/medium/content")
                 response.Bytes(Thumbnail(node), "image/png");

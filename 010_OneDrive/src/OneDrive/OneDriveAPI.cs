@@ -260,6 +260,16 @@ namespace CloudStorageService.OneDrive {
             });
         }
 
+        // An empty content, which an upload session takes no fragment of, is put whole.
+        public static Task<Item> UploadEmpty(string fileName, string Id, OAuth2Service oauth, CancellationToken cancellationToken, bool isSharedWithMeFile = false) {
+            string url = BaseURL + GetProperUrl(Id) + (isSharedWithMeFile ? null : string.Format(":/{0}:", Uri.EscapeDataString(fileName))) + "/content";
+            return oauth.HttpExecute<Item>(url, (tcs, req) => {
+                req.Method = "PUT";
+                req.ContentLength = 0;
+                req.GetJsonResponse<Item>(ItemSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+            });
+        }
+
         public static Task<string> RequestUploadStatus(string uploadUrl, OAuth2Service oauth, CancellationToken cancellationToken) {
             return oauth.HttpExecute<string>(uploadUrl, (tcs, req) => {
                 req.Method = "Get";

@@ -99,6 +99,9 @@ public class OneDriveTests
         var cameraRoll = await service.GetKnownFolder(KnownFolderKey.CameraRoll).Within();
         Assert.Equal("Camera Roll", cameraRoll.Name);
         Assert.Equal(photos.Id, cameraRoll.Parent.Id);
+        foreach (KnownFolderKey key in Enum.GetValues(typeof(KnownFolderKey)))
+            if (key != KnownFolderKey.None && (service.SupportedFolders & key) == key)
+                Assert.NotNull(await service.GetKnownFolder(key).Within());
     }
 
     [Fact]
@@ -137,6 +140,7 @@ public class OneDriveTests
         var file = await folder.CreateFile("empty.txt", CancellationToken.None).Within();
         Assert.Equal(node, Server.Drive.Get(file.Id).Parent);
         Assert.Equal("empty.txt", file.Name);
+        Assert.Equal(0, Server.Drive.Get(file.Id).Size);
     }
 
     [Fact]
@@ -189,6 +193,9 @@ public class OneDriveTests
         Assert.Equal(seeded.Id, file.Id);
         Assert.Equal("newer", Text(seeded));
         Assert.Equal(5, file.FileSize);
+        file = await ((ICloudFileDownloadUpload)file).Upload(new MemoryStream(), CancellationToken.None, _ => { }).Within();
+        Assert.Equal(0, seeded.Size);
+        Assert.Equal(0, file.FileSize);
     }
 
     [Fact]

@@ -80,8 +80,16 @@ namespace CloudStorageService.OneDrive
         {
             if (stream.Length == 0)
             {
-                // an upload session takes no empty content: one zero byte, as OneDriveFolder.CreateFile writes
-                stream = new MemoryStream(new byte[1]);
+                // an upload session takes no empty content: it is put whole, as OneDriveFolder.CreateFile does
+                Task<Item> upload = _isSharedWithMe
+                    ? OneDriveAPI.UploadEmpty(_name, _id, _oauth, cancellationToken, true)
+                    : OneDriveAPI.UploadEmpty(_name, ParentId, _oauth, cancellationToken);
+                upload.ContinueWithTCS(tcs, item =>
+                {
+                    OnLoad(item);
+                    tcs.TrySetResult(this);
+                });
+                return;
             }
 
             if (uploadUrl == null)

@@ -276,14 +276,10 @@ namespace CloudStorageService.OneDrive
         {
             return Task<ICloudFile>.Factory.StartNewTCS((tcs) =>
             {
-                OneDriveAPI.CreateUploadSession(name, _id, _oauth, cancellationToken, false)
-                           .ContinueWithTCS(tcs, (session) =>
+                OneDriveAPI.UploadEmpty(name, _id, _oauth, cancellationToken)
+                           .ContinueWithTCS(tcs, (item) =>
                            {
-                               OneDriveAPI.ResumableUploadMain(session.uploadUrl, session.nextExpectedRanges[0], 1, new MemoryStream(new byte[1]), _ => { }, _oauth, cancellationToken)
-                                          .ContinueWithTCS(tcs, (item) =>
-                                          {
-                                              tcs.TrySetResult(new OneDriveFile(item, this, _oauth));
-                                          });
+                               tcs.TrySetResult(new OneDriveFile(item, this, _oauth));
                            });
             });
         }

@@ -20,8 +20,7 @@ namespace CloudStorageService.OneDrive
 
         public KnownFolderKey SupportedFolders
         {
-            get { return KnownFolderKey.Desktop |
-                KnownFolderKey.MyDocuments |
+            get { return KnownFolderKey.MyDocuments |
                 KnownFolderKey.MyPhotos |
                 KnownFolderKey.MyMusic |
                 KnownFolderKey.CameraRoll;

@@ -59,7 +59,7 @@ namespace CloudStorageService.OneDrive
         [DataMember(Name = "photo")]
         public Photo photo;
         [DataMember(Name = "root")]
-        public string root;
+        public Root root;
         [DataMember(Name = "createdDateTime")]
         public string createdDateTime;
         [DataMember(Name = "lastModifiedDateTime")]
@@ -107,6 +107,12 @@ namespace CloudStorageService.OneDrive
         public string mimeType;
         [DataMember(Name = "processingMetadata")]
         public string processingMetadata;
+    }
+
+    // the facet that marks the drive's root: an empty object
+    [DataContract]
+    internal class Root
+    {
     }
 
     [DataContract]
