@@ -46,7 +46,8 @@ namespace CloudServer
             }
         }
 
-        readonly Dictionary<string, Site> _sites = new Dictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, Site> _sites = new Dictionary<string, Site>(StringComparer.OrdinalIgnoreCase);   // a host's first site
+        readonly List<Site> _webs = new List<Site>();
         readonly Dictionary<string, Tuple<Site, User>> _tokens = new Dictionary<string, Tuple<Site, User>>();
         readonly Dictionary<string, Tuple<Site, User>> _sessions = new Dictionary<string, Tuple<Site, User>>();
 
@@ -60,11 +61,18 @@ namespace CloudServer
             onPremises.Users.Add(new User { Id = 2, Name = @"CONTOSO\bob", Password = "bob-pass", Email = "bob@contoso.com" });
             var online = NewSite(OnlineHost, "", true);
             online.Users.Add(new User { Id = 7, Name = "carol@contoso.onmicrosoft.com", Password = "carol:pass", Email = "carol@contoso.onmicrosoft.com" });
+            // a site of the same tenant, which its sign-in reaches too
+            var marketing = NewSite(OnlineHost, "/sites/marketing", true);
+            marketing.Users.Add(online.Users[0]);
+            marketing.AddList("Campaigns", "Campaigns");
         }
 
         Site NewSite(string host, string web, bool online)
         {
-            var site = _sites[host] = new Site { Host = host, Web = web, Online = online };
+            var site = new Site { Host = host, Web = web, Online = online };
+            _webs.Add(site);
+            if (!_sites.ContainsKey(host))
+                _sites[host] = site;
             site.AddList("Documents", "Shared Documents");
             site.AddList("Tasks", "Tasks", "107");
             return site;
@@ -81,8 +89,10 @@ namespace CloudServer
                 IssueToken(request, response);
                 return;
             }
-            var site = _sites[request.Host];
-            if (!(request.Path + "/").StartsWith(site.Web + "/", StringComparison.OrdinalIgnoreCase))
+            // the site of the host whose web is the longest start of the path
+            var site = _webs.Where(s => string.Equals(s.Host, request.Host, StringComparison.OrdinalIgnoreCase)
+                && (request.Path + "/").StartsWith(s.Web + "/", StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.Web.Length).FirstOrDefault();
+            if (site == null)
             {
                 response.Text("Not found", status: 404);
                 return;
@@ -162,7 +172,7 @@ namespace CloudServer
         {
             Tuple<Site, User> owner;
             var fedAuth = (request.Header("Cookie") ?? "").Split(';').Select(c => c.Trim()).FirstOrDefault(c => c.StartsWith("FedAuth="));
-            return fedAuth != null && _sessions.TryGetValue(fedAuth.Substring(8), out owner) && owner.Item1 == site ? owner.Item2 : null;
+            return fedAuth != null && _sessions.TryGetValue(fedAuth.Substring(8), out owner) && owner.Item1.Host == site.Host ? owner.Item2 : null;
         }
 
         static void Reply(Response response, XNamespace ns, string operation, params object[] result)

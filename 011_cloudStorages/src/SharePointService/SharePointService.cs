@@ -188,11 +188,11 @@ namespace CloudStorageService.SharePoint
                 return siteUrl.Substring(0, index + 1);
             }
 
-            // fall back to the site root
+            // an Online address keeps its site's path, without a query or fragment
             if(CheckSharePointOnlineUrl(siteUrl))
             {
                 var uri = new Uri(siteUrl);
-                return uri.Scheme + "://" + uri.Host + "/";
+                return uri.Scheme + "://" + uri.Host + uri.AbsolutePath.TrimEnd('/') + "/";
             }
 
             return siteUrl.EndsWith("/") ? siteUrl : siteUrl + "/";

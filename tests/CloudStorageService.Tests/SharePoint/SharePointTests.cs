@@ -64,6 +64,12 @@ public class SharePointTests
         await (await Documents(await SignedIn(again))).List().Within();
         Assert.Equal(0, again.DialogCount);
         Assert.Equal(signIns + 2, _server.SignIns);
+
+        // another site of the tenant, named by its address alone
+        var marketing = new TestAuthHandler(new[] { "https://" + SharePointServer.OnlineHost + "/sites/marketing", Carol[1], Carol[2] });
+        var lists = await (await (await SignedIn(marketing)).GetKnownFolder(KnownFolderKey.Root).Within()).List().Within();
+        Assert.StartsWith("https://contoso.sharepoint.com/sites/marketing/|", marketing.RefreshToken);
+        Assert.Contains("Campaigns", lists.Select(list => list.Name));
     }
 
     [Fact]

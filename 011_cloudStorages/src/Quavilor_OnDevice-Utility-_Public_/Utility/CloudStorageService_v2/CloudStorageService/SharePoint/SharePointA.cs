@@ -467,7 +467,7 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/Copy.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    string methodTemplate = string.Format(CopyListItemsSOAPTemplate, service._siteUrl + Uri.EscapeDataString(srcFilePath), service._siteUrl + Uri.EscapeDataString(dstFilePath));
+                    string methodTemplate = string.Format(CopyListItemsSOAPTemplate, service._siteUrl + Uri.EscapeDataString(srcFilePath).Replace("%2F", "/"), service._siteUrl + Uri.EscapeDataString(dstFilePath).Replace("%2F", "/"));
                     req.Headers["SOAPAction"] = CopyListItemsSOAPAction;
                     req.SetStringBody(methodTemplate).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
