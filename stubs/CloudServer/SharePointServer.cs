@@ -46,8 +46,7 @@ namespace CloudServer
             }
         }
 
-        readonly Dictionary<string, Site> _sites = new Dictionary<string, Site>(StringComparer.OrdinalIgnoreCase);   // a host's first site
-        readonly List<Site> _webs = new List<Site>();
+        readonly List<Site> _sites = new List<Site>();
         readonly Dictionary<string, Tuple<Site, User>> _tokens = new Dictionary<string, Tuple<Site, User>>();
         readonly Dictionary<string, Tuple<Site, User>> _sessions = new Dictionary<string, Tuple<Site, User>>();
 
@@ -70,9 +69,7 @@ namespace CloudServer
         Site NewSite(string host, string web, bool online)
         {
             var site = new Site { Host = host, Web = web, Online = online };
-            _webs.Add(site);
-            if (!_sites.ContainsKey(host))
-                _sites[host] = site;
+            _sites.Add(site);
             site.AddList("Documents", "Shared Documents");
             site.AddList("Tasks", "Tasks", "107");
             return site;
@@ -80,7 +77,8 @@ namespace CloudServer
 
         public override string[] Hosts { get { return new[] { OnPremisesHost, OnlineHost, StsHost + "/extSTS.srf" }; } }
 
-        public Site SiteOf(string host) { return _sites[host]; }
+        // the host's first site (its top one)
+        public Site SiteOf(string host) { return _sites.FirstOrDefault(s => string.Equals(s.Host, host, StringComparison.OrdinalIgnoreCase)); }
 
         public override void Handle(Request request, Response response)
         {
@@ -90,7 +88,7 @@ namespace CloudServer
                 return;
             }
             // the site of the host whose web is the longest start of the path
-            var site = _webs.Where(s => string.Equals(s.Host, request.Host, StringComparison.OrdinalIgnoreCase)
+            var site = _sites.Where(s => string.Equals(s.Host, request.Host, StringComparison.OrdinalIgnoreCase)
                 && (request.Path + "/").StartsWith(s.Web + "/", StringComparison.OrdinalIgnoreCase)).OrderByDescending(s => s.Web.Length).FirstOrDefault();
             if (site == null)
             {
@@ -129,8 +127,8 @@ namespace CloudServer
             var rst = XDocument.Parse(request.Text);
             string name = (string)rst.Descendants(Wsse + "Username").FirstOrDefault(), password = (string)rst.Descendants(Wsse + "Password").FirstOrDefault();
             var appliesTo = rst.Descendants(Wsp + "AppliesTo").Descendants(Wsa + "Address").Select(a => new Uri(a.Value)).FirstOrDefault();
-            Site site;
-            var user = appliesTo != null && _sites.TryGetValue(appliesTo.Host, out site) && site.Online
+            Site site = appliesTo == null ? null : SiteOf(appliesTo.Host);
+            var user = site != null && site.Online
                 ? site.Users.FirstOrDefault(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase) && u.Password == password) : null;
             XElement body;
             if (user == null)
@@ -140,7 +138,7 @@ namespace CloudServer
             else
             {
                 string token = "t=" + Guid.NewGuid().ToString("N") + "&p=";
-                _tokens[token] = Tuple.Create(_sites[appliesTo.Host], user);
+                _tokens[token] = Tuple.Create(site, user);
                 body = new XElement(Wst + "RequestSecurityTokenResponse",
                     new XElement(Wst + "Lifetime", new XElement(Wsu + "Created", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
                         new XElement(Wsu + "Expires", XmlConvert.ToString(DateTime.UtcNow + TokenLifetime, XmlDateTimeSerializationMode.Utc))),

@@ -130,7 +130,6 @@ namespace ClassicQuaneMex
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            DeleteTempDirectory();
             this.Close();
         }
 

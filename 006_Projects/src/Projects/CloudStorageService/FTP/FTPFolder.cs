@@ -139,7 +139,7 @@ namespace CloudStorageService.FTP
                             }
                             if (copyTasks.Count > 0)
                             {
-                                Task.Factory.ContinueWhenAll(copyTasks.ToArray(), (tasks) =>
+                                Task.Factory.ContinueWhenAllTCSTask(copyTasks.ToArray(), tcs, (tasks) =>
                                 {
                                     foreach (Task task in tasks)
                                     {
@@ -150,7 +150,7 @@ namespace CloudStorageService.FTP
                                         }
                                     }
                                     tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
-                                }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+                                });
                             }
                             else
                                 tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
