@@ -5,3 +5,5 @@ namespace CloudStorageService.Misc { }
 namespace CloudStorageService.CustomStream { }
 namespace CloudStorageService.HttpHelper.HTTPForm { }
 namespace CloudStorageService.HttpHelper.Ranges { }
+namespace AuthenticationService { }
+namespace CloudStorageCommonCrossPlatform { }
