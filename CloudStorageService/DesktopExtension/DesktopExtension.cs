@@ -21,7 +21,7 @@ namespace CloudStorageService.DesktopExtension
         {
             ExternalManager.ExternalCryptographic = cryptographic;
             ExternalManager.ExternalThread = threadExternal;
-            ExternalManager.ExternalThread2 = threadExternal as IThreadExternal2;
+            ExternalManager.ExternalThread2 = threadExternal;
             ExternalManager.ExternalSerializer = serializerExternal;
             ExternalManager.ExternalTransfer = transferExternal;
         }
