@@ -70,7 +70,7 @@ namespace QuaneMex.Global.Controls
 			List<string> lst = new List<string>();
 			if (lst.Count == 0)
 			{
-				string filepath = AppDomain.CurrentDomain.BaseDirectory.ToString() +
+				string filepath = AppDomain.CurrentDomain.BaseDirectory +
 				                  "DriveVenderConfig.txt";
 				try
 				{
