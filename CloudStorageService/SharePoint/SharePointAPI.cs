@@ -231,19 +231,19 @@ namespace CloudStorageService.SharePoint
             {
                 service.CreateHttp("_vti_bin/usergroup.asmx").ContinueWithTCS(tcs, req =>
                 {
-                    string accoutTemplate = string.Empty;
+                    string accountTemplate = string.Empty;
                     if (service._isSharePointOnline)
                     {
-                        accoutTemplate = string.Format(GetUserInfoSOAPTemplate, "i:0#.f|membership|" + service._accessToken.Split(new[] { ':' })[0]);
+                        accountTemplate = string.Format(GetUserInfoSOAPTemplate, "i:0#.f|membership|" + service._accessToken.Split(new[] { ':' })[0]);
                     }
                     else
                     {
                         string[] token = DeserializeToken(service._accessToken);
-                        accoutTemplate = string.Format(GetUserInfoSOAPTemplate, "i:0#.w|" + token[0] + "\\" + token[1]);
+                        accountTemplate = string.Format(GetUserInfoSOAPTemplate, "i:0#.w|" + token[0] + "\\" + token[1]);
                     }
 
                     req.Headers["SOAPAction"] = GetUserInfoSOAPAction;
-                    req.SetStringBody(accoutTemplate, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
+                    req.SetStringBody(accountTemplate, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
                         req.GetXMLResponse<UserInfo>(UserInfoSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
 
