@@ -275,8 +275,8 @@ namespace CloudStorageService.SharePoint
                     }
 
                     _name = listMetadata.title;
-                    _createdDate = Convert.ToDateTime (listMetadata.createdData.Insert (4, "-").Insert (7, "-"));
-                    _modifiedDate = Convert.ToDateTime (listMetadata.modifiedData.Insert (4, "-").Insert (7, "-"));
+                    _createdDate = Convert.ToDateTime (listMetadata.createdDate.Insert (4, "-").Insert (7, "-"));
+                    _modifiedDate = Convert.ToDateTime (listMetadata.modifiedDate.Insert (4, "-").Insert (7, "-"));
                     _parentFolder = new SharePointFolder(DefaultRootName, (string)null, null, _service);
                     _loaded = true;
                     tcs.TrySetResult ();

@@ -29,8 +29,8 @@ namespace CloudStorageService.SharePoint
         public SharePointFolder(string path, ListItem listItem, SharePointFolder parentFolder, SharePointService service) : base(path + "|" + listItem.id, parentFolder, service)
         {
             _name = listItem.title;
-            _createdDate = Convert.ToDateTime (listItem.createdData.Insert (4, "-").Insert (7, "-"));
-            _modifiedDate = Convert.ToDateTime (listItem.modifiedData.Insert (4, "-").Insert (7, "-"));
+            _createdDate = Convert.ToDateTime (listItem.createdDate.Insert (4, "-").Insert (7, "-"));
+            _modifiedDate = Convert.ToDateTime (listItem.modifiedDate.Insert (4, "-").Insert (7, "-"));
             _loaded = true;
         }
 

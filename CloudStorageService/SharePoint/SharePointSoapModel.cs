@@ -21,8 +21,8 @@ namespace CloudStorageService.SharePoint
     {
         [XmlAttribute("ID")] public string id;
         [XmlAttribute("Title")] public string title;
-        [XmlAttribute("Created")] public string createdData;
-        [XmlAttribute("Modified")] public string modifiedData;
+        [XmlAttribute("Created")] public string createdDate;
+        [XmlAttribute("Modified")] public string modifiedDate;
         [XmlAttribute("BaseType")] public string BaseType;
         [XmlAttribute("ServerTemplate")] public string serverTemplate;
         [XmlAttribute("DefaultViewUrl")] public string defaultViewUrl;
