@@ -294,8 +294,7 @@ namespace CloudStorageService.SharePoint
                         return;
                     }
 
-                    string id = ListId;
-                    OnLoad(metadatas [0], id);
+                    OnLoad(metadatas [0], ListId);
                     tcs.TrySetResult ();
                 });
         }
