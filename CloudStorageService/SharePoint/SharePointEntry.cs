@@ -275,8 +275,8 @@ namespace CloudStorageService.SharePoint
                     }
 
                     _name = listMetadata.title;
-                    _createdDate = Convert.ToDateTime (listMetadata.createdData.Insert (4, "-").Insert (7, "-"));
-                    _modifiedDate = Convert.ToDateTime (listMetadata.modifiedData.Insert (4, "-").Insert (7, "-"));
+                    _createdDate = Convert.ToDateTime (listMetadata.createdDate.Insert (4, "-").Insert (7, "-"));
+                    _modifiedDate = Convert.ToDateTime (listMetadata.modifiedDate.Insert (4, "-").Insert (7, "-"));
                     _parentFolder = new SharePointFolder(DefaultRootName, (string)null, null, _service);
                     _loaded = true;
                     tcs.TrySetResult ();
@@ -294,8 +294,7 @@ namespace CloudStorageService.SharePoint
                         return;
                     }
 
-                    string id = ListId;
-                    OnLoad(metadatas [0], id);
+                    OnLoad(metadatas [0], ListId);
                     tcs.TrySetResult ();
                 });
         }
