@@ -57,30 +57,30 @@ namespace CloudStorageService.GoogleDrive
             return _exportLinksConfig.ContainsKey(mimeType);
         }
 
-        public string GetDocumentType(string mineType)
+        public string GetDocumentType(string mimeType)
         {
             string typeName = null;
-            string[] exportDocumentType = GetExportTypes(mineType);
+            string[] exportDocumentType = GetExportTypes(mimeType);
 
             _exportDocumentType.TryGetValue(exportDocumentType[0], out typeName);
 
             return typeName;
         }
 
-        public string GetDownloadUrlForGoogleDoc(string mineType, string id)
+        public string GetDownloadUrlForGoogleDoc(string mimeType, string id)
         {
             string exportMimeType = null;
-            string[] exportDocumentType = GetExportTypes(mineType);
+            string[] exportDocumentType = GetExportTypes(mimeType);
 
             _exportConvert.TryGetValue(exportDocumentType[0], out exportMimeType);
 
             return "https://www.googleapis.com/drive/v3/files/" + id + "/export?mimeType=" + exportMimeType;
         }
 
-        private string[] GetExportTypes(string mineType)
+        private string[] GetExportTypes(string mimeType)
         {
             string[] exportType = null;
-            _exportLinksConfig.TryGetValue(mineType, out exportType);           
+            _exportLinksConfig.TryGetValue(mimeType, out exportType);           
             return exportType;
         }
     }
