@@ -401,10 +401,10 @@ namespace CloudStorageService.GoogleDrive
 						if (fileInfo.imageMediaMetadata != null && fileInfo.imageMediaMetadata.time != null)
 						{
 							string[] sectionSplit = fileInfo.imageMediaMetadata.time.Split(' ');
-							string[] Ydm = sectionSplit[0].Split(':');
+							string[] ymd = sectionSplit[0].Split(':');
 							string[] hms = sectionSplit[1].Split(':');
 
-							dateTaken = new DateTime(Convert.ToInt32(Ydm[0]), Convert.ToInt32(Ydm[1]), Convert.ToInt32(Ydm[2]), Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+							dateTaken = new DateTime(Convert.ToInt32(ymd[0]), Convert.ToInt32(ymd[1]), Convert.ToInt32(ymd[2]), Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
 						}
 
 						tcs.TrySetResult(dateTaken);
