@@ -27,7 +27,7 @@ namespace CloudStorageService.GoogleDrive
 
         public static GoogleDriveEntry CreateGoogleDriveEntry(File file, GoogleDriveFolder parentFolder, OAuth2Service oauth)
         {
-            if (file.mimeType == "application/vnd.google-apps.folder")
+            if (file.mimeType == GoogleDriveAPI.FolderContentType)
             {
                 return new GoogleDriveFolder(file, parentFolder, oauth);
             }

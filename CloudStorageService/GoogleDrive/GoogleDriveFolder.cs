@@ -103,7 +103,7 @@ namespace CloudStorageService.GoogleDrive
 		{
 			return Task<ICloudFolder>.Factory.StartNewTCS(tcs =>
 			{
-				GoogleDriveAPI.Create(name, _id, "application/vnd.google-apps.folder", _oauth, cancellationToken).ContinueWithTCS(tcs, (File file) =>
+				GoogleDriveAPI.Create(name, _id, GoogleDriveAPI.FolderContentType, _oauth, cancellationToken).ContinueWithTCS(tcs, (File file) =>
 				{
 					tcs.SetResult(new GoogleDriveFolder(file, this, _oauth));
 				});
@@ -255,7 +255,7 @@ namespace CloudStorageService.GoogleDrive
 					continue;
 				}
 
-				if (entry.mimeType == "application/vnd.google-apps.folder")
+				if (entry.mimeType == GoogleDriveAPI.FolderContentType)
 				{
 					entries.Add(new GoogleDriveFolder(entry.id, entry.name, null, _oauth));
 				}
