@@ -26,7 +26,7 @@ namespace CloudStorageService.GoogleDrive
 			var oobURL = oob ? OOBURL : null;
 
 			return new OAuth2Config(AuthURL, TokenURL, oobURL, callbackURL, clientId, secret,
-					new string[] { EmailScope, ProfileScope, "https://www.googleapis.com/auth/drive" }, 630, 500, true);
+					new string[] { EmailScope, ProfileScope, GoogleDriveAPI.AllScope }, 630, 500, true);
 		}
 
 		/*
