@@ -156,7 +156,7 @@ namespace CloudStorageService.GoogleDrive
         }
         public string GetDomain(ICloudEntry cloudEntry)
         {
-            var uri = new Uri("https://www.googleapis.com/upload/drive/v3/files");
+            var uri = new Uri(GoogleDriveAPI.UploadURL);
             return uri.Host;
         }
         
