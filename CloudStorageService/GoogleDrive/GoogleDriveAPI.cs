@@ -440,7 +440,7 @@ namespace CloudStorageService.GoogleDrive
                             .IgnoreExceptions()
                             .ContinueWith(task =>
                             {
-                                ((IDisposable)resp).Dispose();
+                                resp.Dispose();
                                 if (task.Result.error.errors[0].reason.IndexOf("rateLimitExceeded", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     tcs.TrySetException(new CloudRateLimitException(task.Result.error.message, 1, webException));
@@ -457,7 +457,7 @@ namespace CloudStorageService.GoogleDrive
                                  TaskScheduler.Default);
                         return;
                     }
-                    ((IDisposable)resp).Dispose();
+                    resp.Dispose();
                     tcs.TrySetException(HandleExceptionResponseStatus(code, webException));
                 }
                 else
