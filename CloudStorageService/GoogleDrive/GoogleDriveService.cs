@@ -69,7 +69,7 @@ namespace CloudStorageService.GoogleDrive
                                     {
                                         File notModified = null;
                                         var res = new GoogleDriveFolder(notModified, null, this, key);
-                                        tcs.SetResult((ICloudFolder)res);
+                                        tcs.SetResult(res);
                                     }
                                     else
                                         tcs.TrySetException(task.Exception.InnerExceptions);
@@ -78,7 +78,7 @@ namespace CloudStorageService.GoogleDrive
                             case TaskStatus.RanToCompletion:
                                 {
                                     var res = new GoogleDriveFolder(task.Result, null, this, key);
-                                    tcs.SetResult((ICloudFolder)res);
+                                    tcs.SetResult(res);
                                     break;
                                 }
                             case TaskStatus.Canceled:
