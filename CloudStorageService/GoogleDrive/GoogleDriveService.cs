@@ -69,7 +69,7 @@ namespace CloudStorageService.GoogleDrive
                                     {
                                         File notModified = null;
                                         var res = new GoogleDriveFolder(notModified, null, this, key);
-                                        tcs.SetResult((ICloudFolder)res);
+                                        tcs.SetResult(res);
                                     }
                                     else
                                         tcs.TrySetException(task.Exception.InnerExceptions);
@@ -78,7 +78,7 @@ namespace CloudStorageService.GoogleDrive
                             case TaskStatus.RanToCompletion:
                                 {
                                     var res = new GoogleDriveFolder(task.Result, null, this, key);
-                                    tcs.SetResult((ICloudFolder)res);
+                                    tcs.SetResult(res);
                                     break;
                                 }
                             case TaskStatus.Canceled:
@@ -156,7 +156,7 @@ namespace CloudStorageService.GoogleDrive
         }
         public string GetDomain(ICloudEntry cloudEntry)
         {
-            var uri = new Uri("https://www.googleapis.com/upload/drive/v3/files");
+            var uri = new Uri(GoogleDriveAPI.UploadURL);
             return uri.Host;
         }
         
