@@ -323,7 +323,7 @@ namespace CloudStorageService.MediaFire
                 HttpWebRequestExtension.GetJsonResponse<PreResumableUploadResponseMessage>(req, PreResumableUploadResponseMessageSerializer)
                     .ContinueWithExceptionHandlerTCS(tcs, responseMessage =>
                     {
-                        tcs.SetResult(responseMessage.repuploadResponseContent);
+                        tcs.SetResult(responseMessage.responseContent);
                     }, HandleException);
             });
         }

@@ -450,7 +450,7 @@ namespace CloudStorageService.MediaFire
     internal class PreResumableUploadResponseMessage
     {
         [DataMember(Name = "response")]
-        public PreResumableUploadResponseMessageContent repuploadResponseContent;
+        public PreResumableUploadResponseMessageContent responseContent;
     }
 
     [DataContract]
