@@ -33,7 +33,7 @@ namespace CloudStorageService.MediaFire
         private static readonly DataContractJsonSerializer FolderSearchResponseMessageSerializer = new DataContractJsonSerializer(typeof(FolderSearchResponseMessage));
         private static readonly DataContractJsonSerializer FileListedResponseMessageSerializer = new DataContractJsonSerializer(typeof(FileListedResponseMessage));
         private static readonly DataContractJsonSerializer PreResumableUploadResponseMessageSerializer = new DataContractJsonSerializer(typeof(PreResumableUploadResponseMessage));
-        private static readonly DataContractJsonSerializer FileInstantMessageContentSerializer = new DataContractJsonSerializer(typeof(FileInstantMessage));
+        private static readonly DataContractJsonSerializer FileInstantMessageSerializer = new DataContractJsonSerializer(typeof(FileInstantMessage));
         private static readonly DataContractJsonSerializer ErrorResponseMessageSerializer = new DataContractJsonSerializer(typeof(ErrorResponseMessage));
         
         #endregion
@@ -335,7 +335,7 @@ namespace CloudStorageService.MediaFire
             {
                 req.Method = "POST";
 
-                HttpWebRequestExtension.GetJsonResponse<FileInstantMessage>(req, FileInstantMessageContentSerializer)
+                HttpWebRequestExtension.GetJsonResponse<FileInstantMessage>(req, FileInstantMessageSerializer)
                     .ContinueWithExceptionHandlerTCS(tcs, fileCheckMessage =>
                     {
                         var result = new FileInfo
