@@ -438,9 +438,9 @@ namespace CloudStorageService.MediaFire
                 QueryShareLinkDetails(fileId, service)
                     .ContinueWithTCS(tcs, links =>
                     {
-                        service.ExternalDownloaderExecute<VoidTaskResult>(links.directDownloadURLString, (downloadTcs, uploader) =>
+                        service.ExternalDownloaderExecute<VoidTaskResult>(links.directDownloadURLString, (downloadTcs, downloader) =>
                         {
-                            uploader.DownloadToStreamAsync(stream, cancellationToken, progress)
+                            downloader.DownloadToStreamAsync(stream, cancellationToken, progress)
                                 .CompleteWithTCS(downloadTcs);
                         })
                         .CompleteWithTCS(tcs);
