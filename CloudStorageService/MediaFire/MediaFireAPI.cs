@@ -499,7 +499,7 @@ namespace CloudStorageService.MediaFire
             var resultHashInBytes = ExternalManager.ExternalCryptographic.SHA256(stream);
             stream.SetPosition(0);
 
-            return ConvertToHashInString(resultHashInBytes).ToString();
+            return ConvertToHashInString(resultHashInBytes);
         }
 
         #endregion
