@@ -335,8 +335,7 @@ namespace CloudStorageService.MediaFire
                 builder.Append(value.ToString("X2"));
             }
 
-            var signature = builder.ToString();
-            return signature;
+            return builder.ToString();
         }
 
         #endregion
