@@ -365,7 +365,7 @@ namespace CloudStorageService.MediaFire
             return sb.ToString();
         }
 
-        public static Task<string> UploadResumbleByUnit(ResumbleUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
+        public static Task<string> UploadResumbleByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
         {
             return service.HttpExecute<string>(context.UploadURL, (tcs, req) =>
             {
@@ -377,7 +377,7 @@ namespace CloudStorageService.MediaFire
                 stream.Position = context.CurrentTotalLength;
                 long remainLength = stream.Length - stream.Position;
 
-                long currentLength = Math.Min(remainLength, context.ResumbleLength);
+                long currentLength = Math.Min(remainLength, context.ResumableLength);
                 var substream = new Substream(stream, currentLength);
 
                 req.Headers["x-unit-id"] = Convert.ToString(context.CurrentUnitId);

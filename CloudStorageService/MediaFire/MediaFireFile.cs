@@ -210,7 +210,7 @@ namespace CloudStorageService.MediaFire
             }
             else
             {
-                updateTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(_name, (ResumbleUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                updateTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(_name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
             }
             updateTask.ContinueWithTCS(tcs, (fileInfo) =>
             {

@@ -177,7 +177,7 @@ namespace CloudStorageService.MediaFire
                 }
                 else
                 {
-                    uploadTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(name, (ResumbleUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                    uploadTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
                 }
                 uploadTask.ContinueWithTCS(tcs, fileInfo =>
                 {

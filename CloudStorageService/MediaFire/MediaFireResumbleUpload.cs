@@ -50,7 +50,7 @@ namespace CloudStorageService.MediaFire
         static private void PerformUploadFileResumble(TaskCompletionSource<FileInfo> uploadTcs, string url, string uploadfileName, string hash,
             ResumableUploadDetails details, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
         {
-            ResumbleUploadContext context = new ResumbleUploadContext(url, uploadfileName, hash, details.eachUnitSize, details.numberOfUnits, CombineBitmap(details.uploadBitmap.words));
+            ResumableUploadContext context = new ResumableUploadContext(url, uploadfileName, hash, details.eachUnitSize, details.numberOfUnits, CombineBitmap(details.uploadBitmap.words));
             StartUploadResumbleByUnit(context, stream, cancellationToken, progress, service).ContinueWithTCS(uploadTcs, (uploadedKey) =>
             {
                 MediaFireAPI.RetrievePollUploadResult(uploadedKey, service, cancellationToken).ContinueWithTCSTask(uploadTcs, task =>
@@ -87,7 +87,7 @@ namespace CloudStorageService.MediaFire
             });
         }
 
-        static public Task<FileInfo> PerformUplodaFileInterrupteResumable(string uploadfileName, ResumbleUploadContext context, Stream stream,
+        static public Task<FileInfo> PerformUplodaFileInterrupteResumable(string uploadfileName, ResumableUploadContext context, Stream stream,
             CancellationToken cancellationToken, Action<long> progressAction, MediaFireService service)
         {
             return Task<FileInfo>.Factory.StartNewTCS(tcs =>
@@ -129,7 +129,7 @@ namespace CloudStorageService.MediaFire
                 });
         }
 
-        static private Task<string> StartUploadResumbleByUnit(ResumbleUploadContext context, Stream stream, CancellationToken cancellationToken,
+        static private Task<string> StartUploadResumbleByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken,
             Action<long> progressAction, MediaFireService service)
         {
             return Task<string>.Factory.StartNewTCS(tcs =>
@@ -143,7 +143,7 @@ namespace CloudStorageService.MediaFire
             });
         }
 
-        static private void StartUploadResumbleByUnitTCS(TaskCompletionSource<string> tcs, ResumbleUploadContext context, Stream stream,
+        static private void StartUploadResumbleByUnitTCS(TaskCompletionSource<string> tcs, ResumableUploadContext context, Stream stream,
             CancellationToken cancellationToken, Action<long> progressAction, MediaFireService service)
         {
             MediaFireAPI.UploadResumbleByUnit(context, stream, cancellationToken, progressAction, service)

@@ -3,14 +3,14 @@ using System.Collections;
 namespace CloudStorageService.MediaFire
 {
     // For resumble upload
-    internal class ResumbleUploadContext
+    internal class ResumableUploadContext
     {
-        public ResumbleUploadContext(string uploadUrl, string fileName, string fileHash, long resumbleLength, long unitCount, int[] bitmap)
+        public ResumableUploadContext(string uploadUrl, string fileName, string fileHash, long resumableLength, long unitCount, int[] bitmap)
         {
             _uploadUrl = uploadUrl;
             _uploadFileName = fileName;
             _uploadFileHash = fileHash;
-            _resumbleLength = resumbleLength;
+            _resumableLength = resumableLength;
             _unitCount = unitCount;
 
             // Initialize
@@ -52,9 +52,9 @@ namespace CloudStorageService.MediaFire
             get { return _uploadFileHash; }
         }
 
-        internal long ResumbleLength
+        internal long ResumableLength
         {
-            get { return _resumbleLength; }
+            get { return _resumableLength; }
         }
 
         internal long UnitCount
@@ -64,12 +64,12 @@ namespace CloudStorageService.MediaFire
 
         internal long CurrentTotalLength
         {
-            get { return _currentUnitId * _resumbleLength; }
+            get { return _currentUnitId * _resumableLength; }
         }
 
         internal long FinishedTotalLength
         {
-            get { return _finishedCount * _resumbleLength; }
+            get { return _finishedCount * _resumableLength; }
         }
 
         internal long CurrentUnitId
@@ -100,7 +100,7 @@ namespace CloudStorageService.MediaFire
         private readonly string _uploadUrl;
         private readonly string _uploadFileName;
         private readonly string _uploadFileHash;
-        private readonly long _resumbleLength;
+        private readonly long _resumableLength;
         private readonly long _unitCount;
         private long _finishedCount;
         private BitArray _uploadBitMap;
