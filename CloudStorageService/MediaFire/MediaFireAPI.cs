@@ -314,7 +314,7 @@ namespace CloudStorageService.MediaFire
 
         public static Task<PreResumableUploadResponseMessageContent> PreuploadResumable(string fileName, string folderId, string fileHash, Stream stream, MediaFireService service)
         {
-            string reqURLString = CombinePreuploadResumbleURL(fileName, folderId, fileHash, stream.Length);
+            string reqURLString = CombinePreuploadResumableURL(fileName, folderId, fileHash, stream.Length);
 
             return service.HttpExecute<PreResumableUploadResponseMessageContent>(reqURLString, (tcs, req) =>
             {
@@ -365,7 +365,7 @@ namespace CloudStorageService.MediaFire
             return sb.ToString();
         }
 
-        public static Task<string> UploadResumbleByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
+        public static Task<string> UploadResumableByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
         {
             return service.HttpExecute<string>(context.UploadURL, (tcs, req) =>
             {
@@ -671,7 +671,7 @@ namespace CloudStorageService.MediaFire
             return sb.ToString();
         }
 
-        static string CombinePreuploadResumbleURL(string fileName, string folderId, string fileHash, long fileLength)
+        static string CombinePreuploadResumableURL(string fileName, string folderId, string fileHash, long fileLength)
         {
             var sb = new StringBuilder();
 

@@ -206,11 +206,11 @@ namespace CloudStorageService.MediaFire
             }
             else if (extraResumableData == null)
             {
-                updateTask = MediaFireResumbleUpload.UploadFileResumble(_name, ParentId, stream, cancellationToken, progress, _service, ExtractId(_id));
+                updateTask = MediaFireResumableUpload.UploadFileResumable(_name, ParentId, stream, cancellationToken, progress, _service, ExtractId(_id));
             }
             else
             {
-                updateTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(_name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                updateTask = MediaFireResumableUpload.PerformUplodaFileInterrupteResumable(_name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
             }
             updateTask.ContinueWithTCS(tcs, (fileInfo) =>
             {

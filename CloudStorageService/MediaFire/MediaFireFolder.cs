@@ -173,11 +173,11 @@ namespace CloudStorageService.MediaFire
                 }else if (extraResumableData == null)
                 {
                     // large file support
-                    uploadTask = MediaFireResumbleUpload.UploadFileResumble(name, ExtractId(_id), stream, cancellationToken, progress, _service);
+                    uploadTask = MediaFireResumableUpload.UploadFileResumable(name, ExtractId(_id), stream, cancellationToken, progress, _service);
                 }
                 else
                 {
-                    uploadTask = MediaFireResumbleUpload.PerformUplodaFileInterrupteResumable(name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                    uploadTask = MediaFireResumableUpload.PerformUplodaFileInterrupteResumable(name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
                 }
                 uploadTask.ContinueWithTCS(tcs, fileInfo =>
                 {

@@ -6,9 +6,9 @@ using CloudStorageService;
 
 namespace CloudStorageService.MediaFire
 {
-    static internal class MediaFireResumbleUpload
+    static internal class MediaFireResumableUpload
     {
-        static public Task<FileInfo> UploadFileResumble(string uploadFileName, string folderId, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service, string updateId = null)
+        static public Task<FileInfo> UploadFileResumable(string uploadFileName, string folderId, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service, string updateId = null)
         {
             return Task<FileInfo>.Factory.StartNewTCS(uploadTcs =>
             {
@@ -33,7 +33,7 @@ namespace CloudStorageService.MediaFire
                                 url += "&quick_key=" + updateId;
                             }
 
-                            PerformUploadFileResumble(uploadTcs, url, uploadFileName, fileHash, resumableMessageContent.resumableUploadDetails, stream, cancellationToken, progress, service);
+                            PerformUploadFileResumable(uploadTcs, url, uploadFileName, fileHash, resumableMessageContent.resumableUploadDetails, stream, cancellationToken, progress, service);
                         }
                         else if (resumableMessageContent.existedFileId != null)
                         {
@@ -47,11 +47,11 @@ namespace CloudStorageService.MediaFire
             });
         }
 
-        static private void PerformUploadFileResumble(TaskCompletionSource<FileInfo> uploadTcs, string url, string uploadfileName, string hash,
+        static private void PerformUploadFileResumable(TaskCompletionSource<FileInfo> uploadTcs, string url, string uploadfileName, string hash,
             ResumableUploadDetails details, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
         {
             ResumableUploadContext context = new ResumableUploadContext(url, uploadfileName, hash, details.eachUnitSize, details.numberOfUnits, CombineBitmap(details.uploadBitmap.words));
-            StartUploadResumbleByUnit(context, stream, cancellationToken, progress, service).ContinueWithTCS(uploadTcs, (uploadedKey) =>
+            StartUploadResumableByUnit(context, stream, cancellationToken, progress, service).ContinueWithTCS(uploadTcs, (uploadedKey) =>
             {
                 MediaFireAPI.RetrievePollUploadResult(uploadedKey, service, cancellationToken).ContinueWithTCSTask(uploadTcs, task =>
                 {
@@ -92,7 +92,7 @@ namespace CloudStorageService.MediaFire
         {
             return Task<FileInfo>.Factory.StartNewTCS(tcs =>
                 {
-                    StartUploadResumbleByUnit(context, stream, cancellationToken, progressAction, service).ContinueWithTCS(tcs, uploadedKey =>
+                    StartUploadResumableByUnit(context, stream, cancellationToken, progressAction, service).ContinueWithTCS(tcs, uploadedKey =>
                     {
                         MediaFireAPI.RetrievePollUploadResult(uploadedKey, service, cancellationToken).ContinueWithTCSTask(tcs, task =>
                             {
@@ -129,7 +129,7 @@ namespace CloudStorageService.MediaFire
                 });
         }
 
-        static private Task<string> StartUploadResumbleByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken,
+        static private Task<string> StartUploadResumableByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken,
             Action<long> progressAction, MediaFireService service)
         {
             return Task<string>.Factory.StartNewTCS(tcs =>
@@ -139,14 +139,14 @@ namespace CloudStorageService.MediaFire
                     progressAction?.Invoke(context.FinishedTotalLength + progressValue);
                 };
 
-                StartUploadResumbleByUnitTCS(tcs, context, stream, cancellationToken, fileProgress, service);
+                StartUploadResumableByUnitTCS(tcs, context, stream, cancellationToken, fileProgress, service);
             });
         }
 
-        static private void StartUploadResumbleByUnitTCS(TaskCompletionSource<string> tcs, ResumableUploadContext context, Stream stream,
+        static private void StartUploadResumableByUnitTCS(TaskCompletionSource<string> tcs, ResumableUploadContext context, Stream stream,
             CancellationToken cancellationToken, Action<long> progressAction, MediaFireService service)
         {
-            MediaFireAPI.UploadResumbleByUnit(context, stream, cancellationToken, progressAction, service)
+            MediaFireAPI.UploadResumableByUnit(context, stream, cancellationToken, progressAction, service)
                 .ContinueWithTCSTask(tcs, task =>
                 {
                     if (task.Status == TaskStatus.Faulted || task.Status == TaskStatus.Canceled ||
@@ -168,7 +168,7 @@ namespace CloudStorageService.MediaFire
                     }
 
                     context.NextUnitId();
-                    StartUploadResumbleByUnitTCS(tcs, context, stream, cancellationToken, progressAction, service);
+                    StartUploadResumableByUnitTCS(tcs, context, stream, cancellationToken, progressAction, service);
                 });
         }
 
