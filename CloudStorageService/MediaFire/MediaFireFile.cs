@@ -210,7 +210,7 @@ namespace CloudStorageService.MediaFire
             }
             else
             {
-                updateTask = MediaFireResumableUpload.PerformUplodaFileInterrupteResumable(_name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                updateTask = MediaFireResumableUpload.PerformUploadFileInterruptedResumable(_name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
             }
             updateTask.ContinueWithTCS(tcs, (fileInfo) =>
             {

@@ -177,7 +177,7 @@ namespace CloudStorageService.MediaFire
                 }
                 else
                 {
-                    uploadTask = MediaFireResumableUpload.PerformUplodaFileInterrupteResumable(name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
+                    uploadTask = MediaFireResumableUpload.PerformUploadFileInterruptedResumable(name, (ResumableUploadContext)extraResumableData, stream, cancellationToken, progress, _service);
                 }
                 uploadTask.ContinueWithTCS(tcs, fileInfo =>
                 {

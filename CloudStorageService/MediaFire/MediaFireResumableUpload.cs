@@ -87,7 +87,7 @@ namespace CloudStorageService.MediaFire
             });
         }
 
-        static public Task<FileInfo> PerformUplodaFileInterrupteResumable(string uploadfileName, ResumableUploadContext context, Stream stream,
+        static public Task<FileInfo> PerformUploadFileInterruptedResumable(string uploadfileName, ResumableUploadContext context, Stream stream,
             CancellationToken cancellationToken, Action<long> progressAction, MediaFireService service)
         {
             return Task<FileInfo>.Factory.StartNewTCS(tcs =>
