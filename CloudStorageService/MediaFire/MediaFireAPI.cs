@@ -33,7 +33,7 @@ namespace CloudStorageService.MediaFire
         private static readonly DataContractJsonSerializer FolderSearchResponseMessageSerializer = new DataContractJsonSerializer(typeof(FolderSearchResponseMessage));
         private static readonly DataContractJsonSerializer FileListedResponseMessageSerializer = new DataContractJsonSerializer(typeof(FileListedResponseMessage));
         private static readonly DataContractJsonSerializer PreResumableUploadResponseMessageSerializer = new DataContractJsonSerializer(typeof(PreResumableUploadResponseMessage));
-        private static readonly DataContractJsonSerializer FileInstantMessageContentSerializer = new DataContractJsonSerializer(typeof(FileInstantMessage));
+        private static readonly DataContractJsonSerializer FileInstantMessageSerializer = new DataContractJsonSerializer(typeof(FileInstantMessage));
         private static readonly DataContractJsonSerializer ErrorResponseMessageSerializer = new DataContractJsonSerializer(typeof(ErrorResponseMessage));
         
         #endregion
@@ -314,7 +314,7 @@ namespace CloudStorageService.MediaFire
 
         public static Task<PreResumableUploadResponseMessageContent> PreuploadResumable(string fileName, string folderId, string fileHash, Stream stream, MediaFireService service)
         {
-            string reqURLString = CombinePreuploadResumbleURL(fileName, folderId, fileHash, stream.Length);
+            string reqURLString = CombinePreuploadResumableURL(fileName, folderId, fileHash, stream.Length);
 
             return service.HttpExecute<PreResumableUploadResponseMessageContent>(reqURLString, (tcs, req) =>
             {
@@ -323,7 +323,7 @@ namespace CloudStorageService.MediaFire
                 HttpWebRequestExtension.GetJsonResponse<PreResumableUploadResponseMessage>(req, PreResumableUploadResponseMessageSerializer)
                     .ContinueWithExceptionHandlerTCS(tcs, responseMessage =>
                     {
-                        tcs.SetResult(responseMessage.repuploadResponseContent);
+                        tcs.SetResult(responseMessage.responseContent);
                     }, HandleException);
             });
         }
@@ -335,7 +335,7 @@ namespace CloudStorageService.MediaFire
             {
                 req.Method = "POST";
 
-                HttpWebRequestExtension.GetJsonResponse<FileInstantMessage>(req, FileInstantMessageContentSerializer)
+                HttpWebRequestExtension.GetJsonResponse<FileInstantMessage>(req, FileInstantMessageSerializer)
                     .ContinueWithExceptionHandlerTCS(tcs, fileCheckMessage =>
                     {
                         var result = new FileInfo
@@ -365,7 +365,7 @@ namespace CloudStorageService.MediaFire
             return sb.ToString();
         }
 
-        public static Task<string> UploadResumbleByUnit(ResumbleUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
+        public static Task<string> UploadResumableByUnit(ResumableUploadContext context, Stream stream, CancellationToken cancellationToken, Action<long> progress, MediaFireService service)
         {
             return service.HttpExecute<string>(context.UploadURL, (tcs, req) =>
             {
@@ -377,7 +377,7 @@ namespace CloudStorageService.MediaFire
                 stream.Position = context.CurrentTotalLength;
                 long remainLength = stream.Length - stream.Position;
 
-                long currentLength = Math.Min(remainLength, context.ResumbleLength);
+                long currentLength = Math.Min(remainLength, context.ResumableLength);
                 var substream = new Substream(stream, currentLength);
 
                 req.Headers["x-unit-id"] = Convert.ToString(context.CurrentUnitId);
@@ -438,9 +438,9 @@ namespace CloudStorageService.MediaFire
                 QueryShareLinkDetails(fileId, service)
                     .ContinueWithTCS(tcs, links =>
                     {
-                        service.ExternalDownloaderExecute<VoidTaskResult>(links.directDownloadURLString, (downloadTcs, uploader) =>
+                        service.ExternalDownloaderExecute<VoidTaskResult>(links.directDownloadURLString, (downloadTcs, downloader) =>
                         {
-                            uploader.DownloadToStreamAsync(stream, cancellationToken, progress)
+                            downloader.DownloadToStreamAsync(stream, cancellationToken, progress)
                                 .CompleteWithTCS(downloadTcs);
                         })
                         .CompleteWithTCS(tcs);
@@ -499,7 +499,7 @@ namespace CloudStorageService.MediaFire
             var resultHashInBytes = ExternalManager.ExternalCryptographic.SHA256(stream);
             stream.SetPosition(0);
 
-            return ConvertToHashInString(resultHashInBytes).ToString();
+            return ConvertToHashInString(resultHashInBytes);
         }
 
         #endregion
@@ -671,7 +671,7 @@ namespace CloudStorageService.MediaFire
             return sb.ToString();
         }
 
-        static string CombinePreuploadResumbleURL(string fileName, string folderId, string fileHash, long fileLength)
+        static string CombinePreuploadResumableURL(string fileName, string folderId, string fileHash, long fileLength)
         {
             var sb = new StringBuilder();
 
