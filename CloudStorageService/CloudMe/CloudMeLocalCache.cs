@@ -34,7 +34,7 @@ namespace CloudStorageService.CloudMe
             return GetSyncDbAndTryGetSyncfolderAndUser(out syncDB, out isCopiedSyncDB, out localSyncRootPath, out userId);
         }
 
-        public static Task<string> GetCacheFilePath(CloudMeService oauth, CloudMeEntry cloudMeEntry)
+        public static Task<string> GetCacheFilePath(CloudMeService service, CloudMeEntry cloudMeEntry)
         {
             return Task<string>.Factory.StartNewTCS(tcs =>
             {
@@ -55,7 +55,7 @@ namespace CloudStorageService.CloudMe
                     }
                 }
 
-                CloudMeAPI.GetUserInfo(oauth).ContinueWithTCS(tcs, userStatus =>
+                CloudMeAPI.GetUserInfo(service).ContinueWithTCS(tcs, userStatus =>
                 {
                     if(userStatus.body.user.userId == null || userStatus.body.user.userId != userId)
                     {
