@@ -147,7 +147,7 @@ namespace CloudStorageService.CloudMe
                         }
                         if(_parentFolder == null && parentId != null)
                         {
-                            _parentFolder = new CloudMeFolder(parentId, (string)null, _service);
+                            _parentFolder = new CloudMeFolder(parentId, null, _service);
                         }
                         tcs.TrySetResult();
                         return;
