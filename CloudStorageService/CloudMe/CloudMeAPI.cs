@@ -29,8 +29,8 @@ namespace CloudStorageService.CloudMe
 		const string RenameFileSOAP = @"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/"" SOAP-ENV:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><SOAP-ENV:Body><renameDocument><folder id=""{0}"" /><document id=""{1}"" /><newName>{2}</newName></renameDocument></SOAP-ENV:Body></SOAP-ENV:Envelope>";
 		const string DeleteFolderSOAP = @"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/"" SOAP-ENV:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><SOAP-ENV:Body><deleteFolder><folder id=""{0}"" /><childFolder id=""{1}"" /></deleteFolder></SOAP-ENV:Body></SOAP-ENV:Envelope>";
 		const string DeleteFileSOAP = @"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/"" SOAP-ENV:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><SOAP-ENV:Body><deleteDocument><folder id=""{0}"" /><document id=""{1}"" /></deleteDocument></SOAP-ENV:Body></SOAP-ENV:Envelope>";
-		const string RestoreFileSOAP = @"<restoreDocument newName=""{0}"" />";
-		const string RestoreFolderSOAP = @"<restoreFolder  newName=""{0}"" />";
+		const string RestoreFileXml = @"<restoreDocument newName=""{0}"" />";
+		const string RestoreFolderXml = @"<restoreFolder  newName=""{0}"" />";
 
 		const string MoveFolderSOAP = @"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/"" SOAP-ENV:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><SOAP-ENV:Body><moveFolder><srcFolder id=""{0}"" /><srcChildFolder id=""{1}"" /><dstFolder id=""{2}"" /><name>{3}</name></moveFolder></SOAP-ENV:Body></SOAP-ENV:Envelope>";
 		const string MoveFileSOAP = @"<SOAP-ENV:Envelope xmlns:SOAP-ENV=""http://schemas.xmlsoap.org/soap/envelope/"" SOAP-ENV:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/""><SOAP-ENV:Body><moveDocument><srcFolder id=""{0}"" /><srcDocument id=""{1}"" /><dstFolder id=""{2}"" /><dstDocument>{3}</dstDocument></moveDocument></SOAP-ENV:Body></SOAP-ENV:Envelope>";
@@ -340,7 +340,7 @@ namespace CloudStorageService.CloudMe
 					req.ContentType = "application/xml; charset=utf-8";
 					req.Method = "POST";
 
-					var postContent = string.Format(RestoreFileSOAP, EscapeDataName(fileName));
+					var postContent = string.Format(RestoreFileXml, EscapeDataName(fileName));
 					req.SetStringBody(postContent).ContinueWithExceptionHandlerTCS(tcs, () =>
 					{
 						req.GetXMLResponse<UploadFileMeta>(UploadFileSerializer).ContinueWithExceptionHandlerTCS<File, UploadFileMeta>(tcs, file => tcs.SetResult(file), HandleException);
@@ -358,7 +358,7 @@ namespace CloudStorageService.CloudMe
 					req.ContentType = "application/xml; charset=utf-8";
 					req.Method = "POST";
 
-					var postContent = string.Format(RestoreFolderSOAP, EscapeDataName(folderName));
+					var postContent = string.Format(RestoreFolderXml, EscapeDataName(folderName));
 					req.SetStringBody(postContent).ContinueWithExceptionHandlerTCS(tcs, () =>
 					{
 						req.GetVoidResponse().CompleteWithExceptionHandlerTCS(tcs, HandleException);
