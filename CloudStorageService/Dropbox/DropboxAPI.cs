@@ -58,7 +58,7 @@ namespace CloudStorageService.Dropbox
         /*
          * FileMetaData
          */
-        private static readonly DataContractJsonSerializer MataDataSerializer = new DataContractJsonSerializer(typeof(MetaData));
+        private static readonly DataContractJsonSerializer MetaDataSerializer = new DataContractJsonSerializer(typeof(MetaData));
 
         public const string UploadURL = "https://content.dropboxapi.com/2";
         #endregion
@@ -275,7 +275,7 @@ namespace CloudStorageService.Dropbox
                 req.SetStringBody(reqBody)
                    .ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetJsonResponse<MetaData>(MataDataSerializer)
+                        req.GetJsonResponse<MetaData>(MetaDataSerializer)
                            .ContinueWithTCSTask(tcs, task =>
                             {
                                 CompleteDropboxTCSTask(task, tcs, () => Copy(srcFileId, dstFileId, oauth2).CompleteWithTCS(tcs));
@@ -295,7 +295,7 @@ namespace CloudStorageService.Dropbox
                 req.SetStringBody(reqBody, cancellationToken)
                    .ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetJsonResponse<MetaData>(MataDataSerializer, cancellationToken)
+                        req.GetJsonResponse<MetaData>(MetaDataSerializer, cancellationToken)
                            .ContinueWithTCSTask(tcs, task =>
                             {
                                 CompleteDropboxTCSTask(task, tcs, () => CreateFolder(folderPath, oauth2, cancellationToken).CompleteWithTCS(tcs), cancellationToken);
@@ -315,7 +315,7 @@ namespace CloudStorageService.Dropbox
                 req.SetStringBody(reqBody, cancellationToken)
                    .ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetJsonResponse<MetaData>(MataDataSerializer, cancellationToken)
+                        req.GetJsonResponse<MetaData>(MetaDataSerializer, cancellationToken)
                            .ContinueWithTCSTask(tcs, task =>
                             {
                                 CompleteDropboxTCSTask(task, tcs, () => Delete(fileId, oauth2, cancellationToken).CompleteWithTCS(tcs), cancellationToken);
@@ -355,7 +355,7 @@ namespace CloudStorageService.Dropbox
                 req.SetStringBody(reqBody)
                    .ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetJsonResponse<MetaData>(MataDataSerializer)
+                        req.GetJsonResponse<MetaData>(MetaDataSerializer)
                            .ContinueWithTCSTask(tcs, task =>
                             {
                                 CompleteDropboxTCSTask(task, tcs, () => Move(srcFileId, dstFileId, oauth2).CompleteWithTCS(tcs));
