@@ -109,22 +109,22 @@ namespace CloudStorageService.Dropbox
 
         public static bool DetectLocalCacheEnable()
         {
-            bool resut = false;
+            bool result = false;
 
             string dropboxInfoPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Dropbox\info.json");
             if (System.IO.File.Exists(dropboxInfoPath))
             {
-                resut = true;
+                result = true;
             }
             else
             {
                 dropboxInfoPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Dropbox\info.json");
                 if (System.IO.File.Exists(dropboxInfoPath))
                 {
-                    resut = true;
+                    result = true;
                 }
             }
-            return resut;
+            return result;
         }
     }
 }
