@@ -148,7 +148,7 @@ namespace CloudStorageService.Dropbox
 	}
 
 	[DataContract]
-	class Matche
+	class Match
 	{
 		[DataMember (Name = "metadata")]
 		public MatchData matchData;
@@ -158,7 +158,7 @@ namespace CloudStorageService.Dropbox
 	class SearchFolder
 	{
 		[DataMember (Name = "matches")]
-		public Matche[] matches;
+		public Match[] matches;
 
 		[DataMember (Name = "has_more")]
 		public bool has_more;

@@ -114,7 +114,7 @@ namespace CloudStorageService.Dropbox
             DropboxAPI.SearchFolder(_path ?? _id, searchName, cursor, _oauth, cancellationToken).ContinueWithTCS(tcs, folderList =>
             {
                 List<DropboxEntry> currentSearchEntries = new List<DropboxEntry>();
-                foreach (Matche match in folderList.matches)
+                foreach (Match match in folderList.matches)
                 {
                     currentSearchEntries.Add(CreateDropBoxEntry(match.matchData.metadata, null, _oauth));
                 }
