@@ -81,9 +81,8 @@ namespace CloudStorageService.Dropbox
         {
             return Task<CloudQuota>.Factory.StartNewTCS((tcs) =>
             {
-                DropboxAPI.SpaceUsage(this).ContinueWithTCS(tcs, (info) =>
+                DropboxAPI.SpaceUsage(this).ContinueWithTCS(tcs, (spaceUsage) =>
                 {
-                    SpaceUsage spaceUsage = info;
                     long used;
                     if (spaceUsage.allocation.tag == "team")
                     {
