@@ -239,11 +239,11 @@ namespace CloudStorageService.Box
             });
         }
 
-        public static Task<File> UpdateFile(string fileName, string fileId, string sha1, Stream stream, OAuth2Service oauth, CancellationToken cancellationToken)
+        public static Task<File> UpdateFile(string fileName, string fileId, string etag, Stream stream, OAuth2Service oauth, CancellationToken cancellationToken)
         {
             return oauth.HttpExecute<File>(UploadFilesURL + fileId + "/content", (tcs, req) =>
             {
-                req.Headers["If-Match"] = sha1;
+                req.Headers["If-Match"] = etag;
                 var filePart = new MultiPart.StreamPart("file", fileName, CloudMimeTypeMapping.GetMimeType(fileName), stream);
                 MultiPart.SetMultipart(req, new MultiPart.Part[] { filePart }, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                 {
@@ -255,11 +255,11 @@ namespace CloudStorageService.Box
             });
         }
 
-        public static Task<File> UpdateFile(string fileName, string fileId, string sha1, long length, Func<long, Stream, Task> streamAction, OAuth2Service oauth, CancellationToken cancellationToken)
+        public static Task<File> UpdateFile(string fileName, string fileId, string etag, long length, Func<long, Stream, Task> streamAction, OAuth2Service oauth, CancellationToken cancellationToken)
         {
             return oauth.HttpExecute<File>(UploadFilesURL + fileId + "/content", (tcs, req) =>
             {
-                req.Headers["If-Match"] = sha1;
+                req.Headers["If-Match"] = etag;
                 var filePart = new MultiPart.StreamActionPart("file", fileName, CloudMimeTypeMapping.GetMimeType(fileName), length, streamAction);
                 MultiPart.SetMultipart(req, new MultiPart.Part[] { filePart }, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                 {
@@ -271,11 +271,11 @@ namespace CloudStorageService.Box
             });
         }
 
-        public static Task<File> UpdateFileExternal(string fileName, string fileId, string sha1, Stream stream, CancellationToken cancellationToken, Action<long> progress, OAuth2Service oauth)
+        public static Task<File> UpdateFileExternal(string fileName, string fileId, string etag, Stream stream, CancellationToken cancellationToken, Action<long> progress, OAuth2Service oauth)
         {
             return oauth.ExternalUploaderExecute<File>(UploadFilesURL + fileId + "/content", (tcs, uploader) =>
             {
-                uploader.SetHeader("If-Match", sha1);
+                uploader.SetHeader("If-Match", etag);
                 var filePart = new ExternalFileStreamPart("file", fileName, CloudMimeTypeMapping.GetMimeType(fileName), stream);
                 uploader.SetMultipart(new ExternalContentPart[] { filePart }, cancellationToken, progress).ContinueWithExceptionHandlerTCS(tcs, () =>
                 {
@@ -296,11 +296,11 @@ namespace CloudStorageService.Box
             });
         }
 
-        public static Task DeleteFile(string fileId, string sha1, OAuth2Service oauth, CancellationToken cancellationToken = default(CancellationToken))
+        public static Task DeleteFile(string fileId, string etag, OAuth2Service oauth, CancellationToken cancellationToken = default(CancellationToken))
         {
             return oauth.HttpExecute<VoidTaskResult>(FilesURL + fileId, (tcs, req) =>
             {
-                req.Headers["If-Match"] = sha1;
+                req.Headers["If-Match"] = etag;
                 req.Method = "DELETE";
                 req.GetVoidResponse(cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });

@@ -71,7 +71,7 @@ namespace CloudStorageService.Box
         public SharedLink sharedLink;
  
         [DataMember(Name = "etag")]
-        public string sha1;
+        public string etag;
 
         [DataMember(Name = "created_at")]
         public string createAt;

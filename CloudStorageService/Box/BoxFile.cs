@@ -10,7 +10,7 @@ namespace CloudStorageService.Box
     internal class BoxFile : BoxEntry, ICloudFile,  ICloudFileReadWrite, ICloudFileDownloadUploadExternal, ICloudFileThumbnail
     {
         private long _fileSize;
-        private String _sha1;
+        private String _etag;
 
         public BoxFile(String id, String filename, BoxFolder parentFolder, BoxService service) : base(id, parentFolder, service)
         {
@@ -35,7 +35,7 @@ namespace CloudStorageService.Box
         {
             base.OnLoad(file);
             _fileSize = file.size;
-            _sha1 = file.sha1;
+            _etag = file.etag;
         }
 
         public Int64 FileSize
@@ -94,7 +94,7 @@ namespace CloudStorageService.Box
                     return;
                 }
 
-                BoxAPI.UpdateFile(_name, this._id, this._sha1, length, writeAction, _service, cancellationToken)
+                BoxAPI.UpdateFile(_name, this._id, this._etag, length, writeAction, _service, cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, (file) => 
                     {
                         // Update entry information
@@ -161,7 +161,7 @@ namespace CloudStorageService.Box
                     Load().ContinueWithTCS(tcs, () => Delete(cancellationToken).CompleteWithTCS(tcs));
                     return;
                 }
-                BoxAPI.DeleteFile(this._id, this._sha1, _service, cancellationToken).ContinueWithExceptionHandlerTCS(tcs,
+                BoxAPI.DeleteFile(this._id, this._etag, _service, cancellationToken).ContinueWithExceptionHandlerTCS(tcs,
                     () =>
                     {
                         _loaded = false;
@@ -216,7 +216,7 @@ namespace CloudStorageService.Box
                         return;
                     }
 
-                    BoxAPI.UpdateFileExternal(_name, this._id, this._sha1, stream, cancellationToken, progress, _service)
+                    BoxAPI.UpdateFileExternal(_name, this._id, this._etag, stream, cancellationToken, progress, _service)
                         .ContinueWithExceptionHandlerTCS(tcs, (file) =>
                         {
                             // Update entry information
