@@ -326,7 +326,7 @@ namespace CloudStorageService.Box
             });
         }
 
-        public static Task<File> RenameFoler(string folderId, string newFolderName, OAuth2Service oauth)
+        public static Task<File> RenameFolder(string folderId, string newFolderName, OAuth2Service oauth)
         {
             return oauth.HttpExecute<File>(FoldersURL + folderId, (tcs, req) =>
             {

@@ -169,7 +169,7 @@ namespace CloudStorageService.Box
         {
             return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
             {
-                BoxAPI.RenameFoler(_id, name, _service).ContinueWithTCS(tcs, (folder) =>
+                BoxAPI.RenameFolder(_id, name, _service).ContinueWithTCS(tcs, (folder) =>
                 {
                     tcs.TrySetResult(new BoxFolder(folder, _parentFolder, _service));
                 });
