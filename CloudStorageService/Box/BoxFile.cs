@@ -132,7 +132,7 @@ namespace CloudStorageService.Box
         public override Task<ICloudEntry> Move(ICloudFolder folder)
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
-                BoxAPI.MoveFile(this._id, ((ICloudEntry)folder).Id, _service).ContinueWithTCS(tcs,   (file) =>
+                BoxAPI.MoveFile(this._id, folder.Id, _service).ContinueWithTCS(tcs,   (file) =>
                 {
                     var parFolder = file.parent == null? null: new BoxFolder(file.parent.id, null, null, _service);
                     tcs.TrySetResult(new BoxFile(file, parFolder, _service));
@@ -144,7 +144,7 @@ namespace CloudStorageService.Box
         public override Task<ICloudEntry> Copy(ICloudFolder folder)
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
-                BoxAPI.CopyFile(_id, ((ICloudEntry)folder).Id, _service).ContinueWithTCS(tcs,(file) =>
+                BoxAPI.CopyFile(_id, folder.Id, _service).ContinueWithTCS(tcs,(file) =>
                 {
                     var parFolder = file.parent == null ? null : new BoxFolder(file.parent.id, null, null, _service);
                     tcs.TrySetResult(new BoxFile(file, parFolder, _service));

@@ -235,7 +235,7 @@ namespace CloudStorageService.Box
             {
                 if (stream.Length < 52428800L /* 50MB */)
                 {
-                    BoxAPI.UploadFile(name, _id, stream.Length, Utils.UploadAction(stream, cancellationToken, progress), (OAuth2.OAuth2Service)_service, cancellationToken).ContinueWithTCS(tcs, (file) =>
+                    BoxAPI.UploadFile(name, _id, stream.Length, Utils.UploadAction(stream, cancellationToken, progress), _service, cancellationToken).ContinueWithTCS(tcs, (file) =>
                     {
                         tcs.SetResult(new BoxFile(file, this, _service));
                     });
@@ -254,7 +254,7 @@ namespace CloudStorageService.Box
         {
             return Task<ICloudFile>.Factory.StartNewTCS((tcs) =>
             {
-                BoxAPI.UploadFile(name, _id, length, writeAction, (OAuth2.OAuth2Service)_service, cancellationToken).ContinueWithTCS(tcs, (file) =>
+                BoxAPI.UploadFile(name, _id, length, writeAction, _service, cancellationToken).ContinueWithTCS(tcs, (file) =>
                 {
                     tcs.SetResult(new BoxFile(file, this, _service));
                 });
