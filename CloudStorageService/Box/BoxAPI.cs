@@ -312,7 +312,7 @@ namespace CloudStorageService.Box
             {
                 req.Method = "POST";
                 req.ContentLength = 0;
-                ((Task)req.GetJsonResponse<File>(FileSerializer)).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
 
@@ -322,7 +322,7 @@ namespace CloudStorageService.Box
             {
                 req.Method = "POST";
                 req.ContentLength = 0;
-                ((Task)req.GetJsonResponse<File>(FileSerializer)).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+                req.GetJsonResponse<File>(FileSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
             });
         }
 
