@@ -191,9 +191,9 @@ namespace CloudStorageService.Box
         {
             return Task<ICloudEntry>.Factory.StartNewTCS((tcs) =>
             {
-                BoxAPI.CopyFolder(_id, folder.Id, _service).ContinueWithTCS(tcs, movedFolder =>
+                BoxAPI.CopyFolder(_id, folder.Id, _service).ContinueWithTCS(tcs, copiedFolder =>
                 {
-                    tcs.TrySetResult(new BoxFolder(movedFolder, folder as BoxFolder, _service));
+                    tcs.TrySetResult(new BoxFolder(copiedFolder, folder as BoxFolder, _service));
                 });
             });
         }
