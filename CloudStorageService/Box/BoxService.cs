@@ -147,7 +147,7 @@ namespace CloudStorageService.Box
 
         public string GetDomain(ICloudEntry cloudEntry)
         {
-            return new Uri("https://api.box.com/2.0/users/me").Host;
+            return new Uri(BoxAPI.UserURL).Host;
         }
 
         Task ICloudService.Login()
