@@ -188,7 +188,7 @@ namespace CloudStorageService.OneDrive {
                                 Utils.DelayExecute(3000, CancellationToken.None, () => CheckCopyState(tcs, url, oauth), null);
                                 break;
                             case HttpStatusCode.SeeOther:
-                                GetItemMeradata(tcs, res.Headers[HttpResponseHeader.Location], oauth);
+                                GetItemMetadata(tcs, res.Headers[HttpResponseHeader.Location], oauth);
                                 break;
                             default:
                                 tcs.TrySetException(new CloudUnknownException());
@@ -200,7 +200,7 @@ namespace CloudStorageService.OneDrive {
             });
         }
 
-        private static void GetItemMeradata(TaskCompletionSource<Item> tcs, string url, OAuth2Service oauth) {
+        private static void GetItemMetadata(TaskCompletionSource<Item> tcs, string url, OAuth2Service oauth) {
             oauth.HttpExecute<VoidTaskResult>(url, (tcs1, req) => {
                 req.GetJsonResponse<Item>(ItemSerializer).ContinueWithExceptionHandlerTCS(tcs, (item) => {
                     tcs.TrySetResult(item);
