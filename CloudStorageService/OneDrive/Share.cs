@@ -6,7 +6,7 @@ namespace CloudStorageService.OneDrive
     internal class Permissions
     {
         [DataMember(Name = "@odata.context")]
-        public string nextLink;
+        public string context;
         [DataMember(Name = "value")]
         public ShareLink[] value;
     }
