@@ -26,8 +26,8 @@ namespace ClassicQuaneMex
 
 		public string Label
 		{
-			get { return (string)this._progressLebel.Content; }
-			set { this._progressLebel.Content = value; }
+			get { return (string)this._progressLabel.Content; }
+			set { this._progressLabel.Content = value; }
 		}
 	}
 }
