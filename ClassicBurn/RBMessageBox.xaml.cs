@@ -12,7 +12,7 @@ namespace ClassicQuaneMex
     {
         public const int MB_YES = 0x01;
         public const int MB_NO = 0x00;
-        public const int MB_ALWALYS = 0x04;
+        public const int MB_ALWAYS = 0x04;
         public int Value;
 
         public RBMessageBox(String FileName, bool isDirectory, BitmapSource icon ,int count)
@@ -32,14 +32,14 @@ namespace ClassicQuaneMex
         private void button1_Click(object sender, RoutedEventArgs e)
         {
             Value = MB_YES;
-            Value |= (cbAlways.IsChecked.Value ? MB_ALWALYS : MB_NO);
+            Value |= (cbAlways.IsChecked.Value ? MB_ALWAYS : MB_NO);
             Close();
         }
 
         private void button2_Click(object sender, RoutedEventArgs e)
         {
             Value = MB_NO;
-            Value |= (cbAlways.IsChecked.Value ? MB_ALWALYS : MB_NO);
+            Value |= (cbAlways.IsChecked.Value ? MB_ALWAYS : MB_NO);
             Close();
         }
     }

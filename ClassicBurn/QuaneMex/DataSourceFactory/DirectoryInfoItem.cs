@@ -145,7 +145,7 @@ namespace QuaneMex.DataSourceFactory
             if (quiet || judgeQuiet || existing.FileFullName == item.FileFullName)
                 return true;
             int answer = judgeAnswer ?? AskReplace(existing, item is DirectoryInfoItem, judgeCount);
-            if ((answer & RBMessageBox.MB_ALWALYS) != 0)
+            if ((answer & RBMessageBox.MB_ALWAYS) != 0)
                 judgeAnswer = answer;
             if ((answer & RBMessageBox.MB_YES) == 0)
                 return true;
