@@ -1366,7 +1366,7 @@ namespace ClassicQuaneMex
 
                 if (!MediaCanBurn(CurrentSelectedDevice().MediaState, CurrentSelectedDevice().MediaType, CurrentSelectedDevice().FormatType))
                 {
-                    string path = fileListDataMgr.GetFileListXmlNameAsDirverPath(CurrentSelectedDevice().DeviceDriverPath);
+                    string path = fileListDataMgr.GetFileListXmlNameAsDriverPath(CurrentSelectedDevice().DeviceDriverPath);
                     if (System.IO.File.Exists(path))
                         System.IO.File.Delete(path);
 
@@ -1412,7 +1412,7 @@ namespace ClassicQuaneMex
                     {
                         if (_lastVolume != null && _lastVolume != CurrentSelectedDevice().DeviceDriverPath)
                         {
-                            string path = fileListDataMgr.GetFileListXmlNameAsDirverPath(CurrentSelectedDevice().DeviceDriverPath);
+                            string path = fileListDataMgr.GetFileListXmlNameAsDriverPath(CurrentSelectedDevice().DeviceDriverPath);
                             if (!System.IO.File.Exists(path))
                             {
                                 if (!FlagIsSet(CurrentSelectedDevice().MediaState, Device.MediaIsBlank))
@@ -3110,7 +3110,7 @@ namespace ClassicQuaneMex
             string deviceLetter = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath;
             _deviceListMgr.SaveFileListForEachDevice();
             FileListDataMgr fileListDataMgr = FileListDataMgr.GetFileListDataMgrInstance();
-            string filepath = fileListDataMgr.GetFileListXmlNameAsDirverPath(deviceLetter);
+            string filepath = fileListDataMgr.GetFileListXmlNameAsDriverPath(deviceLetter);
             int copyNumber = (int)BurnNumberSpinner.Value;
             _messageManager.SendNormalBurnCommand(deviceLetter, copyNumber, filepath);
             foreach (var item in _pickerCreatorList)

@@ -37,7 +37,7 @@ namespace ClassicBurn.Tests
 
             // the app's Windows paths hold backslashes, which XmlDocument.Load reads as a URI under Mono: load a copy
             string list = Path.Combine(source.Top, "list.xml");
-            File.Copy(mgr.GetFileListXmlNameAsDirverPath(drive), list);
+            File.Copy(mgr.GetFileListXmlNameAsDriverPath(drive), list);
             DirectoryInfoItem loaded = mgr.LoadFileListFromXML(list, SourceFolder.MaxName);
 
             Assert.Equal("Volume", loaded.DisplayFileName);
@@ -53,7 +53,7 @@ namespace ClassicBurn.Tests
             removals.FileSystemInfoItemList.Add(new FileInfoItem("track.cda", SourceFolder.MaxName) { FileFullName = @"\track.cda" });
             Assert.True(mgr.SaveFileListAsXmlDocForDevices(drive, removals, true, FileListDataMgr.OPERATION_REMOVE));
             string removeList = Path.Combine(source.Top, "remove.xml");
-            File.Copy(mgr.GetFileRemoveListXmlNameAsDirverPath(drive), removeList);
+            File.Copy(mgr.GetFileRemoveListXmlNameAsDriverPath(drive), removeList);
             DirectoryInfoItem removed = mgr.LoadFileListFromXML(removeList, SourceFolder.MaxName, FileListDataMgr.OPERATION_REMOVE);
             Assert.Equal(new[] { "track.cda" }, removed.FileSystemInfoItemList.Select(i => i.DisplayFileName));
         }

@@ -73,7 +73,7 @@ namespace QuaneMex.DataSourceFactory
 
             if (Operation == OPERATION_ADD)
             {
-                fileListXmlFullName = GetFileListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileListXmlNameAsDriverPath(deviceDriverPath);
                 if (fileListXmlFullName == null)
                 {
                     string xmlFile = deviceDriverPath + DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
@@ -82,7 +82,7 @@ namespace QuaneMex.DataSourceFactory
             }
             else if (Operation == OPERATION_REMOVE)
             {
-                fileListXmlFullName = GetFileRemoveListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileRemoveListXmlNameAsDriverPath(deviceDriverPath);
                 if (fileListXmlFullName == null)
                 {
                     string xmlFile = deviceDriverPath + DateTime.Now.ToString("yyyyMMddhhmmss") + "Remove.xml";
@@ -314,11 +314,11 @@ namespace QuaneMex.DataSourceFactory
 
             if (operation == FileListDataMgr.OPERATION_ADD)
             {
-                fileListXmlFullName = GetFileListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileListXmlNameAsDriverPath(deviceDriverPath);
             }
             else
             {
-                fileListXmlFullName = GetFileRemoveListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileRemoveListXmlNameAsDriverPath(deviceDriverPath);
             }
 
 
@@ -350,7 +350,7 @@ namespace QuaneMex.DataSourceFactory
         /// </summary>
         /// <param name="deviceDriverPath"></param>
         /// <returns></returns>
-        public string GetFileListXmlNameAsDirverPath(string deviceDriverPath)
+        public string GetFileListXmlNameAsDriverPath(string deviceDriverPath)
         {
             string fileListXmlFullName;
 
@@ -365,7 +365,7 @@ namespace QuaneMex.DataSourceFactory
             return null;
         }
 
-        public string GetFileRemoveListXmlNameAsDirverPath(string deviceDriverPath)
+        public string GetFileRemoveListXmlNameAsDriverPath(string deviceDriverPath)
         {
             string fileListXmlFullName;
 
