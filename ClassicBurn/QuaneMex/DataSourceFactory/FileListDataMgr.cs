@@ -171,7 +171,7 @@ namespace QuaneMex.DataSourceFactory
                 }
 
                 //FileList.xmlがだけ存在する時、新規に生成したパスをXMLの中に保存する
-                bool isEixst = false;
+                bool isExist = false;
                 XmlElement root = jobFile.DocumentElement;
                 if (root != null)
                 {
@@ -186,13 +186,13 @@ namespace QuaneMex.DataSourceFactory
                         {
                             //置き換える
                             jobFile.DocumentElement.ReplaceChild(newElement, driverPathNode);
-                            isEixst = true;
+                            isExist = true;
                             break;
                         }
                     }
                 }
 
-                if (!isEixst)
+                if (!isExist)
                 {
                     jobFile.DocumentElement.AppendChild(newElement);
                 }
