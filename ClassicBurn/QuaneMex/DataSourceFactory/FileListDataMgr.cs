@@ -45,7 +45,7 @@ namespace QuaneMex.DataSourceFactory
         public const string EXISTSCHECKED_NO = "No";
 
         static FileListDataMgr fileListDataMgrInstance;
-        bool mode2;
+        bool oneDriverMode;
         string currentVolume;
         Dictionary<string, string> _fileListxmlNamesDic;
         Dictionary<string, string> _fileRemoveListxmlNamesDic;
@@ -67,7 +67,7 @@ namespace QuaneMex.DataSourceFactory
 
 
 
-        public bool SaveFileListAsXmlDocForDevices(string deviceDriverPath, DirectoryInfoItem itemDir, bool mode2, string Operation)
+        public bool SaveFileListAsXmlDocForDevices(string deviceDriverPath, DirectoryInfoItem itemDir, bool oneDriverMode, string Operation)
         {
             string fileListXmlFullName = string.Empty;
 
@@ -92,7 +92,7 @@ namespace QuaneMex.DataSourceFactory
 
             if (itemDir != null)
             {
-                this.mode2 = mode2;
+                this.oneDriverMode = oneDriverMode;
                 this.currentVolume = deviceDriverPath;
                 if (itemDir.DisplayFileName.Length > 16)
                 {
@@ -249,7 +249,7 @@ namespace QuaneMex.DataSourceFactory
             }
 
             //混合モード
-            if (this.mode2)
+            if (this.oneDriverMode)
             {
                 return false;
             }
