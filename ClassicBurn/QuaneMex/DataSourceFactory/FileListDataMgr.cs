@@ -399,10 +399,10 @@ namespace QuaneMex.DataSourceFactory
                         XmlNode sourceNameNode = volumeElement.SelectSingleNode(FILELISTATTR_SOURCENAME);
                         XmlNode displayNameNode = volumeElement.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
 
-                        string sourceType = sourceNameNode.InnerText;
+                        string sourceName = sourceNameNode.InnerText;
                         string displayName = displayNameNode.InnerText;
 
-                        rootItemDir = new DirectoryInfoItem(sourceType, fileNameMaxLength);
+                        rootItemDir = new DirectoryInfoItem(sourceName, fileNameMaxLength);
                         rootItemDir.DisplayFileName = displayName;
 
                         rootItemDir.InvalidFileCountDifference = 0;
