@@ -451,16 +451,16 @@ namespace QuaneMex.DataSourceFactory
 
             XmlNodeList currentChildNodes = currentElement.ChildNodes;
             long invalidCount = 0;
-            foreach (XmlElement firstChildItem in currentChildNodes)
+            foreach (XmlElement childElement in currentChildNodes)
             {
-                if (firstChildItem.Name == FILELIST_FOLDERNODE || firstChildItem.Name == FILELIST_FILENODE)
+                if (childElement.Name == FILELIST_FOLDERNODE || childElement.Name == FILELIST_FILENODE)
                 {
-                    XmlNode sourceNameNode = firstChildItem.SelectSingleNode(FILELISTATTR_SOURCENAME);
-                    XmlNode displayNameNode = firstChildItem.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
+                    XmlNode sourceNameNode = childElement.SelectSingleNode(FILELISTATTR_SOURCENAME);
+                    XmlNode displayNameNode = childElement.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
 
                     string sourceName = this.ReplaceDrive(sourceNameNode.InnerText, drivePath);
                     string displayName = displayNameNode.InnerText;
-                    if (firstChildItem.Name == FILELIST_FOLDERNODE)
+                    if (childElement.Name == FILELIST_FOLDERNODE)
                     {
                         DirectoryInfoItem item = null;
                         if (operation == FileListDataMgr.OPERATION_ADD && Directory.Exists(sourceName))
@@ -477,7 +477,7 @@ namespace QuaneMex.DataSourceFactory
 
                         if (item != null)
                         {
-                            item.FileSystemInfoItemList = LoadFilesAndFoldersAsXmlElement(firstChildItem, item, operation, drivePath);
+                            item.FileSystemInfoItemList = LoadFilesAndFoldersAsXmlElement(childElement, item, operation, drivePath);
                             fileSystemInfoItemList.Add(item);
                             item.ParentDirectory = parent;
 
@@ -485,7 +485,7 @@ namespace QuaneMex.DataSourceFactory
                             invalidCount += item.InvalidNameFileCount;
                         }
                     }
-                    else if (firstChildItem.Name == FILELIST_FILENODE)
+                    else if (childElement.Name == FILELIST_FILENODE)
                     {
                         FileInfoItem item = null;
                         if (operation == FileListDataMgr.OPERATION_ADD && File.Exists(sourceName))
