@@ -26,7 +26,7 @@ namespace QuaneMexOptions
             string settingName = Util.REG_KEY_DRIVESETTING + drivePath;
             using (RegistryKey key = Util.baseRegistry.CreateSubKey(Util.REG_DDT_PATH))
             {
-                level2Radio.IsChecked = Util.GetFileNameMaxLength(drivePath) == Util.FILE_NAME_LENGTH_DISC_IS0LEVEL2_OR_OTHERS;
+                level2Radio.IsChecked = Util.GetFileNameMaxLength(drivePath) == Util.FILE_NAME_LENGTH_DISC_ISOLEVEL2_OR_OTHERS;
                 jolietRadio.IsChecked = level2Radio.IsChecked != true;
                 tempPathBox.Text = key.GetValue(Util.REG_KEY_TEMPPATH) as string;
                 if (ShowDialog() != true)

@@ -18,7 +18,7 @@ namespace QuaneMex.DataSourceFactory
 
         public static int FILE_NAME_LENGTH_DISC_DEFAULT = 106;
         public static int FILE_NAME_LENGTH_DISC_ISO_JOLIET_UDF = 106;
-        public static int FILE_NAME_LENGTH_DISC_IS0LEVEL2_OR_OTHERS = 212;
+        public static int FILE_NAME_LENGTH_DISC_ISOLEVEL2_OR_OTHERS = 212;
 
         public static RegistryKey baseRegistry = Registry.CurrentUser;
 
@@ -219,7 +219,7 @@ namespace QuaneMex.DataSourceFactory
                     }
                     else if (mode == 2)
                     {
-                        fileNameMaxLength = Util.FILE_NAME_LENGTH_DISC_IS0LEVEL2_OR_OTHERS;
+                        fileNameMaxLength = Util.FILE_NAME_LENGTH_DISC_ISOLEVEL2_OR_OTHERS;
                     }                
                 }
             }
