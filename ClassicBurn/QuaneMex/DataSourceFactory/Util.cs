@@ -88,15 +88,15 @@ namespace QuaneMex.DataSourceFactory
         /// Get Icon as URi
         /// </summary>
         /// <param name="strUri"> String of Uri</param>
-        /// <param name="changSize"> If change to image size 16*16</param>
+        /// <param name="changeSize"> If change to image size 16*16</param>
         /// <returns>Bitmap Source</returns>
-        public static BitmapImage GetBitmapImageAsUri(String strUri, bool changSize)
+        public static BitmapImage GetBitmapImageAsUri(String strUri, bool changeSize)
         {
             BitmapImage bi = new BitmapImage();
 
             bi.BeginInit();
             bi.CacheOption = BitmapCacheOption.OnLoad;
-            if (changSize)
+            if (changeSize)
             {
                 bi.DecodePixelWidth = 16;
                 bi.DecodePixelHeight = 16;
