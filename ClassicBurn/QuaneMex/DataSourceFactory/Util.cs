@@ -65,18 +65,18 @@ namespace QuaneMex.DataSourceFactory
 
 
 
-        public static string BitToStringFormat(double _bitCount)
+        public static string BytesToStringFormat(double byteCount)
         {
             string[] fileSizes = { "B", "KB" };
             int order = 0;
-            while (_bitCount >= 10000 && order + 1 < fileSizes.Length)
+            while (byteCount >= 10000 && order + 1 < fileSizes.Length)
             {
                 order++;
-                _bitCount = _bitCount / 1024;
+                byteCount = byteCount / 1024;
             }
             // <format-template>の文字列を組み合わせて返す
-            String result = string.Format("{0:#,###} {1}", _bitCount, fileSizes[order]);
-            if (_bitCount == 0)
+            String result = string.Format("{0:#,###} {1}", byteCount, fileSizes[order]);
+            if (byteCount == 0)
             {
                 result = "0" + result;
             }
