@@ -117,7 +117,7 @@ namespace QuaneMex.DataSourceFactory
             SHFILEINFO shInfo = new SHFILEINFO();
             BitmapSource iconSource = null;
 
-            if (Win32.SHGetFileInfo(fileFullName.ToString(), 0, out shInfo, (uint)Marshal.SizeOf(shInfo), Win32.SHGFI.SHGFI_ICON) != 0)
+            if (Win32.SHGetFileInfo(fileFullName, 0, out shInfo, (uint)Marshal.SizeOf(shInfo), Win32.SHGFI.SHGFI_ICON) != 0)
             {
                 if (shInfo.hIcon != IntPtr.Zero)
                 {
