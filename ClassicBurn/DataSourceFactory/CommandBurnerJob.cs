@@ -7,7 +7,7 @@ namespace ClassicQuaneMex.DataSourceFactory
         private string source;
         private int discType;
         private string password;
-        private string volumnlabel;
+        private string volumeLabel;
         private int burnNumber = 1;
 
         public string TYPE
@@ -52,10 +52,10 @@ namespace ClassicQuaneMex.DataSourceFactory
             get { return this.password; }
         }
 
-        public string VOLUMNLABLE
+        public string VOLUMELABEL
         {
-            set { this.volumnlabel = value; }
-            get { return this.volumnlabel; }
+            set { this.volumeLabel = value; }
+            get { return this.volumeLabel; }
         }
     }
 }

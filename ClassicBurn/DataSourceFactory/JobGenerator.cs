@@ -48,7 +48,7 @@ namespace ClassicQuaneMex.DataSourceFactory
                 sw.WriteLine("    <disctype>" + job.DISCTYPE + "</disctype>");
                 sw.WriteLine("    <burnnumber>" + job.BurnNumber + "</burnnumber>");
                 sw.WriteLine("    <password>" + SecurityElement.Escape(job.PASSWORD) + "</password>");
-                sw.WriteLine("    <volumnlabel>" + SecurityElement.Escape(job.VOLUMNLABLE) + "</volumnlabel>");
+                sw.WriteLine("    <volumnlabel>" + SecurityElement.Escape(job.VOLUMELABEL) + "</volumnlabel>");
                 sw.WriteLine("</MultipleBurnerJob>");
             }
             return filename;

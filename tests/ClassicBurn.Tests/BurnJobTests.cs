@@ -29,7 +29,7 @@ namespace ClassicBurn.Tests
         {
             string fileList = Path.Combine(top, "r&d <list>.xml");
             File.WriteAllText(fileList, "<FileList/>");
-            CommandBurnerJob job = new CommandBurnerJob { TYPE = "burn", SOURCE = fileList, BurnNumber = 2, VOLUMNLABLE = "R&D <1>" };
+            CommandBurnerJob job = new CommandBurnerJob { TYPE = "burn", SOURCE = fileList, BurnNumber = 2, VOLUMELABEL = "R&D <1>" };
 
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(File.ReadAllText(new JobGenerator().generateJob(job)));
