@@ -175,19 +175,19 @@ namespace ClassicQuaneMex
             return pathNames;
         }
 
-        private bool EncryptPasswardFile()
+        private bool EncryptPasswordFile()
         {
             var pwdWnd = new PwdNewBox();
             bool result = (bool)pwdWnd.ShowDialog();
             if (!result || pwdWnd.passwordBox.Password == string.Empty)
                 return false;
-            _passwardEncrypt = pwdWnd.passwordBox.Password;
+            _passwordEncrypt = pwdWnd.passwordBox.Password;
             string destPath = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH;
             if (!Directory.Exists(destPath))
                 Directory.CreateDirectory(destPath);
 
             File.SetAttributes(destPath, FileAttributes.Hidden);
-            StringBuilder pwd = new StringBuilder(_passwardEncrypt);
+            StringBuilder pwd = new StringBuilder(_passwordEncrypt);
             StringBuilder pwdFilePath = new StringBuilder(destPath + ROXIOECRYPT_LOCAL_PWD_FILE_NAME);
             result = FileEncryption.SaveEncryptPassword(pwd, pwdFilePath);
             if (result)
@@ -210,7 +210,7 @@ namespace ClassicQuaneMex
                     EncryptDriveFiles(item.FileSystemInfoItemList);
                 else if (item is QuaneMex.DataSourceFactory.FileInfoItem)
                 {
-                    bool ret = FileEncryption.EncryptDriveFile(new StringBuilder(item.FileFullName), new StringBuilder(item.FileFullName + ".tmp"), new StringBuilder(_passwardEncrypt));
+                    bool ret = FileEncryption.EncryptDriveFile(new StringBuilder(item.FileFullName), new StringBuilder(item.FileFullName + ".tmp"), new StringBuilder(_passwordEncrypt));
                     if (!ret)
                         _encryptRemainFileItems.Add(item);
                     if (!_isProgressBarClosed)
@@ -251,7 +251,7 @@ namespace ClassicQuaneMex
         List<FileSystemInfoItem> _encryptRemainFileItems = new List<FileSystemInfoItem>();
         private void EncryptDriveFile()
         {
-            if (!EncryptPasswardFile())
+            if (!EncryptPasswordFile())
                 return;
 
             DeviceInfoItem driver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex];
@@ -285,11 +285,11 @@ namespace ClassicQuaneMex
             DirectoryInfoItem files = fileListMgr.LoadFileListFromXML(path, FILE_NAME_LENGTH_USB_DEFAULT, "Add", driver.DeviceDriverPath);
             if (files != null)
             {
-                string passwardFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
-                StringBuilder passwardBuffer = new StringBuilder(100);
-                if (FileEncryption.LoadEncryptPassword(passwardBuffer, new StringBuilder(passwardFilePath)))
+                string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+                StringBuilder passwordBuffer = new StringBuilder(100);
+                if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
                 {
-                    var wnd = new DecryptFilesWnd(files, passwardBuffer.ToString());
+                    var wnd = new DecryptFilesWnd(files, passwordBuffer.ToString());
                     wnd.Owner = this;
                     wnd.ShowDialog();
                 }
@@ -303,11 +303,11 @@ namespace ClassicQuaneMex
             if (!result)
                 return;
             string password0 = pwdWnd.passwordBox.Password;
-            string passwardFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
-            StringBuilder passwardBuffer = new StringBuilder(100);
-            if (FileEncryption.LoadEncryptPassword(passwardBuffer, new StringBuilder(passwardFilePath)))
+            string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+            StringBuilder passwordBuffer = new StringBuilder(100);
+            if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
             {
-                if (password0 != passwardBuffer.ToString())
+                if (password0 != passwordBuffer.ToString())
                 {
                     MessageBox.Show(((string)Application.Current.FindResource("MB_INCORRECT_PASSWORD")), "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -326,7 +326,7 @@ namespace ClassicQuaneMex
         #region ui
         private static List<int> selectDrivers = new List<int>();
 
-        private string _passwardEncrypt;
+        private string _passwordEncrypt;
         private static string VALLETRA_DRIVER_INTERVAL_SYSMBOL = ":\\";
         private static string VALLETRA_LOCAL_FOLDER_PATH_NAME = "QuavoTor Secure Folder";
         private static string VALLETRA_LOCAL_FOLDER_PATH = "QuavoTor Secure Folder\\";
