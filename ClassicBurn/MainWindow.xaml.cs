@@ -302,12 +302,12 @@ namespace ClassicQuaneMex
             bool result = (bool)pwdWnd.ShowDialog();
             if (!result)
                 return;
-            string password0 = pwdWnd.passwordBox.Password;
+            string password = pwdWnd.passwordBox.Password;
             string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
             StringBuilder passwordBuffer = new StringBuilder(100);
             if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
             {
-                if (password0 != passwordBuffer.ToString())
+                if (password != passwordBuffer.ToString())
                 {
                     MessageBox.Show(((string)Application.Current.FindResource("MB_INCORRECT_PASSWORD")), "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
