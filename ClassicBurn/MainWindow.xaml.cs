@@ -111,7 +111,7 @@ namespace ClassicQuaneMex
         {
             if (CurrentSelectedDevice() == null)
                 return false;
-            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             bool result = File.Exists(path + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH);
             return result;
         }
@@ -128,7 +128,7 @@ namespace ClassicQuaneMex
             _unlockVisibilityBak = Unlock.Visibility;
             if (EditMode == EditModeType.Ecrypt)
             {
-                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL);
+                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL);
                 _files = pathNames.ToArray();
                 AddFiles();
                 Unlock.Visibility = Visibility.Collapsed;
@@ -182,7 +182,7 @@ namespace ClassicQuaneMex
             if (!result || pwdWnd.passwordBox.Password == string.Empty)
                 return false;
             _passwordEncrypt = pwdWnd.passwordBox.Password;
-            string destPath = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH;
+            string destPath = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH;
             if (!Directory.Exists(destPath))
                 Directory.CreateDirectory(destPath);
 
@@ -237,7 +237,7 @@ namespace ClassicQuaneMex
             foreach (var item in _encryptRemainFileItems)
                 driver.VolumeDirectory.FileSystemInfoItemList.Remove(item);
             _encryptRemainFileItems.Clear();
-            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
+            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
             FileListDataMgr fileListMgr = FileListDataMgr.GetFileListDataMgrInstance();
             fileListMgr.SaveFileListToXml(path, driver.VolumeDirectory, "Add");
 
@@ -280,12 +280,12 @@ namespace ClassicQuaneMex
         private void DecryptFiles()
         {
             DeviceInfoItem driver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex];
-            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
+            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
             FileListDataMgr fileListMgr = FileListDataMgr.GetFileListDataMgrInstance();
             DirectoryInfoItem files = fileListMgr.LoadFileListFromXML(path, FILE_NAME_LENGTH_USB_DEFAULT, "Add", driver.DeviceDriverPath);
             if (files != null)
             {
-                string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+                string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
                 StringBuilder passwordBuffer = new StringBuilder(100);
                 if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
                 {
@@ -303,7 +303,7 @@ namespace ClassicQuaneMex
             if (!result)
                 return;
             string password = pwdWnd.passwordBox.Password;
-            string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+            string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
             StringBuilder passwordBuffer = new StringBuilder(100);
             if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
             {
@@ -327,7 +327,7 @@ namespace ClassicQuaneMex
         private static List<int> selectDrivers = new List<int>();
 
         private string _passwordEncrypt;
-        private static string VALLETRA_DRIVER_INTERVAL_SYSMBOL = ":\\";
+        private static string VALLETRA_DRIVER_INTERVAL_SYMBOL = ":\\";
         private static string VALLETRA_LOCAL_FOLDER_PATH_NAME = "QuavoTor Secure Folder";
         private static string VALLETRA_LOCAL_FOLDER_PATH = "QuavoTor Secure Folder\\";
         private static string VALLETRA_LOCAL_DATA_FOLDER = "Data\\";
@@ -1221,7 +1221,7 @@ namespace ClassicQuaneMex
         {
             if (CurrentSelectedDevice() == null)
                 return false;
-            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
@@ -1235,7 +1235,7 @@ namespace ClassicQuaneMex
         {
             if (device == null)
                 return false;
-            string path = device.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = device.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
@@ -2426,7 +2426,7 @@ namespace ClassicQuaneMex
         private void Unlock_Click(object sender, RoutedEventArgs e)
         {
             DeviceInfoItem devItem = CurrentSelectedDevice();
-            string path = devItem.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = devItem.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path += VALLETRA_LOCAL_FOLDER_PATH;
