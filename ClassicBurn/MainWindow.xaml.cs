@@ -447,7 +447,7 @@ namespace ClassicQuaneMex
                 if (curDrvPath.ToString() == curSelectDriver)
                 {
                     burnBtnMustBeDisabled = false;
-                    UpdateBurnBtnStatue();
+                    UpdateBurnBtnStatus();
                 }
             }
             else if (msg == BRILERO_MSG_DISABLE_BURN_BUTTON)
@@ -455,7 +455,7 @@ namespace ClassicQuaneMex
                 if (_deviceListMgr == null || _deviceListMgr.DeviceInfoItems.Count == 0)
                 {
                     burnBtnMustBeDisabled = true;
-                    UpdateBurnBtnStatue();
+                    UpdateBurnBtnStatus();
                 }
                 else
                 {
@@ -465,7 +465,7 @@ namespace ClassicQuaneMex
                     if (curDrvPath.ToString() == curSelectDriver)
                     {
                         burnBtnMustBeDisabled = true;
-                        UpdateBurnBtnStatue();
+                        UpdateBurnBtnStatus();
                     }
                 }
             }
@@ -1556,7 +1556,7 @@ namespace ClassicQuaneMex
         {
             UpdateAddedFileSizePercentage();
             _tempVolumeItem.UpdateContainerSize();
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         private bool ISOMode()
@@ -1598,7 +1598,7 @@ namespace ClassicQuaneMex
             return true;
         }
 
-        private void UpdateControlsStatue()
+        private void UpdateControlsStatus()
         {
             if (CurrentSelectedDevice() != null && CurrentSelectedDevice().MediaCapacity > 0 && MediaCanBurn(CurrentSelectedDevice().MediaState, CurrentSelectedDevice().MediaType, CurrentSelectedDevice().FormatType))
             {
@@ -1606,12 +1606,12 @@ namespace ClassicQuaneMex
                 {
                     if (FindSelectDriver(CurrentSelectedDevice().DeviceDriverPath))
                     {
-                        UpdateBurnBtnStatue();
+                        UpdateBurnBtnStatus();
                         UpdateBurnButtonImage();
-                        UpdateDeleteBtnStatue();
-                        UpdateRemoveAllBtnStatue();
+                        UpdateDeleteBtnStatus();
+                        UpdateRemoveAllBtnStatus();
                         EnbaleEditCopyNumber();
-                        UpdateAddFileFolderCloudBtnStatue();
+                        UpdateAddFileFolderCloudBtnStatus();
                         optionsButton.IsEnabled = true;
                     }
                     else
@@ -1693,7 +1693,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateBurnBtnStatue()
+        private void UpdateBurnBtnStatus()
         {
             if (burnBtnMustBeDisabled == true)
             {
@@ -1747,7 +1747,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateDeleteBtnStatue()
+        private void UpdateDeleteBtnStatus()
         {
             bool foundRemoveableItem = FileBurnList.SelectedItems.Count > 0;
 
@@ -1793,7 +1793,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateAddFileFolderCloudBtnStatue()
+        private void UpdateAddFileFolderCloudBtnStatus()
         {
             bool canAdd = !ISOMode();
 
@@ -1811,7 +1811,7 @@ namespace ClassicQuaneMex
             cloudButton.IsEnabled = canAdd && EditMode != EditModeType.Ecrypt && !IsPMFDisableCloud();
         }
 
-        private void UpdateRemoveAllBtnStatue()
+        private void UpdateRemoveAllBtnStatus()
         {
             if ((FileBurnList.HasItems) && ExistRemovableFile(CurrentSelectedDirectory))
             {
@@ -1934,7 +1934,7 @@ namespace ClassicQuaneMex
                 }
             }
 
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         void FileBurnList_HandleRename(FileSystemInfoItem info)
@@ -2237,7 +2237,7 @@ namespace ClassicQuaneMex
 
         private void treeDriverSystem_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         private void InsertItemToList(IntPtr hRestore, AS_Archive_FindData fd, bool isDirectory, DirectoryInfoItem parent, string root)
@@ -3140,7 +3140,7 @@ namespace ClassicQuaneMex
             {
                 obj.IsEditable = (obj == _tempVolumeItem) ? VolumeNameCanEdit(CurrentSelectedDevice()) : CanRename(obj);
             }
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         #endregion VolumeDataTree
