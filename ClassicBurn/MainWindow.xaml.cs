@@ -1610,7 +1610,7 @@ namespace ClassicQuaneMex
                         UpdateBurnButtonImage();
                         UpdateDeleteBtnStatus();
                         UpdateRemoveAllBtnStatus();
-                        EnbaleEditCopyNumber();
+                        EnableEditCopyNumber();
                         UpdateAddFileFolderCloudBtnStatus();
                         optionsButton.IsEnabled = true;
                     }
@@ -2065,7 +2065,7 @@ namespace ClassicQuaneMex
                 Remove_Click(null, null);
         }
 
-        private void EnbaleEditCopyNumber()
+        private void EnableEditCopyNumber()
         {
             if (CurrentSelectedDevice().MediaBytesOriginalUsed > 0)
             {
