@@ -964,25 +964,25 @@ namespace ClassicQuaneMex
                 UpdateRemoveFileList();
             }
 
-            DirectoryInfoItem parenNode;
+            DirectoryInfoItem parentNode;
             if (fileInfoItem is DirectoryInfoItem)
             {
-                parenNode = (fileInfoItem as DirectoryInfoItem).ParentDirectory;
-                if (parenNode == null)
-                    parenNode = _tempVolumeItem;
-                parenNode.InvalidFileCountDifference -= (fileInfoItem as DirectoryInfoItem).InvalidNameFileCount;
+                parentNode = (fileInfoItem as DirectoryInfoItem).ParentDirectory;
+                if (parentNode == null)
+                    parentNode = _tempVolumeItem;
+                parentNode.InvalidFileCountDifference -= (fileInfoItem as DirectoryInfoItem).InvalidNameFileCount;
             }
             else
             {
-                parenNode = (fileInfoItem as FileInfoItem).ParentDirectory;
-                if (parenNode == null)
-                    parenNode = _tempVolumeItem;
-                parenNode.InvalidFileCountDifference -= (((fileInfoItem as FileInfoItem).IsInvalidName) ? 1 : 0);
+                parentNode = (fileInfoItem as FileInfoItem).ParentDirectory;
+                if (parentNode == null)
+                    parentNode = _tempVolumeItem;
+                parentNode.InvalidFileCountDifference -= (((fileInfoItem as FileInfoItem).IsInvalidName) ? 1 : 0);
             }
 
-            if (parenNode.InvalidFileCountDifference != 0)
-                UpUpdateInvalidFileCount(parenNode);
-            parenNode.FileSystemInfoItemList.Remove(fileInfoItem);
+            if (parentNode.InvalidFileCountDifference != 0)
+                UpUpdateInvalidFileCount(parentNode);
+            parentNode.FileSystemInfoItemList.Remove(fileInfoItem);
             _userFileListDirectory.FileSystemInfoItemList.Remove(fileInfoItem);
             UpdateCurrentFileList();
             UpdateUI();
@@ -1280,7 +1280,7 @@ namespace ClassicQuaneMex
             header.VerticalContentAlignment = VerticalAlignment.Top;
         }
 
-        private void AddSubItems(DirectoryInfoItem ParenetItem, DirectoryInfoItem SourceItem)
+        private void AddSubItems(DirectoryInfoItem ParentItem, DirectoryInfoItem SourceItem)
         {
             List<FileInfo> fileList = new List<FileInfo>();
             List<DirectoryInfo> directoryList = new List<DirectoryInfo>();
@@ -1296,9 +1296,9 @@ namespace ClassicQuaneMex
                 }
             }
 
-            ParenetItem.JudgeStart(SourceItem.ContainerFileCount + SourceItem.ContainerFolderCount, true);
-            ParenetItem.AddFiles(fileList, true, _removeFileListDirectory);
-            ParenetItem.AddFolders(directoryList, true, _removeFileListDirectory);
+            ParentItem.JudgeStart(SourceItem.ContainerFileCount + SourceItem.ContainerFolderCount, true);
+            ParentItem.AddFiles(fileList, true, _removeFileListDirectory);
+            ParentItem.AddFolders(directoryList, true, _removeFileListDirectory);
             UpdateRemoveFileList();
         }
 
