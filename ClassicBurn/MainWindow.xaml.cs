@@ -2337,9 +2337,9 @@ namespace ClassicQuaneMex
 
                                 if (parent.InvalidFileCountDifference != 0)
                                     UpUpdateInvalidFileCount(parent);
-                                FileSystemInfoItem itemRemoveon = new FileSystemInfoItem();
-                                itemRemoveon.ReInitialize(itemToRemove);
-                                removeItems.Add(itemRemoveon);
+                                FileSystemInfoItem itemToRemoveCopy = new FileSystemInfoItem();
+                                itemToRemoveCopy.ReInitialize(itemToRemove);
+                                removeItems.Add(itemToRemoveCopy);
                                 break;
                             }
                         }
