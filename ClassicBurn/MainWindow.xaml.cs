@@ -3016,7 +3016,7 @@ namespace ClassicQuaneMex
             }
         }
 
-        private void FileBurnList_ContextMenu_Opened_1(object sender, RoutedEventArgs e)
+        private void FileBurnList_ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             // Determine the right operation tools for list context tools.
             if (FileBurnList.SelectedItem == null)
