@@ -694,11 +694,11 @@ namespace ClassicQuaneMex
                 {
                     if (dev.MediaBytesUsed < dev.MediaCapacity)
                     {
-                        indicateMax = (ulong)(dev.MediaCapacity);
+                        indicateMax = dev.MediaCapacity;
                     }
                     else
                     {
-                        indicateMax = (ulong)(dev.MediaBytesUsed);
+                        indicateMax = dev.MediaBytesUsed;
                     }
                 }
             }
@@ -731,16 +731,16 @@ namespace ClassicQuaneMex
                     if ((device.MediaBytesOriginalFree == 0) && (!MediaCanBurn(device.MediaState, device.MediaType, device.FormatType)))
                     {
                         device.MediaBytesUsed = device.MediaCapacity;
-                        device.AddedPercentage = (double)100.000;
-                        device.OriginalPercentage = (double)1.000;
-                        device.ExceedPercentage = (double)1.000;
+                        device.AddedPercentage = 100.000;
+                        device.OriginalPercentage = 1.000;
+                        device.ExceedPercentage = 1.000;
                     }
                     else if (device.MediaCapacity < device.MediaBytesUsed)
                     {
                         device.MediaBytesFree = 0;
                         device.OriginalPercentage = (device.DiscVolumeSize / (double)device.MediaBytesUsed);
 
-                        device.AddedPercentage = (double)100.000;
+                        device.AddedPercentage = 100.000;
                         device.ExceedPercentage = (double)device.MediaCapacity / (double)device.MediaBytesUsed;
                     }
                     else
@@ -749,14 +749,14 @@ namespace ClassicQuaneMex
                         device.OriginalPercentage = device.MediaBytesUsed > 0 ? (device.DiscVolumeSize / (double)device.MediaBytesUsed) : 0;
 
                         device.AddedPercentage = ((double)device.MediaBytesUsed) * 100 / device.MediaCapacity;
-                        device.ExceedPercentage = (double)1.000;
+                        device.ExceedPercentage = 1.000;
                     }
                 }
                 else
                 {
                     device.AddedPercentage = _tempVolumeItem.GetTotalSize() * 100 / 4724464026L;
                     device.OriginalPercentage = 0;
-                    device.ExceedPercentage = (double)1.000;
+                    device.ExceedPercentage = 1.000;
                 }
             }
 
@@ -1801,7 +1801,7 @@ namespace ClassicQuaneMex
             {
                 CurrentSelectedDevice().MediaBytesFree = 0;
                 CurrentSelectedDevice().MediaBytesUsed = CurrentSelectedDevice().MediaCapacity;
-                CurrentSelectedDevice().AddedPercentage = (double)100.000;
+                CurrentSelectedDevice().AddedPercentage = 100.000;
             }
 
             bool canAddToDirectory = canAdd && !CurrentSelectedDirectory.IsEncryptedFile && !(EditMode == EditModeType.Ecrypt);
@@ -2822,7 +2822,7 @@ namespace ClassicQuaneMex
                     ++QuaneMex.DataSourceFactory.DirectoryInfoItem.CurrentFileCount;
                 }
                 else
-                    totalSize += (float)this.GetFolderTotalSize(item);
+                    totalSize += this.GetFolderTotalSize(item);
             }
             bool result = false;
 
