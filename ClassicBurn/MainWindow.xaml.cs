@@ -2465,7 +2465,7 @@ namespace ClassicQuaneMex
                 bool isMaster = nValue != 0 ? true : false;
                 ret = VerifyMasterPassword(restoreHandle);
 
-                if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                 {
                     if (tryPassword && !needPassword && !isMaster)
                     {
@@ -2482,7 +2482,7 @@ namespace ClassicQuaneMex
                             ret = IsGroupPermit(restoreHandle);
                         }
 
-                        if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                        if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                         {
                             RBPWBox wnd = new RBPWBox();
                             bool result = (bool)wnd.ShowDialog();
@@ -2495,7 +2495,7 @@ namespace ClassicQuaneMex
                                     {
                                         ret = AS_Archive.AS_Archive_SetupRestore(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, Marshal.StringToHGlobalAnsi(password));
                                     }
-                                    if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                                    if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                                     {
                                         if (needPassword)
                                         {
@@ -2517,15 +2517,15 @@ namespace ClassicQuaneMex
                             }
                             else
                             {
-                                ret = (int)RESTORE_PASSWORD_RESULT_CANCEL;
+                                ret = RESTORE_PASSWORD_RESULT_CANCEL;
                             }
                         }
                     }
                 }
 
-                if (ret != (int)RESTORE_PASSWORD_RESULT_INIT && ret != (int)RESTORE_PASSWORD_RESULT_CANCEL)
+                if (ret != RESTORE_PASSWORD_RESULT_INIT && ret != RESTORE_PASSWORD_RESULT_CANCEL)
                 {
-                    if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                    if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                     {
                         if (tryPassword && !needPassword)
                             MessageBox.Show(((string)Application.Current.FindResource("MB_INCORRECT_GROUPID")), "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2594,7 +2594,7 @@ namespace ClassicQuaneMex
 
         private int IsGroupPermit(IntPtr pHandleRestore)
         {
-            int permitResult = (int)RESTORE_PASSWORD_RESULT_ERROR;
+            int permitResult = RESTORE_PASSWORD_RESULT_ERROR;
             for (int i = 0; i < GROUP_COUNT; i++)
             {
                 if (GetPMFGorupReadPermission(i))
@@ -2603,7 +2603,7 @@ namespace ClassicQuaneMex
                     if (GetPMFGorupID(i, groupID))
                     {
                         permitResult = ComparePassword(pHandleRestore, groupID.ToString());
-                        if (permitResult == (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                        if (permitResult == RESTORE_PASSWORD_RESULT_SUCCESS)
                         {
                             return permitResult;
                         }
@@ -2619,7 +2619,7 @@ namespace ClassicQuaneMex
             {
                 return AS_Archive.AS_Archive_SetupRestore(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_VERIFY_PASSWORD, Marshal.StringToHGlobalAnsi(password));
             }
-            return (int)RESTORE_PASSWORD_RESULT_ERROR;
+            return RESTORE_PASSWORD_RESULT_ERROR;
         }
 
         private void CloseHandleForASEngineRestore(IntPtr pHandleEngine, IntPtr pHandleRestore)
