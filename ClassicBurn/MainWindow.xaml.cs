@@ -2700,7 +2700,7 @@ namespace ClassicQuaneMex
         {
             string output = null;
             PickerOpenFlags flags = PickerOpenFlags.Download | PickerOpenFlags.RadioEnable;
-            int processIndex = Convert.ToInt32("0");
+            int processIndex = 0;
             int provider_id;
             string initialfile = "QuavoTor SafeMedia";
             var recentFiles = new CloudStoragePicker.DownloadList();
