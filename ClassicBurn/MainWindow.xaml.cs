@@ -112,8 +112,7 @@ namespace ClassicQuaneMex
             if (CurrentSelectedDevice() == null)
                 return false;
             string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
-            bool result = File.Exists(path + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH);
-            return result;
+            return File.Exists(path + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH);
         }
 
         private Visibility _unlockVisibilityBak;
@@ -1227,8 +1226,7 @@ namespace ClassicQuaneMex
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
             }
 
-            bool result = File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
-            return result;
+            return File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
         }
 
         private bool isNeedDecrypt(DeviceInfoItem device)
@@ -1241,8 +1239,7 @@ namespace ClassicQuaneMex
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
             }
 
-            bool result = File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
-            return result;
+            return File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
         }
 
         public static Visual GetDescendantByType(Visual element, Type type)
