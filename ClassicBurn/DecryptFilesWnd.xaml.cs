@@ -32,7 +32,7 @@ namespace ClassicQuaneMex
         private DirectoryInfoItem _userFileListDirectory;
         private DirectoryInfoItem _currentSelectedDirectory;
 
-        private ProgressWindow _encryptProgressBar;
+        private ProgressWindow _decryptProgressBar;
         private Dispatcher _progressBarDispatcher;
         private string _selectDecryptPath;
         private bool _isProgressBarClosed = false;
@@ -332,7 +332,7 @@ namespace ClassicQuaneMex
 
                 _progressBarDispatcher.BeginInvoke((Action)delegate()
                 {
-                    this._encryptProgressBar.Progress += 1;
+                    this._decryptProgressBar.Progress += 1;
                 });
 
                 if (System.IO.File.Exists(dstPath))
@@ -380,8 +380,8 @@ namespace ClassicQuaneMex
                     selectItem.Add(file);
                 }
 
-                this._encryptProgressBar = new ProgressWindow(0, fileList.Count);
-                this._progressBarDispatcher = _encryptProgressBar.Dispatcher;
+                this._decryptProgressBar = new ProgressWindow(0, fileList.Count);
+                this._progressBarDispatcher = _decryptProgressBar.Dispatcher;
 
                 Thread DecryptThread = new Thread(() =>
                     {
@@ -394,26 +394,26 @@ namespace ClassicQuaneMex
                         {
                             _progressBarDispatcher.BeginInvoke((Action)delegate()
                             {
-                                this._encryptProgressBar.Close();
+                                this._decryptProgressBar.Close();
                             });
                         }
                     }
                 );
 
-                this._encryptProgressBar.Cancel += new EventHandler((s, args) =>
+                this._decryptProgressBar.Cancel += new EventHandler((s, args) =>
                     {
                         _isProgressBarClosed = true;
                     }
                 );
 
-                this._encryptProgressBar.Load += new EventHandler((s, args) =>
+                this._decryptProgressBar.Load += new EventHandler((s, args) =>
                 {
                     DecryptThread.Start();
                 }
                 );
 
-                _encryptProgressBar.Owner = this;
-                _encryptProgressBar.ShowDialog();
+                _decryptProgressBar.Owner = this;
+                _decryptProgressBar.ShowDialog();
 
                 DecryptThread.Join();
             }
