@@ -357,8 +357,8 @@ namespace ClassicQuaneMex
         private void CopyTo_Click(object sender, RoutedEventArgs e)
         {
 
-            System.Windows.Forms.FolderBrowserDialog openfile = new System.Windows.Forms.FolderBrowserDialog();
-            if (openfile.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            System.Windows.Forms.FolderBrowserDialog folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 if (EncryptFilesList.SelectedItems.Count < 1)
                     return;
@@ -370,7 +370,7 @@ namespace ClassicQuaneMex
                 }
 
                 _isProgressBarClosed = false;
-                _selectDecryptPath = openfile.SelectedPath;
+                _selectDecryptPath = folderDialog.SelectedPath;
                 FileSystemInfoItem firstFile = (this.EncryptFilesList.SelectedItems[0]) as FileSystemInfoItem;
                 int nPreFolderSize = firstFile.FileFullName.Length - firstFile.DisplayFileName.Length;
 
