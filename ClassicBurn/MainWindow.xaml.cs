@@ -2093,7 +2093,7 @@ namespace ClassicQuaneMex
             SortFileList("FileType");
         }
 
-        private void DataModifiedHeader_MouseClick(object sender, RoutedEventArgs e)
+        private void DateModifiedHeader_MouseClick(object sender, RoutedEventArgs e)
         {
             SortFileList("LastWriteTime");
         }
