@@ -111,9 +111,8 @@ namespace ClassicQuaneMex
         {
             if (CurrentSelectedDevice() == null)
                 return false;
-            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
-            bool result = File.Exists(path + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH);
-            return result;
+            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
+            return File.Exists(path + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH);
         }
 
         private Visibility _unlockVisibilityBak;
@@ -128,7 +127,7 @@ namespace ClassicQuaneMex
             _unlockVisibilityBak = Unlock.Visibility;
             if (EditMode == EditModeType.Ecrypt)
             {
-                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL);
+                var pathNames = EnumDriveFiles(_deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL);
                 _files = pathNames.ToArray();
                 AddFiles();
                 Unlock.Visibility = Visibility.Collapsed;
@@ -175,19 +174,19 @@ namespace ClassicQuaneMex
             return pathNames;
         }
 
-        private bool EncryptPasswardFile()
+        private bool EncryptPasswordFile()
         {
             var pwdWnd = new PwdNewBox();
             bool result = (bool)pwdWnd.ShowDialog();
             if (!result || pwdWnd.passwordBox.Password == string.Empty)
                 return false;
-            _passwardEncrypt = pwdWnd.passwordBox.Password;
-            string destPath = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH;
+            _passwordEncrypt = pwdWnd.passwordBox.Password;
+            string destPath = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH;
             if (!Directory.Exists(destPath))
                 Directory.CreateDirectory(destPath);
 
             File.SetAttributes(destPath, FileAttributes.Hidden);
-            StringBuilder pwd = new StringBuilder(_passwardEncrypt);
+            StringBuilder pwd = new StringBuilder(_passwordEncrypt);
             StringBuilder pwdFilePath = new StringBuilder(destPath + ROXIOECRYPT_LOCAL_PWD_FILE_NAME);
             result = FileEncryption.SaveEncryptPassword(pwd, pwdFilePath);
             if (result)
@@ -210,7 +209,7 @@ namespace ClassicQuaneMex
                     EncryptDriveFiles(item.FileSystemInfoItemList);
                 else if (item is QuaneMex.DataSourceFactory.FileInfoItem)
                 {
-                    bool ret = FileEncryption.EncryptDriveFile(new StringBuilder(item.FileFullName), new StringBuilder(item.FileFullName + ".tmp"), new StringBuilder(_passwardEncrypt));
+                    bool ret = FileEncryption.EncryptDriveFile(new StringBuilder(item.FileFullName), new StringBuilder(item.FileFullName + ".tmp"), new StringBuilder(_passwordEncrypt));
                     if (!ret)
                         _encryptRemainFileItems.Add(item);
                     if (!_isProgressBarClosed)
@@ -237,7 +236,7 @@ namespace ClassicQuaneMex
             foreach (var item in _encryptRemainFileItems)
                 driver.VolumeDirectory.FileSystemInfoItemList.Remove(item);
             _encryptRemainFileItems.Clear();
-            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
+            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
             FileListDataMgr fileListMgr = FileListDataMgr.GetFileListDataMgrInstance();
             fileListMgr.SaveFileListToXml(path, driver.VolumeDirectory, "Add");
 
@@ -251,7 +250,7 @@ namespace ClassicQuaneMex
         List<FileSystemInfoItem> _encryptRemainFileItems = new List<FileSystemInfoItem>();
         private void EncryptDriveFile()
         {
-            if (!EncryptPasswardFile())
+            if (!EncryptPasswordFile())
                 return;
 
             DeviceInfoItem driver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex];
@@ -280,16 +279,16 @@ namespace ClassicQuaneMex
         private void DecryptFiles()
         {
             DeviceInfoItem driver = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex];
-            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
+            string path = driver.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_ECRYPTED_FILES_PATH;
             FileListDataMgr fileListMgr = FileListDataMgr.GetFileListDataMgrInstance();
             DirectoryInfoItem files = fileListMgr.LoadFileListFromXML(path, FILE_NAME_LENGTH_USB_DEFAULT, "Add", driver.DeviceDriverPath);
             if (files != null)
             {
-                string passwardFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
-                StringBuilder passwardBuffer = new StringBuilder(100);
-                if (FileEncryption.LoadEncryptPassword(passwardBuffer, new StringBuilder(passwardFilePath)))
+                string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+                StringBuilder passwordBuffer = new StringBuilder(100);
+                if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
                 {
-                    var wnd = new DecryptFilesWnd(files, passwardBuffer.ToString());
+                    var wnd = new DecryptFilesWnd(files, passwordBuffer.ToString());
                     wnd.Owner = this;
                     wnd.ShowDialog();
                 }
@@ -302,12 +301,12 @@ namespace ClassicQuaneMex
             bool result = (bool)pwdWnd.ShowDialog();
             if (!result)
                 return;
-            string password0 = pwdWnd.passwordBox.Password;
-            string passwardFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
-            StringBuilder passwardBuffer = new StringBuilder(100);
-            if (FileEncryption.LoadEncryptPassword(passwardBuffer, new StringBuilder(passwardFilePath)))
+            string password = pwdWnd.passwordBox.Password;
+            string passwordFilePath = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL + ROXIOECRYPT_LOCAL_PATH + ROXIOECRYPT_LOCAL_PWD_FILE_NAME;
+            StringBuilder passwordBuffer = new StringBuilder(100);
+            if (FileEncryption.LoadEncryptPassword(passwordBuffer, new StringBuilder(passwordFilePath)))
             {
-                if (password0 != passwardBuffer.ToString())
+                if (password != passwordBuffer.ToString())
                 {
                     MessageBox.Show(((string)Application.Current.FindResource("MB_INCORRECT_PASSWORD")), "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
@@ -326,8 +325,8 @@ namespace ClassicQuaneMex
         #region ui
         private static List<int> selectDrivers = new List<int>();
 
-        private string _passwardEncrypt;
-        private static string VALLETRA_DRIVER_INTERVAL_SYSMBOL = ":\\";
+        private string _passwordEncrypt;
+        private static string VALLETRA_DRIVER_INTERVAL_SYMBOL = ":\\";
         private static string VALLETRA_LOCAL_FOLDER_PATH_NAME = "QuavoTor Secure Folder";
         private static string VALLETRA_LOCAL_FOLDER_PATH = "QuavoTor Secure Folder\\";
         private static string VALLETRA_LOCAL_DATA_FOLDER = "Data\\";
@@ -447,7 +446,7 @@ namespace ClassicQuaneMex
                 if (curDrvPath.ToString() == curSelectDriver)
                 {
                     burnBtnMustBeDisabled = false;
-                    UpdateBurnBtnStatue();
+                    UpdateBurnBtnStatus();
                 }
             }
             else if (msg == BRILERO_MSG_DISABLE_BURN_BUTTON)
@@ -455,7 +454,7 @@ namespace ClassicQuaneMex
                 if (_deviceListMgr == null || _deviceListMgr.DeviceInfoItems.Count == 0)
                 {
                     burnBtnMustBeDisabled = true;
-                    UpdateBurnBtnStatue();
+                    UpdateBurnBtnStatus();
                 }
                 else
                 {
@@ -465,7 +464,7 @@ namespace ClassicQuaneMex
                     if (curDrvPath.ToString() == curSelectDriver)
                     {
                         burnBtnMustBeDisabled = true;
-                        UpdateBurnBtnStatue();
+                        UpdateBurnBtnStatus();
                     }
                 }
             }
@@ -694,11 +693,11 @@ namespace ClassicQuaneMex
                 {
                     if (dev.MediaBytesUsed < dev.MediaCapacity)
                     {
-                        indicateMax = (ulong)(dev.MediaCapacity);
+                        indicateMax = dev.MediaCapacity;
                     }
                     else
                     {
-                        indicateMax = (ulong)(dev.MediaBytesUsed);
+                        indicateMax = dev.MediaBytesUsed;
                     }
                 }
             }
@@ -731,16 +730,16 @@ namespace ClassicQuaneMex
                     if ((device.MediaBytesOriginalFree == 0) && (!MediaCanBurn(device.MediaState, device.MediaType, device.FormatType)))
                     {
                         device.MediaBytesUsed = device.MediaCapacity;
-                        device.AddedPercentage = (double)100.000;
-                        device.OriginalPercentage = (double)1.000;
-                        device.ExceedPercentage = (double)1.000;
+                        device.AddedPercentage = 100.000;
+                        device.OriginalPercentage = 1.000;
+                        device.ExceedPercentage = 1.000;
                     }
                     else if (device.MediaCapacity < device.MediaBytesUsed)
                     {
                         device.MediaBytesFree = 0;
                         device.OriginalPercentage = (device.DiscVolumeSize / (double)device.MediaBytesUsed);
 
-                        device.AddedPercentage = (double)100.000;
+                        device.AddedPercentage = 100.000;
                         device.ExceedPercentage = (double)device.MediaCapacity / (double)device.MediaBytesUsed;
                     }
                     else
@@ -749,14 +748,14 @@ namespace ClassicQuaneMex
                         device.OriginalPercentage = device.MediaBytesUsed > 0 ? (device.DiscVolumeSize / (double)device.MediaBytesUsed) : 0;
 
                         device.AddedPercentage = ((double)device.MediaBytesUsed) * 100 / device.MediaCapacity;
-                        device.ExceedPercentage = (double)1.000;
+                        device.ExceedPercentage = 1.000;
                     }
                 }
                 else
                 {
                     device.AddedPercentage = _tempVolumeItem.GetTotalSize() * 100 / 4724464026L;
                     device.OriginalPercentage = 0;
-                    device.ExceedPercentage = (double)1.000;
+                    device.ExceedPercentage = 1.000;
                 }
             }
 
@@ -964,25 +963,25 @@ namespace ClassicQuaneMex
                 UpdateRemoveFileList();
             }
 
-            DirectoryInfoItem parenNode;
+            DirectoryInfoItem parentNode;
             if (fileInfoItem is DirectoryInfoItem)
             {
-                parenNode = (fileInfoItem as DirectoryInfoItem).ParentDirectory;
-                if (parenNode == null)
-                    parenNode = _tempVolumeItem;
-                parenNode.InvalidFileCountDifference -= (fileInfoItem as DirectoryInfoItem).InvalidNameFileCount;
+                parentNode = (fileInfoItem as DirectoryInfoItem).ParentDirectory;
+                if (parentNode == null)
+                    parentNode = _tempVolumeItem;
+                parentNode.InvalidFileCountDifference -= (fileInfoItem as DirectoryInfoItem).InvalidNameFileCount;
             }
             else
             {
-                parenNode = (fileInfoItem as FileInfoItem).ParentDirectory;
-                if (parenNode == null)
-                    parenNode = _tempVolumeItem;
-                parenNode.InvalidFileCountDifference -= (((fileInfoItem as FileInfoItem).IsInvalidName) ? 1 : 0);
+                parentNode = (fileInfoItem as FileInfoItem).ParentDirectory;
+                if (parentNode == null)
+                    parentNode = _tempVolumeItem;
+                parentNode.InvalidFileCountDifference -= (((fileInfoItem as FileInfoItem).IsInvalidName) ? 1 : 0);
             }
 
-            if (parenNode.InvalidFileCountDifference != 0)
-                UpUpdateInvalidFileCount(parenNode);
-            parenNode.FileSystemInfoItemList.Remove(fileInfoItem);
+            if (parentNode.InvalidFileCountDifference != 0)
+                UpUpdateInvalidFileCount(parentNode);
+            parentNode.FileSystemInfoItemList.Remove(fileInfoItem);
             _userFileListDirectory.FileSystemInfoItemList.Remove(fileInfoItem);
             UpdateCurrentFileList();
             UpdateUI();
@@ -1221,28 +1220,26 @@ namespace ClassicQuaneMex
         {
             if (CurrentSelectedDevice() == null)
                 return false;
-            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = CurrentSelectedDevice().DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
             }
 
-            bool result = File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
-            return result;
+            return File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
         }
 
         private bool isNeedDecrypt(DeviceInfoItem device)
         {
             if (device == null)
                 return false;
-            string path = device.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = device.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path = path + VALLETRA_LOCAL_FOLDER_PATH + VALLETRA_LOCAL_DATA_FOLDER;
             }
 
-            bool result = File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
-            return result;
+            return File.Exists(path + VALLETRA_ARCHIVE_DATA_FILE);
         }
 
         public static Visual GetDescendantByType(Visual element, Type type)
@@ -1280,7 +1277,7 @@ namespace ClassicQuaneMex
             header.VerticalContentAlignment = VerticalAlignment.Top;
         }
 
-        private void AddSubItems(DirectoryInfoItem ParenetItem, DirectoryInfoItem SourceItem)
+        private void AddSubItems(DirectoryInfoItem ParentItem, DirectoryInfoItem SourceItem)
         {
             List<FileInfo> fileList = new List<FileInfo>();
             List<DirectoryInfo> directoryList = new List<DirectoryInfo>();
@@ -1296,9 +1293,9 @@ namespace ClassicQuaneMex
                 }
             }
 
-            ParenetItem.JudgeStart(SourceItem.ContainerFileCount + SourceItem.ContainerFolderCount, true);
-            ParenetItem.AddFiles(fileList, true, _removeFileListDirectory);
-            ParenetItem.AddFolders(directoryList, true, _removeFileListDirectory);
+            ParentItem.JudgeStart(SourceItem.ContainerFileCount + SourceItem.ContainerFolderCount, true);
+            ParentItem.AddFiles(fileList, true, _removeFileListDirectory);
+            ParentItem.AddFolders(directoryList, true, _removeFileListDirectory);
             UpdateRemoveFileList();
         }
 
@@ -1366,7 +1363,7 @@ namespace ClassicQuaneMex
 
                 if (!MediaCanBurn(CurrentSelectedDevice().MediaState, CurrentSelectedDevice().MediaType, CurrentSelectedDevice().FormatType))
                 {
-                    string path = fileListDataMgr.GetFileListXmlNameAsDirverPath(CurrentSelectedDevice().DeviceDriverPath);
+                    string path = fileListDataMgr.GetFileListXmlNameAsDriverPath(CurrentSelectedDevice().DeviceDriverPath);
                     if (System.IO.File.Exists(path))
                         System.IO.File.Delete(path);
 
@@ -1412,7 +1409,7 @@ namespace ClassicQuaneMex
                     {
                         if (_lastVolume != null && _lastVolume != CurrentSelectedDevice().DeviceDriverPath)
                         {
-                            string path = fileListDataMgr.GetFileListXmlNameAsDirverPath(CurrentSelectedDevice().DeviceDriverPath);
+                            string path = fileListDataMgr.GetFileListXmlNameAsDriverPath(CurrentSelectedDevice().DeviceDriverPath);
                             if (!System.IO.File.Exists(path))
                             {
                                 if (!FlagIsSet(CurrentSelectedDevice().MediaState, Device.MediaIsBlank))
@@ -1556,7 +1553,7 @@ namespace ClassicQuaneMex
         {
             UpdateAddedFileSizePercentage();
             _tempVolumeItem.UpdateContainerSize();
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         private bool ISOMode()
@@ -1598,7 +1595,7 @@ namespace ClassicQuaneMex
             return true;
         }
 
-        private void UpdateControlsStatue()
+        private void UpdateControlsStatus()
         {
             if (CurrentSelectedDevice() != null && CurrentSelectedDevice().MediaCapacity > 0 && MediaCanBurn(CurrentSelectedDevice().MediaState, CurrentSelectedDevice().MediaType, CurrentSelectedDevice().FormatType))
             {
@@ -1606,12 +1603,12 @@ namespace ClassicQuaneMex
                 {
                     if (FindSelectDriver(CurrentSelectedDevice().DeviceDriverPath))
                     {
-                        UpdateBurnBtnStatue();
+                        UpdateBurnBtnStatus();
                         UpdateBurnButtonImage();
-                        UpdateDeleteBtnStatue();
-                        UpdateRemoveAllBtnStatue();
-                        EnbaleEditCopyNumber();
-                        UpdateAddFileFolderCloudBtnStatue();
+                        UpdateDeleteBtnStatus();
+                        UpdateRemoveAllBtnStatus();
+                        EnableEditCopyNumber();
+                        UpdateAddFileFolderCloudBtnStatus();
                         optionsButton.IsEnabled = true;
                     }
                     else
@@ -1693,7 +1690,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateBurnBtnStatue()
+        private void UpdateBurnBtnStatus()
         {
             if (burnBtnMustBeDisabled == true)
             {
@@ -1747,7 +1744,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateDeleteBtnStatue()
+        private void UpdateDeleteBtnStatus()
         {
             bool foundRemoveableItem = FileBurnList.SelectedItems.Count > 0;
 
@@ -1793,7 +1790,7 @@ namespace ClassicQuaneMex
             return false;
         }
 
-        private void UpdateAddFileFolderCloudBtnStatue()
+        private void UpdateAddFileFolderCloudBtnStatus()
         {
             bool canAdd = !ISOMode();
 
@@ -1801,7 +1798,7 @@ namespace ClassicQuaneMex
             {
                 CurrentSelectedDevice().MediaBytesFree = 0;
                 CurrentSelectedDevice().MediaBytesUsed = CurrentSelectedDevice().MediaCapacity;
-                CurrentSelectedDevice().AddedPercentage = (double)100.000;
+                CurrentSelectedDevice().AddedPercentage = 100.000;
             }
 
             bool canAddToDirectory = canAdd && !CurrentSelectedDirectory.IsEncryptedFile && !(EditMode == EditModeType.Ecrypt);
@@ -1811,7 +1808,7 @@ namespace ClassicQuaneMex
             cloudButton.IsEnabled = canAdd && EditMode != EditModeType.Ecrypt && !IsPMFDisableCloud();
         }
 
-        private void UpdateRemoveAllBtnStatue()
+        private void UpdateRemoveAllBtnStatus()
         {
             if ((FileBurnList.HasItems) && ExistRemovableFile(CurrentSelectedDirectory))
             {
@@ -1934,7 +1931,7 @@ namespace ClassicQuaneMex
                 }
             }
 
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         void FileBurnList_HandleRename(FileSystemInfoItem info)
@@ -2065,7 +2062,7 @@ namespace ClassicQuaneMex
                 Remove_Click(null, null);
         }
 
-        private void EnbaleEditCopyNumber()
+        private void EnableEditCopyNumber()
         {
             if (CurrentSelectedDevice().MediaBytesOriginalUsed > 0)
             {
@@ -2096,7 +2093,7 @@ namespace ClassicQuaneMex
             SortFileList("FileType");
         }
 
-        private void DataModifiedHeader_MouseClick(object sender, RoutedEventArgs e)
+        private void DateModifiedHeader_MouseClick(object sender, RoutedEventArgs e)
         {
             SortFileList("LastWriteTime");
         }
@@ -2237,7 +2234,7 @@ namespace ClassicQuaneMex
 
         private void treeDriverSystem_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         private void InsertItemToList(IntPtr hRestore, AS_Archive_FindData fd, bool isDirectory, DirectoryInfoItem parent, string root)
@@ -2337,9 +2334,9 @@ namespace ClassicQuaneMex
 
                                 if (parent.InvalidFileCountDifference != 0)
                                     UpUpdateInvalidFileCount(parent);
-                                FileSystemInfoItem itemRemoveon = new FileSystemInfoItem();
-                                itemRemoveon.ReInitialize(itemToRemove);
-                                removeItems.Add(itemRemoveon);
+                                FileSystemInfoItem itemToRemoveCopy = new FileSystemInfoItem();
+                                itemToRemoveCopy.ReInitialize(itemToRemove);
+                                removeItems.Add(itemToRemoveCopy);
                                 break;
                             }
                         }
@@ -2426,7 +2423,7 @@ namespace ClassicQuaneMex
         private void Unlock_Click(object sender, RoutedEventArgs e)
         {
             DeviceInfoItem devItem = CurrentSelectedDevice();
-            string path = devItem.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYSMBOL;
+            string path = devItem.DeviceDriverPath + VALLETRA_DRIVER_INTERVAL_SYMBOL;
             if (bOneDriverMode)
             {
                 path += VALLETRA_LOCAL_FOLDER_PATH;
@@ -2465,7 +2462,7 @@ namespace ClassicQuaneMex
                 bool isMaster = nValue != 0 ? true : false;
                 ret = VerifyMasterPassword(restoreHandle);
 
-                if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                 {
                     if (tryPassword && !needPassword && !isMaster)
                     {
@@ -2482,7 +2479,7 @@ namespace ClassicQuaneMex
                             ret = IsGroupPermit(restoreHandle);
                         }
 
-                        if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                        if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                         {
                             RBPWBox wnd = new RBPWBox();
                             bool result = (bool)wnd.ShowDialog();
@@ -2495,7 +2492,7 @@ namespace ClassicQuaneMex
                                     {
                                         ret = AS_Archive.AS_Archive_SetupRestore(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, Marshal.StringToHGlobalAnsi(password));
                                     }
-                                    if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                                    if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                                     {
                                         if (needPassword)
                                         {
@@ -2517,15 +2514,15 @@ namespace ClassicQuaneMex
                             }
                             else
                             {
-                                ret = (int)RESTORE_PASSWORD_RESULT_CANCEL;
+                                ret = RESTORE_PASSWORD_RESULT_CANCEL;
                             }
                         }
                     }
                 }
 
-                if (ret != (int)RESTORE_PASSWORD_RESULT_INIT && ret != (int)RESTORE_PASSWORD_RESULT_CANCEL)
+                if (ret != RESTORE_PASSWORD_RESULT_INIT && ret != RESTORE_PASSWORD_RESULT_CANCEL)
                 {
-                    if (ret != (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                    if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                     {
                         if (tryPassword && !needPassword)
                             MessageBox.Show(((string)Application.Current.FindResource("MB_INCORRECT_GROUPID")), "QuavoTor SafeMedia", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2594,7 +2591,7 @@ namespace ClassicQuaneMex
 
         private int IsGroupPermit(IntPtr pHandleRestore)
         {
-            int permitResult = (int)RESTORE_PASSWORD_RESULT_ERROR;
+            int permitResult = RESTORE_PASSWORD_RESULT_ERROR;
             for (int i = 0; i < GROUP_COUNT; i++)
             {
                 if (GetPMFGorupReadPermission(i))
@@ -2603,7 +2600,7 @@ namespace ClassicQuaneMex
                     if (GetPMFGorupID(i, groupID))
                     {
                         permitResult = ComparePassword(pHandleRestore, groupID.ToString());
-                        if (permitResult == (int)RESTORE_PASSWORD_RESULT_SUCCESS)
+                        if (permitResult == RESTORE_PASSWORD_RESULT_SUCCESS)
                         {
                             return permitResult;
                         }
@@ -2619,7 +2616,7 @@ namespace ClassicQuaneMex
             {
                 return AS_Archive.AS_Archive_SetupRestore(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_VERIFY_PASSWORD, Marshal.StringToHGlobalAnsi(password));
             }
-            return (int)RESTORE_PASSWORD_RESULT_ERROR;
+            return RESTORE_PASSWORD_RESULT_ERROR;
         }
 
         private void CloseHandleForASEngineRestore(IntPtr pHandleEngine, IntPtr pHandleRestore)
@@ -2700,7 +2697,7 @@ namespace ClassicQuaneMex
         {
             string output = null;
             PickerOpenFlags flags = PickerOpenFlags.Download | PickerOpenFlags.RadioEnable;
-            int processIndex = Convert.ToInt32("0");
+            int processIndex = 0;
             int provider_id;
             string initialfile = "QuavoTor SafeMedia";
             var recentFiles = new CloudStoragePicker.DownloadList();
@@ -2822,7 +2819,7 @@ namespace ClassicQuaneMex
                     ++QuaneMex.DataSourceFactory.DirectoryInfoItem.CurrentFileCount;
                 }
                 else
-                    totalSize += (float)this.GetFolderTotalSize(item);
+                    totalSize += this.GetFolderTotalSize(item);
             }
             bool result = false;
 
@@ -3016,7 +3013,7 @@ namespace ClassicQuaneMex
             }
         }
 
-        private void FileBurnList_ContextMenu_Opened_1(object sender, RoutedEventArgs e)
+        private void FileBurnList_ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             // Determine the right operation tools for list context tools.
             if (FileBurnList.SelectedItem == null)
@@ -3110,7 +3107,7 @@ namespace ClassicQuaneMex
             string deviceLetter = _deviceListMgr.DeviceInfoItems[DriverComboBox.SelectedIndex].DeviceDriverPath;
             _deviceListMgr.SaveFileListForEachDevice();
             FileListDataMgr fileListDataMgr = FileListDataMgr.GetFileListDataMgrInstance();
-            string filepath = fileListDataMgr.GetFileListXmlNameAsDirverPath(deviceLetter);
+            string filepath = fileListDataMgr.GetFileListXmlNameAsDriverPath(deviceLetter);
             int copyNumber = (int)BurnNumberSpinner.Value;
             _messageManager.SendNormalBurnCommand(deviceLetter, copyNumber, filepath);
             foreach (var item in _pickerCreatorList)
@@ -3140,7 +3137,7 @@ namespace ClassicQuaneMex
             {
                 obj.IsEditable = (obj == _tempVolumeItem) ? VolumeNameCanEdit(CurrentSelectedDevice()) : CanRename(obj);
             }
-            UpdateControlsStatue();
+            UpdateControlsStatus();
         }
 
         #endregion VolumeDataTree

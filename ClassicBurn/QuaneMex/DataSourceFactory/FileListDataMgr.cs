@@ -45,7 +45,7 @@ namespace QuaneMex.DataSourceFactory
         public const string EXISTSCHECKED_NO = "No";
 
         static FileListDataMgr fileListDataMgrInstance;
-        bool mode2;
+        bool oneDriverMode;
         string currentVolume;
         Dictionary<string, string> _fileListxmlNamesDic;
         Dictionary<string, string> _fileRemoveListxmlNamesDic;
@@ -67,13 +67,13 @@ namespace QuaneMex.DataSourceFactory
 
 
 
-        public bool SaveFileListAsXmlDocForDevices(string deviceDriverPath, DirectoryInfoItem itemDir, bool mode2, string Operation)
+        public bool SaveFileListAsXmlDocForDevices(string deviceDriverPath, DirectoryInfoItem itemDir, bool oneDriverMode, string Operation)
         {
             string fileListXmlFullName = string.Empty;
 
             if (Operation == OPERATION_ADD)
             {
-                fileListXmlFullName = GetFileListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileListXmlNameAsDriverPath(deviceDriverPath);
                 if (fileListXmlFullName == null)
                 {
                     string xmlFile = deviceDriverPath + DateTime.Now.ToString("yyyyMMddhhmmss") + ".xml";
@@ -82,7 +82,7 @@ namespace QuaneMex.DataSourceFactory
             }
             else if (Operation == OPERATION_REMOVE)
             {
-                fileListXmlFullName = GetFileRemoveListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileRemoveListXmlNameAsDriverPath(deviceDriverPath);
                 if (fileListXmlFullName == null)
                 {
                     string xmlFile = deviceDriverPath + DateTime.Now.ToString("yyyyMMddhhmmss") + "Remove.xml";
@@ -92,7 +92,7 @@ namespace QuaneMex.DataSourceFactory
 
             if (itemDir != null)
             {
-                this.mode2 = mode2;
+                this.oneDriverMode = oneDriverMode;
                 this.currentVolume = deviceDriverPath;
                 if (itemDir.DisplayFileName.Length > 16)
                 {
@@ -171,7 +171,7 @@ namespace QuaneMex.DataSourceFactory
                 }
 
                 //FileList.xmlがだけ存在する時、新規に生成したパスをXMLの中に保存する
-                bool isEixst = false;
+                bool isExist = false;
                 XmlElement root = jobFile.DocumentElement;
                 if (root != null)
                 {
@@ -186,13 +186,13 @@ namespace QuaneMex.DataSourceFactory
                         {
                             //置き換える
                             jobFile.DocumentElement.ReplaceChild(newElement, driverPathNode);
-                            isEixst = true;
+                            isExist = true;
                             break;
                         }
                     }
                 }
 
-                if (!isEixst)
+                if (!isExist)
                 {
                     jobFile.DocumentElement.AppendChild(newElement);
                 }
@@ -249,7 +249,7 @@ namespace QuaneMex.DataSourceFactory
             }
 
             //混合モード
-            if (this.mode2)
+            if (this.oneDriverMode)
             {
                 return false;
             }
@@ -314,11 +314,11 @@ namespace QuaneMex.DataSourceFactory
 
             if (operation == FileListDataMgr.OPERATION_ADD)
             {
-                fileListXmlFullName = GetFileListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileListXmlNameAsDriverPath(deviceDriverPath);
             }
             else
             {
-                fileListXmlFullName = GetFileRemoveListXmlNameAsDirverPath(deviceDriverPath);
+                fileListXmlFullName = GetFileRemoveListXmlNameAsDriverPath(deviceDriverPath);
             }
 
 
@@ -350,7 +350,7 @@ namespace QuaneMex.DataSourceFactory
         /// </summary>
         /// <param name="deviceDriverPath"></param>
         /// <returns></returns>
-        public string GetFileListXmlNameAsDirverPath(string deviceDriverPath)
+        public string GetFileListXmlNameAsDriverPath(string deviceDriverPath)
         {
             string fileListXmlFullName;
 
@@ -365,7 +365,7 @@ namespace QuaneMex.DataSourceFactory
             return null;
         }
 
-        public string GetFileRemoveListXmlNameAsDirverPath(string deviceDriverPath)
+        public string GetFileRemoveListXmlNameAsDriverPath(string deviceDriverPath)
         {
             string fileListXmlFullName;
 
@@ -399,10 +399,10 @@ namespace QuaneMex.DataSourceFactory
                         XmlNode sourceNameNode = volumeElement.SelectSingleNode(FILELISTATTR_SOURCENAME);
                         XmlNode displayNameNode = volumeElement.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
 
-                        string sourceType = sourceNameNode.InnerText;
+                        string sourceName = sourceNameNode.InnerText;
                         string displayName = displayNameNode.InnerText;
 
-                        rootItemDir = new DirectoryInfoItem(sourceType, fileNameMaxLength);
+                        rootItemDir = new DirectoryInfoItem(sourceName, fileNameMaxLength);
                         rootItemDir.DisplayFileName = displayName;
 
                         rootItemDir.InvalidFileCountDifference = 0;
@@ -451,16 +451,16 @@ namespace QuaneMex.DataSourceFactory
 
             XmlNodeList currentChildNodes = currentElement.ChildNodes;
             long invalidCount = 0;
-            foreach (XmlElement firstChildItem in currentChildNodes)
+            foreach (XmlElement childElement in currentChildNodes)
             {
-                if (firstChildItem.Name == FILELIST_FOLDERNODE || firstChildItem.Name == FILELIST_FILENODE)
+                if (childElement.Name == FILELIST_FOLDERNODE || childElement.Name == FILELIST_FILENODE)
                 {
-                    XmlNode sourceNameNode = firstChildItem.SelectSingleNode(FILELISTATTR_SOURCENAME);
-                    XmlNode displayNameNode = firstChildItem.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
+                    XmlNode sourceNameNode = childElement.SelectSingleNode(FILELISTATTR_SOURCENAME);
+                    XmlNode displayNameNode = childElement.SelectSingleNode(FILELISTATTR_DISPLAYNAME);
 
                     string sourceName = this.ReplaceDrive(sourceNameNode.InnerText, drivePath);
                     string displayName = displayNameNode.InnerText;
-                    if (firstChildItem.Name == FILELIST_FOLDERNODE)
+                    if (childElement.Name == FILELIST_FOLDERNODE)
                     {
                         DirectoryInfoItem item = null;
                         if (operation == FileListDataMgr.OPERATION_ADD && Directory.Exists(sourceName))
@@ -477,7 +477,7 @@ namespace QuaneMex.DataSourceFactory
 
                         if (item != null)
                         {
-                            item.FileSystemInfoItemList = LoadFilesAndFoldersAsXmlElement(firstChildItem, item, operation, drivePath);
+                            item.FileSystemInfoItemList = LoadFilesAndFoldersAsXmlElement(childElement, item, operation, drivePath);
                             fileSystemInfoItemList.Add(item);
                             item.ParentDirectory = parent;
 
@@ -485,7 +485,7 @@ namespace QuaneMex.DataSourceFactory
                             invalidCount += item.InvalidNameFileCount;
                         }
                     }
-                    else if (firstChildItem.Name == FILELIST_FILENODE)
+                    else if (childElement.Name == FILELIST_FILENODE)
                     {
                         FileInfoItem item = null;
                         if (operation == FileListDataMgr.OPERATION_ADD && File.Exists(sourceName))

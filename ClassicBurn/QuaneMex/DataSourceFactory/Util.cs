@@ -18,7 +18,7 @@ namespace QuaneMex.DataSourceFactory
 
         public static int FILE_NAME_LENGTH_DISC_DEFAULT = 106;
         public static int FILE_NAME_LENGTH_DISC_ISO_JOLIET_UDF = 106;
-        public static int FILE_NAME_LENGTH_DISC_IS0LEVEL2_OR_OTHERS = 212;
+        public static int FILE_NAME_LENGTH_DISC_ISOLEVEL2_OR_OTHERS = 212;
 
         public static RegistryKey baseRegistry = Registry.CurrentUser;
 
@@ -65,18 +65,18 @@ namespace QuaneMex.DataSourceFactory
 
 
 
-        public static string BitToStringFormat(double _bitCount)
+        public static string BytesToStringFormat(double byteCount)
         {
             string[] fileSizes = { "B", "KB" };
             int order = 0;
-            while (_bitCount >= 10000 && order + 1 < fileSizes.Length)
+            while (byteCount >= 10000 && order + 1 < fileSizes.Length)
             {
                 order++;
-                _bitCount = _bitCount / 1024;
+                byteCount = byteCount / 1024;
             }
             // <format-template>の文字列を組み合わせて返す
-            String result = string.Format("{0:#,###} {1}", _bitCount, fileSizes[order]);
-            if (_bitCount == 0)
+            String result = string.Format("{0:#,###} {1}", byteCount, fileSizes[order]);
+            if (byteCount == 0)
             {
                 result = "0" + result;
             }
@@ -88,15 +88,15 @@ namespace QuaneMex.DataSourceFactory
         /// Get Icon as URi
         /// </summary>
         /// <param name="strUri"> String of Uri</param>
-        /// <param name="changSize"> If change to image size 16*16</param>
+        /// <param name="changeSize"> If change to image size 16*16</param>
         /// <returns>Bitmap Source</returns>
-        public static BitmapImage GetBitmapImageAsUri(String strUri, bool changSize)
+        public static BitmapImage GetBitmapImageAsUri(String strUri, bool changeSize)
         {
             BitmapImage bi = new BitmapImage();
 
             bi.BeginInit();
             bi.CacheOption = BitmapCacheOption.OnLoad;
-            if (changSize)
+            if (changeSize)
             {
                 bi.DecodePixelWidth = 16;
                 bi.DecodePixelHeight = 16;
@@ -117,7 +117,7 @@ namespace QuaneMex.DataSourceFactory
             SHFILEINFO shInfo = new SHFILEINFO();
             BitmapSource iconSource = null;
 
-            if (Win32.SHGetFileInfo(fileFullName.ToString(), 0, out shInfo, (uint)Marshal.SizeOf(shInfo), Win32.SHGFI.SHGFI_ICON) != 0)
+            if (Win32.SHGetFileInfo(fileFullName, 0, out shInfo, (uint)Marshal.SizeOf(shInfo), Win32.SHGFI.SHGFI_ICON) != 0)
             {
                 if (shInfo.hIcon != IntPtr.Zero)
                 {
@@ -219,7 +219,7 @@ namespace QuaneMex.DataSourceFactory
                     }
                     else if (mode == 2)
                     {
-                        fileNameMaxLength = Util.FILE_NAME_LENGTH_DISC_IS0LEVEL2_OR_OTHERS;
+                        fileNameMaxLength = Util.FILE_NAME_LENGTH_DISC_ISOLEVEL2_OR_OTHERS;
                     }                
                 }
             }
