@@ -81,7 +81,7 @@ namespace CloudStorageService.SugarSync
             return Get<ItemPages>(FolderUrl(folderId) + "/contents" + Page(start), ItemPagesSerializer, service, cancellationToken);
         }
 
-        public static Task<FolderDetails> GetFolerDetails(string id, SugarSyncService service, CancellationToken cancellationToken)
+        public static Task<FolderDetails> GetFolderDetails(string id, SugarSyncService service, CancellationToken cancellationToken)
         {
             return Get<FolderDetails>(FolderUrl(id), FolderSerializer, service, cancellationToken);
         }

@@ -44,7 +44,7 @@ namespace CloudStorageService.SugarSync
 
             return Task.Factory.StartNewTCS(tcs =>
             {
-                SugarSyncAPI.GetFolerDetails(_id, _service, CancellationToken.None).ContinueWithExceptionHandlerTCS(tcs, folderDetails =>
+                SugarSyncAPI.GetFolderDetails(_id, _service, CancellationToken.None).ContinueWithExceptionHandlerTCS(tcs, folderDetails =>
                 {
                     OnLoad(folderDetails);
                     tcs.TrySetResult();
@@ -210,7 +210,7 @@ namespace CloudStorageService.SugarSync
                 {
                     SugarSyncAPI.CreateFolder(_id, name, _service, cancellationToken).ContinueWithTCS(tcs, newFolderUrl =>
                     {
-                        SugarSyncAPI.GetFolerDetails(SugarSyncAPI.ExtractId(newFolderUrl), _service, cancellationToken).ContinueWithTCS(tcs, newFolder =>
+                        SugarSyncAPI.GetFolderDetails(SugarSyncAPI.ExtractId(newFolderUrl), _service, cancellationToken).ContinueWithTCS(tcs, newFolder =>
                         {
                             tcs.TrySetResult(new SugarSyncFolder(newFolder, this, _service));
                         });
