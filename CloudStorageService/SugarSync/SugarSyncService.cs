@@ -288,8 +288,7 @@ namespace CloudStorageService.SugarSync
                 return;
             }
 
-            int shareDataBytesLength;
-            if (shareDataBytes != null && (shareDataBytesLength = shareDataBytes.Length) > 0)
+            if (shareDataBytes != null && shareDataBytes.Length > 0)
             {
                 try
                 {
