@@ -112,11 +112,11 @@ namespace CloudStorageService.SugarSync
 
                 if (StartWithGuid(tempPath))
                 {
-                    string driver = Path.GetPathRoot(
+                    string drive = Path.GetPathRoot(
                         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
 
                     string gid = tempPath.Substring(0, Guid.Empty.ToString().Length);
-                    tempPath = tempPath.Replace(gid + ":\\", driver);
+                    tempPath = tempPath.Replace(gid + ":\\", drive);
                 }
 
                 if (cloudEntry is SugarSyncFile)
