@@ -209,7 +209,7 @@ namespace CloudStorageService.FTP
             });
         }
 
-        public static Task<long> GeFileSize(string id, FTPService service)
+        public static Task<long> GetFileSize(string id, FTPService service)
         {
             return TaskFactoryExtension.StartNewTCS<long>(Task<long>.Factory, tcs =>
             {
