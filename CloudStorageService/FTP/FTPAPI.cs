@@ -225,7 +225,7 @@ namespace CloudStorageService.FTP
             });
         }
 
-        public static Task Createfolder(string folderId, FTPService service)
+        public static Task CreateFolder(string folderId, FTPService service)
         {
             return TaskFactoryExtension.StartNewTCS(Task.Factory, tcs =>
             {

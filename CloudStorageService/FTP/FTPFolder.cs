@@ -61,7 +61,7 @@ namespace CloudStorageService.FTP
             return Task<ICloudFolder>.Factory.StartNewTCS(tcs =>
             {
                 string subId = _id.Length == 0 ? name : _id + "/" + name;
-                FTPAPI.Createfolder(subId, _service).ContinueWithTCS(tcs, () =>
+                FTPAPI.CreateFolder(subId, _service).ContinueWithTCS(tcs, () =>
                 {
                     ICloudFolder subFolder = new FTPFolder(subId, _service);
                     subFolder.Load().ContinueWithTCS(tcs, () =>
