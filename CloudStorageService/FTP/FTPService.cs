@@ -41,12 +41,12 @@ namespace CloudStorageService.FTP
 
         Task<string> LoginWithArguments(string[] loginData, CancellationToken cancellationToken)
         {
-            bool isIncludingCert = false;
+            bool isIncludingProxy = false;
 
             if (loginData != null)
             {
                 if (loginData.Length == 7)
-                    isIncludingCert = true;
+                    isIncludingProxy = true;
                 else if (loginData.Length != 5)
                     throw new ArgumentException();
             }
@@ -58,7 +58,7 @@ namespace CloudStorageService.FTP
             string pwd = loginData[2];
             string subdir = loginData[3];
             string accessTokenString = userId + "," + pwd;
-            if (isIncludingCert)
+            if (isIncludingProxy)
                 accessTokenString = accessTokenString + "," + loginData[4] + "," + loginData[5] + "," + loginData[6] + "," + subdir;
             else
                 accessTokenString = accessTokenString + "," + loginData[4] + "," + subdir;
