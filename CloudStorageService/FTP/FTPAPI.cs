@@ -122,9 +122,9 @@ namespace CloudStorageService.FTP
             req.Credentials = new NetworkCredential(Uri.UnescapeDataString(result[0]), Uri.UnescapeDataString(result[1]));
             HttpRequestCachePolicy policy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             req.CachePolicy = policy;
-            var skip = result.Length == 4 || result.Length == 6 ? 4 : 3;
+            var lengthWithoutProxy = result.Length == 4 || result.Length == 6 ? 4 : 3;
 
-            if (result.Length > skip)
+            if (result.Length > lengthWithoutProxy)
             {
                 WebProxy proxy = new WebProxy(result[2]);
                 proxy.BypassList = result[3].Split(';');
