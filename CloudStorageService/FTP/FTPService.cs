@@ -78,9 +78,9 @@ namespace CloudStorageService.FTP
 
         void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken)
         {
-            string[] temp = refreshToken.Split('|');
-            _ftpSite = temp[0];
-            _accessToken = temp[1];
+            string[] siteAndToken = refreshToken.Split('|');
+            _ftpSite = siteAndToken[0];
+            _accessToken = siteAndToken[1];
             _authHandler.RefreshToken = _ftpSite + "|" + _accessToken;
             tcs.TrySetResult();
         }
@@ -93,9 +93,9 @@ namespace CloudStorageService.FTP
 
             return Task.Factory.StartNewTCS(tcs =>
             {
-                string[] temp = refreshToken.Split('|');
-                string ftpSite = temp[0];
-                string accessTokenString = temp[1];
+                string[] siteAndToken = refreshToken.Split('|');
+                string ftpSite = siteAndToken[0];
+                string accessTokenString = siteAndToken[1];
 
                 FTPAPI.Login(ftpSite, accessTokenString).ContinueWithTCS(tcs, () =>
                 {
