@@ -83,9 +83,8 @@ namespace CloudStorageService.FTP
                         if (req != null)
                             req.Abort();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string m = ex.Message;
                     }
                 });
                 
@@ -104,8 +103,6 @@ namespace CloudStorageService.FTP
                     }
                     catch (Exception ex)
                     {
-                        string m = ex.Message;
-                        
                         if (cancellationToken.IsCancellationRequested)
                             tcs.TrySetCanceled();
                         else
@@ -186,9 +183,8 @@ namespace CloudStorageService.FTP
                                     respStream.Dispose();
                                     resp.Dispose();
                                 }
-                                catch(Exception e)
+                                catch(Exception)
                                 {
-                                    Exception inner = e.InnerException;
                                 }
                                 finally
                                 {
