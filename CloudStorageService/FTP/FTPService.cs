@@ -41,12 +41,12 @@ namespace CloudStorageService.FTP
 
         Task<string> LoginWithArguments(string[] loginData, CancellationToken cancellationToken)
         {
-            bool isIncludingCert = false;
+            bool isIncludingProxy = false;
 
             if (loginData != null)
             {
                 if (loginData.Length == 7)
-                    isIncludingCert = true;
+                    isIncludingProxy = true;
                 else if (loginData.Length != 5)
                     throw new ArgumentException();
             }
@@ -58,7 +58,7 @@ namespace CloudStorageService.FTP
             string pwd = loginData[2];
             string subdir = loginData[3];
             string accessTokenString = userId + "," + pwd;
-            if (isIncludingCert)
+            if (isIncludingProxy)
                 accessTokenString = accessTokenString + "," + loginData[4] + "," + loginData[5] + "," + loginData[6] + "," + subdir;
             else
                 accessTokenString = accessTokenString + "," + loginData[4] + "," + subdir;
@@ -78,9 +78,9 @@ namespace CloudStorageService.FTP
 
         void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken)
         {
-            string[] temp = refreshToken.Split('|');
-            _ftpSite = temp[0];
-            _accessToken = temp[1];
+            string[] siteAndToken = refreshToken.Split('|');
+            _ftpSite = siteAndToken[0];
+            _accessToken = siteAndToken[1];
             _authHandler.RefreshToken = _ftpSite + "|" + _accessToken;
             tcs.TrySetResult();
         }
@@ -93,9 +93,9 @@ namespace CloudStorageService.FTP
 
             return Task.Factory.StartNewTCS(tcs =>
             {
-                string[] temp = refreshToken.Split('|');
-                string ftpSite = temp[0];
-                string accessTokenString = temp[1];
+                string[] siteAndToken = refreshToken.Split('|');
+                string ftpSite = siteAndToken[0];
+                string accessTokenString = siteAndToken[1];
 
                 FTPAPI.Login(ftpSite, accessTokenString).ContinueWithTCS(tcs, () =>
                 {
