@@ -114,7 +114,7 @@ namespace CloudStorageService.ZenlaRo
         public FileInfo[] items;
     }
     [DataContract]
-    class TrakShareLinkFileMetadata
+    class TrackShareLinkFileMetadata
     {
         [DataMember(Name = "id")]
         public string id;
@@ -159,7 +159,7 @@ namespace CloudStorageService.ZenlaRo
         [DataMember(Name = "modified")]
         public string modified;
         [DataMember(Name = "fileMetadata")]
-        public TrakShareLinkFileMetadata fileMetadata;
+        public TrackShareLinkFileMetadata fileMetadata;
     }
     [DataContract]
     class TrackShareLinkFileList
