@@ -59,7 +59,7 @@ namespace CloudStorageService.ZenlaRo
 
         public ICloudFolder Parent
         {
-            get { return InternalEntryId == "ZenlaRo" ? (ICloudFolder)null : (ICloudFolder)new ZenlaRoFolder(InternalEntryExtraInfo == "SharedFiles" ? "SharedFiles" : "ZenlaRo", _service); }
+            get { return InternalEntryId == "ZenlaRo" ? null : new ZenlaRoFolder(InternalEntryExtraInfo == "SharedFiles" ? "SharedFiles" : "ZenlaRo", _service); }
         }
 
         public DateTime CreateDate => _createdTime;
