@@ -2490,13 +2490,13 @@ namespace ClassicQuaneMex
                                 {
                                     if (IsEnableMasterPassword())
                                     {
-                                        ret = AS_Archive.AS_Archive_SetupRestore(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, Marshal.StringToHGlobalAnsi(password));
+                                        ret = SetupRestoreSecret(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, password);
                                     }
                                     if (ret != RESTORE_PASSWORD_RESULT_SUCCESS)
                                     {
                                         if (needPassword)
                                         {
-                                            ret = AS_Archive.AS_Archive_SetupRestore(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_PASSWORD, Marshal.StringToHGlobalAnsi(password));
+                                            ret = SetupRestoreSecret(restoreHandle, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_PASSWORD, password);
                                         }
                                         else
                                         {
@@ -2579,7 +2579,7 @@ namespace ClassicQuaneMex
                             StringBuilder decryptedKey = new StringBuilder(256);
                             int keyLength = encryptedKey.Length;
                             DecryptPassword(encryptedKey, decryptedKey, ref keyLength);
-                            verifyResult = AS_Archive.AS_Archive_SetupRestore(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, Marshal.StringToHGlobalAnsi(decryptedKey.ToString()));
+                            verifyResult = SetupRestoreSecret(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_SET_MASTER_PASSWORD, decryptedKey.ToString());
                             if (verifyResult == RESTORE_PASSWORD_RESULT_SUCCESS)
                                 return verifyResult;
                         }
@@ -2614,9 +2614,23 @@ namespace ClassicQuaneMex
         {
             if (password != null && password.Length > 0)
             {
-                return AS_Archive.AS_Archive_SetupRestore(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_VERIFY_PASSWORD, Marshal.StringToHGlobalAnsi(password));
+                return SetupRestoreSecret(pHandleRestore, AS_Archive.AS_Archive_RestoreCmd.RBF_RESTORE_CMD_VERIFY_PASSWORD, password);
             }
             return RESTORE_PASSWORD_RESULT_ERROR;
+        }
+
+        // Hands a password or key to the engine in an unmanaged copy, which is cleared and freed once the engine has it.
+        private static int SetupRestoreSecret(IntPtr pHandleRestore, AS_Archive.AS_Archive_RestoreCmd cmd, string secret)
+        {
+            IntPtr pSecret = Marshal.StringToHGlobalAnsi(secret);
+            try
+            {
+                return AS_Archive.AS_Archive_SetupRestore(pHandleRestore, cmd, pSecret);
+            }
+            finally
+            {
+                Marshal.ZeroFreeGlobalAllocAnsi(pSecret);
+            }
         }
 
         private void CloseHandleForASEngineRestore(IntPtr pHandleEngine, IntPtr pHandleRestore)
@@ -2702,29 +2716,22 @@ namespace ClassicQuaneMex
             string initialfile = "QuavoTor SafeMedia";
             var recentFiles = new CloudStoragePicker.DownloadList();
             DownloadList rFiles = null;
-            try
-            {
-                if (_cloudIcon == null)
-                    _cloudIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
-                rFiles = PickerManager.Instance.Open(System.IntPtr.Zero,
-                                    pickername,
-                                    Application.Current.FindResource("MB_OK").ToString(),    //"OK",
-                                    "Download 2",
-                                    flags,
-                                    Application.Current.FindResource("AnyFile").ToString() + "(*.*)|*.*", //"All Files",
-                                    ref processIndex, out provider_id,
-                                    ref output, ref initialfile, "", // multiple_extensions,
-                                    PickerDisplayLocations.LocalButton |
-                    PickerDisplayLocations.CloudButton |
-                    PickerDisplayLocations.ShareLink |
-                    PickerDisplayLocations.ShareLinkOption |
-                    PickerDisplayLocations.CloudSyncButton,
-                                    0, recentFiles);
-
-            }
-            catch (Exception)
-            {
-            }
+            if (_cloudIcon == null)
+                _cloudIcon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            rFiles = PickerManager.Instance.Open(System.IntPtr.Zero,
+                                pickername,
+                                Application.Current.FindResource("MB_OK").ToString(),    //"OK",
+                                "Download 2",
+                                flags,
+                                Application.Current.FindResource("AnyFile").ToString() + "(*.*)|*.*", //"All Files",
+                                ref processIndex, out provider_id,
+                                ref output, ref initialfile, "", // multiple_extensions,
+                                PickerDisplayLocations.LocalButton |
+                PickerDisplayLocations.CloudButton |
+                PickerDisplayLocations.ShareLink |
+                PickerDisplayLocations.ShareLinkOption |
+                PickerDisplayLocations.CloudSyncButton,
+                                0, recentFiles);
 
 
             if (rFiles == null)

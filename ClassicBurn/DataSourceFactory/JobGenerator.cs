@@ -106,8 +106,11 @@ namespace ClassicQuaneMex.DataSourceFactory
             currentFileName.Append(type); 
             currentFileName.Append("_");
             currentFileName.Append(getTimeStr());
-            currentFileName.Append(fileExtension);
-            return currentFileName.ToString();
+            // a second file of the type in the same second takes the next free number, so no pending job is overwritten
+            string fileName = currentFileName.ToString();
+            for (int i = 1; File.Exists(fileName + fileExtension); i++)
+                fileName = currentFileName.ToString() + "_" + i;
+            return fileName + fileExtension;
 
         }
     }

@@ -31,14 +31,20 @@ namespace ClassicBurn.Tests
             File.WriteAllText(fileList, "<FileList/>");
             CommandBurnerJob job = new CommandBurnerJob { TYPE = "burn", SOURCE = fileList, BurnNumber = 2, VOLUMELABEL = "R&D <1>" };
 
+            string jobFile = new JobGenerator().generateJob(job);
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(File.ReadAllText(new JobGenerator().generateJob(job)));
+            doc.LoadXml(File.ReadAllText(jobFile));
 
             string backup = Path.Combine(top, "r&d <list>_backup.xml");
             Assert.Equal(backup, doc.SelectSingleNode("/MultipleBurnerJob/source").InnerText);
             Assert.Equal("<FileList/>", File.ReadAllText(backup));
             Assert.Equal("2", doc.SelectSingleNode("/MultipleBurnerJob/burnnumber").InnerText);
             Assert.Equal("R&D <1>", doc.SelectSingleNode("/MultipleBurnerJob/volumnlabel").InnerText);
+
+            // the next job, in the same second, leaves the pending one as it is
+            Assert.NotEqual(jobFile, new JobGenerator().generateJob(new CommandBurnerJob { TYPE = "burn", BurnNumber = 1 }));
+            doc.LoadXml(File.ReadAllText(jobFile));
+            Assert.Equal("2", doc.SelectSingleNode("/MultipleBurnerJob/burnnumber").InnerText);
         }
     }
 }

@@ -67,15 +67,16 @@ namespace QuaneMex.DataSourceFactory
             messageHandler = handler;
         }
 
-        /// <summary>Asks the engine for the recorders on a worker; the window hears of the start and, on its own thread, of the end.</summary>
+        /// <summary>Asks the engine for the recorders on a worker; the window hears of the start and, on its own thread, of the end (with no drives when the engine fails).</summary>
         public void startLoadingDeviceList()
         {
             messageHandler.onStartLoadingDeviceList();
             Task.Factory.StartNew(() => new DeviceManager().GetDevices()).ContinueWith(devices =>
             {
                 DeviceInfoItems.Clear();
-                foreach (Device device in devices.Result)
-                    DeviceInfoItems.Add(new DeviceInfoItem(device));
+                if (devices.Exception == null)
+                    foreach (Device device in devices.Result)
+                        DeviceInfoItems.Add(new DeviceInfoItem(device));
                 messageHandler.onLoadingDeviceListComplete(0);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }

@@ -82,7 +82,7 @@ namespace QuaneMex.Global.Controls
 							while ((line = sr.ReadLine()) != null)
 							{
 								line = line.Trim().ToUpper();
-								if (!lst.Contains(line))
+								if (line.Length > 0 && !lst.Contains(line))
 								{
 									lst.Add(line);
 								}
