@@ -96,17 +96,11 @@ class HostWindow : Form, IPickerCallback
         string initialfile = "PickerHost";
         var recentFiles = new DownloadList();
         DownloadList rFiles = null;
-        try
-        {
-            rFiles = PickerManager.Instance.Open(IntPtr.Zero, pickername, "OK", "Download 2", flags, "All files(*.*)|*.*",
-                ref processIndex, out provider_id, ref output, ref initialfile, "",
-                PickerDisplayLocations.LocalButton | PickerDisplayLocations.CloudButton | PickerDisplayLocations.ShareLink |
-                PickerDisplayLocations.ShareLinkOption | PickerDisplayLocations.CloudSyncButton,
-                0, recentFiles);
-        }
-        catch (Exception)
-        {
-        }
+        rFiles = PickerManager.Instance.Open(IntPtr.Zero, pickername, "OK", "Download 2", flags, "All files(*.*)|*.*",
+            ref processIndex, out provider_id, ref output, ref initialfile, "",
+            PickerDisplayLocations.LocalButton | PickerDisplayLocations.CloudButton | PickerDisplayLocations.ShareLink |
+            PickerDisplayLocations.ShareLinkOption | PickerDisplayLocations.CloudSyncButton,
+            0, recentFiles);
 
         if (rFiles == null)
             return;
