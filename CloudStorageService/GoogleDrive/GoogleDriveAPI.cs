@@ -441,13 +441,15 @@ namespace CloudStorageService.GoogleDrive
                             .ContinueWith(task =>
                             {
                                 resp.Dispose();
-                                if (task.Result.error.errors[0].reason.IndexOf("rateLimitExceeded", StringComparison.OrdinalIgnoreCase) >= 0)
+                                var error = task.Status == TaskStatus.RanToCompletion && task.Result != null ? task.Result.error : null;
+                                string reason = error != null && error.errors != null && error.errors.Length > 0 ? error.errors[0].reason ?? string.Empty : string.Empty;
+                                if (reason.IndexOf("rateLimitExceeded", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
-                                    tcs.TrySetException(new CloudRateLimitException(task.Result.error.message, 1, webException));
+                                    tcs.TrySetException(new CloudRateLimitException(error.message, 1, webException));
                                 }
-                                else if (task.Result.error.errors[0].reason.IndexOf("Exceeded", StringComparison.OrdinalIgnoreCase) >= 0)
+                                else if (reason.IndexOf("Exceeded", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
-                                    tcs.TrySetException(new CloudNoEnoughSpaceException(task.Result.error.message));
+                                    tcs.TrySetException(new CloudNoEnoughSpaceException(error.message));
                                 }
                                 else
                                 {

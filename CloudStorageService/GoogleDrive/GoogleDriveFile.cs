@@ -398,13 +398,20 @@ namespace CloudStorageService.GoogleDrive
 					{
 						DateTime? dateTaken = null;
 
-						if (fileInfo.imageMediaMetadata != null && fileInfo.imageMediaMetadata.time != null)
+						try
 						{
-							string[] sectionSplit = fileInfo.imageMediaMetadata.time.Split(' ');
-							string[] ymd = sectionSplit[0].Split(':');
-							string[] hms = sectionSplit[1].Split(':');
+							if (fileInfo.imageMediaMetadata != null && fileInfo.imageMediaMetadata.time != null)
+							{
+								string[] sectionSplit = fileInfo.imageMediaMetadata.time.Split(' ');
+								string[] ymd = sectionSplit[0].Split(':');
+								string[] hms = sectionSplit[1].Split(':');
 
-							dateTaken = new DateTime(Convert.ToInt32(ymd[0]), Convert.ToInt32(ymd[1]), Convert.ToInt32(ymd[2]), Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+								dateTaken = new DateTime(Convert.ToInt32(ymd[0]), Convert.ToInt32(ymd[1]), Convert.ToInt32(ymd[2]), Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+							}
+						}
+						catch (Exception)
+						{
+							dateTaken = null;
 						}
 
 						tcs.TrySetResult(dateTaken);

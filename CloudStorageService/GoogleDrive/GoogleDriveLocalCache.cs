@@ -112,8 +112,8 @@ namespace CloudStorageService.GoogleDrive
                 {
                     while (reader.Read())
                     {
-                        string key = ((string)reader["entry_key"] ?? string.Empty).Trim();
-                        string value = ((string)reader["data_value"] ?? string.Empty).Trim();
+                        string key = (reader["entry_key"] as string ?? string.Empty).Trim();
+                        string value = (reader["data_value"] as string ?? string.Empty).Trim();
                         if (key == "local_sync_root_path")
                         {
                             if (value.StartsWith(@"\\?\"))
@@ -140,6 +140,10 @@ namespace CloudStorageService.GoogleDrive
         static private string FetchLocalPath(List<string> fileIds, GoogleDriveEntry googleEntry, string snapshotDB, string localSyncRootPath)
         {
             var bFile = googleEntry is GoogleDriveFile;
+            if (fileIds.Count == 0)
+            {
+                return null;
+            }
 
             using (var connection = new SQLiteConnection(string.Format("Data Source={0};Version=3;", snapshotDB)))
             {

@@ -294,6 +294,9 @@ public class GoogleDriveTests
         var taken = new DateTime(2019, 5, 6, 7, 8, 9);
         Assert.Equal(taken, await ((ICloudFileImageDateTaken)photo).GetImageDateTaken().Within());
         Assert.Equal(taken, await ((ICloudFileImageDateTaken)service.GetFileById(photo.Id)).GetImageDateTaken().Within());
+        // a camera that leaves its date unset writes zeros: no date taken
+        var undated = Server.Add(NodeOf(folder), "undated.jpg", "image/jpeg", Photo("0000:00:00 00:00:00"));
+        Assert.Null(await ((ICloudFileImageDateTaken)service.GetFileById(undated.Id)).GetImageDateTaken().Within());
     }
 
     // A 400x300 JPEG whose Exif segment holds the date it was taken.
@@ -333,7 +336,7 @@ public class GoogleDriveTests
         System.IO.File.WriteAllText(local, "local copy");
         System.IO.File.SetLastWriteTimeUtc(local, NodeOf((ICloudEntry)file).Modified);
         Sql(Path.Combine(client, "user_default", "sync_config.db"), "create table data (entry_key text, data_value text)",
-            "insert into data values ('local_sync_root_path', '\\\\?\\" + syncRoot + "'), ('user_email', '" + Server.Email + "')");
+            "insert into data values ('local_sync_root_path', null), ('local_sync_root_path', '\\\\?\\" + syncRoot + "'), ('user_email', '" + Server.Email + "')");
         Sql(Path.Combine(client, "user_default", "snapshot.db"), "create table local_entry (inode integer, filename text)",
             "create table mapping (inode integer, doc_id text)", "insert into local_entry values (7, '" + ((ICloudEntry)file).Name + "')",
             "insert into mapping values (7, '" + ((ICloudEntry)file).Id + "')");
@@ -342,6 +345,7 @@ public class GoogleDriveTests
         try
         {
             Assert.Equal(local, await file.GetLocalCachePath(CancellationToken.None).Within());
+            Assert.Null(await ((ICloudFileLocalCache)root).GetLocalCachePath(CancellationToken.None).Within());
             System.IO.File.AppendAllText(local, " changed");
             Assert.Null(await file.GetLocalCachePath(CancellationToken.None).Within());
         }
