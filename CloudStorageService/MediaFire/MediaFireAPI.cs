@@ -411,7 +411,7 @@ namespace CloudStorageService.MediaFire
                 HttpWebRequestExtension.GetJsonResponse<PollUploadResponseMessage>(req, PollUploadResponseMessageSerializer, cancellationToken)
                 .ContinueWithExceptionHandlerTCS(tcs, pollUploadResponseMessage =>
                 {
-                    TryParseUploadStatus(tcs, pollUploadResponseMessage.responseContent.pollUploadResult, pollUploadUrl, service);
+                    TryParseUploadStatus(tcs, pollUploadResponseMessage.responseContent.pollUploadResult, pollUploadUrl, service, cancellationToken);
                 }, HandleException);
             });
         }
@@ -572,14 +572,14 @@ namespace CloudStorageService.MediaFire
                         uploader.GetJsonResponse<UploadedResponseMessage>(UploadedResponseMessageSerializer, cancellationToken)
                             .ContinueWithExceptionHandlerTCS(tcs, responseMessage =>
                             {
-                                tcs.SetResult(responseMessage.responseContent.uploadedResult.uploadedKey);
+                                ParseUploadResult(tcs, responseMessage);
                             }, HandleException);
                     });
 
             });
         }
 
-        static void TryParseUploadStatus(TaskCompletionSource<PollUploadResult> tcs, PollUploadResult result, string reqURLString, MediaFireService service)
+        static void TryParseUploadStatus(TaskCompletionSource<PollUploadResult> tcs, PollUploadResult result, string reqURLString, MediaFireService service, CancellationToken cancellationToken)
         {
             var resultCode = Convert.ToInt32(result.resultCode);
             var uploadStatus = Convert.ToInt32(result.uploadStatus);
@@ -596,24 +596,24 @@ namespace CloudStorageService.MediaFire
                 }
                 else
                 {
-                    Utils.DelayExecute(3000, CancellationToken.None, () =>
+                    Utils.DelayExecute(3000, cancellationToken, () =>
                      {
-                         RetryRetrievePollUploadResult(tcs, reqURLString, service);
-                     });
+                         RetryRetrievePollUploadResult(tcs, reqURLString, service, cancellationToken);
+                     }, () => tcs.TrySetCanceled());
                 }
             }
         }
 
-        static void RetryRetrievePollUploadResult(TaskCompletionSource<PollUploadResult> tcs, string reqURLString, MediaFireService service)
+        static void RetryRetrievePollUploadResult(TaskCompletionSource<PollUploadResult> tcs, string reqURLString, MediaFireService service, CancellationToken cancellationToken)
         {
             service.HttpExecute<PollUploadResult>(reqURLString, (startTcs, req) =>
             {
                 req.Method = "POST";
 
-                HttpWebRequestExtension.GetJsonResponse<PollUploadResponseMessage>(req, PollUploadResponseMessageSerializer)
+                HttpWebRequestExtension.GetJsonResponse<PollUploadResponseMessage>(req, PollUploadResponseMessageSerializer, cancellationToken)
                     .ContinueWithExceptionHandlerTCS(tcs, pollUploadResponseMessage =>
                     {
-                        TryParseUploadStatus(tcs, pollUploadResponseMessage.responseContent.pollUploadResult, reqURLString, service);
+                        TryParseUploadStatus(tcs, pollUploadResponseMessage.responseContent.pollUploadResult, reqURLString, service, cancellationToken);
                     }, HandleException);
             })
             .ContinueWithExceptionHandlerTCS(tcs, finishedResult =>

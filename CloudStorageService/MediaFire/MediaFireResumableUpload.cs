@@ -150,7 +150,7 @@ namespace CloudStorageService.MediaFire
                 .ContinueWithTCSTask(tcs, task =>
                 {
                     if (task.Status == TaskStatus.Faulted || task.Status == TaskStatus.Canceled ||
-                        (task.Status == TaskStatus.RanToCompletion && context.CurrentUnitId == context.UnitCount - 1)
+                        (task.Status == TaskStatus.RanToCompletion && context.FinishedTotalLength == (context.UnitCount - 1) * context.ResumableLength)   // every other unit is done
                         )
                     {
                         if (task.Status == TaskStatus.Faulted)

@@ -25,6 +25,7 @@ namespace CloudServer
         public const int ChunkSize = 100;              // entries per folder/get_content chunk
         public const long UnitSize = 1 << 20;          // bytes per resumable upload unit
         public const long MaxChunkFileSize = 20L << 30, MaxTotalFileSize = 100L << 30;
+        public TimeSpan Verifying = TimeSpan.Zero;     // how long poll_upload reports a file just uploaded as still being verified
 
         class Error : Exception
         {
@@ -210,7 +211,9 @@ namespace CloudServer
                     return;
                 case "upload/poll_upload":
                     Node uploaded;
-                    if (_uploads.TryGetValue(q["key"] ?? "", out uploaded))
+                    if (_uploads.TryGetValue(q["key"] ?? "", out uploaded) && DateTime.UtcNow - uploaded.Modified < Verifying)
+                        Ok(response, action, new { doupload = new { result = 0, status = 6, description = "Verifying File" } });
+                    else if (uploaded != null)
                         Ok(response, action, new { doupload = new { result = 0, status = 99, description = "No more requests for this key", quickkey = uploaded.Id, filename = uploaded.Name, size = uploaded.Size, created = Date(uploaded.Created) } });
                     else
                         Ok(response, action, new { doupload = new { result = -80, description = "Upload Key not found" } });
@@ -357,7 +360,14 @@ namespace CloudServer
             string quickKey = q["quick_key"] ?? q["quickkey"];
             Node node;
             if (action == "upload/update" || action == "upload/upload" && !string.IsNullOrEmpty(quickKey))
+            {
+                if (a.Tree.Get(quickKey) == null)
+                {
+                    Ok(response, action, new { doupload = new { result = -203, description = "Invalid quickkey or file does not belong to session user" } });
+                    return;
+                }
                 a.Tree.Write(node = File(a, quickKey), request.Body);
+            }
             else
                 node = a.Tree.Add(Folder(a, q["folder_key"] ?? q["uploadkey"]), ValidName(Uri.UnescapeDataString(request.Header("x-filename") ?? ""), 118), false, request.Body);
             Uploaded(response, action, node);

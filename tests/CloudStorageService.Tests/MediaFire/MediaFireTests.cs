@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using CloudServer;
 using CloudStorageService;
 using CloudStorageService.DesktopExtension;
+using CloudStorageService.MediaFire;
 using Xunit;
 using MediaFireFactory = CloudStorageService.MediaFire.ServiceFactory;
 using MediaFireResources = CloudStoragePicker.MediaFire.Resources;
@@ -219,6 +220,15 @@ public class MediaFireTests
         var updated = await ((ICloudFileDownloadUpload)file).Upload(new MemoryStream(Bytes(50)), CancellationToken.None, null).Within();
         Assert.Equal(file.Id, updated.Id);
         Assert.Equal(Bytes(50), Stored(file).Content);
+
+        // cancelled while the service still verifies the upload
+        _server.Verifying = TimeSpan.FromMinutes(10);
+        try
+        {
+            var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ((ICloudFileDownloadUpload)file).Upload(new MemoryStream(Bytes(60)), cancel.Token, null).Within(20));
+        }
+        finally { _server.Verifying = TimeSpan.Zero; }
     }
 
     [Fact]
@@ -233,6 +243,14 @@ public class MediaFireTests
         var copy = await Upload(other, "copy.bin", large);
         Assert.True(large.SequenceEqual(Stored(copy).Content));
         Assert.Equal(other.Id, Stored(copy).Parent.Id);
+
+        // the service already holds the last unit (sent first by another upload): the rest are sent, and no more
+        var resumed = Bytes(4 * 1024 * 1024 + 20);
+        var url = string.Format(MediaFireAPI.MediaFireUploadAPIURL, "resumable") + "&folder_key=" + folder.Id;
+        var lastUnit = new ResumableUploadContext(url, "resumed.bin", MediaFireAPI.CalculateFileHash(new MemoryStream(resumed)), MediaFireServer.UnitSize, 5, new[] { 0xF });
+        await MediaFireAPI.UploadResumableByUnit(lastUnit, new MemoryStream(resumed), CancellationToken.None, null, (MediaFireService)await SignedIn()).Within();
+        var file2 = await Upload(folder, "resumed.bin", resumed);
+        Assert.True(resumed.SequenceEqual(Stored(file2).Content));
     }
 
     [Fact]
@@ -248,6 +266,9 @@ public class MediaFireTests
         var target = new MemoryStream();
         await external.DownloadExternal(target, CancellationToken.None, null).Within();
         Assert.Equal(Bytes(2000), target.ToArray());
+
+        _account.Tree.Delete(Stored(file));   // removed at the service meanwhile
+        await Assert.ThrowsAsync<CloudFileNotFoundException>(() => external.UploadExternal(new MemoryStream(Bytes(10)), CancellationToken.None, null).Within());
     }
 
     [Fact]
