@@ -145,7 +145,7 @@ namespace CloudStorageService.Box
             {
                 req.Method = "POST";
                 req.ContentType = "application/json";
-                string body = "{\"folder_id\":\"" + folderId + "\",\"file_size\":" + length + ",\"file_name\":\"" + fileName + "\"}";
+                string body = "{\"folder_id\":\"" + folderId + "\",\"file_size\":" + length + ",\"file_name\":\"" + fileName.Replace(@"\", @"\\").Replace("\"", "\\\"") + "\"}";
                 req.SetStringBody(body, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
                 {
                     req.GetJsonResponse<ChunkedUploadSessionInfo>(ChunkedUploadSessionInfoSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);

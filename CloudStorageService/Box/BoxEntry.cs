@@ -81,6 +81,7 @@ namespace CloudStorageService.Box
         {
             get
             {
+                if (GetType() == typeof(BoxEntry)) return EntryCapability.None;
                 return EntryCapability.Download | EntryCapability.Upload | EntryCapability.Rename | EntryCapability.Move  | EntryCapability.Copy | EntryCapability.Delete | EntryCapability.MoveToRecycleBin | EntryCapability.Restore | EntryCapability.SharedLink;
             }
         }

@@ -62,7 +62,6 @@ namespace CloudStorageService.Box
             switch (key)
             {
                 case KnownFolderKey.Root:
-                case KnownFolderKey.Recycle:
                     folder = new BoxFolder("0", null, null, this);
                     break;
                 default:

@@ -129,6 +129,7 @@ public class BoxTests : IClassFixture<BoxFixture>
     {
         var root = await _service.GetKnownFolder(KnownFolderKey.Root).Within();
         Assert.True(root.Loaded);
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _service.GetKnownFolder(KnownFolderKey.Recycle));
         var folder = await NewFolder();
         var node = _box.Tree.Get(folder.Id);
         for (int i = 0; i < 1001; i++)
@@ -195,14 +196,15 @@ public class BoxTests : IClassFixture<BoxFixture>
                 _box.OAuth.ExpireAccessTokens();
             }
         };
-        var failed = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => folder.CreateFileUpload("big.bin", new MemoryStream(big), CancellationToken.None, interrupt).Within(120));
+        var failed = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => folder.CreateFileUpload("big \"quoted\".bin", new MemoryStream(big), CancellationToken.None, interrupt).Within(120));
 
         handler.RefreshToken = refreshToken;
         long first = -1, sent = 0;
-        var file = await folder.CreateFileUpload("big.bin", new MemoryStream(big), CancellationToken.None, n => { if (first < 0) first = n; sent = n; }, failed.ResumableData).Within(120);
+        var file = await folder.CreateFileUpload("big \"quoted\".bin", new MemoryStream(big), CancellationToken.None, n => { if (first < 0) first = n; sent = n; }, failed.ResumableData).Within(120);
         Assert.InRange(first, 3 * part + 1, 4 * part);
         Assert.Equal(big.Length, sent);
         Assert.Equal(big.Length, file.FileSize);
+        Assert.Equal("big \"quoted\".bin", file.Name);
     }
 
     [Fact]
