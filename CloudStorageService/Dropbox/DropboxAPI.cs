@@ -237,7 +237,7 @@ namespace CloudStorageService.Dropbox
                        req.GetJsonResponse<LinkList>(LinkListSerializer)
                           .ContinueWithExceptionHandlerTCS(tcs, linklist =>
                           {
-                              tcs.TrySetResult(linklist.links[0].url);
+                              tcs.TrySetResult(linklist.links.Length > 0 ? linklist.links[0].url : null);
                           }, HandleException);
                    }, HandleException);
             });
@@ -393,7 +393,7 @@ namespace CloudStorageService.Dropbox
                 req.SetBody(stream, cancellationToken, subProcessAction)
                    .ContinueWithExceptionHandlerTCS(tcs, () =>
                     {
-                        req.GetVoidResponse(default(CancellationToken))
+                        req.GetVoidResponse(cancellationToken)
                            .CompleteWithExceptionHandlerTCS(tcs, HandleException);
                     }, HandleException);
             });
@@ -600,7 +600,7 @@ namespace CloudStorageService.Dropbox
                     int delayMilliSeconds;
                     if (IsNeedRetry(task.Exception, out delayMilliSeconds))
                     {
-                        Utils.DelayExecute(delayMilliSeconds, cancellationToken, action);
+                        Utils.DelayExecute(delayMilliSeconds, cancellationToken, action, () => tcs.TrySetCanceled());
                     }
                     else
                     {
@@ -632,6 +632,7 @@ namespace CloudStorageService.Dropbox
                     }
                     if (resp.StatusCode == HttpStatusCode.InternalServerError)
                     {
+                        delayMilliSeconds = 3000;
                         return true;
                     }
                 }

@@ -75,6 +75,7 @@ namespace CloudStorageService.Dropbox
                         if (task.Exception.InnerException is CloudFileNotFoundException ||
                             task.Exception.InnerException is CloudNotModifiedException)
                         { 
+                            _children = new DropboxEntry[0];
                             tcs.TrySetResult(new ICloudEntry[0]);
                         }
                         else

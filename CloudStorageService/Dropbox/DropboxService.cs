@@ -86,7 +86,7 @@ namespace CloudStorageService.Dropbox
                     long used;
                     if (spaceUsage.allocation.tag == "team")
                     {
-                        used = spaceUsage.allocation.used + spaceUsage.used;
+                        used = spaceUsage.allocation.used;
                     }
                     else
                     {

@@ -20,6 +20,8 @@ namespace CloudServer
         public string AccountId = "dbid:AAH4f99T0taONIb-OurWxbNQ6ywGRopQngc", DisplayName = "Dropbox User", Email = "user@dropbox.example", Country = "US";
         public long Allocated = 2L << 30;
         public int RateLimited;   // the next API calls are refused with 429 and Retry-After, as when an app sends too many
+        public int Failing;       // the next API calls fail with 500, as when an error occurs on Dropbox's servers
+        public long TeamUsedByOthers = -1;   // a team member's account: the space the team's other members use (-1: an individual account)
 
         readonly Dictionary<string, Tuple<Node, byte[]>> _revisions = new Dictionary<string, Tuple<Node, byte[]>>();
         readonly Dictionary<string, List<object>> _cursors = new Dictionary<string, List<object>>();
@@ -52,6 +54,11 @@ namespace CloudServer
                 RateLimited--;
                 response.Headers["Retry-After"] = "1";
                 Error(response, new DropboxError("too_many_requests/..", 429));
+            }
+            else if (request.Host.EndsWith("dropboxapi.com") && Failing > 0)
+            {
+                Failing--;
+                response.Text("Internal Server Error", status: 500);
             }
             else
             {
@@ -100,7 +107,9 @@ namespace CloudServer
                     };
                 case "/2/users/get_space_usage":
                     long used = Tree.Descendants(Tree.Root).Sum(n => n.Size);
-                    return new Dictionary<string, object> { { "used", used }, { "allocation", new Dictionary<string, object> { { ".tag", "individual" }, { "allocated", Allocated } } } };
+                    var allocation = TeamUsedByOthers < 0 ? new Dictionary<string, object> { { ".tag", "individual" }, { "allocated", Allocated } }
+                        : new Dictionary<string, object> { { ".tag", "team" }, { "used", used + TeamUsedByOthers }, { "allocated", Allocated } };
+                    return new Dictionary<string, object> { { "used", used }, { "allocation", allocation } };
                 case "/2/files/get_metadata":
                     return Meta(Existing(Str(json, "path")));
                 case "/2/files/list_folder":

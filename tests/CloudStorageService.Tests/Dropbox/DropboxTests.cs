@@ -70,6 +70,7 @@ public class DropboxTests
     [Fact]
     public async Task GivesTheAccountAndItsQuota()
     {
+        await (await NewFolder()).Write("used.txt", "used").Within();
         var service = await SignedIn();
         var info = await service.GetAccountInfo().Within();
         Assert.Equal((Server.DisplayName, Server.Email, Server.Country, Server.AccountId), (info.userName, info.email, info.countryId, info.userId));
@@ -77,6 +78,18 @@ public class DropboxTests
         var quota = await service.GetQuota().Within();
         long used = Server.Tree.Descendants(Server.Tree.Root).Sum(n => n.Size);
         Assert.Equal((used, Server.Allocated, Server.Allocated - used), (quota.used, quota.total.Value, quota.available));
+
+        // a team's member: the team's usage, which holds the user's own
+        Server.TeamUsedByOthers = 1000;
+        try
+        {
+            quota = await service.GetQuota().Within();
+            Assert.Equal((used + 1000, Server.Allocated - used - 1000), (quota.used, quota.available));
+        }
+        finally
+        {
+            Server.TeamUsedByOthers = -1;
+        }
     }
 
     [Fact]
@@ -150,6 +163,23 @@ public class DropboxTests
     }
 
     [Fact]
+    public async Task ACallTheServerKeepsFailingIsSentAgainAfterAPauseUntilItIsCanceled()
+    {
+        var folder = await NewFolder();
+        var cancel = new CancellationTokenSource(1000);
+        Server.Failing = 1000;
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => folder.CreateFolder("never", cancel.Token).Within(10));
+            Assert.Equal(999, Server.Failing);
+        }
+        finally
+        {
+            Server.Failing = 0;
+        }
+    }
+
+    [Fact]
     public async Task CreatesAnEmptyFile()
     {
         var file = await (await NewFolder()).CreateFile("empty.txt", CancellationToken.None).Within();
@@ -185,6 +215,11 @@ public class DropboxTests
         var large = Bytes(4194304 + 10);
         var info = await DropboxAPI.UploadSessionStart(new MemoryStream(large, 0, 4194304), null, (CloudStorageService.OAuth2.OAuth2Service)service, CancellationToken.None).Within();
         info.offset = 4194304;
+        // an append canceled once its chunk is sent ends canceled
+        var cancel = new CancellationTokenSource();
+        var other = await DropboxAPI.UploadSessionStart(new MemoryStream(large, 0, 10), null, (CloudStorageService.OAuth2.OAuth2Service)service, CancellationToken.None).Within();
+        other.offset = 10;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => DropboxAPI.UploadSessionAppend(other, new MemoryStream(large, 10, 10), n => cancel.Cancel(), (CloudStorageService.OAuth2.OAuth2Service)service, cancel.Token).Within());
         var file = await folder.CreateFileUpload("resumed.bin", new MemoryStream(large), CancellationToken.None, null, info).Within();
         Assert.True(large.SequenceEqual(Node(file).Content));
     }
@@ -245,6 +280,7 @@ public class DropboxTests
         await file.Delete().Within();
         Assert.Empty(await ((ICloudFolderFind)folder).Find("f.txt").Within());
         await folder.Delete().Within();
+        await Assert.ThrowsAsync<CloudFileNotFoundException>(() => folder.MoveToRecycleBin(IntPtr.Zero).Within(10));
         await Assert.ThrowsAsync<CloudFileNotFoundException>(() => folder.Load().Within());
         Assert.Empty(await folder.List().Within());
     }
@@ -296,6 +332,7 @@ public class DropboxTests
     public async Task SharesALinkAndGivesTheSameOneAgain()
     {
         var file = await (await NewFolder()).Write("s.txt", "x").Within();
+        Assert.Null(await DropboxAPI.GetSharedLink(file.Id, (CloudStorageService.OAuth2.OAuth2Service)await SignedIn()).Within());
         var link = await file.GetSharedLink().Within();
         Assert.Equal(Node(file).SharedLink, link.AbsoluteUri);
         Assert.Equal(link, await file.GetSharedLink().Within());
