@@ -252,8 +252,9 @@ namespace CloudStorageService
                         if (ranged && resp.StatusCode != HttpStatusCode.PartialContent)
                         {
                             body.Skip(rangeOffset);
-                            length = rangeSize >= 0 ? Math.Min(rangeSize, length - rangeOffset) : length - rangeOffset;
-                            body = new Substream(body, length);
+                            length = length < 0 ? rangeSize : rangeSize >= 0 ? Math.Min(rangeSize, length - rangeOffset) : length - rangeOffset;
+                            if (length >= 0)
+                                body = new Substream(body, length);
                         }
 
                         Stream ownedStream = respStream;

@@ -179,11 +179,17 @@ namespace CloudStorageService.OAuth2
                     string code = context.Request.QueryString["code"];
                     bool approved = code != null && context.Request.QueryString["state"] == state;
                     byte[] page = Encoding.UTF8.GetBytes("<html><body>" + (approved ? "Signed in." : "Not signed in.") + " You can close this window.</body></html>");
-                    context.Response.ContentType = "text/html; charset=utf-8";
-                    context.Response.OutputStream.Write(page, 0, page.Length);
-                    context.Response.Close();
-                    listener.Close();
-                    cancellation.Cancel();
+                    try
+                    {
+                        context.Response.ContentType = "text/html; charset=utf-8";
+                        context.Response.OutputStream.Write(page, 0, page.Length);
+                        context.Response.Close();
+                    }
+                    finally
+                    {
+                        listener.Close();
+                        cancellation.Cancel();
+                    }
 
                     if (!approved)
                         throw new CloudUnauthorizedAccessException(context.Request.QueryString["error"], null);
@@ -242,11 +248,16 @@ namespace CloudStorageService.OAuth2
             var webException = exception.InnerException as WebException;
             var response = webException != null ? webException.Response as HttpWebResponse : null;
             if (response == null)
+            {
                 tcs.TrySetException(exception.InnerExceptions);
-            else if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Unauthorized)
-                tcs.TrySetException(new CloudUnauthorizedAccessException(response.StatusDescription, webException));
-            else
-                tcs.TrySetException(new CloudUnknownException(response.StatusDescription, webException));
+                return;
+            }
+
+            Exception error = response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Unauthorized
+                ? (Exception)new CloudUnauthorizedAccessException(response.StatusDescription, webException)
+                : new CloudUnknownException(response.StatusDescription, webException);
+            response.Dispose();
+            tcs.TrySetException(error);
         }
 
         // Runs action with a valid access token, refreshing it when it has expired or the service refused it.

@@ -90,12 +90,15 @@ public class ShareDataStoreTests
 
 public class HttpHelperTests
 {
-    // A server that ignores Range headers and answers slowly when asked to.
-    static Task Serve(HttpListener listener, byte[] body, int delay = 0) => Task.Run(async () =>
+    // A server that ignores Range headers and answers slowly, or without a length, when asked to.
+    static Task Serve(HttpListener listener, byte[] body, int delay = 0, bool chunked = false) => Task.Run(async () =>
     {
         var context = await listener.GetContextAsync();
         await Task.Delay(delay);
-        context.Response.ContentLength64 = body.Length;
+        if (chunked)
+            context.Response.SendChunked = true;
+        else
+            context.Response.ContentLength64 = body.Length;
         try { context.Response.OutputStream.Write(body, 0, body.Length); context.Response.Close(); } catch (Exception) { }
     });
 
@@ -121,6 +124,20 @@ public class HttpHelperTests
             await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(2, 5, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
             Assert.Equal("23456", Encoding.ASCII.GetString(target.ToArray()));
             Assert.Equal(5, length);
+            await serving;
+
+            serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"), chunked: true);
+            target.SetLength(0);
+            await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(2, 5, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
+            Assert.Equal("23456", Encoding.ASCII.GetString(target.ToArray()));
+            Assert.Equal(5, length);
+            await serving;
+
+            serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"), chunked: true);
+            target.SetLength(0);
+            await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(6, -1, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
+            Assert.Equal("6789", Encoding.ASCII.GetString(target.ToArray()));
+            Assert.Equal(-1, length);
             await serving;
         }
     }

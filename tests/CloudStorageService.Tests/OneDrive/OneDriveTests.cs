@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -72,6 +73,44 @@ public class OneDriveTests
         var service = await SignedIn();
         Server.OAuth.ExpireAccessTokens();
         Assert.Equal(OneDriveServer.DriveId, (await service.GetAccountInfo().Within()).userId);
+
+        // a refresh token the service refuses: the token endpoint's answer is released
+        var refused = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => OneDriveFactory.Create(new TestAuthHandler { RefreshToken = "revoked" }).GetQuota().Within());
+        Assert.Throws<ObjectDisposedException>(() => ((WebException)refused.InnerException).Response.GetResponseStream());
+    }
+
+    // A browser that follows the authorize page but drops the connection of the redirect before the page comes, then waits to be closed.
+    class DroppingBrowser : TestAuthHandler, IAuthHandler
+    {
+        public CancellationToken Window;
+
+        public new async Task WebAuthenticate(Uri authorizeUri, int width, int height, CancellationToken cancellationToken)
+        {
+            Window = cancellationToken;
+            var req = HttpWebRequestExtension.CreateHttpWebRequestWithTimeout(authorizeUri);
+            req.AllowAutoRedirect = false;
+            Uri redirect;
+            using (var resp = await req.GetResponseAsync())
+                redirect = new Uri(resp.Headers["Location"]);
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(redirect.Host, redirect.Port);
+                client.LingerState = new LingerOption(true, 0);
+                var request = Encoding.ASCII.GetBytes("GET " + redirect.PathAndQuery + " HTTP/1.1\r\nHost: " + redirect.Authority + "\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+            }
+            await Task.Delay(-1, cancellationToken);
+        }
+    }
+
+    [Fact]
+    public async Task ASignInWhoseBrowserDropsTheRedirectClosesTheWindow()
+    {
+        _ = Server;     // started before the browser goes to it
+        var browser = new DroppingBrowser();
+        // the confirmation page can't be written (seldom it is, and the sign-in goes on): either way the window is closed
+        await Record.ExceptionAsync(() => OneDriveFactory.Create(browser).Login().Within());
+        Assert.True(browser.Window.IsCancellationRequested);
     }
 
     [Fact]
