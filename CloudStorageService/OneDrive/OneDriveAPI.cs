@@ -81,7 +81,7 @@ namespace CloudStorageService.OneDrive {
         }
 
         public static Task<Children> List(string id, OAuth2Service oauth, string skiptoken, CancellationToken cancellationToken = default(CancellationToken)) {
-            string url = BaseURL + (id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER) ? "/drive/sharedWithMe" : GetProperUrl(id) + "/children");
+            string url = BaseURL + (id != null && id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER) ? "/drive/sharedWithMe" : GetProperUrl(string.IsNullOrEmpty(id) ? "root" : id) + "/children");
 
             if (!string.IsNullOrEmpty(skiptoken))
                 url += "?$skiptoken=" + skiptoken;
@@ -93,7 +93,7 @@ namespace CloudStorageService.OneDrive {
 
         public static Task<Children> Search(string id, string searchName, SearchOptions searchOptions, OAuth2Service oauth, string skiptoken, CancellationToken cancellationToken = default(CancellationToken)) {
             string url = BaseURL;
-            if (id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER)) {
+            if (id != null && id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER)) {
                 url = url + "/drive";
             } else {
                 url = url + GetProperUrl(string.IsNullOrEmpty(id) ? "root" : id);

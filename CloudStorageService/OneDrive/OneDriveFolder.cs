@@ -148,7 +148,16 @@ namespace CloudStorageService.OneDrive
                 var entries = new List<ICloudEntry>();
                 if (string.IsNullOrEmpty(fileName))
                 {
-                    this.ListItemPages(tcs, cancellationToken, entries, null);
+                    this.List(cancellationToken).ContinueWithTCS(tcs, (items) =>
+                    {
+                        if (enumCloudEntryVirtualizationAction != null)
+                        {
+                            enumCloudEntryVirtualizationAction(items);
+                            items = new ICloudEntry[] { };
+                        }
+
+                        tcs.SetResult(items);
+                    });
                 }
                 else
                 {
@@ -237,7 +246,7 @@ namespace CloudStorageService.OneDrive
                     continue;
                 }
 
-                if (isSearch && _id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER))
+                if (isSearch && _id != null && _id.EndsWith(Utils.ROOTID_SHARED2MEFOLDER))
                 {
                     // in the Shared2Me folder only items without a parent reference are kept.
                     if (entry.parentReference != null && entry.parentReference.id != null)

@@ -106,6 +106,10 @@ namespace CloudStorageService.OneDrive
                     return false;
                 }
             }
+            else
+            {
+                return false;
+            }
 
             using (var pfnStream = new StreamReader(pfnPath, Encoding.Unicode))
             {
@@ -149,9 +153,9 @@ namespace CloudStorageService.OneDrive
 
         private static string GetFullPath(OneDriveEntry cloudEntry)
         {
-            var strBld = new StringBuilder(cloudEntry.Name);
+            var strBld = new StringBuilder(cloudEntry.Parent != null ? cloudEntry.Name : string.Empty);
             var parent = cloudEntry.Parent;
-            while (parent.Parent != null)
+            while (parent != null && parent.Parent != null)
             {
                 strBld.Insert(0, '\\').Insert(0, parent.Name);
                 parent = parent.Parent;

@@ -21,6 +21,7 @@ namespace CloudServer
         public readonly FileTree Drive = new FileTree("root0", "root");
         public readonly FileTree Shared;     // the other user's drive: the children of its root are shared with me
         readonly object _user = new { displayName = "OneDrive User", id = DriveId };
+        public bool OwnedByGroup;            // the drive's owner is a group, as a SharePoint library's is: no user
 
         class Session { public FileTree Tree; public Node Parent, Target; public string Name; public MemoryStream Data = new MemoryStream(); }
         readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
@@ -87,7 +88,7 @@ namespace CloudServer
         {
             string path = request.RawPath, method = request.Method.ToUpperInvariant();
             if (path == "/v1.0/me/drive")
-                response.Json(new { id = DriveId, driveType = "personal", owner = new { user = _user }, quota = Quota() });
+                response.Json(new { id = DriveId, driveType = "personal", owner = OwnedByGroup ? (object)new { group = new { displayName = "Team", id = "team0" } } : new { user = _user }, quota = Quota() });
             else if (path.StartsWith("/v1.0/me/drive/special/"))
                 response.Json(Item(Drive, Special(path.Substring(23))));
             else if (path == "/v1.0/me/drive/sharedWithMe")

@@ -159,7 +159,7 @@ public class OneDriveTests
     [Fact]
     public async Task SearchesTheFolderAndItsSubfolders()
     {
-        var (_, folder, node) = await Folder();
+        var (service, folder, node) = await Folder();
         var sub = Seed(node, "sub");
         Seed(sub, "Report-2.txt", "b");
         Seed(node, "report-1.txt", "a");
@@ -168,6 +168,15 @@ public class OneDriveTests
         var found = await ((ICloudFolderSearchFiles)folder).SearchFiles("report", new SearchOptions(), null).Within();
         Assert.Equal(new[] { "report-1.txt", "Report-2.txt" }, found.Select(e => e.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
         Assert.Equal(sub.Id, found.Single(e => e.Name == "Report-2.txt").Parent.Id);
+
+        var listed = new System.Collections.Generic.List<ICloudEntry>();
+        Assert.Empty(await ((ICloudFolderSearchFiles)folder).SearchFiles("", new SearchOptions(), listed.AddRange).Within());
+        Assert.Equal(new[] { "other.txt", "report-1.txt", "sub" }, listed.Select(e => e.Name).OrderBy(n => n));
+
+        var outside = Seed(Server.Drive.Root, TestUtil.Unique("needle.txt"), "e").Name;
+        var byNullId = service.GetFolderById(null);
+        Assert.Contains(outside, (await ((ICloudFolderSearchFiles)byNullId).SearchFiles(outside, new SearchOptions(), null).Within()).Select(e => e.Name));
+        Assert.Contains(outside, (await byNullId.List().Within()).Select(e => e.Name));
     }
 
     [Fact]
@@ -342,12 +351,19 @@ public class OneDriveTests
             var file = (ICloudFileLocalCache)service.GetFileById(seeded.Id);
             Assert.Equal(local, await file.GetLocalCachePath(CancellationToken.None).Within());
 
+            var root = (ICloudFileLocalCache)await service.GetKnownFolder(KnownFolderKey.Root).Within();
+            Assert.Equal(userFolder, await root.GetLocalCachePath(CancellationToken.None).Within());
+            Server.OwnedByGroup = true;
+            Assert.Null(await file.GetLocalCachePath(CancellationToken.None).Within());
+            Server.OwnedByGroup = false;
+
             File.WriteAllText(local, "in synC");
             File.SetLastWriteTime(local, new DateTime(2001, 1, 1));
             Assert.Null(await file.GetLocalCachePath(CancellationToken.None).Within());
         }
         finally
         {
+            Server.OwnedByGroup = false;
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\OneDrive", false);
             Directory.Delete(dir, true);
         }
