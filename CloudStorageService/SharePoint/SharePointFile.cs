@@ -77,6 +77,7 @@ namespace CloudStorageService.SharePoint
                 {
                     SharePointAPI.UploadFile(Path, length, writeAction, _service, cancellationToken).ContinueWithTCS(tcs, () => 
                         {
+                            _size = length;
                             tcs.TrySetResult(this); 
                         });
                 });

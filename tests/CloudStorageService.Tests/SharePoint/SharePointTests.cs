@@ -184,7 +184,7 @@ public class SharePointTests
         var file = await folder.Write("up.txt", "first").Within();
         Assert.Equal("first", await file.Read());
         var bytes = Encoding.UTF8.GetBytes("second!");
-        await ((ICloudFileReadWrite)file).WriteStream(bytes.Length, (n, s) => s.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None).Within();
+        Assert.Equal(7, (await ((ICloudFileReadWrite)file).WriteStream(bytes.Length, (n, s) => s.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None).Within()).FileSize);
         Assert.Equal("second!", await file.Read());
         Assert.Equal("ond", await file.Read(3, 3));
         await file.Load().Within();
