@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -72,6 +73,44 @@ public class OneDriveTests
         var service = await SignedIn();
         Server.OAuth.ExpireAccessTokens();
         Assert.Equal(OneDriveServer.DriveId, (await service.GetAccountInfo().Within()).userId);
+
+        // a refresh token the service refuses: the token endpoint's answer is released
+        var refused = await Assert.ThrowsAsync<CloudUnauthorizedAccessException>(() => OneDriveFactory.Create(new TestAuthHandler { RefreshToken = "revoked" }).GetQuota().Within());
+        Assert.Throws<ObjectDisposedException>(() => ((WebException)refused.InnerException).Response.GetResponseStream());
+    }
+
+    // A browser that follows the authorize page but drops the connection of the redirect before the page comes, then waits to be closed.
+    class DroppingBrowser : TestAuthHandler, IAuthHandler
+    {
+        public CancellationToken Window;
+
+        public new async Task WebAuthenticate(Uri authorizeUri, int width, int height, CancellationToken cancellationToken)
+        {
+            Window = cancellationToken;
+            var req = HttpWebRequestExtension.CreateHttpWebRequestWithTimeout(authorizeUri);
+            req.AllowAutoRedirect = false;
+            Uri redirect;
+            using (var resp = await req.GetResponseAsync())
+                redirect = new Uri(resp.Headers["Location"]);
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(redirect.Host, redirect.Port);
+                client.LingerState = new LingerOption(true, 0);
+                var request = Encoding.ASCII.GetBytes("GET " + redirect.PathAndQuery + " HTTP/1.1\r\nHost: " + redirect.Authority + "\r\n\r\n");
+                client.GetStream().Write(request, 0, request.Length);
+            }
+            await Task.Delay(-1, cancellationToken);
+        }
+    }
+
+    [Fact]
+    public async Task ASignInWhoseBrowserDropsTheRedirectClosesTheWindow()
+    {
+        _ = Server;     // started before the browser goes to it
+        var browser = new DroppingBrowser();
+        // the confirmation page can't be written (seldom it is, and the sign-in goes on): either way the window is closed
+        await Record.ExceptionAsync(() => OneDriveFactory.Create(browser).Login().Within());
+        Assert.True(browser.Window.IsCancellationRequested);
     }
 
     [Fact]
@@ -120,7 +159,7 @@ public class OneDriveTests
     [Fact]
     public async Task SearchesTheFolderAndItsSubfolders()
     {
-        var (_, folder, node) = await Folder();
+        var (service, folder, node) = await Folder();
         var sub = Seed(node, "sub");
         Seed(sub, "Report-2.txt", "b");
         Seed(node, "report-1.txt", "a");
@@ -129,6 +168,15 @@ public class OneDriveTests
         var found = await ((ICloudFolderSearchFiles)folder).SearchFiles("report", new SearchOptions(), null).Within();
         Assert.Equal(new[] { "report-1.txt", "Report-2.txt" }, found.Select(e => e.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
         Assert.Equal(sub.Id, found.Single(e => e.Name == "Report-2.txt").Parent.Id);
+
+        var listed = new System.Collections.Generic.List<ICloudEntry>();
+        Assert.Empty(await ((ICloudFolderSearchFiles)folder).SearchFiles("", new SearchOptions(), listed.AddRange).Within());
+        Assert.Equal(new[] { "other.txt", "report-1.txt", "sub" }, listed.Select(e => e.Name).OrderBy(n => n));
+
+        var outside = Seed(Server.Drive.Root, TestUtil.Unique("needle.txt"), "e").Name;
+        var byNullId = service.GetFolderById(null);
+        Assert.Contains(outside, (await ((ICloudFolderSearchFiles)byNullId).SearchFiles(outside, new SearchOptions(), null).Within()).Select(e => e.Name));
+        Assert.Contains(outside, (await byNullId.List().Within()).Select(e => e.Name));
     }
 
     [Fact]
@@ -303,12 +351,19 @@ public class OneDriveTests
             var file = (ICloudFileLocalCache)service.GetFileById(seeded.Id);
             Assert.Equal(local, await file.GetLocalCachePath(CancellationToken.None).Within());
 
+            var root = (ICloudFileLocalCache)await service.GetKnownFolder(KnownFolderKey.Root).Within();
+            Assert.Equal(userFolder, await root.GetLocalCachePath(CancellationToken.None).Within());
+            Server.OwnedByGroup = true;
+            Assert.Null(await file.GetLocalCachePath(CancellationToken.None).Within());
+            Server.OwnedByGroup = false;
+
             File.WriteAllText(local, "in synC");
             File.SetLastWriteTime(local, new DateTime(2001, 1, 1));
             Assert.Null(await file.GetLocalCachePath(CancellationToken.None).Within());
         }
         finally
         {
+            Server.OwnedByGroup = false;
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\OneDrive", false);
             Directory.Delete(dir, true);
         }
