@@ -161,7 +161,7 @@ namespace CloudStorageService.CloudMe
 			});
 		}
 
-		public static Task<Files> ListFiles(string folderId, string queryName, int offset, int count, CloudMeService service)
+		public static Task<Files> ListFiles(string folderId, string queryName, int offset, int count, CloudMeService service, CancellationToken cancellationToken = default(CancellationToken))
 		{
 			return Task<Files>.Factory.StartNewTCS(tcs =>
 			{
@@ -172,9 +172,9 @@ namespace CloudStorageService.CloudMe
 					req.Method = "POST";
 
 					var postContent = string.Format(FolderListSOAP, folderId, EscapeDataName(queryName), offset, count);
-					req.SetStringBody(postContent).ContinueWithExceptionHandlerTCS(tcs, () =>
+					req.SetStringBody(postContent, cancellationToken).ContinueWithExceptionHandlerTCS(tcs, () =>
 					{
-						req.GetXMLResponse<Files>(FilesSerializer).CompleteWithExceptionHandlerTCS(tcs, HandleException);
+						req.GetXMLResponse<Files>(FilesSerializer, cancellationToken).CompleteWithExceptionHandlerTCS(tcs, HandleException);
 					}, HandleException);
 				});
 			});

@@ -88,7 +88,7 @@ namespace CloudStorageService.CloudMe
 
         private void ListFilePages(TaskCompletionSource<ICloudEntry[]> tcs, CancellationToken cancellationToken, string id, int offset, string searchName, List<ICloudEntry> entries, Action<ICloudEntry[]> enumCloudEntryVirtualizationAction = null)
         {
-            CloudMeAPI.ListFiles(id, searchName, offset, 1000, _service).ContinueWithTCS(tcs, fileItems =>
+            CloudMeAPI.ListFiles(id, searchName, offset, 1000, _service, cancellationToken).ContinueWithTCS(tcs, fileItems =>
             {
                 Feed feed = fileItems.fileBody.queryFolderResponse.feed;
                 File[] files = feed.files;

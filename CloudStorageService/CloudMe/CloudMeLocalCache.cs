@@ -23,7 +23,7 @@ namespace CloudStorageService.CloudMe
 
         //
         // summary:
-        //      sub path name within cloudme sync local application tmp directory
+        //      sub path name (after a prefix unique to each copy) within cloudme sync local application tmp directory
         const string COPIED_SYNC_DB_NAME = "sync_wz_copy.db";
 
         public static bool DetectLocalCacheEnable()
@@ -31,7 +31,10 @@ namespace CloudStorageService.CloudMe
             string syncDB = null, localSyncRootPath = null, userId = null;
             bool isCopiedSyncDB = false;
             
-            return GetSyncDbAndTryGetSyncfolderAndUser(out syncDB, out isCopiedSyncDB, out localSyncRootPath, out userId);
+            bool enabled = GetSyncDbAndTryGetSyncfolderAndUser(out syncDB, out isCopiedSyncDB, out localSyncRootPath, out userId);
+            if(isCopiedSyncDB)
+                System.IO.File.Delete(syncDB);
+            return enabled;
         }
 
         public static Task<string> GetCacheFilePath(CloudMeService service, CloudMeEntry cloudMeEntry)
@@ -48,6 +51,8 @@ namespace CloudStorageService.CloudMe
                 }
                 if(isCopiedSyncDB)
                 {
+                    // the copy is deleted however the lookup ends
+                    tcs.Task.ContinueWith(task => System.IO.File.Delete(syncDB), TaskContinuationOptions.ExecuteSynchronously);
                     if(!GetSyncfolderAndUser(syncDB, out localSyncRootPath, out userId))
                     {
                         tcs.SetResult(null);
@@ -127,7 +132,7 @@ namespace CloudStorageService.CloudMe
                     // just try max limited length to make a copy. 
                     if(file.Length < MAX_COPIED_DB_SIZE)
                     {
-                        string tmpCopiedSyncDB = Path.Combine(cloudMeAppData, COPIED_SYNC_DB_NAME);
+                        string tmpCopiedSyncDB = Path.Combine(cloudMeAppData, Guid.NewGuid().ToString("N") + "_" + COPIED_SYNC_DB_NAME);
                         System.IO.File.Copy(origSyncDB, tmpCopiedSyncDB, true);
 
                         syncDB = tmpCopiedSyncDB;
@@ -161,8 +166,8 @@ namespace CloudStorageService.CloudMe
                     {
                         while(reader.Read())
                         {
-                            string readName = ((string) reader["name"] ?? string.Empty).Trim();
-                            string readPath = (string) reader["local_path"] ?? string.Empty;
+                            string readName = (reader["name"] as string ?? string.Empty).Trim();
+                            string readPath = reader["local_path"] as string ?? string.Empty;
                             readPath = readPath.Trim();
 
                             if(readName == "CloudMe")

@@ -131,6 +131,13 @@ public class CloudMeTests
         var pages = new List<ICloudEntry[]>();
         Assert.Empty(await search.SearchFiles("notes", new SearchOptions(), pages.Add).Within());
         Assert.Equal("notes.txt", pages.Single().Single().Name);
+        // a search cancelled after its first page asks for no more
+        for (int i = 0; i <= 1000; i++)
+            Tree.Add(Stored(folder), "many-" + i + ".txt", false);
+        var cancel = new CancellationTokenSource();
+        pages.Clear();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => search.SearchFiles("many", new SearchOptions(), page => { pages.Add(page); cancel.Cancel(); }, cancel.Token).Within());
+        Assert.Single(pages);
     }
 
     [Fact]
@@ -291,6 +298,16 @@ public class CloudMeTests
         Directory.CreateDirectory(local + "\\" + folder.Name + "\\sub");
         System.IO.File.WriteAllText(local + "\\" + folder.Name + "\\local.txt", "synced");
         System.IO.File.SetLastWriteTime(local + "\\" + folder.Name + "\\local.txt", file.ModifiedDate);
+        // the client holding its database locked, or changing it
+        Func<string, SQLiteConnection> sql = text =>
+        {
+            var connection = new SQLiteConnection("Data Source=" + Path.Combine(syncDir, "cache.db"));
+            connection.Open();
+            var command = connection.CreateCommand();
+            command.CommandText = text;
+            command.ExecuteNonQuery();
+            return connection;
+        };
         try
         {
             using (var db = new SQLiteConnection("Data Source=" + Path.Combine(syncDir, "cache.db")))
@@ -309,8 +326,23 @@ public class CloudMeTests
             }
             Assert.Equal(local + "\\" + folder.Name + "\\local.txt", await ((ICloudFileLocalCache)file).GetLocalCachePath(CancellationToken.None).Within());
             Assert.Equal(local + "\\" + folder.Name + "\\sub", await ((ICloudFileLocalCache)sub).GetLocalCachePath(CancellationToken.None).Within());
+            // a locked database is read through copies, one for each lookup, none left behind
+            var service = await SignedIn();
+            using (sql("begin exclusive"))
+            {
+                var lookups = Enumerable.Range(0, 6).Select(i => Task.Factory.StartNew(() => ((ICloudFileLocalCache)(i % 2 == 0 ? (ICloudEntry)service.GetFileById(file.Id) : sub))
+                    .GetLocalCachePath(CancellationToken.None), TaskCreationOptions.LongRunning).Unwrap()).ToArray();
+                Assert.Equal(Enumerable.Repeat(new[] { local + "\\" + folder.Name + "\\local.txt", local + "\\" + folder.Name + "\\sub" }, 3).SelectMany(p => p), await Task.WhenAll(lookups).Within());
+                Assert.True(CloudStorageService.CloudMe.CloudMeLocalCache.DetectLocalCacheEnable());
+            }
             await file.Rename("changed.txt").Within();
             Assert.Null(await ((ICloudFileLocalCache)file).GetLocalCachePath(CancellationToken.None).Within());
+            // a sync folder without its local path yet
+            sql("update syncfolder_table set local_path = null").Dispose();
+            Assert.Null(await ((ICloudFileLocalCache)sub).GetLocalCachePath(CancellationToken.None).Within());
+            using (sql("begin exclusive"))
+                Assert.Null(await ((ICloudFileLocalCache)sub).GetLocalCachePath(CancellationToken.None).Within());
+            Assert.Equal(new[] { "cache.db" }, Directory.GetFiles(syncDir).Select(Path.GetFileName));
         }
         finally
         {
