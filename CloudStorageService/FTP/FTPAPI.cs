@@ -325,9 +325,14 @@ namespace CloudStorageService.FTP
                         var reqStreamTask = FtpWebRequestExtension.GetRequestStreamAsync(uploadReq, new CancellationToken());
                         reqStreamTask.ContinueWithTCS(tcs, reqStream =>
                         {
-                            Download(fileId, 0, -1, Utils.DownloadAction(reqStream), service, new CancellationToken()).ContinueWithTCS(tcs, () =>
+                            Download(fileId, 0, -1, Utils.DownloadAction(reqStream), service, new CancellationToken()).ContinueWithTCSTask(tcs, task =>
                             {
                                 reqStream.Dispose();
+                                if (task.Status != TaskStatus.RanToCompletion)
+                                {
+                                    task.TransferToTCS(tcs);
+                                    return;
+                                }
                                 FtpWebRequestExtension.GetVoidResponse(uploadReq, new CancellationToken()).CompleteWithExceptionHandlerTCS(tcs, HandleException);
                             });
                         });

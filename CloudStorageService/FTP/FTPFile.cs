@@ -72,10 +72,10 @@ namespace CloudStorageService.FTP
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
             {
-                FTPAPI.Rename(_id, "/" + folder.Id + "/" + _name, _service).ContinueWithTCS(tcs, () =>
+                var destId = folder.Id.Length == 0 ? _name : folder.Id + "/" + _name;
+                FTPAPI.Rename(_id, "/" + destId, _service).ContinueWithTCS(tcs, () =>
                 {
                     this._loaded = false;
-                    var destId = folder.Id + "/" + _name;
                     tcs.TrySetResult(new FTPFile(destId, _service));
                 });
             });
@@ -90,9 +90,10 @@ namespace CloudStorageService.FTP
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
             {
-                FTPAPI.CopyFile(_id, destFolderId + "/" + Name, _service).ContinueWithTCS(tcs, () =>
+                var destId = destFolderId.Length == 0 ? Name : destFolderId + "/" + Name;
+                FTPAPI.CopyFile(_id, destId, _service).ContinueWithTCS(tcs, () =>
                 {
-                    tcs.TrySetResult(new FTPFile(destFolderId + "/" + Name, _service));
+                    tcs.TrySetResult(new FTPFile(destId, _service));
                 });
             });
         }
@@ -112,6 +113,7 @@ namespace CloudStorageService.FTP
                 FTPAPI.Upload(_id, length, writeAction, _service, cancellationToken)
                     .ContinueWithTCS(tcs, () =>
                 {
+                    this._loaded = false;
                     tcs.TrySetResult(this);
                 });
             });

@@ -104,10 +104,10 @@ namespace CloudStorageService.FTP
         {
             return Task<ICloudEntry>.Factory.StartNewTCS(tcs =>
             {
-                FTPAPI.Rename(_id, "/" + folder.Id + "/" + _name, _service).ContinueWithTCS(tcs, () =>
+                var destId = folder.Id.Length == 0 ? _name : folder.Id + "/" + _name;
+                FTPAPI.Rename(_id, "/" + destId, _service).ContinueWithTCS(tcs, () =>
                 {
                     this._loaded = false;
-                    var destId = folder.Id + "/" + _name;
                     tcs.TrySetResult(new FTPFolder(destId, _service));
                 });
             });
@@ -149,11 +149,11 @@ namespace CloudStorageService.FTP
                                             return;
                                         }
                                     }
-                                    tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
+                                    tcs.TrySetResult(new FTPFolder(dFolder.Id, _service));
                                 });
                             }
                             else
-                                tcs.TrySetResult(new FTPFolder(destFolderId + "/" + Name, _service));
+                                tcs.TrySetResult(new FTPFolder(dFolder.Id, _service));
                         });
                     });
                 }

@@ -78,7 +78,7 @@ namespace CloudStorageService.FTP
 
         void CompleteLogin(TaskCompletionSource<VoidTaskResult> tcs, string refreshToken)
         {
-            string[] siteAndToken = refreshToken.Split('|');
+            string[] siteAndToken = refreshToken.Split(new[] { '|' }, 2);
             _ftpSite = siteAndToken[0];
             _accessToken = siteAndToken[1];
             _authHandler.RefreshToken = _ftpSite + "|" + _accessToken;
@@ -93,7 +93,7 @@ namespace CloudStorageService.FTP
 
             return Task.Factory.StartNewTCS(tcs =>
             {
-                string[] siteAndToken = refreshToken.Split('|');
+                string[] siteAndToken = refreshToken.Split(new[] { '|' }, 2);
                 string ftpSite = siteAndToken[0];
                 string accessTokenString = siteAndToken[1];
 

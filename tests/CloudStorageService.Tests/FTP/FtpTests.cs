@@ -28,6 +28,10 @@ public class FtpTests : IClassFixture<FtpServerFixture>
             p.WaitForExit();
     }
 
+    // the connections open to the server (Linux's table of IPv4 sockets)
+    int OpenConnections() => File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+        .Count(f => f[3] == "01" && f[2].EndsWith(":" + new Uri(_ftp.Site).Port.ToString("X4")));
+
     async Task<ICloudFolder> NewFolder()
     {
         var service = await SignedIn();
@@ -82,6 +86,12 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         var service = await SignedIn(again);
         Assert.Equal(0, again.DialogCount);
         Assert.Equal("work", (await service.GetKnownFolder(KnownFolderKey.Documents).Within()).Id);
+        // a '|' in a later field stays in the stored sign-in
+        Directory.CreateDirectory(Path.Combine(_ftp.Root, "a|b"));
+        first = new TestAuthHandler(Login("a|b"));
+        await SignedIn(first);
+        service = await SignedIn(new TestAuthHandler { RefreshToken = first.RefreshToken });
+        Assert.Equal("a|b", (await service.GetKnownFolder(KnownFolderKey.Documents).Within()).Id);
     }
 
     [Fact]
@@ -131,8 +141,12 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         var file = await folder.Write("up.txt", "first").Within();
         Assert.Equal("first", File.ReadAllText(Path.Combine(_ftp.Root, file.Id)));
         var bytes = System.Text.Encoding.UTF8.GetBytes("second");
-        await ((ICloudFileReadWrite)file).WriteStream(bytes.Length, (n, s) => s.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None).Within();
+        await file.Load().Within();
+        var again = await ((ICloudFileReadWrite)file).WriteStream(bytes.Length, (n, s) => s.WriteAsync(bytes, 0, bytes.Length), CancellationToken.None).Within();
         Assert.Equal("second", File.ReadAllText(Path.Combine(_ftp.Root, file.Id)));
+        if (!again.Loaded)
+            await again.Load().Within();
+        Assert.Equal(6, again.FileSize);
     }
 
     [Fact]
@@ -160,6 +174,13 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         await moved.Delete().Within();
         Assert.False(File.Exists(Path.Combine(_ftp.Root, moved.Id)));
         Assert.True(File.Exists(Path.Combine(_ftp.Root, copy.Id)));
+        // into the root, whose id is empty
+        var root = (await SignedIn()).GetFolderById("");
+        var topCopy = await copy.Copy(root).Within();
+        Assert.Equal("g.txt", topCopy.Id);
+        await topCopy.Delete().Within();
+        Assert.Equal("g.txt", (await copy.Move(root).Within()).Id);
+        Assert.Equal("data", File.ReadAllText(Path.Combine(_ftp.Root, "g.txt")));
     }
 
     [Fact]
@@ -181,8 +202,16 @@ public class FtpTests : IClassFixture<FtpServerFixture>
         Shell("chmod", "000", locked);
         var other = await folder.CreateFolder("other", CancellationToken.None).Within();
         await Assert.ThrowsAnyAsync<CloudException>(() => moved.Copy(other).Within());
+        Assert.Equal(0, OpenConnections());
         await moved.Delete().Within();
         Assert.False(Directory.Exists(Path.Combine(_ftp.Root, moved.Id)));
+        // into the root, whose id is empty
+        var root = (await SignedIn()).GetFolderById("");
+        var topCopy = await copy.Copy(root).Within();
+        Assert.Equal("sub2", topCopy.Id);
+        await topCopy.Delete().Within();
+        Assert.Equal("sub2", (await copy.Move(root).Within()).Id);
+        Assert.True(File.Exists(Path.Combine(_ftp.Root, "sub2", "inner.txt")));
     }
 
     [Fact]
