@@ -118,27 +118,20 @@ public class HttpHelperTests
         var listener = Listen(out string url);
         using (listener)
         {
-            var serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"));
-            var target = new MemoryStream();
-            long length = 0;
-            await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(2, 5, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
-            Assert.Equal("23456", Encoding.ASCII.GetString(target.ToArray()));
-            Assert.Equal(5, length);
-            await serving;
+            // the whole body comes, with its length or (chunked) without: the range's text and the length handed on
+            async Task<(string, long)> Range(long offset, long size, bool chunked)
+            {
+                var serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"), chunked: chunked);
+                var target = new MemoryStream();
+                long length = 0;
+                await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(offset, size, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
+                await serving;
+                return (Encoding.ASCII.GetString(target.ToArray()), length);
+            }
 
-            serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"), chunked: true);
-            target.SetLength(0);
-            await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(2, 5, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
-            Assert.Equal("23456", Encoding.ASCII.GetString(target.ToArray()));
-            Assert.Equal(5, length);
-            await serving;
-
-            serving = Serve(listener, Encoding.ASCII.GetBytes("0123456789"), chunked: true);
-            target.SetLength(0);
-            await url.CreateHttpWebRequestWithTimeout().GetStreamResponse(6, -1, (n, s) => { length = n; return s.CopyToAsync(target); }, CancellationToken.None).Within();
-            Assert.Equal("6789", Encoding.ASCII.GetString(target.ToArray()));
-            Assert.Equal(-1, length);
-            await serving;
+            Assert.Equal(("23456", 5L), await Range(2, 5, false));
+            Assert.Equal(("23456", 5L), await Range(2, 5, true));
+            Assert.Equal(("6789", -1L), await Range(6, -1, true));
         }
     }
 
